@@ -1,0 +1,9 @@
+using System.Text.Json;
+using OblaLin.Core.Queries;
+
+namespace OblaLin.Repository;
+
+/// <summary>
+/// Sort column for the top queries list.
+/// </summary>
+public enum TopQueryOrder { Cpu, Duration, Reads, Executions }

@@ -1,0 +1,17 @@
+namespace OblaLin.Reports;
+
+using OblaLin.Core.Data;
+using OblaLin.Repository;
+
+/// <summary>Formularens rækkefølgenøgle over i det repositoryet går efter.</summary>
+public static class AnalysisOrder
+{
+    /// <summary>Ukendt nøgle giver samlet varighed i stedet for at afbryde indlæsningen.</summary>
+    public static TopQueryOrder Parse(string? value) => value switch
+    {
+        "varighed" => TopQueryOrder.AverageDuration,
+        "laesninger" => TopQueryOrder.AverageLogicalReads,
+        "koersler" => TopQueryOrder.Executions,
+        _ => TopQueryOrder.TotalDuration,
+    };
+}

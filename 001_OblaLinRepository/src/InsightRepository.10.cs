@@ -99,7 +99,7 @@ public sealed partial class InsightRepository
 
             // Only Passed and Finding results say which subjects are present. Other outcomes leave
             // the active findings untouched rather than resolving them all.
-            if (ruleResult.Outcome is not (RuleOutcome.Passed or RuleOutcome.Finding)) continue;
+            if (ruleResult.Outcome is not (RuleOutcome.Passed or RuleOutcome.Findings)) continue;
 
             // Active findings of this rule whose subject is no longer reported are resolved.
             var current = ruleResult.Findings.Select(f => f.Subject ?? string.Empty).ToList();

@@ -351,7 +351,7 @@ public sealed partial class InsightRepository
         // GetConfiguredInstanceAsync skips removed rows, so a removed instance is reported as
         // NotFound.
         var inst = await GetConfiguredInstanceAsync(id, cancellationToken).ConfigureAwait(false);
-        return inst is null ? ConfigurationChangeOutcome.NotFound : inst.FromConfigFile ? ConfigurationChangeOutcome.ConfigManaged : ConfigurationChangeOutcome.NotFound;
+        return inst is null ? ConfigurationChangeOutcome.NotFound : inst.FromConfigFile ? ConfigurationChangeOutcome.FromConfigFile : ConfigurationChangeOutcome.NotFound;
     }
 
     public async Task<IReadOnlyList<ConfiguredDatabaseRow>> GetConfiguredDatabasesAsync(int id, CancellationToken cancellationToken = default)

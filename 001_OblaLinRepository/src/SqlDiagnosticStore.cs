@@ -22,7 +22,7 @@ public sealed record FindingQuery
     /// Status defaults to Open, so a query that leaves it unset reads only open findings rather
     /// than every status.
     /// </summary>
-    public FindingStatus Status { get; init; } = FindingStatus.Open;
+    public FindingStatus Status { get; init; } = FindingStatus.Active;
     /// <summary>
     /// From and To are optional; null leaves that side of the range unbounded.
     /// </summary>
@@ -33,7 +33,7 @@ public sealed record FindingQuery
     public string? RuleId { get; init; }
     public Severity? MinSeverity { get; init; }
     public string? Category { get; init; }
-    public FindingSort Sort { get; init; } = FindingSort.NewestFirst;
+    public FindingSort Sort { get; init; } = FindingSort.FirstSeen;
     /// <summary>
     /// Offset and Limit page the sorted results; Offset starts at zero, so the first page begins
     /// with the newest finding under the default sort.

@@ -80,7 +80,7 @@ public sealed class Display(IOptions<WebOptions> options)
         if (engineEdition is 8)
         {
             // With edition 8, ProductVersion is never parsed.
-            return SqlServerRelease.Paas.DisplayName();
+            return SqlServerRelease.AzureSqlManagedInstance.DisplayName();
         }
 
         return SqlServerVersion.TryParse(productVersion, out var version)

@@ -155,7 +155,7 @@ public static class DynamicsAxView
     public static string IsolationText(AxReadIsolation isolation) => isolation switch
     {
         AxReadIsolation.ReadCommittedSnapshot => "read committed snapshot",
-        AxReadIsolation.SnapshotIsolation => "snapshot isolation",
+        AxReadIsolation.Snapshot => "snapshot isolation",
         _ => "read committed med 2 s lock timeout"
     };
 }

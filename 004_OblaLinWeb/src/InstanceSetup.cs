@@ -165,12 +165,12 @@ public static class InstanceSetup
         // Only the connection test's id is returned, so the page waits on the test. Database
         // discovery is queued after it and is not tracked by the outcome.
         long testRequest = await repository.AddAgentRequestAsync(
-                AgentRequestKinds.ConnectionTest, id, parametersJson: null, by, DateTimeOffset.UtcNow, cancellationToken)
+                AgentRequestKind.ConnectionTest, id, parametersJson: null, by, DateTimeOffset.UtcNow, cancellationToken)
             .ConfigureAwait(false);
 
         // This one fetches the databases.
         await repository.AddAgentRequestAsync(
-                AgentRequestKinds.DatabaseDiscovery, id, parametersJson: null, by, DateTimeOffset.UtcNow, cancellationToken)
+                AgentRequestKind.DatabaseDiscovery, id, parametersJson: null, by, DateTimeOffset.UtcNow, cancellationToken)
             .ConfigureAwait(false);
 
         return new Outcome(Id: id, RequestId: testRequest);
@@ -259,7 +259,7 @@ public static class InstanceSetup
         }
 
         long testRequest = await repository.AddAgentRequestAsync(
-                AgentRequestKinds.ConnectionTest, id, parametersJson: null, by, DateTimeOffset.UtcNow, cancellationToken)
+                AgentRequestKind.ConnectionTest, id, parametersJson: null, by, DateTimeOffset.UtcNow, cancellationToken)
             .ConfigureAwait(false);
         return new Outcome(id, RequestId: testRequest);
     }
@@ -298,7 +298,7 @@ public static class InstanceSetup
         }
 
         long requestId = await repository.AddAgentRequestAsync(
-                AgentRequestKinds.InstanceDiscovery, id: null,
+                AgentRequestKind.InstanceDiscovery, id: null,
                 AgentRequestJson.Serialize(new InstanceDiscoveryParameters(host)),
                 by, DateTimeOffset.UtcNow, cancellationToken)
             .ConfigureAwait(false);
@@ -348,7 +348,7 @@ public static class InstanceSetup
         // A missing request or result leaves arrived null, and the fallbacks below take over.
         string? arrived = AgentRequestJson.Deserialize<ConnectionTestResult>(
                 (await repository.GetLatestAgentRequestAsync(
-                        row.ConfiguredInstanceId, AgentRequestKinds.ConnectionTest, cancellationToken)
+                        row.ConfiguredInstanceId, AgentRequestKind.ConnectionTest, cancellationToken)
                     .ConfigureAwait(false))?.Result)?.Login;
 
         bool windows = row.Authentication == AgentConnectionStrings.Windows;

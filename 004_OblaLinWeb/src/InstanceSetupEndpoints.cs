@@ -134,7 +134,7 @@ public static class InstanceSetupEndpoints
             id, paused, http.User.Identity?.Name, DateTimeOffset.UtcNow, http.RequestAborted).ConfigureAwait(false);
         // Any outcome other than Updated is reported as 404, including a file-managed instance,
         // which may still be paused here.
-        return outcome == ConfigurationChangeOutcome.Updated
+        return outcome == ConfigurationChangeOutcome.Changed
             ? Results.Redirect(DetailPage(id) + (paused ? "?pause=1" : "?genoptaget=1"))
             : Results.NotFound();
     }
@@ -150,8 +150,8 @@ public static class InstanceSetupEndpoints
         return await repository.RemoveConfiguredInstanceAsync(
                 id, http.User.Identity?.Name, DateTimeOffset.UtcNow, http.RequestAborted).ConfigureAwait(false) switch
         {
-            ConfigurationChangeOutcome.Updated => Results.Redirect("/opsaetning/instanser?fjernet=1"),
-            ConfigurationChangeOutcome.ManagedByFile => Results.Redirect(WithMessage(DetailPage(id), "fejl",
+            ConfigurationChangeOutcome.Changed => Results.Redirect("/opsaetning/instanser?fjernet=1"),
+            ConfigurationChangeOutcome.FromConfigFile => Results.Redirect(WithMessage(DetailPage(id), "fejl",
                 "Instansen kommer fra agentens konfigurationsfil og fjernes dér (OblaLin:Instances). Den kan sættes på pause her.")),
             _ => Results.NotFound(),
         };

@@ -158,8 +158,8 @@ public static class ServerSetupEndpoints
         // any other outcome is treated as not found.
         return outcome switch
         {
-            ConfigurationChangeOutcome.Updated => Results.Redirect("/servere?fjernet=1"),
-            ConfigurationChangeOutcome.Conflict => Results.Redirect(WithMessage(ServerSetup.ServerPage(id), "fejl",
+            ConfigurationChangeOutcome.Changed => Results.Redirect("/servere?fjernet=1"),
+            ConfigurationChangeOutcome.NotAllowed => Results.Redirect(WithMessage(ServerSetup.ServerPage(id), "fejl",
                 "Serveren er en SQL Server-host og følger instanserne under Servere og databaser. Den kan sættes på pause her.")),
             _ => Results.NotFound(),
         };

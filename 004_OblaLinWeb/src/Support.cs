@@ -189,7 +189,7 @@ public static class Support
         return outcome switch
         {
             SupportCloseOutcome.NotFound => Results.NotFound(),
-            SupportCloseOutcome.Sealed => Results.Redirect("/support?fejl=" + Uri.EscapeDataString("Sagen blev afvist af OblaLin Hub og kan ikke lukkes.")),
+            SupportCloseOutcome.Failed => Results.Redirect("/support?fejl=" + Uri.EscapeDataString("Sagen blev afvist af OblaLin Hub og kan ikke lukkes.")),
             _ => Results.Redirect("/support?lukket=1"),
         };
     }

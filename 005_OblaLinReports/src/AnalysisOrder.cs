@@ -9,9 +9,9 @@ public static class AnalysisOrder
     /// <summary>Ukendt nøgle giver samlet varighed i stedet for at afbryde indlæsningen.</summary>
     public static TopQueryOrder Parse(string? value) => value switch
     {
-        "varighed" => TopQueryOrder.AverageDuration,
-        "laesninger" => TopQueryOrder.AverageLogicalReads,
+        "varighed" => TopQueryOrder.Duration,
+        "laesninger" => TopQueryOrder.Reads,
         "koersler" => TopQueryOrder.Executions,
-        _ => TopQueryOrder.TotalDuration,
+        _ => TopQueryOrder.Duration,
     };
 }

@@ -20,13 +20,13 @@ public sealed record ComplianceControl(string Name, string Description, params s
         }
 
         // A failure on any rule, not just the first, makes the control not met.
-        if (mine.Any(s => s.Outcome == RuleOutcome.Fail))
+        if (mine.Any(s => s.Outcome == RuleOutcome.Findings))
         {
             return ControlStatus.NotMet;
         }
 
         // Uden fejl afgøres kontrollen af dens første regel.
-        if (mine.Any(s => s.RuleId == Rules[0] && s.Outcome == RuleOutcome.Manual))
+        if (mine.Any(s => s.RuleId == Rules[0] && s.Outcome == RuleOutcome.ManualCheck))
         {
             return ControlStatus.ManualCheck;
         }
@@ -38,7 +38,7 @@ public sealed record ComplianceControl(string Name, string Description, params s
 
         // If the first rule has no Pass state, the control stays NotMeasured even when later rules
         // passed.
-        return mine.Any(s => s.RuleId == Rules[0] && s.Outcome == RuleOutcome.Pass)
+        return mine.Any(s => s.RuleId == Rules[0] && s.Outcome == RuleOutcome.Passed)
             ? ControlStatus.Met
             : ControlStatus.NotMeasured;
     }

@@ -54,7 +54,7 @@ public sealed record TimeWindowAnalysis
         DateTimeOffset to,
         DateTimeOffset now,
         int rawDays=14,
-        TopQueryOrder order=TopQueryOrder.WorkerTime,
+        TopQueryOrder order=TopQueryOrder.Cpu,
         CancellationToken cancellationToken=default)
     {
         ArgumentNullException.ThrowIfNull(repository);

@@ -626,7 +626,7 @@ public sealed partial class CimWindowsServerSource(
                 }
             }
             catch (ServerAccessException ex)
-                when (ex.Problem is ServerAccessProblem.Unavailable or ServerAccessProblem.Other)
+                when (ex.Problem is ServerAccessProblem.NotAvailable or ServerAccessProblem.Other)
             {
                 // No volume view (or no friendly names) ⇒ logical disks below.
             }

@@ -64,7 +64,7 @@ public sealed class ActivityCollector(
 
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(1);
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ActiveRequests];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     protected override async Task<ActivitySnapshot> CollectAsync(CollectorContext context, ActivitySnapshot? previous)
     {

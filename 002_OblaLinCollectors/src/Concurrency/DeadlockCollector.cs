@@ -48,7 +48,7 @@ public sealed class DeadlockCollector : Collector<DeadlockSnapshot>
     // Only the ring buffer is required; the file read is an optional upgrade
     // checked each cycle, so a login without file access still collects.
     public override IReadOnlyCollection<Capability> RequiredCapabilities =>
-        new[] { Capability.SystemHealthRingBuffer };
+        new[] { Capability.SystemHealthSession };
 
     protected override async Task<DeadlockSnapshot> CollectAsync(
         CollectorContext context, DeadlockSnapshot? previous)
@@ -57,7 +57,7 @@ public sealed class DeadlockCollector : Collector<DeadlockSnapshot>
         // event time is the watermark, and only events strictly after it are kept.
         var since = previous?.LastEventTime ?? context.Now - InitialLookback;
 
-        if (!context.Capabilities.Has(Capability.XelFileRead))
+        if (!context.Capabilities.Has(Capability.SystemHealthFileTarget))
         {
             return await ReadRingBufferAsync(context, since).ConfigureAwait(false);
         }

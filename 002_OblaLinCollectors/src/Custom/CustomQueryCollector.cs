@@ -67,7 +67,7 @@ public sealed class CustomQueryCollector : Collector<CustomQueryResults>
             HashSet<string>? axDatabases = null;
             foreach (var rule in rules)
             {
-            if (rule.Scope == CustomRuleScope.Master)
+            if (rule.Scope == CustomRuleScope.Server)
             {
                 results[rule.Id] = await RunAsync(context, rule, "master", addDatabase: false).ConfigureAwait(false);
                 continue;

@@ -90,7 +90,7 @@ public sealed class DatabaseCollector : Collector<DatabaseSnapshot>
         // between the event and now shifts that value by the difference.
         int offsetMinutes = offset[0];
 
-        Dictionary<int, int> vlfCounts = context.Capabilities.Has(Capability.VirtualLogFiles)
+        Dictionary<int, int> vlfCounts = context.Capabilities.Has(Capability.LogInfoDmv)
             ? (await Db.QueryAsync(connection, VlfSql, r => (r.Int(0), r.Int(1)), ct).ConfigureAwait(false)).ToDictionary(v => v.Item1, v => v.Item2)
             : new Dictionary<int, int>();
 
@@ -140,7 +140,7 @@ public sealed class DatabaseCollector : Collector<DatabaseSnapshot>
         string hadrSql = version.Major >= 11
             ? "OR EXISTS (SELECT 1 FROM sys.dm_hadr_database_replica_states rs\n           JOIN sys.dm_hadr_availability_replica_states ars ON ars.replica_id = rs.replica_id\n           WHERE rs.database_id = d.database_id AND rs.is_local = 1 AND ars.role = 2)"
             : string.Empty;
-        string checkDb = capabilities.Has(Capability.CheckDbHistory)
+        string checkDb = capabilities.Has(Capability.LastGoodCheckDbTime)
             ? "CAST(DATABASEPROPERTYEX(d.name, 'LastGoodCheckDbTime') AS datetime)"
             : "CAST(NULL AS datetime)";
         string isAg = version.Major >= 11 ? "CASE WHEN d.replica_id IS NOT NULL THEN 1 ELSE 0 END" : "0";

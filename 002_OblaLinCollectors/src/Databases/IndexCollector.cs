@@ -14,7 +14,7 @@ public sealed class IndexCollector : Collector<IndexSnapshot>
 {
     public override string Name => "indexes";
     public override TimeSpan DefaultInterval => TimeSpan.FromHours(6);
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.VisibleData];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     internal const string DatabasesSql =
         """

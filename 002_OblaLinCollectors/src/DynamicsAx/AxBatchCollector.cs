@@ -32,7 +32,7 @@ public sealed class AxBatchCollector : Collector<AxBatchSnapshot>
 
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(5);
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.CanReadDefinitions];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.SelfManagedInfrastructure];
 
     protected override async Task<AxBatchSnapshot> CollectAsync(CollectorContext context, AxBatchSnapshot? previous)
     {
@@ -214,7 +214,7 @@ public sealed class AxBatchCollector : Collector<AxBatchSnapshot>
                     ? seen
                     : (DateTime?)null,
                 zone))
-            .Where(j => j.Status is not (AxBatchStatus.Finished or AxBatchStatus.Cancelled) ||
+            .Where(j => j.Status is not (AxBatchStatus.Finished or AxBatchStatus.Canceled) ||
                         (j.EndedUtc ?? j.PlannedStartUtc ?? now) >= now - FinishedShown)
             .OrderBy(j => j.Status switch { AxBatchStatus.Executing => 0, AxBatchStatus.Error => 1, AxBatchStatus.Waiting => 2, _ => 3 })
             .ThenByDescending(j => j.RecId)

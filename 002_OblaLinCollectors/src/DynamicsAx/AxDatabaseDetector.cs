@@ -85,9 +85,9 @@ public sealed class AxDatabaseDetector
             found.Add(cached.database with
             {
                 AgentLogin = _login,
-                Isolation = rcsi ? AxReadIsolation.CommittedSnapshot
+                Isolation = rcsi ? AxReadIsolation.ReadCommittedSnapshot
                     : snapshotState == 1 ? AxReadIsolation.Snapshot
-                    : AxReadIsolation.Unknown
+                    : AxReadIsolation.ReadCommitted
             });
         }
 

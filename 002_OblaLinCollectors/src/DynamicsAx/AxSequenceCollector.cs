@@ -42,7 +42,7 @@ public sealed class AxSequenceCollector : Collector<AxSequenceSnapshot>
 
     public override TimeSpan DefaultInterval => TimeSpan.FromHours(1);
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => new[] { Capability.AxMetadata };
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => new[] { Capability.SelfManagedInfrastructure };
 
     protected override async Task<AxSequenceSnapshot> CollectAsync(CollectorContext context, AxSequenceSnapshot? previous)
     {

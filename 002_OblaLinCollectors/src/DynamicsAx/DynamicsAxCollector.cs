@@ -25,7 +25,7 @@ public sealed class DynamicsAxCollector : Collector<AxDatabaseSnapshot>
     /// </summary>
     public override TimeSpan DefaultInterval => AxDatabaseDetector.Refresh;
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => new[] { Capability.AxMetadata };
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => new[] { Capability.SelfManagedInfrastructure };
 
     /// <summary>
     /// Passes true, unlike the sequence collector, which passes false for the same detector.

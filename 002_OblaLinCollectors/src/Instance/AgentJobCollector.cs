@@ -40,7 +40,7 @@ public sealed class AgentJobCollector : Collector<AgentJobSnapshot>
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(5);
 
     // VIEW SERVER STATE applies to the running-session count (sys.dm_exec_sessions).
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     protected override async Task<AgentJobSnapshot?> CollectAsync(CollectorContext context, AgentJobSnapshot? previous)
     {

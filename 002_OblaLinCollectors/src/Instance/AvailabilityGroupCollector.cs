@@ -46,7 +46,7 @@ public sealed class AvailabilityGroupCollector : Collector<AvailabilityGroupSnap
 
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(1);
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.AlwaysOn];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.HadrEnabled];
 
     protected override async Task<AvailabilityGroupSnapshot?> CollectAsync(CollectorContext context, AvailabilityGroupSnapshot? previous)
     {

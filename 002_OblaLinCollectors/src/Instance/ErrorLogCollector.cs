@@ -78,7 +78,7 @@ public sealed class ErrorLogCollector : Collector<ErrorLogSnapshot>
 
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(5);
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     public ErrorLogCollector(int loginFailureBurst = 20) =>
         this.loginFailureBurst = loginFailureBurst;

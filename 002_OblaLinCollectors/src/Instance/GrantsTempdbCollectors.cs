@@ -30,7 +30,7 @@ public sealed class LongOperationCollector : Collector<LongOperationSnapshot>
 
     public override string Name => "long-operations";
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(1);
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DmOsPerformanceCounters];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     protected override async Task<LongOperationSnapshot> CollectAsync(CollectorContext context, LongOperationSnapshot? previous)
     {
@@ -72,7 +72,7 @@ public sealed class PlanCacheCollector : Collector<PlanCacheSnapshot>
 
     public override string Name => "plan-cache";
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(15);
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DmOsPerformanceCounters];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     protected override async Task<PlanCacheSnapshot> CollectAsync(CollectorContext context, PlanCacheSnapshot? previous)
     {

@@ -64,7 +64,7 @@ public sealed class PrivilegeCollector : Collector<PrivilegeSnapshot>
     public override string Name => "privileges";
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(15);
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     protected override async Task<PrivilegeSnapshot> CollectAsync(CollectorContext context, PrivilegeSnapshot? previous)
     {

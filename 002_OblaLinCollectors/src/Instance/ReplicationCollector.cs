@@ -48,7 +48,7 @@ public sealed class ReplicationCollector : Collector<ReplicationSnapshot>
 
     public override string Name => "replication";
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(15);
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     protected override async Task<ReplicationSnapshot> CollectAsync(CollectorContext context, ReplicationSnapshot? previous)
     {

@@ -15,7 +15,7 @@ public sealed class SuspectPageCollector : Collector<SuspectPageSnapshot>
 
     public override string Name => "suspect-pages";
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(15);
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     protected override async Task<SuspectPageSnapshot> CollectAsync(CollectorContext context, SuspectPageSnapshot? previous)
     {

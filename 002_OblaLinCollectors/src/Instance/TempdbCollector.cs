@@ -66,7 +66,7 @@ public sealed class TempdbCollector : Collector<TempdbSnapshot>
 
     public override string Name => "tempdb";
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(5);
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     protected override async Task<TempdbSnapshot> CollectAsync(CollectorContext context, TempdbSnapshot? previous)
     {

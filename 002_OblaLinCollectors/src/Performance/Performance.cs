@@ -37,7 +37,7 @@ public sealed class CpuCollector : Collector<CpuUtilization>
     /// Declares that the instance must have the DmvQueryStats capability before this collector
     /// runs.
     /// </summary>
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DmvQueryStats];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     /// <summary>
     /// Reads the latest 60 samples: the SQL Server process's CPU percentage and the system idle percentage,
@@ -119,7 +119,7 @@ public sealed class FileIoCollector : Collector<CumulativeSample<FileIoSnapshot,
 
     public override string Name => "file-io";
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(5);
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DmvQueryStats];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     protected override async Task<CumulativeSample<FileIoSnapshot, FileIoDelta>?> CollectAsync(CollectorContext context, CumulativeSample<FileIoSnapshot, FileIoDelta>? previous)
     {

@@ -29,14 +29,14 @@ public sealed class PlanAnalysisCollector : Collector<PlanAnalysisSnapshot>
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(30);
 
     public override IReadOnlyCollection<Capability> RequiredCapabilities =>
-        new[] { Capability.HasViewServerState, Capability.CanReadPlans };
+        new[] { Capability.ViewServerStatePermission, Capability.TextQueryPlan };
 
     protected override async Task<PlanAnalysisSnapshot> CollectAsync(CollectorContext context,
         PlanAnalysisSnapshot? previous)
     {
         // When the instance lacks the memory-grant columns the query selects typed NULLs in their
         // place, keeping the column ordinals 7 to 9 the reader uses unchanged.
-        var memoryColumns = context.Capabilities.Has(Capability.CanReadMemoryGrantColumns);
+        var memoryColumns = context.Capabilities.Has(Capability.QueryStatsMemoryColumns);
         // query_hash does not exist before SQL Server 2008; on 2005 we identify a
         // statement by its sql_handle and offsets instead.
         var queryHash = context.Instance.Version.Major >= 10;

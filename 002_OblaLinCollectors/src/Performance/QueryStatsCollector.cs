@@ -103,7 +103,7 @@ public sealed class QueryStatsCollector : Collector<CumulativeSample<QueryStatsS
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(5);
 
     public override IReadOnlyCollection<Capability> RequiredCapabilities =>
-        new[] { Capability.HasViewServerState };
+        new[] { Capability.ViewServerStatePermission };
 
     protected override async Task<CumulativeSample<QueryStatsSnapshot, QueryStatsDelta>> CollectAsync(
         CollectorContext context, CumulativeSample<QueryStatsSnapshot, QueryStatsDelta>? previous)

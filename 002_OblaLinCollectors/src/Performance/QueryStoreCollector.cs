@@ -34,7 +34,7 @@ public sealed class QueryStoreCollector : Collector<QueryStoreSnapshot>
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(30);
 
     public override IReadOnlyCollection<Capability> RequiredCapabilities =>
-        new[] { Capability.IsPrimaryOrOnlineServer };
+        new[] { Capability.QueryStore };
 
     protected override async Task<QueryStoreSnapshot> CollectAsync(CollectorContext context, QueryStoreSnapshot? previous)
     {

@@ -1,6 +1,7 @@
 using OblaLin.Core.Collection;
 using OblaLin.Core.Data;
 using OblaLin.Core.Instances;
+using OblaLin.Core.Models;
 
 namespace OblaLin.Collectors.Performance;
 
@@ -61,7 +62,7 @@ public sealed class WaitSamplingCollector : Collector<WaitSampleSnapshot>
 
     // VIEW SERVER STATE: dm_exec_requests/sessions are server-scoped structures, not merely a
     // database permission.
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     public override bool IsSampling => true;
 

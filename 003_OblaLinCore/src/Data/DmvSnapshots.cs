@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using OblaLin.Core.Hints;
 
 namespace OblaLin.Core.Data;
 

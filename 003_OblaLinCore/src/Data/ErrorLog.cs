@@ -4,46 +4,11 @@ using System.Text.RegularExpressions;
 namespace OblaLin.Core.Data;
 
 /// <summary>
-/// Where the snapshot's entries came from: the current error log, or a specific
-/// rollover file the manager asked to read.
-/// </summary>
-public enum ErrorLogSource
-{
-    Current,
-    File,
-    Unavailable,
-}
-
-/// <summary>
 /// One SQL Server error-log entry. A header line (<c>Error: n, Severity: n, State: n.</c>)
 /// takes the line that follows it as its <see cref="Message"/>; a header with no
 /// following line has no message.
 /// </summary>
 public sealed record ErrorLogEntry(DateTimeOffset At, int? Error, int? Severity, string? Message);
-
-public enum ErrorLogCategory
-{
-    /// <summary>Not an incident.</summary>
-    Other,
-
-    /// <summary>Errors 823/824/825 — database corruption.</summary>
-    Corruption,
-
-    /// <summary>Error 833 — I/O requests taking longer than 15 seconds.</summary>
-    SlowIo,
-
-    /// <summary>Availability group errors and availability group failures.</summary>
-    AvailabilityGroup,
-
-    /// <summary>Login failure (18456).</summary>
-    LoginFailed,
-
-    /// <summary>Scheduler stack dumps.</summary>
-    StackDump,
-
-    /// <summary>Any other entry at severity 17 or above.</summary>
-    Severe,
-}
 
 /// <summary>
 /// A run of entries that are one problem for an operator: the same error in the
@@ -72,7 +37,7 @@ public sealed record ErrorLogSnapshot
     /// <summary>The newest entry time in the snapshot — where the next read picks up.</summary>
     public required DateTimeOffset ReadUntil { get; init; }
 
-    /// <summary>The rollover file read, when <see cref="Source"/> is <see cref="ErrorLogSource.File"/>.</summary>
+    /// <summary>The trace file read, when <see cref="Source"/> is <see cref="ErrorLogSource.DefaultTrace"/>.</summary>
     public string? TraceFile { get; init; }
 
     public IReadOnlyList<ErrorLogGroup> Groups { get; init; } = Array.Empty<ErrorLogGroup>();

@@ -90,5 +90,3 @@ public sealed record DeadlockProcess
     public string? InputBuffer { get; init; }
 }
 
-/// <summary>F-521: 오류 로그 창의 한 행.</summary>
-public sealed record ErrorLogEntry(DateTimeOffset At, int? Error, int? Severity, string? Message);

@@ -59,13 +59,13 @@ public static class WaitKnowledge
                 "–",
                 "Intet at gøre.",
                 null,
-                Benign: true),
+                Known: true),
             _ => Generic(key),
         };
     }
 
     /// <summary>
-    /// Fallback for wait types with neither a family entry nor a benign classification. Its Benign
+    /// Fallback for wait types with neither a family entry nor a benign classification. Its Known
     /// flag is always false, and its text embeds both the raw upper-cased name and the Danish
     /// category name so the reader has something to search for. The result is built anew on each
     /// call, so two lookups of the same unknown type give equal records, not the same instance.
@@ -78,7 +78,7 @@ public static class WaitKnowledge
         "Se Microsofts beskrivelse af ventetypen (linket nedenfor) og docs/analyse.md.",
         "Se på de forespørgsler, der venter på den (nedenfor), og om ventetiden følger et bestemt tidspunkt eller job.",
         null,
-        Benign: false);
+        Known: false);
 
     /// <summary>Kategoriens navn på dansk til den genererede vejledning.</summary>
     private static string Category(string waitType) => WaitCatalog.Categorize(waitType) switch
@@ -113,7 +113,7 @@ public static class WaitKnowledge
         "Lange transaktioner, en transaktion der står åben (fx en bruger midt i en dialog), opdateringer uden passende index, eskalering til tabellås ved store opdateringer, og læsere der venter på skrivere (READ COMMITTED uden row versioning). Bogstaverne efter LCK_M_ angiver låsetypen: S (læs), U (opdatér), X (skriv), IS/IX/IU (hensigt), SCH_S/SCH_M (skema), RS/RIn/RX (range, ved SERIALIZABLE).",
         "Se blocking-fundene for, hvem der blokerer. Hold transaktioner korte, tilføj indexes til WHERE-betingelserne i opdateringer, og overvej READ_COMMITTED_SNAPSHOT, så læsere ikke blokeres af skrivere (test først: det belaster tempdb og ændrer adfærd for kode, der er afhængig af låse).",
         "AX bruger optimistisk samtidighed for de fleste tabeller, men nummerserier (NUMBERSEQUENCETABLE), lagerposter og batchjob, der opdaterer mange rækker i én transaktion, giver typisk LCK_M_U/LCK_M_X. AX 2009/2012 kører som standard med READ_COMMITTED_SNAPSHOT slået til; er det slået fra, giver læsninger LCK_M_S.",
-        Benign: true);
+        Known: true);
 
     /// <summary>
     /// PAGEIOLATCH_* covers every mode suffix. It must not be confused with PAGELATCH_*, which is a
@@ -128,7 +128,7 @@ public static class WaitKnowledge
         "Forespørgsler der scanner store tabeller, for lidt hukommelse til de data, der bruges ofte (lav Page Life Expectancy), langsom eller overbelastet storage. _SH er læsning, _EX/_UP er sider, der skal ændres.",
         "Tjek først I/O-latens pr. fil (hvis den er lav, er problemet mængden af læsninger, ikke disken). Find de forespørgsler, der læser mest, i Query Store eller sys.dm_exec_query_stats, og se på deres planer og indexes. Tjek derefter, om max server memory er sat fornuftigt.",
         "I AX skyldes det ofte manglende indexes på kundetilpassede tabeller eller forespørgsler uden DATAAREAID (og PARTITION fra AX 2012) først i indexet.",
-        Benign: true);
+        Known: true);
 
     /// <summary>
     /// One explanation for several consumer and producer wait names. Also returned directly by the
@@ -143,7 +143,7 @@ public static class WaitKnowledge
         "Lav cost threshold for parallelism (standard 5), MAXDOP 0 på en server med mange kerner, manglende indexes så forespørgsler scanner, og forældede statistikker der giver skæv fordeling mellem tråde.",
         "Tjek cost threshold for parallelism og MAXDOP (se konfigurationsfund). Find de parallelle forespørgsler med højest CPU i Query Store; ofte fjerner et bedre index behovet for parallelisme.",
         "Microsoft anbefaler MAXDOP 1 for Dynamics AX 2009/2012 (og AX 4.0), fordi AX' mange korte OLTP-forespørgsler ikke har gavn af parallelisme. Ses CXPACKET på en AX-database, er MAXDOP sandsynligvis ikke sat til 1.",
-        Benign: true);
+        Known: true);
 
     /// <summary>
     /// Covers in-memory page contention only. Disk reads are the PAGEIOLATCH family, and generic
@@ -157,7 +157,7 @@ public static class WaitKnowledge
         "Mange samtidige oprettelser af temp-tabeller med for få tempdb-datafiler (PFS/GAM/SGAM-sider), og mange samtidige indsættelser i den sidste side af et index med stigende nøgle (identity, dato, RECID).",
         "Tjek wait_resource i sys.dm_exec_requests under belastning: 2:x:y betyder tempdb (tilføj lige store datafiler, se tempdb-fund). Ved en brugertabel: overvej OPTIMIZE_FOR_SEQUENTIAL_KEY (2019+) eller en anden nøgle.",
         "AX bruger mange temp-tabeller (TempDB-tabeller i AX 2012): tempdb bør have flere lige store datafiler.",
-        Benign: true);
+        Known: true);
 
     /// <summary>
     /// Matched by exact name, with no wildcard, so a wait type that only starts with THREADPOOL
@@ -171,7 +171,7 @@ public static class WaitKnowledge
         "En head blocker, som hundredvis af sessioner venter på, mange parallelle forespørgsler på én gang, eller for få CPU'er til belastningen.",
         "Find head blocker (se blocking-fund) og løs den. Brug Dedicated Admin Connection (ADMIN:), hvis almindelige forbindelser hænger. Hæv ikke 'max worker threads' som løsning; det flytter kun problemet.",
         null,
-        Benign: true);
+        Known: true);
 
     /// <summary>
     /// The latency figures in the text (about 5 ms average, 1–2 ms on local SSD) are guidance shown
@@ -185,7 +185,7 @@ public static class WaitKnowledge
         "Langsom storage under logfilen, logfilen på samme disk som datafilerne, mange små transaktioner (commit pr. række i en løkke), eller synkron replikering.",
         "Tjek skrivelatens på logfilerne (se I/O-fund). Placér loggen på hurtig storage med lav latens, adskilt fra datafiler. Undgå mange små transaktioner i løkker; saml dem i batches. Overvej delayed durability kun, hvis datatab ved nedbrud er acceptabelt.",
         "AX-batchjob, der poster mange enkelttransaktioner (fx lagerposteringer), giver mange commits; hurtig log-storage betyder meget.",
-        Benign: true);
+        Known: true);
 
     /// <summary>
     /// Exact match only. Reading the 25 % signal-wait threshold mentioned in the text is left to
@@ -199,7 +199,7 @@ public static class WaitKnowledge
         "CPU-tunge forespørgsler: scans af data i hukommelsen, manglende indexes, implicitte konverteringer, skalare funktioner, for mange kompileringer.",
         "Find forespørgslerne med højest CPU-forbrug i Query Store eller sys.dm_exec_query_stats og optimér dem (manglende indexes, implicitte konverteringer, skalare funktioner). Tjek MAXDOP og cost threshold for parallelism. Mere CPU er først svaret, når forespørgslerne er effektive.",
         null,
-        Benign: true);
+        Known: true);
 
     /// <summary>
     /// Families must stay declared below the named fields it lists. Static fields initialize in
@@ -224,7 +224,7 @@ public static class WaitKnowledge
             "Sjælden og kortvarig på en sund server.",
             "Langsom log-storage, eller meget store mængder log på kort tid (indexvedligehold, store opdateringer).",
             "Behandles som WRITELOG: tjek skrivelatens på logfilerne og storage under dem.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "ASYNC_NETWORK_IO",
             "SQL Server venter på, at klienten henter data",
@@ -233,7 +233,7 @@ public static class WaitKnowledge
             "Applikationer, der henter mange rækker og behandler dem én ad gangen, rapporter der henter hele tabeller, et langsomt netværk eller en overbelastet applikationsserver.",
             "Find hvilken applikation og forespørgsel det er (forespørgslerne nedenfor). Hent kun de rækker og kolonner, der bruges, og behandl resultatet hurtigt. Tjek CPU og netværk på applikationsserveren. At give SQL Server mere hukommelse eller CPU hjælper ikke.",
             "I AX er det typisk AOS'en: en AOS-server med høj CPU, eller X++-kode der løber igennem mange poster med while select og laver arbejde pr. post.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "RESOURCE_SEMAPHORE",
             "Forespørgsler venter på hukommelse til at køre",
@@ -241,7 +241,7 @@ public static class WaitKnowledge
             "Aldrig i længere tid. Ses det, er Memory Grants Pending større end 0.",
             "Forespørgsler med store memory grants (store sorteringer og hash joins, ofte pga. forkerte estimater), for lidt hukommelse, eller mange samtidige rapporter.",
             "Find forespørgslerne med de største memory grants (sys.dm_exec_query_memory_grants), opdatér statistikker og tilføj indexes, så de ikke skal sortere så meget. Tjek max server memory. Resource Governor kan begrænse grants for rapporter.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "RESOURCE_SEMAPHORE_QUERY_COMPILE",
             "Kompileringer venter på hukommelse",
@@ -250,7 +250,7 @@ public static class WaitKnowledge
             "Mange forskellige ad hoc-forespørgsler (literaler i stedet for parametre), meget komplekse forespørgsler, eller plan cache, der tømmes ofte.",
             "Tjek SQL Compilations/sec mod Batch Requests/sec. Brug parametre, overvej 'optimize for ad hoc workloads' og forced parameterization for en database med mange ens ad hoc-forespørgsler.",
             "AX sender forespørgsler med literaler, når 'Use literals' er valgt på forespørgslen eller tabellen; det giver mange kompileringer.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "CMEMTHREAD",
             "Konkurrence om en delt hukommelsesstruktur",
@@ -258,7 +258,7 @@ public static class WaitKnowledge
             "Kortvarigt og i små mængder.",
             "Mange ad hoc-forespørgsler, der skal i plan cache samtidig, særligt på NUMA-servere med mange kerner.",
             "Reducér antallet af kompileringer (parametre, 'optimize for ad hoc workloads'). Trace flag 8048 (2014 og ældre) partitionerer objekterne pr. CPU; fra 2016 sker det automatisk.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "IO_COMPLETION",
             "Venter på I/O, der ikke er læsning af datasider",
@@ -266,7 +266,7 @@ public static class WaitKnowledge
             "Ses ved store sorteringer, backup/restore og ved databasestart.",
             "Store sorteringer og hash joins, der spildes til tempdb, langsom tempdb-storage, langsom logfil.",
             "Find forespørgsler med spill til tempdb (Sort/Hash Warnings i planen), og tjek latens på tempdb og logfiler.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "ASYNC_IO_COMPLETION",
             "Venter på asynkron I/O, typisk backup eller filvækst",
@@ -274,7 +274,7 @@ public static class WaitKnowledge
             "Normalt under backup, restore og filvækst.",
             "Backup, filvækst (særligt logfiler, som altid skal nulstilles), manglende Instant File Initialization.",
             "Hvis det falder sammen med backup, er det forventet. Ellers: slå Instant File Initialization til og sæt autogrowth til faste, passende størrelser.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "BACKUPIO, BACKUPBUFFER",
             "Backup venter på disk eller bånd",
@@ -282,7 +282,7 @@ public static class WaitKnowledge
             "Normalt under backup og restore.",
             "Langsomt backupmål (netværksdrev, bånd), backup af mange databaser på én gang, eller backup-software der læser langsomt.",
             "Sammenhold med backuptiderne. Backup til hurtigere mål, kompression, flere filer (striping) eller spredning af backups over tid.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "HADR_SYNC_COMMIT",
             "Commits venter på den synkrone replika",
@@ -290,7 +290,7 @@ public static class WaitKnowledge
             "Altid lidt til stede med synkron commit; et par millisekunder pr. commit er normalt.",
             "Netværkslatens til den sekundære replika, langsom log-storage på den sekundære, eller en sekundær med redo-kø.",
             "Tjek netværket og log-storage på den sekundære replika. Overvej asynkron commit for replikaer, der ikke skal bruges til automatisk failover.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "OLEDB",
             "Venter på en linked server eller en DMV-funktion",
@@ -298,7 +298,7 @@ public static class WaitKnowledge
             "Normalt ved brug af linked servers og under DBCC CHECKDB.",
             "Langsomme forespørgsler mod linked servers, eller forespørgsler, der henter hele fjerntabeller over netværket.",
             "Find forespørgslerne nedenfor. Lad den fjerne server filtrere (OPENQUERY), og hent kun de rækker, der skal bruges.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "PREEMPTIVE_*",
             "SQL Server venter på Windows eller en ekstern komponent",
@@ -306,7 +306,7 @@ public static class WaitKnowledge
             "Mange PREEMPTIVE_* er normale baggrundsopgaver. Navnet efter PREEMPTIVE_OS_ siger hvilket kald, fx AUTHENTICATIONOPS (AD-login), WRITEFILEGATHER (filvækst).",
             "Langsom domænecontroller ved Windows-login, filvækst uden Instant File Initialization, linked servers, CLR og extended stored procedures.",
             "Se navnet: PREEMPTIVE_OS_AUTHENTICATIONOPS → tjek forbindelsen til domænecontrolleren; PREEMPTIVE_OS_WRITEFILEGATHER → slå Instant File Initialization til.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "LATCH_*",
             "Konkurrence om interne strukturer i SQL Server",
@@ -314,7 +314,7 @@ public static class WaitKnowledge
             "Små mængder er normale.",
             "Typisk ACCESS_METHODS_DATASET_PARENT (parallelle scans) eller FGCB_ADD_REMOVE (filvækst). Hvilken latch det er, står i sys.dm_os_latch_stats.",
             "Se sys.dm_os_latch_stats for hvilken latch det er. Parallelle scans: se CXPACKET. Filvækst: sæt passende autogrowth og Instant File Initialization.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "MSQL_XP",
             "Venter på en extended stored procedure",
@@ -322,7 +322,7 @@ public static class WaitKnowledge
             "Normalt for job, der bruger xp_cmdshell, og for visse backupværktøjer.",
             "Lange kommandoer kørt med xp_cmdshell, tredjepartsudvidelser, der hænger.",
             "Find hvilken procedure det er (forespørgslerne nedenfor) og om ventetiden svarer til, at den gør noget langvarigt.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "WAIT_ON_SYNC_STATISTICS_REFRESH",
             "Forespørgsler venter på, at statistik bliver opdateret",
@@ -331,7 +331,7 @@ public static class WaitKnowledge
             "Store tabeller, hvor automatisk statistikopdatering sker midt i travl drift.",
             "Slå AUTO_UPDATE_STATISTICS_ASYNC til for databasen, så forespørgsler bruger den gamle statistik, mens den nye bygges, og opdatér statistik i et vedligeholdelsesvindue.",
             "For AX-databaser er AUTO_UPDATE_STATISTICS_ASYNC en almindelig anbefaling sammen med natlig statistikopdatering.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "SOS_WORK_DISPATCHER",
             "Ledig worker-tråd venter på arbejde",
@@ -339,7 +339,7 @@ public static class WaitKnowledge
             "Altid.",
             "–",
             "Intet at gøre.",
-            Benign: true),
+            Known: true),
         new WaitExplanation(
             "WAITFOR",
             "Forespørgslen venter med vilje (WAITFOR)",
@@ -347,6 +347,6 @@ public static class WaitKnowledge
             "Altid, når koden gør det med vilje.",
             "Kode, job eller Service Broker, der venter med vilje.",
             "Intet at gøre i SQL Server; se på koden, hvis ventetiden ikke er forventet.",
-            Benign: true),
+            Known: true),
     ];
 }

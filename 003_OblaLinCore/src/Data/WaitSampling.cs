@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using OblaLin.Core.Models;
 
 namespace OblaLin.Core.Data;
 

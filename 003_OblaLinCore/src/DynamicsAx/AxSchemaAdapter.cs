@@ -165,7 +165,7 @@ public abstract class AxSchemaAdapter
                    $"som {AxVersions.Text(database.Version)} forventes at have.";
         var denied = tables.Where(t => !database.CanRead(t)).ToList();
         // Null means every table exists and can be read.
-        return denied.Count == 0 ? null : AxReadAccess.NotMeasurable(database, denied: denied);
+        return denied.Count == 0 ? null : AxReadAccess.NotMeasurable(database, tables: denied);
     }
 
     /// <summary>Job-nøglen.</summary>
@@ -222,9 +222,9 @@ public abstract class AxSchemaAdapter
             MedianSeconds = single,
             P90Seconds = percentile,
             LastRunSeconds = last?.Duration.TotalSeconds,
+            LastRunStatus = last?.Status,
+            LastRunEndedUtc = last?.EndedUtc,
         };
-        job.LastRunStatus = last?.Status;
-        job.LastRunEndedUtc = last?.EndedUtc;
         return job;
     }
 
@@ -329,7 +329,7 @@ public abstract class AxSchemaAdapter
         }
         else
         {
-            cleanupDate = result.Column("LATESTCLEANDATE", "datetime", required: false, lost: "seneste oprydning af kontinuerlige nummerserier kendes ikke.");
+            cleanupDate = result.Column("LATESTCLEANDATE", "datetime", required: false, whatIsLost: "seneste oprydning af kontinuerlige nummerserier kendes ikke.");
             cleanupTime = result.Column("LATESTCLEANTIME", "int", required: false);
         }
 

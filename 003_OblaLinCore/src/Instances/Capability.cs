@@ -27,4 +27,5 @@ public enum Capability
     GranularServerPermissions,
     TextQueryPlan,
     VolumeStats,
+    ServerServices,
 }

@@ -20,6 +20,7 @@ public sealed class InstanceCapabilities
         [Capability.ViewServerStatePermission] = new SqlServerVersion(9, 0, 0, 0),
         [Capability.TextQueryPlan] = new SqlServerVersion(9, 0, 3042, 0),
         [Capability.VolumeStats] = new SqlServerVersion(10, 50, 2500, 0),
+        [Capability.ServerServices] = new SqlServerVersion(10, 50, 2500, 0),
         [Capability.ExtendedEvents] = new SqlServerVersion(10, 0, 0, 0),
         [Capability.SystemHealthSession] = new SqlServerVersion(10, 0, 0, 0),
         [Capability.SystemHealthFileTarget] = new SqlServerVersion(11, 0, 0, 0),

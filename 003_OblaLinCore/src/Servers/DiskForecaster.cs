@@ -70,23 +70,23 @@ public static class DiskForecaster
 
         // A full drive reports 0 days whatever the trend, before growth or fit are looked at.
         if (freeNow <= 0)
-            return new DiskForecast(volume, 0, growthPerDay, points.Count, span.TotalDays, fit, null, Significant: true);
+            return new DiskForecast(volume, 0, growthPerDay, points.Count, span.TotalDays, fit, null, EnoughHistory: true);
 
         // This is checked before the fit, so a flat or growing free space is reported as never
         // filling even when the points scatter.
         if (growthPerDay < settings.MinimumGrowthGbPerDay)
-            return new DiskForecast(volume, null, growthPerDay, points.Count, span.TotalDays, fit, "fyldes ikke op", Significant: true);
+            return new DiskForecast(volume, null, growthPerDay, points.Count, span.TotalDays, fit, "fyldes ikke op", EnoughHistory: true);
 
         if (fit < settings.MinimumFit)
-            return new DiskForecast(volume, null, growthPerDay, points.Count, span.TotalDays, fit, "ingen tydelig tendens (pladsen svinger)", Significant: true);
+            return new DiskForecast(volume, null, growthPerDay, points.Count, span.TotalDays, fit, "ingen tydelig tendens (pladsen svinger)", EnoughHistory: true);
 
         // Days to full is free space over daily growth, less the time since the latest sample. For
         // example, 50 GB free at 2 GB/day with 3 elapsed days gives 25 - 3 = 22 days, clamped at
         // 0.
         var days = Math.Max(0, freeNow / growthPerDay - elapsedDays);
         return days > settings.MaximumDays
-            ? new DiskForecast(volume, null, growthPerDay, points.Count, span.TotalDays, fit, "fuld om mere end et år", Significant: true)
-            : new DiskForecast(volume, days, growthPerDay, points.Count, span.TotalDays, fit, Significant: true);
+            ? new DiskForecast(volume, null, growthPerDay, points.Count, span.TotalDays, fit, "fuld om mere end et år", EnoughHistory: true)
+            : new DiskForecast(volume, days, growthPerDay, points.Count, span.TotalDays, fit, EnoughHistory: true);
     }
 
     /// <summary>

@@ -233,7 +233,7 @@ public static class ApiV1Endpoints
             Outcome = s.Outcome switch
             {
                 RuleOutcome.Passed => "passed",
-                RuleOutcome.FindingsProduced => "findings",
+                RuleOutcome.Findings => "findings",
                 RuleOutcome.NotMeasurable => "notMeasurable",
                 RuleOutcome.NotApplicable => "notApplicable",
                 RuleOutcome.ManualCheck => "manualCheck",

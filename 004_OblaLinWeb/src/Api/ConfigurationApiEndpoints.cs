@@ -53,13 +53,13 @@ public static class ConfigurationApiEndpoints
         r.MapDelete("/monitored-instances/{id:int}", RemoveAsync)
             .WithSummary("Stop overvågningen af en instans / Remove an instance")
             .WithDescription("204. Collected data is kept. 409 for an instance from the agent's configuration file (pause it instead). Needs scope config:write for tokens, or for Windows users OblaLin:Web:AdminGroups (empty: the web server's local Administrators).");
-        r.MapPost("/monitored-instances/{id:int}/connection-test", (int id, HttpContext http, InsightRepository repository, IOptions<WebOptions> options, CancellationToken ct) => QueueAsync(id, AgentRequestKinds.ConnectionTest, http, repository, options, ct))
+        r.MapPost("/monitored-instances/{id:int}/connection-test", (int id, HttpContext http, InsightRepository repository, IOptions<WebOptions> options, CancellationToken ct) => QueueAsync(id, AgentRequestKind.ConnectionTest, http, repository, options, ct))
             .WithSummary("Test forbindelsen fra agenten / Test the connection from the agent")
             .WithDescription("202 Accepted with requestId. A test already waiting for the agent is returned instead of a new one. Needs scope config:write for tokens, or for Windows users OblaLin:Web:AdminGroups (empty: the web server's local Administrators).");
         r.MapGet("/monitored-instances/{id:int}/connection-test", LatestTestAsync)
             .WithSummary("Seneste forbindelsestest med manglende rettigheder / Latest connection test and missing permissions")
             .WithDescription("Logins and user names are \"[udeladt]\" unless OblaLin:Web:ApiIncludesSensitiveEvidence is on.");
-        r.MapPost("/monitored-instances/{id:int}/discovery", (int id, HttpContext http, InsightRepository repository, IOptions<WebOptions> options, CancellationToken ct) => QueueAsync(id, AgentRequestKinds.DatabaseDiscovery, http, repository, options, ct))
+        r.MapPost("/monitored-instances/{id:int}/discovery", (int id, HttpContext http, InsightRepository repository, IOptions<WebOptions> options, CancellationToken ct) => QueueAsync(id, AgentRequestKind.DatabaseDiscovery, http, repository, options, ct))
             .WithSummary("Søg efter databaser / Discover databases")
             .WithDescription("202 Accepted with requestId; the result is in GET …/databases. A discovery already waiting is returned instead of a new one. Needs scope config:write for tokens, or for Windows users OblaLin:Web:AdminGroups (empty: the web server's local Administrators).");
         r.MapGet("/monitored-instances/{id:int}/databases", DatabasesAsync)
@@ -76,7 +76,7 @@ public static class ConfigurationApiEndpoints
             .WithDescription("202 Accepted with requestId. The agent asks SQL Server Browser (UDP 1434) and, on its own computer, the registry. Needs scope config:write for tokens, or for Windows users OblaLin:Web:AdminGroups (empty: the web server's local Administrators).");
         r.MapGet("/agent-requests/{id:long}", RequestAsync)
             .WithSummary("Status og resultat af en anmodning til agenten / Status and result of an agent request")
-            .WithDescription("Kinds: " + AgentRequestKinds.ConnectionTest + ", " + AgentRequestKinds.DatabaseDiscovery + ", " + AgentRequestKinds.InstanceDiscovery + " (instanceId), " + AgentRequestKinds.ServerTest + " (serverId), " + AgentRequestKinds.SyntheticCheckRun + " (checkId). Logins, accounts, user names, a failed check run's message and details marked sensitive are \"[udeladt]\" unless OblaLin:Web:ApiIncludesSensitiveEvidence is on.");
+            .WithDescription("Kinds: " + AgentRequestKind.ConnectionTest + ", " + AgentRequestKind.DatabaseDiscovery + ", " + AgentRequestKind.InstanceDiscovery + " (instanceId), " + ServerRequestKind.ServerTest + " (serverId), " + ServerRequestKind.SyntheticCheckRun + " (checkId). Logins, accounts, user names, a failed check run's message and details marked sensitive are \"[udeladt]\" unless OblaLin:Web:ApiIncludesSensitiveEvidence is on.");
     }
 
     private static IResult Forbidden() => Results.Problem(
@@ -141,8 +141,8 @@ public static class ConfigurationApiEndpoints
         requestId = r.RequestId,
         kind = r.Kind,
         instanceId = r.ConfiguredInstanceId,
-        serverId = r.Kind == AgentRequestKinds.ServerTest ? r.TargetId : null,
-        checkId = r.Kind == AgentRequestKinds.SyntheticCheckRun ? r.TargetId : null,
+        serverId = r.Kind == ServerRequestKind.ServerTest ? r.TargetId : null,
+        checkId = r.Kind == ServerRequestKind.SyntheticCheckRun ? r.TargetId : null,
         status = r.Status,
         requestedBy = s.Value(r.RequestedBy),
         requestedAt = r.RequestedAt,
@@ -174,13 +174,13 @@ public static class ConfigurationApiEndpoints
             // dropped, so an unreadable result of those kinds never reaches the caller.
             string? omitted = r.Kind switch
             {
-                AgentRequestKinds.ConnectionTest => AgentRequestJson.Deserialize<ConnectionTestResult>(result) is { } t
+                AgentRequestKind.ConnectionTest => AgentRequestJson.Deserialize<ConnectionTestResult>(result) is { } t
                     ? AgentRequestJson.Serialize(t with { Login = s.Value(t.Login), Error = s.Text(t.Error) })
                     : result,
-                AgentRequestKinds.ServerTest => AgentRequestJson.Deserialize<WindowsServerTestResult>(result) is { } w
+                ServerRequestKind.ServerTest => AgentRequestJson.Deserialize<WindowsServerTestResult>(result) is { } w
                     ? AgentRequestJson.Serialize(s.ServerTest(w))
                     : null,
-                AgentRequestKinds.SyntheticCheckRun => Deserialize<SyntheticCheckResult>(result) is { } c
+                ServerRequestKind.SyntheticCheckRun => Deserialize<SyntheticCheckResult>(result) is { } c
                     ? AgentRequestJson.Serialize(s.CheckResult(c))
                     : null,
                 _ => result
@@ -349,7 +349,7 @@ public static class ConfigurationApiEndpoints
         return await repository.RemoveConfiguredInstanceAsync(id, http.User.Identity?.Name, DateTimeOffset.UtcNow, ct).ConfigureAwait(false) switch
         {
             ConfigurationChangeOutcome.Changed => Results.NoContent(),
-            ConfigurationChangeOutcome.ReadOnly => Results.Problem(
+            ConfigurationChangeOutcome.FromConfigFile => Results.Problem(
                 "Instansen kommer fra agentens konfigurationsfil og fjernes dér. Den kan sættes på pause med PATCH.",
                 statusCode: StatusCodes.Status409Conflict, title: "Fra konfigurationsfilen"),
             _ => Results.NotFound()
@@ -387,7 +387,7 @@ public static class ConfigurationApiEndpoints
             return Results.NotFound();
         }
         // The instance exists but has never been tested: that is also a 404, unlike an empty list.
-        AgentRequestRow? request = await repository.GetLatestAgentRequestAsync(id, AgentRequestKinds.ConnectionTest, ct).ConfigureAwait(false);
+        AgentRequestRow? request = await repository.GetLatestAgentRequestAsync(id, AgentRequestKind.ConnectionTest, ct).ConfigureAwait(false);
         if (request is null)
         {
             return Results.NotFound();

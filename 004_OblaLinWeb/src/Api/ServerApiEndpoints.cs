@@ -247,10 +247,10 @@ public static class ServerApiEndpoints
     private static object Counts(IReadOnlyDictionary<Severity, int>? counts) => new
     {
         critical = counts?.GetValueOrDefault(Severity.Critical) ?? 0,
-        abnormal = counts?.GetValueOrDefault(Severity.Abnormal) ?? 0,
-        warning = counts?.GetValueOrDefault(Severity.Warning) ?? 0,
-        attention = counts?.GetValueOrDefault(Severity.Attention) ?? 0,
-        information = counts?.GetValueOrDefault(Severity.Information) ?? 0,
+        abnormal = counts?.GetValueOrDefault(Severity.High) ?? 0,
+        warning = counts?.GetValueOrDefault(Severity.Medium) ?? 0,
+        attention = counts?.GetValueOrDefault(Severity.Low) ?? 0,
+        information = counts?.GetValueOrDefault(Severity.Info) ?? 0,
     };
 
     /// <summary>A Windows server for the API, with its running status.</summary>
@@ -550,8 +550,8 @@ public static class ServerApiEndpoints
         return await repository.RemoveWindowsServerAsync(id, http.User.Identity?.Name, DateTimeOffset.UtcNow, ct)
                 .ConfigureAwait(false) switch
         {
-            ConfigurationChangeOutcome.Ok => Results.NoContent(),
-            ConfigurationChangeOutcome.Conflict => Results.Problem(
+            ConfigurationChangeOutcome.Changed => Results.NoContent(),
+            ConfigurationChangeOutcome.NotAllowed => Results.Problem(
                 "Serveren følger de overvågede SQL Server-instanser og fjernes sammen med dem. "
                 + "Den kan sættes på pause med PATCH.",
                 statusCode: StatusCodes.Status409Conflict, title: "SQL Server-host"),

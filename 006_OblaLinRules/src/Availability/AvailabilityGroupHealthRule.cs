@@ -18,7 +18,7 @@ public sealed class AvailabilityGroupHealthRule : Rule
     public override string Id => "SQLI-AG-001";
     public override string Title => "Always On availability group er ikke sund";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.AlwaysOn];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.HadrEnabled];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -36,7 +36,7 @@ public sealed class AvailabilityGroupHealthRule : Rule
             // its health value.
             findings.Add(CreateFinding(
                 replica.ConnectedState == "DISCONNECTED" || replica.SynchronizationHealth == "NOT_HEALTHY"
-                    ? Severity.Critical : Severity.Warning,
+                    ? Severity.Critical : Severity.Medium,
                 $"{replica.Group}: replika {replica.Replica} er {(replica.ConnectedState == "DISCONNECTED" ? "afbrudt" : replica.SynchronizationHealth)}",
                 "Replikaen synkroniserer ikke normalt. Så længe det står på, er en failover til den enten umulig eller vil miste data, og på den primære kan transaktionsloggen ikke genbruges, fordi loggen skal gemmes til replikaen.",
                 "Tjek netværk og endpoint mellem replikaerne, SQL Server error log og AlwaysOn_health-sessionen på begge noder. Tjek også, om databaserne er suspenderet (se de enkelte databasefund).",
@@ -58,7 +58,7 @@ public sealed class AvailabilityGroupHealthRule : Rule
             // Suspension ranks as critical like NOT_HEALTHY, and the title and advice switch to
             // the suspension branch whenever IsSuspended is set.
             findings.Add(CreateFinding(
-                database.IsSuspended || database.SynchronizationHealth == "NOT_HEALTHY" ? Severity.Critical : Severity.Warning,
+                database.IsSuspended || database.SynchronizationHealth == "NOT_HEALTHY" ? Severity.Critical : Severity.Medium,
                 database.IsSuspended
                     ? $"{database.Group}: data movement for {database.Database} på {database.Replica} er suspenderet ({database.SuspendReason})"
                     : $"{database.Group}: {database.Database} på {database.Replica} er {database.SynchronizationHealth}",

@@ -21,7 +21,7 @@ public sealed class AvailabilityGroupLagRule : Rule
     public override string Id => "SQLI-AG-002";
     public override string Title => "Sekundær replika er langt bagud";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.AlwaysOn];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.HadrEnabled];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -56,7 +56,7 @@ public sealed class AvailabilityGroupLagRule : Rule
             if ((dataLoss ?? 0) < MaxDataLossSeconds && (redoSeconds ?? 0) < MaxRecoverySeconds) continue;
 
             findings.Add(CreateFinding(
-                Severity.Warning,
+                Severity.Medium,
                 $"{secondary.Group}: {secondary.Database} på {secondary.Replica} er bagud" +
                 (dataLoss >= MaxDataLossSeconds ? $" (op til {Format.Number(dataLoss!.Value, 0)} s datatab)" : string.Empty) +
                 (redoSeconds >= MaxRecoverySeconds ? $" (redo ca. {Format.Number(redoSeconds!.Value / 60, 0)} min)" : string.Empty),

@@ -15,7 +15,7 @@ public sealed class ClusterMemberDownRule : Rule
     public override string Id => "SQLI-AG-003";
     public override string Title => "En node eller et vidne i clusteret er nede";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.AlwaysOn];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.HadrEnabled];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {

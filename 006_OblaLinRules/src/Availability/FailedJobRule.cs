@@ -18,7 +18,7 @@ public sealed class FailedJobRule : Rule
     public override string Id => "SQLI-JOB-001";
     public override string Title => "SQL Agent-job fejler";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.Agent];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.SelfManagedInfrastructure];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -29,7 +29,7 @@ public sealed class FailedJobRule : Rule
         {
             var critical = Critical.Any(c => job.Name.Contains(c, StringComparison.OrdinalIgnoreCase));
             return CreateFinding(
-                critical ? Severity.Critical : Severity.Warning,
+                critical ? Severity.Critical : Severity.Medium,
                 $"Jobbet '{job.Name}' fejlede senest {Format.Date(job.LastRunAt)}",
                 critical
                     ? "Jobbet ser ud til at stå for backup eller integritetskontrol. Så længe det fejler, bliver der ikke taget backup eller kørt CHECKDB."
@@ -55,7 +55,7 @@ public sealed class AgentStoppedRule : Rule
     public override string Id => "SQLI-JOB-002";
     public override string Title => "SQL Server Agent kører ikke";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.Agent];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.SelfManagedInfrastructure];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {

@@ -15,7 +15,7 @@ public sealed class ReplicationLatencyRule : Rule
 
     public override string Title => "Replikering er forsinket";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.Replication];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.SelfManagedInfrastructure];
 
     /// <summary>
     /// Agents that failed are skipped. A null latency compares false against the threshold, so the
@@ -31,7 +31,7 @@ public sealed class ReplicationLatencyRule : Rule
         return Result(snapshot.Agents
             .Where(a => !a.Failed && a.DeliveryLatencyMs >= snapshot.LatencyThresholdMs)
             .Select(a => CreateFinding(
-                Severity.Warning,
+                Severity.Medium,
                 $"Ændringer til {a.PublisherDatabase ?? a.Name} er {Format.Number(a.DeliveryLatencyMs!.Value / 60000.0, 1)} minutter forsinket",
                 "Distributionsagenten leverer, men det tager lang tid, før ændringer når abonnenten. Rapporter og systemer, der læser hos abonnenten, ser gamle data.",
                 "Se om abonnenten eller netværket er belastet, om der er store transaktioner på publicisten, og om distributionsdatabasen er stor (oprydningsjob).",

@@ -46,7 +46,7 @@ public sealed class ReplicationAgentFailedRule : Rule
     public override string Id => "SQLI-REPL-001";
     public override string Title => "Replikering fejler";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.Agent];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.SelfManagedInfrastructure];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {

@@ -42,8 +42,8 @@ public sealed class BlockingRule : Rule
             // Escalates at five minutes of waiting (ten times 30 seconds) or at ten blocked
             // sessions, whichever comes first.
             var severity = longestWaitMs >= MinBlockedMs * 10 || victims.Count >= 10
-                ? Severity.Problem
-                : Severity.Warning;
+                ? Severity.High
+                : Severity.Medium;
 
             // A sleeping head holding a transaction means the application is idle inside it, which
             // calls for a different explanation and action.

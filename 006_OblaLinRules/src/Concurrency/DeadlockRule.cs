@@ -54,7 +54,7 @@ public sealed class DeadlockRule : Rule
         // All new deadlocks are merged into one finding with no dedupe key; ten or more escalate
         // to a problem.
         return RuleEvaluation.Found(CreateFinding(
-            deadlocks.Count >= 10 ? Severity.Problem : Severity.Warning,
+            deadlocks.Count >= 10 ? Severity.High : Severity.Medium,
             $"{deadlocks.Count} deadlock(s) siden sidste måling",
             "To eller flere sessioner ventede på låse, som de andre holdt. SQL Server afbrød én af dem " +
             "(offeret) med fejl 1205, og dens transaktion blev rullet tilbage. Håndterer applikationen " +

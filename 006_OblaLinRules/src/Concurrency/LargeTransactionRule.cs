@@ -15,7 +15,7 @@ public sealed class LargeTransactionRule : Rule
     public override string Title => "Transaktion bruger meget transaktionslog";
 
     public override IReadOnlyCollection<Capability> RequiredCapabilities =>
-        [Capability.ServerStateAccess];
+        [Capability.ViewServerStatePermission];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -53,7 +53,7 @@ public sealed class LargeTransactionRule : Rule
                 ];
 
                 return CreateFinding(
-                    Severity.Warning, title, explanation, action, evidence,
+                    Severity.Medium, title, explanation, action, evidence,
                     dedupeKey: $"transaction log: {t.SessionId}/{t.BeganAt.UtcDateTime:yyyyMMddHHmmss}");
             }));
     }

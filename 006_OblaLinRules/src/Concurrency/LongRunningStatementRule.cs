@@ -16,7 +16,7 @@ public sealed class LongRunningStatementRule : Rule
     public override string Title => "Sætning har kørt længe";
 
     public override IReadOnlyCollection<Capability> RequiredCapabilities =>
-        [Capability.ServerStateAccess];
+        [Capability.ViewServerStatePermission];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -59,7 +59,7 @@ public sealed class LongRunningStatementRule : Rule
                 ];
 
                 return CreateFinding(
-                    Severity.Warning, title, explanation, action, evidence,
+                    Severity.Medium, title, explanation, action, evidence,
                     dedupeKey: $"request: {r.SessionId}/{r.StartedAt.UtcDateTime:yyyyMMddHHmmss}");
             }));
     }

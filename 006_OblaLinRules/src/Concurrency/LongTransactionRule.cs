@@ -15,7 +15,7 @@ public sealed class LongTransactionRule : Rule
     public override string Title => "Transaktion har været åben længe";
 
     public override IReadOnlyCollection<Capability> RequiredCapabilities =>
-        [Capability.ServerStateAccess];
+        [Capability.ViewServerStatePermission];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -37,7 +37,7 @@ public sealed class LongTransactionRule : Rule
                 var age = t.Age(snapshot.CapturedAt);
                 // Six times the limit escalates to a problem; with a 30-minute limit that is three
                 // hours or more.
-                var severity = age >= limit * 6 ? Severity.Problem : Severity.Warning;
+                var severity = age >= limit * 6 ? Severity.High : Severity.Medium;
 
                 var title = $"Transaktion i {t.DatabaseName ?? "en database"} har været åben i {ActivityEvidence.Minutes(age)}";
 

@@ -41,7 +41,7 @@ public sealed class ConfigurationChangedRule : Rule
                 };
 
                 return CreateFinding(
-                    Severity.Observation,
+                    Severity.Low,
                     change,
                     "En indstilling på instansen er ændret. Det er ikke nødvendigvis et problem, " +
                     "men ændringer af serverindstillinger, trace flags og tjenestekonti bør være " +

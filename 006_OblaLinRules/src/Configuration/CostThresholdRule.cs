@@ -29,7 +29,7 @@ public sealed class CostThresholdRule : Rule
 
         return RuleEvaluation.Found(
             CreateFinding(
-                Severity.Warning,
+                Severity.Medium,
                 Title,
                 "Standardværdien 5 blev fastlagt i 1990'erne. I dag betyder den, at selv små forespørgsler kører parallelt, "
                 + "hvilket koster CPU og worker threads og ofte giver CXPACKET-ventetider uden at gøre noget hurtigere.",

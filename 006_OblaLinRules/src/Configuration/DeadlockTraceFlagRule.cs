@@ -20,7 +20,7 @@ public sealed class DeadlockTraceFlagRule : Rule
         ArgumentNullException.ThrowIfNull(context);
 
         // Når system_health selv gemmer deadlock-grafer, er trace flaget overflødigt.
-        if (context.Capabilities.Has(Capability.DeadlockGraphsInSystemHealth))
+        if (context.Capabilities.Has(Capability.SystemHealthSession))
         {
             return RuleEvaluation.Passed();
         }
@@ -34,7 +34,7 @@ public sealed class DeadlockTraceFlagRule : Rule
 
         return RuleEvaluation.Found(
             CreateFinding(
-                Severity.Suggestion,
+                Severity.Low,
                 Title,
                 $"{context.Instance.Release.DisplayName()} har ikke system_health-sessionen, og hverken trace flag 1222 "
                 + "eller 1204 er slået til. Deadlocks kan derfor ikke analyseres bagefter; applikationen ser kun fejl 1205.",

@@ -41,7 +41,7 @@ public sealed class MaxDopRule : Rule
 
         return RuleEvaluation.Found(
             CreateFinding(
-                Severity.Warning,
+                Severity.Medium,
                 Title,
                 (configured == 0
                     ? $"MAXDOP 0 lader én forespørgsel bruge alle {schedulers} schedulers. Store parallelle planer på tværs af NUMA-noder "

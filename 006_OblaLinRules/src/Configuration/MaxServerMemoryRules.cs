@@ -15,7 +15,7 @@ public sealed class MaxServerMemoryDefaultRule : Rule
 
     public override string Title => "max server memory er ikke sat";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -60,7 +60,7 @@ public sealed class MaxServerMemoryTooHighRule : Rule
 
     public override string Title => "max server memory efterlader for lidt til Windows";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -90,7 +90,7 @@ public sealed class MaxServerMemoryTooHighRule : Rule
         var recommended = MemoryGuidance.Recommended(physical);
         return RuleEvaluation.Found(
             CreateFinding(
-                Severity.Warning,
+                Severity.Medium,
                 Title,
                 $"max server memory er sat til {Format.Number(configured)} MB på en server med {Format.Number(physical)} MB. "
                 + "Der er ikke plads nok til Windows, tråd-stacks, CLR og andre allokeringer uden for buffer pool, så serveren risikerer paging.",

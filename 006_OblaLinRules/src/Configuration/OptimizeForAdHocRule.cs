@@ -14,7 +14,7 @@ public sealed class OptimizeForAdHocRule : Rule
 
     public override string Title => "Plan cache er fyldt med engangsplaner";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.PlanCache];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -34,7 +34,7 @@ public sealed class OptimizeForAdHocRule : Rule
 
         return RuleEvaluation.Found(
             CreateFinding(
-                Severity.Suggestion,
+                Severity.Low,
                 Title,
                 $"{Format.Number(cache.SingleUseAdhocMb, 0)} MB ({Format.Number(share * 100, 0)} %) af plan cache er ad hoc-planer, der kun er brugt én gang. "
                 + "Den hukommelse mangler i buffer pool, og applikationen sender sandsynligvis uparametriseret SQL.",

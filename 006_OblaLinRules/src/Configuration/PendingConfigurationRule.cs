@@ -38,7 +38,7 @@ public sealed class PendingConfigurationRule : Rule
 
         return RuleEvaluation.Found(
             CreateFinding(
-                Severity.Suggestion,
+                Severity.Low,
                 Title,
                 "Disse indstillinger er ændret med sp_configure, men den kørende værdi er en anden. "
                 + "Ændringen træder i kraft ved næste RECONFIGURE eller genstart, måske uventet, fx når "

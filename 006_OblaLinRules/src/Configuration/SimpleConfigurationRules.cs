@@ -26,7 +26,7 @@ public static class SimpleConfigurationRules
             + "failover-cluster tror, noden er død. Microsoft har markeret indstillingen som forældet.",
             "Slå priority boost fra. Ændringen kræver genstart af SQL Server-tjenesten.",
             0, Docs.Learn("priority boost", "database-engine/configure-windows/configure-the-priority-boost-server-configuration-option"),
-            requires: [Capability.ServerState]),
+            requires: [Capability.ViewServerStatePermission]),
 
         new ConfigurationOptionRule(
             "SQLI-CFG-007", "lightweight pooling", v => v != 0,
@@ -37,22 +37,22 @@ public static class SimpleConfigurationRules
             + "en målbar gevinst på moderne hardware.",
             "Slå lightweight pooling fra, medmindre Microsoft Support har anbefalet det til netop denne workload.",
             0, Docs.Learn("lightweight pooling", "database-engine/configure-windows/lightweight-pooling-server-configuration-option"),
-            requires: [Capability.ServerState]),
+            requires: [Capability.ViewServerStatePermission]),
 
         new ConfigurationOptionRule(
             "SQLI-CFG-008", "xp_cmdshell", v => v != 0,
-            Severity.Warning,
+            Severity.Medium,
             "xp_cmdshell er slået til",
             "xp_cmdshell lader T-SQL køre vilkårlige kommandoer i Windows med SQL Server-tjenestekontoens "
             + "rettigheder. Et SQL injection-hul eller en kompromitteret sysadmin-konto bliver dermed til "
             + "adgang til hele serveren.",
             "Slå xp_cmdshell fra. Opgaver der kræver kommandolinjen, bør køre som SQL Agent-jobtrin med en proxy-konto.",
             0, Docs.Learn("xp_cmdshell", "database-engine/configure-windows/xp-cmdshell-server-configuration-option"),
-            requires: [Capability.ServerState]),
+            requires: [Capability.ViewServerStatePermission]),
 
         new ConfigurationOptionRule(
             "SQLI-CFG-009", "backup compression default", v => v == 0,
-            Severity.Suggestion,
+            Severity.Low,
             "Backup-komprimering er ikke standard",
             "Komprimerede backups er typisk 3-5 gange mindre og hurtigere, fordi flaskehalsen oftest er "
             + "I/O og ikke CPU. Uden standardindstillingen skal hvert backup-job selv huske WITH COMPRESSION.",
@@ -60,17 +60,17 @@ public static class SimpleConfigurationRules
             + "TDE før 2016 eller data i forvejen er komprimeret.",
             1, Docs.Learn("backup compression default", "database-engine/configure-windows/view-or-configure-the-backup-compression-default-server-configuration-option"),
             c => c.Instance.EngineEdition is not EngineEdition.Express,
-            [Capability.ServerState]),
+            [Capability.ViewServerStatePermission]),
 
         new ConfigurationOptionRule(
             "SQLI-CFG-010", "remote admin connections", v => v == 0,
-            Severity.Suggestion,
+            Severity.Low,
             "Dedicated Admin Connection kan kun bruges lokalt",
             "Når SQL Server hænger (fx ved worker thread exhaustion), er Dedicated Admin Connection (DAC) "
             + "ofte eneste vej ind. Som standard virker den kun fra selve serveren, som man måske ikke kan "
             + "logge på i den situation.",
             "Slå remote admin connections til, så DAC kan bruges med ADMIN: fra en anden maskine.",
             1, Docs.Learn("remote admin connections", "database-engine/configure-windows/remote-admin-connections-server-configuration-option"),
-            requires: [Capability.ServerState]),
+            requires: [Capability.ViewServerStatePermission]),
     ];
 }

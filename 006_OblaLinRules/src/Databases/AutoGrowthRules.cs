@@ -18,7 +18,7 @@ public sealed class VirtualLogFileRule : Rule
     public override string Id => "SQLI-DB-011";
     public override string Title => "Transaktionsloggen har for mange VLF'er";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => new[] { Capability.DatabaseFiles, Capability.VirtualLogFiles };
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => new[] { Capability.DynamicManagementViews, Capability.LogInfoDmv };
 
     public override string ManualCheck =>
         "Tæl VLF'er pr. database: kør DBCC LOGINFO i databasen (én række pr. VLF; kræver sysadmin). Over ca. 1.000 bør loggen krympes og vokse igen i store, faste trin. Fra SQL Server 2016 SP2 måles det automatisk.";
@@ -31,7 +31,7 @@ public sealed class VirtualLogFileRule : Rule
         return Result(Databases.Online(context)
             .Where(static d => d.VirtualLogFileCount > Threshold)
             .Select(d => CreateFinding(
-                d.VirtualLogFileCount > 10000 ? Severity.High : Severity.Warning,
+                d.VirtualLogFileCount > 10000 ? Severity.High : Severity.Medium,
                 $"{d.Name} har {Format.Number(d.VirtualLogFileCount!.Value)} VLF'er i transaktionsloggen",
                 "Loggen er vokset i mange små trin. Hver vækst opretter nye virtuelle logfiler, og mange VLF'er gør crash recovery, restore, log-backups, replikering og AG-synkronisering markant langsommere.",
                 "Tag en log-backup (eller CHECKPOINT i SIMPLE), shrink logfilen, og lad den vokse igen i få, store trin til den nødvendige størrelse. Sæt en fast autogrowth på fx 1024 MB.",
@@ -51,7 +51,7 @@ public sealed class FileGrowthRule : Rule
     public override string Id => "SQLI-DB-012";
     public override string Title => "Uhensigtsmæssig autogrowth";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => new[] { Capability.DatabaseFiles };
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => new[] { Capability.DynamicManagementViews };
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -82,7 +82,7 @@ public sealed class FileGrowthRule : Rule
                     // The script doubles ']' in the database name and "'" in the file name so that
                     // both stay valid as bracketed and N'' literals; log files get 1024 MB and all
                     // other file types 512 MB.
-                    findings.Add(CreateFinding(Severity.Notice,
+                    findings.Add(CreateFinding(Severity.Low,
                         $"{database.Name}/{file.LogicalName} {problem}",
                         "Procentvis vækst bliver større og langsommere, jo større filen er. Små faste trin giver mange vækster, fragmentering og, for logfiler, mange VLF'er. Logfiler (og datafiler uden instant file initialization) skal nulstilles ved vækst, så brugerne venter imens.",
                         "Sæt en fast vækst i MB, fx 256-1024 MB for datafiler og 512-1024 MB for logfiler, og størrelsesplanlæg filerne, så autogrowth kun er et sikkerhedsnet.",
@@ -114,7 +114,7 @@ public sealed class FileMaxSizeRule : Rule
     public override string Id => "SQLI-DB-013";
     public override string Title => "Databasefil nærmer sig sin maksimale størrelse";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => new[] { Capability.DatabaseFiles };
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => new[] { Capability.DynamicManagementViews };
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -159,7 +159,7 @@ public sealed class QueryStoreStateRule : Rule
                 const int ReadOnlyReasonSizeLimit = 0x10000; // READONLY_REASON_SIZE_LIMIT_REACHED
                 bool full = (q.ReadOnlyReason & ReadOnlyReasonSizeLimit) != 0;
                 return CreateFinding(
-                    q.ActualState == "ERROR" ? Severity.High : Severity.Warning,
+                    q.ActualState == "ERROR" ? Severity.High : Severity.Medium,
                     "Query Store på " + d.Name + " er " + q.ActualState + (full ? " (fuld)" : string.Empty),
                     "Query Store er sat til READ_WRITE, men er selv gået over i " + q.ActualState +
                     ". Der indsamles ingen nye planer eller statistikker, så planregressioner kan hverken opdages eller rettes med forcerede planer.",
@@ -188,7 +188,7 @@ public sealed class TempdbFilesRule : Rule
     public override string Id => "SQLI-DB-015";
     public override string Title => "tempdb har for få eller ulige store datafiler";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => new[] { Capability.DatabaseFiles };
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => new[] { Capability.DynamicManagementViews };
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -215,7 +215,7 @@ public sealed class TempdbFilesRule : Rule
         if (dataFiles.Count < recommended && dataFiles.Count < 4)
         {
             findings.Add(CreateFinding(
-                Severity.Warning,
+                Severity.Medium,
                 $"tempdb har {dataFiles.Count} datafil(er) på en server med {logicalCpus} logiske CPU'er",
                 "Hver datafil har egne allokeringssider (PFS, GAM, SGAM). Med få filer konkurrerer sessioner om de samme sider, hvilket viser sig som PAGELATCH-ventetider på tempdb, når der oprettes mange midlertidige objekter.",
                 $"Brug {recommended} lige store datafiler (én pr. logisk CPU op til 8). Tilføj flere i trin af 4, hvis der stadig er contention.",
@@ -229,7 +229,7 @@ public sealed class TempdbFilesRule : Rule
         if (dataFiles.Count > 1 && (dataFiles.Select(static f => f.SizeMb).Distinct().Count() > 1 || dataFiles.Select(static f => (f.Growth, f.IsPercentGrowth)).Distinct().Count() > 1))
         {
             findings.Add(CreateFinding(
-                Severity.Notice,
+                Severity.Low,
                 "tempdb's datafiler er ikke ens",
                 "SQL Server fordeler allokeringer efter ledig plads (proportional fill). Er filerne forskellige i størrelse eller vækst, rammer det meste den største fil, og fordelen ved flere filer forsvinder.",
                 "Giv alle tempdb-datafiler samme størrelse og samme faste autogrowth.",

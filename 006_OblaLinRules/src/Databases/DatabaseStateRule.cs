@@ -86,7 +86,7 @@ public sealed class FullBackupRule : Rule
     public override string Id => "SQLI-DB-007";
     public override string Title => "Database mangler en nylig fuld backup";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.Backups];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.SelfManagedInfrastructure];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -158,7 +158,7 @@ public sealed class LogBackupRule : Rule
     public override string Id => "SQLI-DB-008";
     public override string Title => "Database i FULL recovery uden log-backups";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.Backups];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.SelfManagedInfrastructure];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -202,7 +202,7 @@ public sealed class CheckDbRule : Rule
     /// <summary>
     /// The rule runs only when both capabilities are available.
     /// </summary>
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.Backups, Capability.HealthData];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.SelfManagedInfrastructure, Capability.LastGoodCheckDbTime];
 
     // dbi_dbccLastKnownGood findes kun fra SQL Server 2016 SP2.
     public override string? ManualCheck =>
@@ -256,7 +256,7 @@ public sealed class SuspectPagesRule : Rule
     public override string Id => "SQLI-DB-010";
     public override string Title => "Korrupte sider registreret i suspect_pages";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.Msdb];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.SelfManagedInfrastructure];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {

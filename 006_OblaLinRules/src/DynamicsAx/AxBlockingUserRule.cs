@@ -43,7 +43,7 @@ public sealed class AxBlockingUserRule : DynamicsAxRule
             // The finding becomes a Warning when the wait is at least 5 minutes (300,000 ms) or
             // the chain has 10 or more sessions. Otherwise it is a Notice.
             findings.Add(CreateFinding(
-                waitMs >= 300_000 || chain.Count >= 10 ? Severity.Warning : Severity.Notice,
+                waitMs >= 300_000 || chain.Count >= 10 ? Severity.Medium : Severity.Low,
                 identity.Known
                     ? $"AX-brugeren bag session {head.SessionId} blokerer {chain.Count} " +
                       $"session(er) i {database.Database}"

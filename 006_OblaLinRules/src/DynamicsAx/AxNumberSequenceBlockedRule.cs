@@ -21,7 +21,7 @@ public sealed class AxNumberSequenceBlockedRule : DynamicsAxNumberSequenceRule
         // the output order the same from run to run.
         foreach (var s in database.NumberSequences.Where(s => s.Blocked && s.Referenced == true)
                      .OrderBy(s => s.Key, StringComparer.Ordinal))
-            yield return SequenceFinding(database, s, Severity.Notice,
+            yield return SequenceFinding(database, s, Severity.Low,
                 $"Nummerserien {Name(s)} i {database.Database} er spærret, men bruges stadig",
                 "Serien er spærret (Spærret), men en nummerseriereference peger stadig på den. " +
                 "Alt i AX, der skal have et nummer fra den reference, fejler med en fejl om, at " +

@@ -41,9 +41,9 @@ public sealed class AxRecIdExhaustionRule : DynamicsAxRule
         // Critical. 64-bit sequences never become more than a Warning unless Remaining is 0.
         return r.Bits == 32
             ? r.UsedPercent >= t.RecId32CriticalPercent || days <= t.RecId32ForecastDays / 2d ? Severity.Critical
-            : r.UsedPercent >= t.RecId32WarnPercent || days <= t.RecId32ForecastDays ? Severity.Warning
+            : r.UsedPercent >= t.RecId32WarnPercent || days <= t.RecId32ForecastDays ? Severity.Medium
             : null
-            : r.UsedPercent >= t.RecId64WarnPercent || days <= t.ForecastWarnDays ? Severity.Warning : null;
+            : r.UsedPercent >= t.RecId64WarnPercent || days <= t.ForecastWarnDays ? Severity.Medium : null;
     }
 
     private IEnumerable<Finding> Check(AxSequenceDatabase database, AxThresholds thresholds, DateTimeOffset now)

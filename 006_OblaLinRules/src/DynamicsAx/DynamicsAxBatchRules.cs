@@ -42,7 +42,7 @@ public sealed class AxBatchLateRule : DynamicsAxBatchRule
             yield return JobFinding(
                 database,
                 job,
-                stor ? Severity.Warning : Severity.Info,
+                stor ? Severity.Medium : Severity.Info,
                 stor
                     ? $"Batchjobbet \"{job.Caption}\" i {database.Database} er aldrig startet ({Duration(forsinkelse)} over planlagt start)"
                     : $"Batchjobbet \"{job.Caption}\" i {database.Database} er {Duration(forsinkelse)} forsinket",
@@ -90,7 +90,7 @@ public sealed class AxBatchStuckRule : DynamicsAxBatchRule
             yield return JobFinding(
                 database,
                 job,
-                Severity.Warning,
+                Severity.Medium,
                 $"Batchjobbet \"{job.Caption}\" i {database.Database} har stået i Udfører i {Duration(v)}",
                 "Jobbet har haft status Udfører i flere timer. Typisk er AOS'en eller batch-klienten genstartet eller gået ned midt i kørslen, så jobbet aldrig blev afsluttet: det står som kørende, men intet sker, og gentagne job planlægges ikke igen. Det kan også være gået i stå på en lås.",
                 "Tjek under Blokering, om der er en session for jobbet. Er der ikke, så sæt jobbet til Fejl/Venter i AX (eller annullér det) og kør det igen. Find ud af, hvorfor batchserveren stoppede (Windows-hændelseslog på AOS-serveren).",

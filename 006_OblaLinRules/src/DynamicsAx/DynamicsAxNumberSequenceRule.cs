@@ -90,7 +90,7 @@ public sealed class AxNumberSequenceExhaustionRule : DynamicsAxNumberSequenceRul
             var alvorlig = !opbrugt
                            && (sequence.UsedPercent >= thresholds.NumberSequenceCriticalPercent
                                || sequence.Forecast?.DaysLeft <= thresholds.ForecastCriticalDays);
-            var severity = opbrugt ? Severity.Critical : alvorlig ? Severity.Warning : Severity.Info;
+            var severity = opbrugt ? Severity.Critical : alvorlig ? Severity.Medium : Severity.Info;
 
             // The title prefers exhausted, then the forecast days when within the warning window,
             // and falls back to the used percent.
@@ -141,7 +141,7 @@ public sealed class AxNumberSequenceFormatRule : DynamicsAxNumberSequenceRule
             // Warning; otherwise only Highest exceeds the capacity and it stays Info. A null
             // FormatCapacity makes the comparison false.
             var allerede = sequence.Next > sequence.FormatCapacity;
-            var severity = allerede ? Severity.Warning : Severity.Info;
+            var severity = allerede ? Severity.Medium : Severity.Info;
             var title = allerede
                 ? $"Numrene i nummerserien {Name(sequence)} i {database.Database} kan ikke længere være i formatet {sequence.Format}"
                 : $"Formatet {sequence.Format} for nummerserien {Name(sequence)} i {database.Database} har plads til færre numre end Højeste";

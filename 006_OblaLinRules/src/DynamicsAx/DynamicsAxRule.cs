@@ -10,8 +10,8 @@ namespace OblaLin.Rules.DynamicsAx;
 /// <summary>Grundlag for de regler, der analyserer Dynamics AX-serviceforlængelsens tabeller.</summary>
 /// <remarks>
 /// <para>
-/// <see cref="RequiredCapabilities"/> sætter <see cref="Capability.DynamicsAx"/>, så reglerne slås fra
-/// automatisk på en instans, der ikke har databaser med tabellerne.
+/// <see cref="RequiredCapabilities"/> sætter <see cref="Capability.SelfManagedInfrastructure"/>; på en instans, der ikke
+/// har databaser med tabellerne, giver <see cref="Measured{T}"/> "ikke relevant".
 /// </para>
 /// <para>
 /// Hver findings <c>Explanation</c> beskriver årsag → effekt på brugerne → handling – på dansk.
@@ -31,11 +31,11 @@ public abstract class DynamicsAxRule : Rule
 
     /// <inheritdoc />
     /// <remarks>
-    /// <see cref="Capability.DynamicsAx"/> slår reglerne fra på en instans, hvor ingen database er
-    /// genkendt som en AX-database.
+    /// <see cref="Capability.SelfManagedInfrastructure"/> slår reglerne fra på en administreret instans; en instans
+    /// uden genkendte AX-databaser håndteres af <see cref="Measured{T}"/>.
     /// </remarks>
     public override IReadOnlyCollection<Capability> RequiredCapabilities =>
-        [Capability.DynamicsAx];
+        [Capability.SelfManagedInfrastructure];
 
     /// <summary>Databaserne der kan måles – eller forklaringen på, hvorfor reglen ikke er relevant eller ikke kan måle.</summary>
     protected static (IReadOnlyList<T> Measured, RuleEvaluation? Result) Measured<T>(IReadOnlyList<T> databases,
@@ -152,14 +152,14 @@ public abstract class DynamicsAxBatchRule : DynamicsAxRule
     /// </summary>
     public static string StatusText(AxBatchStatus status) => status switch
     {
-        AxBatchStatus.Withheld => "Tilbageholdt",
+        AxBatchStatus.Hold => "Tilbageholdt",
         AxBatchStatus.Waiting => "Venter",
         AxBatchStatus.Executing => "Udfører",
         AxBatchStatus.Error => "Fejl",
-        AxBatchStatus.Ended => "Afsluttet",
+        AxBatchStatus.Finished => "Afsluttet",
         AxBatchStatus.Ready => "Klar",
         AxBatchStatus.NotRun => "Ikke kørt",
-        AxBatchStatus.Canceling => "Annullerer",
+        AxBatchStatus.Cancelling => "Annullerer",
         AxBatchStatus.Canceled => "Annulleret",
         _ => "Ukendt"
     };

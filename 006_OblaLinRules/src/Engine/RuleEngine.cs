@@ -105,7 +105,7 @@ public sealed class RuleEngine
                 };
             }
 
-            // VersionDoesNotAcceptCheck takes priority in the reason text, but the outcome still
+            // SelfManagedInfrastructure takes priority in the reason text, but the outcome still
             // follows structural.
             return new RuleResult
             {
@@ -113,7 +113,7 @@ public sealed class RuleEngine
                 RuleTitle = rule.Title,
                 Outcome = structural ? RuleOutcome.NotApplicable : RuleOutcome.NotMeasurable,
                 MissingCapabilities = missing,
-                Reason = missing.Contains(Capability.VersionDoesNotAcceptCheck)
+                Reason = missing.Contains(Capability.SelfManagedInfrastructure)
                     ? $"Håndteres af Azure på {release}."
                     : structural
                         ? $"Ikke relevant for {release}: kræver {InstanceCapabilities.Describe(missing)}."

@@ -10,7 +10,7 @@ public sealed class DuplicateIndexRule : Rule
 {
     public override string Id => "SQLI-IDX-003";
     public override string Title => "Duplikeret eller overlappende index";
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.IndexMetadata];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     /// <summary>
     /// Checks each table's enabled clustered and nonclustered indexes against each other and keeps
@@ -37,7 +37,7 @@ public sealed class DuplicateIndexRule : Rule
                 // key that starts with the same columns is an overlap (Warning).
                 var duplicate = other.KeyColumns.SequenceEqual(redundant.KeyColumns, StringComparer.OrdinalIgnoreCase);
                 found.Add(CreateFinding(
-                    duplicate ? Severity.Critical : Severity.Warning,
+                    duplicate ? Severity.Critical : Severity.Medium,
                     $"{db.Name}.{redundant.QualifiedTable}: {redundant.Name} er {(duplicate ? "en dublet af" : "dækket af")} {other.Name}",
                     duplicate ? "To indexes har samme nøglekolonner i samme rækkefølge. Begge vedligeholdes ved hver skrivning, men kun det ene er nødvendigt." :
                         $"Nøglekolonnerne i {redundant.Name} er de første kolonner i {other.Name}, og dets øvrige kolonner findes også dér. " +

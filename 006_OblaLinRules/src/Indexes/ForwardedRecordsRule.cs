@@ -9,7 +9,7 @@ public sealed class ForwardedRecordsRule : Rule
 {
     public override string Id => "SQLI-IDX-004";
     public override string Title => "Heap med mange forwarded records";
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.IndexMetadata];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     /// <summary>
     /// Only heaps with at least 10,000 rows and 10,000 forwarded fetches are reported, so small or

@@ -89,7 +89,7 @@ public sealed class MissingIndexRule : Rule
     /// <summary>Forslag, som er efterspurgt færre gange end dette (seeks plus scans), anmeldes ikke.</summary>
     public const long MinUses = 100;
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -203,7 +203,7 @@ public sealed class MissingIndexRule : Rule
 
         // Impact of 1000000 or more raises severity to warning; below that the finding is
         // informational.
-        var severity = m.ImprovementMeasure >= 1000000 ? Severity.Warning : Severity.Info;
+        var severity = m.ImprovementMeasure >= 1000000 ? Severity.Medium : Severity.Info;
         return CreateFinding(
             severity,
             $"{db.Name}.{schema}.{table}: manglende index på ({string.Join(", ", keyColumns)})",

@@ -17,7 +17,7 @@ public sealed class StaleStatisticsRule : Rule
 
     public override string Id => "SQLI-STAT-001";
     public override string Title => "Forældede statistikker på store tabeller";
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.IndexMetadata];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     /// <summary>
     /// Statistics that were never updated are listed first, then by modification count, ten at
@@ -35,7 +35,7 @@ public sealed class StaleStatisticsRule : Rule
             .ThenByDescending(x => x.Statistic.Modifications)
             .Take(10)
             .Select(x => CreateFinding(
-                Severity.Warning,
+                Severity.Medium,
                 x.Statistic.LastUpdated.HasValue
                     ? $"{x.Database}.{x.Statistic.Schema}.{x.Statistic.Table}: statistikken {x.Statistic.Name} er {Format.Number(100.0 * x.Statistic.Modifications / x.Statistic.Rows, 0)} % ændret"
                     : $"{x.Database}.{x.Statistic.Schema}.{x.Statistic.Table}: statistikken {x.Statistic.Name} er aldrig opdateret ({Format.Number(x.Statistic.Rows)} rækker)",

@@ -10,7 +10,7 @@ public sealed class UnusedIndexRule : Rule
 {
     public override string Id => "SQLI-IDX-002";
     public override string Title => "Ubrugt index koster ved hver skrivning";
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.IndexMetadata];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     /// <summary>
     /// Reports at most ten unused nonclustered indexes, ranked by write count plus used pages, so
@@ -39,7 +39,7 @@ public sealed class UnusedIndexRule : Rule
             .OrderByDescending(x => Math.Max(x.Index.UserUpdates, x.Index.TrackedWrites) + x.Index.UsedPages)
             .Take(10)
             .Select(x => CreateFinding(
-                x.Index.SizeMb >= 1024 ? Severity.Critical : Severity.Warning,
+                x.Index.SizeMb >= 1024 ? Severity.Critical : Severity.Medium,
                 $"{x.Database}.{x.Index.QualifiedTable}: index {x.Index.Name} er ikke læst i {Format.Age(snapshot.TrackedFor(x.Index))}",
                 "Indexet opdateres ved hver INSERT, UPDATE og DELETE på tabellen, men ingen forespørgsel har læst det, så længe OblaLin har fulgt det (også hen over genstarter af SQL Server). Det koster skrivninger, transaktionslog, backup-størrelse og vedligeholdelsestid.",
                 "Deaktivér indexet (ALTER INDEX … DISABLE) i stedet for at slette det, så definitionen bevares, og vent en hel forretningscyklus (måneds- og kvartalsafslutning, rapporter). Er det stadig ubrugt, kan det slettes. Genopret med ALTER INDEX … REBUILD.",

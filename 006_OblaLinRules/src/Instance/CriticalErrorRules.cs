@@ -9,7 +9,7 @@ namespace OblaLin.Rules.Instance;
 /// <summary>Fælles for de regler der foretager kategoriopslag i de seneste fejlhændelser (SQLI-LOG-001–006).</summary>
 public abstract class ErrorLogRule(ErrorLogCategory category, bool needsText) : Rule
 {
-    public override IReadOnlyCollection<Core.Instances.Capability> RequiredCapabilities => new[] { Core.Instances.Capability.ErrorLog };
+    public override IReadOnlyCollection<Core.Instances.Capability> RequiredCapabilities => new[] { Core.Instances.Capability.ViewServerStatePermission };
 
     protected abstract Severity SeverityOf(ErrorLogGroup group);
 
@@ -77,7 +77,7 @@ public sealed class CorruptionErrorRule : ErrorLogRule
     public override string Id => "SQLI-LOG-001";
     public override string Title => "SQL Server har læst beskadigede sider (fejl 823/824/825)";
 
-    protected override Severity SeverityOf(ErrorLogGroup group) => group.Error == 825 ? Severity.Warning : Severity.Critical;
+    protected override Severity SeverityOf(ErrorLogGroup group) => group.Error == 825 ? Severity.Medium : Severity.Critical;
 
     protected override string TitleOf(ErrorLogGroup group) => group.Error == 825
         ? $"SQL Server måtte læse sider igen for at få dem (fejl 825, {group.Count} gange)"
@@ -102,7 +102,7 @@ public sealed class SlowIoErrorRule : ErrorLogRule
     public override string Id => "SQLI-LOG-002";
     public override string Title => "I/O-forespørgsler, der tager over 15 sekunder (fejl 833)";
 
-    protected override Severity SeverityOf(ErrorLogGroup group) => Severity.Warning;
+    protected override Severity SeverityOf(ErrorLogGroup group) => Severity.Medium;
 
     protected override string TitleOf(ErrorLogGroup group) => $"Storage har brugt over 15 sekunder på I/O ({group.Count} gange)";
 
@@ -124,7 +124,7 @@ public sealed class SevereErrorRule : ErrorLogRule
     public override string Id => "SQLI-LOG-003";
     public override string Title => "Alvorlige fejl i SQL Servers fejllog (severity 17 og derover)";
 
-    protected override Severity SeverityOf(ErrorLogGroup group) => group.Severity >= 20 ? Severity.Warning : Severity.Info;
+    protected override Severity SeverityOf(ErrorLogGroup group) => group.Severity >= 20 ? Severity.Medium : Severity.Info;
 
     protected override string TitleOf(ErrorLogGroup group) => $"Fejl {group.Error} med severity {group.Severity} ({group.Count} gange)";
 
@@ -140,7 +140,7 @@ public sealed class SevereErrorRule : ErrorLogRule
 /// <summary>Mange mislykkede logins (SQLI-LOG-004).</summary>
 public sealed class LoginFailureBurstRule : ErrorLogRule
 {
-    public LoginFailureBurstRule() : base(ErrorLogCategory.LoginFailure, needsText: false) { }
+    public LoginFailureBurstRule() : base(ErrorLogCategory.LoginFailed, needsText: false) { }
 
     public override string Id => "SQLI-LOG-004";
     public override string Title => "Mange mislykkede logins";
@@ -159,7 +159,7 @@ public sealed class LoginFailureBurstRule : ErrorLogRule
         "Overvej Windows-godkendelse og at deaktivere sa.";
 
     protected override IEnumerable<ErrorLogGroup> Relevant(ErrorLogSnapshot snapshot) =>
-        snapshot.Groups.Where(g => g.Category == ErrorLogCategory.LoginFailure && g.Count >= snapshot.LoginFailureBurst);
+        snapshot.Groups.Where(g => g.Category == ErrorLogCategory.LoginFailed && g.Count >= snapshot.LoginFailureBurst);
 }
 
 /// <summary>Stack dumps (SQLI-LOG-005).</summary>
@@ -170,7 +170,7 @@ public sealed class StackDumpRule : ErrorLogRule
     public override string Id => "SQLI-LOG-005";
     public override string Title => "SQL Server har lavet et stack dump";
 
-    protected override Severity SeverityOf(ErrorLogGroup group) => Severity.Warning;
+    protected override Severity SeverityOf(ErrorLogGroup group) => Severity.Medium;
 
     protected override string TitleOf(ErrorLogGroup group) => $"SQL Server har lavet stack dump ({group.Count} gange)";
 
@@ -186,12 +186,12 @@ public sealed class StackDumpRule : ErrorLogRule
 /// <summary>Availability group-fejl (SQLI-LOG-006).</summary>
 public sealed class AvailabilityGroupErrorRule : ErrorLogRule
 {
-    public AvailabilityGroupErrorRule() : base(ErrorLogCategory.AlwaysOn, needsText: false) { }
+    public AvailabilityGroupErrorRule() : base(ErrorLogCategory.AvailabilityGroup, needsText: false) { }
 
     public override string Id => "SQLI-LOG-006";
     public override string Title => "Fejl i Always On availability groups";
 
-    protected override Severity SeverityOf(ErrorLogGroup group) => Severity.Warning;
+    protected override Severity SeverityOf(ErrorLogGroup group) => Severity.Medium;
 
     protected override string TitleOf(ErrorLogGroup group) => $"Availability group-fejl {group.Error} ({group.Count} gange)";
 

@@ -15,7 +15,7 @@ public sealed class StoppedServiceRule : Rule
     public override string Id => "SQLI-SVC-001";
     public override string Title => "En SQL Server-tjeneste, der skal starte automatisk, kører ikke";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.InstanceConfiguration];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {

@@ -18,7 +18,7 @@ public sealed class TempdbFullRule : Rule
     public override string Id => "SQLI-TEMP-002";
     public override string Title => "tempdb er næsten fuld";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {

@@ -17,7 +17,7 @@ public sealed class TempdbSessionRule : Rule
     public override string Id => "SQLI-TEMP-003";
     public override string Title => "Session bruger meget tempdb i lang tid";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -28,7 +28,7 @@ public sealed class TempdbSessionRule : Rule
             .Where(s => t.HeavySessionsSince.TryGetValue(s.Key, out var since)
                         && t.CapturedAt - since >= TimeSpan.FromMinutes(15))
             .Select(s => CreateFinding(
-                Severity.Warning,
+                Severity.Medium,
                 $"Session {s.SessionId} har brugt over {Format.Number((long)t.SessionThresholdMegabytes)} MB tempdb i over 15 minutter",
                 "En session holder store temp-tabeller, tabelvariabler eller interne objekter (sorteringer, hash-tabeller, spools) " +
                 "i tempdb. Det fylder tempdb for alle andre og tyder på en tung forespørgsel eller temp-tabeller, der ikke ryddes " +

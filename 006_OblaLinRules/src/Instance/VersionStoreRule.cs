@@ -17,7 +17,7 @@ public sealed class VersionStoreRule : Rule
     public override string Id => "SQLI-TEMP-001";
     public override string Title => "Version store i tempdb er stor eller vokser";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -55,7 +55,7 @@ public sealed class VersionStoreRule : Rule
         }
 
         return RuleEvaluation.Found(CreateFinding(
-            Severity.Warning,
+            Severity.Medium,
             size
                 ? $"Version store i tempdb fylder {Format.Number(t.VersionStoreMegabytes)} MB"
                 : "Version store i tempdb vokser støt",

@@ -41,7 +41,7 @@ public sealed class PatchLevelRule : Rule
 
     public override string Title => "Instansen mangler opdateringer";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.None];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -88,7 +88,7 @@ public sealed class PatchLevelRule : Rule
         };
 
         var finding = CreateFinding(
-            outsideSupport ? Severity.Warning : Severity.Suggestion,
+            outsideSupport ? Severity.Medium : Severity.Low,
             $"{instance.Release.DisplayName()} kører {instance.Version}; seneste er {latest.Name} ({latest.Build})",
             outsideSupport
                 ? "Instansen mangler opdateringer, som Microsoft har udgivet. Cumulative updates indeholder rettelser af fejl, performanceproblemer og sikkerhedshuller"

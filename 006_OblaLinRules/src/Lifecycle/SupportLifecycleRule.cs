@@ -32,7 +32,7 @@ public sealed class SupportLifecycleRule : IRule
     public string Id => RuleId;
     public string Title => "SQL Server-versionens supportstatus";
 
-    public IReadOnlyCollection<Core.Instances.Capability> RequiredCapabilities => new[] { Core.Instances.Capability.Identity };
+    public IReadOnlyCollection<Core.Instances.Capability> RequiredCapabilities => [];
 
     public RuleEvaluation Evaluate(RuleContext context)
     {
@@ -85,7 +85,7 @@ public sealed class SupportLifecycleRule : IRule
             return RuleEvaluation.Found(new Finding
             {
                 RuleId = Id,
-                Severity = soon ? Severity.Warning : Severity.Info,
+                Severity = soon ? Severity.Medium : Severity.Info,
                 Title = soon
                     ? $"{name} mister al support {Format(extendedEnd)}"
                     : $"{name} er i extended support",

@@ -22,7 +22,7 @@ public sealed class SlowBackupRule : Rule
     public override string Title => "Backup eller restore kører markant længere end normalt";
 
     public override IReadOnlyCollection<Capability> RequiredCapabilities { get; } =
-        new[] { Capability.VisibleServerState };
+        new[] { Capability.ViewServerStatePermission };
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -44,7 +44,7 @@ public sealed class SlowBackupRule : Rule
                   && elapsed > median.Value * Factor
                   && elapsed - median.Value >= TimeSpan.FromMinutes(5)
             select CreateFinding(
-                Severity.Warning,
+                Severity.Medium,
                 $"{operation.Command} af {operation.DatabaseName} har kørt "
                     + $"{Format.Age(elapsed)} (normalt {Format.Age(median!.Value)})",
                 $"{operation.Command} af {operation.DatabaseName} har kørt mere end dobbelt så "

@@ -61,7 +61,7 @@ public sealed class AnomalyRule : Rule
             // mean are required. With mean 30 and σ 4 the threshold is 50. With σ 10 it is 60.
             if (recent >= 50 && recent >= cpuBaseline.Mean + Math.Max(3 * cpuBaseline.StandardDeviation, 20))
             {
-                findings.Add(Anomaly("cpu", Severity.Warning,
+                findings.Add(Anomaly("cpu", Severity.Medium,
                     $"SQL Server bruger {Format.Number(recent, 0)} % CPU; normalt {Format.Number(cpuBaseline.Mean, 0)} % på dette tidspunkt",
                     "Belastningen er markant højere end den plejer at være på netop dette tidspunkt af ugen. "
                     + "Det tyder på en ændring: en ny eller ændret forespørgsel, en planregression, et job der "
@@ -83,7 +83,7 @@ public sealed class AnomalyRule : Rule
             // be at most 30 % of the mean, e.g. 60 or less for mean 200.
             if (batches >= 100 && batches >= batchBaseline.Mean + Math.Max(3 * batchBaseline.StandardDeviation, batchBaseline.Mean))
             {
-                findings.Add(Anomaly("batch-requests", Severity.Information,
+                findings.Add(Anomaly("batch-requests", Severity.Info,
                     Format.Number(batches, 0) + " batch requests/s; normalt "
                     + Format.Number(batchBaseline.Mean, 0) + " på dette tidspunkt",
                     "Serveren modtager langt flere forespørgsler end normalt på dette tidspunkt. Det kan være "
@@ -95,7 +95,7 @@ public sealed class AnomalyRule : Rule
             }
             else if (batchBaseline.Mean >= 50 && batches <= batchBaseline.Mean * 0.3)
             {
-                findings.Add(Anomaly("batch-requests", Severity.Warning,
+                findings.Add(Anomaly("batch-requests", Severity.Medium,
                     $"Kun {Format.Number(batches, 0)} batch requests/s; normalt {Format.Number(batchBaseline.Mean, 0)} på dette tidspunkt",
                     "Serveren modtager langt færre forespørgsler end normalt på dette tidspunkt. Det tyder på, at "
                     + "en applikation er nede, ikke kan forbinde, eller at trafikken er flyttet til en anden server.",
@@ -114,7 +114,7 @@ public sealed class AnomalyRule : Rule
             // and the current value at most 30 % of it. With mean 1000 that means 300 s or less.
             if (pleBaseline.Mean >= 300 && ple <= pleBaseline.Mean * 0.3)
             {
-                findings.Add(Anomaly("ple", Severity.Warning,
+                findings.Add(Anomaly("ple", Severity.Medium,
                     $"Page life expectancy er {Format.Number(ple)} s; normalt {Format.Number(pleBaseline.Mean, 0)} s på dette tidspunkt",
                     "Sider bliver smidt ud af buffer pool langt hurtigere end normalt. Noget læser meget mere data "
                     + "end det plejer, typisk en forespørgsel, der er begyndt at scanne en stor tabel, eller et "

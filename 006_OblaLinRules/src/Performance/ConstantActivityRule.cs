@@ -21,7 +21,7 @@ public sealed class ConstantActivityRule : Rule
     public override string Id => "SQLI-CPU-002";
     public override string Title => "Sætning kører næsten uafbrudt";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.QueryStats];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -43,7 +43,7 @@ public sealed class ConstantActivityRule : Rule
             .OrderByDescending(q => q.ActivityPercent)
             .Take(5)
             .Select(q => CreateFinding(
-                Severity.Tune,
+                Severity.Low,
                 "En sætning har brugt " + Format.Number(q.ActivityPercent!.Value, 0) + " % af en CPU-kerne i "
                     + Format.Age(q.LastExecutionAt - q.CreatedAt),
                 "Sætningens samlede CPU-tid er mere end " + Format.Number(threshold, 0)

@@ -16,7 +16,7 @@ public sealed class CpuRule : Rule
 
     public override string Id => "SQLI-CPU-001";
     public override string Title => "Vedvarende højt CPU-forbrug";
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ServerState];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.ViewServerStatePermission];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -53,7 +53,7 @@ public sealed class CpuRule : Rule
         if (sqlShare >= 75)
         {
             findings.Add(CreateFinding(
-                sqlShare >= 90 ? Severity.Critical : Severity.Warning,
+                sqlShare >= 90 ? Severity.Critical : Severity.Medium,
                 $"SQL Server har brugt {Format.Number(sqlShare, 0)} % CPU i gennemsnit de seneste {samples.Count} minutter",
                 "Vedvarende højt CPU-forbrug giver længere svartider for alle og efterlader ingen reserve til spidsbelastning.",
                 "Find de forespørgsler, der bruger mest CPU (Query Store: Top Resource Consuming Queries, " +
@@ -66,7 +66,7 @@ public sealed class CpuRule : Rule
         // interval and share one evidence set.
         if (otherShare >= 25)
         {
-            findings.Add(CreateFinding(Severity.Warning,
+            findings.Add(CreateFinding(Severity.Medium,
                 "Andre processer end SQL Server har brugt " + Format.Number(otherShare, 0) + " % CPU",
                 "En betydelig del af CPU'en bruges af andre processer på serveren. Det tager kapacitet fra SQL " +
                 "Server, og SQL Servers egne målinger forklarer ikke langsomheden.",

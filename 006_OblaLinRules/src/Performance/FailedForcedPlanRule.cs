@@ -25,7 +25,7 @@ public sealed class FailedForcedPlanRule : Rule
         var findings = from db in context.Data.Get<QueryStoreSnapshot>().Databases
                        from f in db.FailedForcedPlans
                        select CreateFinding(
-                           Severity.Warning,
+                           Severity.Medium,
                            $"{db.Name}: forceret plan {f.PlanId} for query {f.QueryId} fejler ({f.Reason ?? "ukendt årsag"})",
                            "Planen er forceret i Query Store, men SQL Server kan ikke genskabe den, typisk fordi et index, den bruger, er " +
                            "slettet eller omdøbt (NO_INDEX), eller fordi skemaet er ændret. Forespørgslen kører så med en ny plan, måske " +

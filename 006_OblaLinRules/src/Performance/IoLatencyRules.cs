@@ -25,7 +25,7 @@ public sealed class DataFileReadLatencyRule : Rule
 
     public override string Title => "Høj læselatens på drev med datafiler";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.FileIoStats];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -41,7 +41,7 @@ public sealed class DataFileReadLatencyRule : Rule
             .Select(g => (files: g.ToList(), disk: DiskActivity.ByVolume(g, seconds)[0]))
             .Where(d => d.disk.Reads >= MinReads && d.disk.AverageReadMs >= 20)
             .Select(d => CreateFinding(
-                d.disk.AverageReadMs >= 50 ? Severity.Warning : Severity.Info,
+                d.disk.AverageReadMs >= 50 ? Severity.Medium : Severity.Info,
                 $"{d.disk.Volume} (datafiler): {Format.Number(d.disk.AverageReadMs!.Value, 1)} ms i gennemsnit pr. læsning",
                 "Læsninger fra datafilerne på drevet tager i gennemsnit over 20 ms. På moderne storage (SSD/SAN) bør de ligge under 5-10 ms. " +
                 "Langsomme læsninger rammer direkte alle forespørgsler, der ikke finder data i hukommelsen (buffer pool), så brugerne oplever langsomme skærmbilleder og rapporter.",
@@ -94,7 +94,7 @@ public sealed class LogFileWriteLatencyRule : Rule
 
     public override string Title => "Høj skrivelatens på drev med logfiler";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.FileIoStats];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -108,7 +108,7 @@ public sealed class LogFileWriteLatencyRule : Rule
             .Select(g => (files: g.ToList(), disk: DiskActivity.ByVolume(g, seconds)[0]))
             .Where(d => d.disk.Writes >= MinWrites && d.disk.AverageWriteMs >= 5)
             .Select(d => CreateFinding(
-                d.disk.AverageWriteMs >= 15 ? Severity.Warning : Severity.Info,
+                d.disk.AverageWriteMs >= 15 ? Severity.Medium : Severity.Info,
                 $"{d.disk.Volume} (logfiler): {Format.Number(d.disk.AverageWriteMs!.Value, 1)} ms i gennemsnit pr. logskrivning",
                 "Hver commit venter på, at loggen er skrevet. Logskrivninger bør tage 1-2 ms; over 5 ms gør alle skrivende transaktioner " +
                 "mærkbart langsommere, fx når brugerne bogfører eller gemmer.",

@@ -57,7 +57,7 @@ public sealed class PlanRegressionRule : Rule
                 // positive recent average.
                 var ratio = worst.AverageDurationUs / best.AverageDurationUs;
                 // 600,000,000 µs is 10 minutes of extra duration in the last day.
-                var severity = extraUs >= 600_000_000 ? Severity.Mismatch : Severity.Tune;
+                var severity = extraUs >= 600_000_000 ? Severity.Medium : Severity.Low;
 
                 findings.Add((extraUs, CreateFinding(
                     severity,

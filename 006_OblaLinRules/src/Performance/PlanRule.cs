@@ -15,7 +15,7 @@ public abstract class PlanRule : Rule
 
     protected abstract Finding? Check(RuleContext context, AnalyzedStatement s);
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.QueryStats];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {

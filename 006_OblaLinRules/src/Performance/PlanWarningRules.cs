@@ -17,7 +17,7 @@ public sealed class ImplicitConversionRule : PlanRule
         s.Warnings.SeekPreventingConversions.Count == 0
             ? null
             : CreateFinding(
-                Severity.Tune,
+                Severity.Low,
                 "Implicit konvertering forhindrer index seek i en tung forespørgsel (" + s.DatabaseName + ")",
                 "En kolonne sammenlignes med en værdi af en anden datatype, så SQL Server må konvertere kolonnen i hver række. "
                     + "Et index på kolonnen kan derfor ikke bruges til at søge; i stedet scannes det. Den klassiske årsag er en applikation, "
@@ -43,7 +43,7 @@ public sealed class NoJoinPredicateRule : PlanRule
         !s.Warnings.NoJoinPredicate || (s.StatementText?.Contains("CROSS JOIN", StringComparison.OrdinalIgnoreCase) ?? false)
             ? null
             : CreateFinding(
-                Severity.Mismatch,
+                Severity.Medium,
                 "Forespørgsel joiner uden betingelse (" + s.DatabaseName + ")",
                 "Planen indeholder en join uden join-prædikat: hver række i den ene tabel kombineres med hver række i den anden. "
                     + "Det er næsten altid en fejl (en glemt ON- eller WHERE-betingelse ved gammeldags komma-joins) og vokser kvadratisk med datamængden.",
@@ -73,7 +73,7 @@ public sealed class ScalarUdfRule : PlanRule
         s.Warnings.ScalarUdfs.Count == 0 || s.TotalWorkerTimeUs < MinTotalWorkerTimeUs
             ? null
             : CreateFinding(
-                Severity.Tune,
+                Severity.Low,
                 "Skalar funktion kaldes for hver række i en tung forespørgsel (" + s.DatabaseName + ")",
                 "Skalare T-SQL-funktioner udføres én gang pr. række i deres egen kontekst. Det forhindrer parallelisme for hele planen og gør forespørgslen langsom på store datamængder, uden at det kan ses i planens omkostninger.",
                 (context.Instance.Version.Major >= 15
@@ -97,7 +97,7 @@ public sealed class SpillRule : PlanRule
     public override string Id => "SQLI-PLAN-004";
     public override string Title => "Sorteringer og hash joins spilder til tempdb";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.RuntimeMetrics];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.QueryStatsMemoryColumns];
 
     public override string? ManualCheck => "Se efter Sort Warnings og Hash Warnings i de faktiske eksekveringsplaner for de tunge forespørgsler (SSMS: Include Actual Execution Plan), eller lyt efter hændelserne Sort Warnings/Hash Warning med SQL Profiler i en kort periode. Fra SQL Server 2016 SP2/2017 CU3 måles det automatisk.";
 
@@ -118,7 +118,7 @@ public sealed class SpillRule : PlanRule
             false)];
 
         return CreateFinding(
-            Severity.Tune,
+            Severity.Low,
             "Tung forespørgsel spilder til tempdb (" + s.DatabaseName + ")",
             "Forespørgslen fik tildelt for lidt hukommelse til sin sortering eller hash join og måtte skrive mellemresultater til tempdb. "
                 + "Det gør den langsommere og belaster tempdb. Årsagen er næsten altid, at optimizeren har undervurderet antallet af "
@@ -143,7 +143,7 @@ public sealed class ExcessiveGrantRule : PlanRule
     public override string Id => "SQLI-PLAN-005";
     public override string Title => "Forespørgsel får langt mere hukommelse, end den bruger";
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.RuntimeMetrics];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.QueryStatsMemoryColumns];
 
     public override string? ManualCheck => "Se de aktuelle memory grants under belastning: SELECT * FROM sys.dm_exec_query_memory_grants (requested_memory_kb mod used_memory_kb og max_used_memory_kb). Fra SQL Server 2016 SP2/2017 CU3 måles det automatisk.";
 
@@ -168,7 +168,7 @@ public sealed class ExcessiveGrantRule : PlanRule
             false)];
 
         return CreateFinding(
-            Severity.Tune,
+            Severity.Low,
             $"Forespørgsel får tildelt {Format.Number(averageGrantKb / 1024, 0)} MB, men bruger under 10 % ({s.DatabaseName})",
             "Hukommelsen reserveres, før forespørgslen starter, og er optaget, til den er færdig. Store, overvurderede tildelinger tager "
                 + "plads fra buffer pool og får andre forespørgsler til at vente i kø (RESOURCE_SEMAPHORE).",

@@ -22,13 +22,13 @@ public static class WaitRules
         new ThreadPoolWaitRule(),
         new WriteLogLatencyRule(),
         new SignalWaitRule(),
-        new DominantWaitRule("SQLI-WAIT-003", WaitCategory.Lock, 0.20, 0.5, 5, "Sessioner venter meget på låse",
+        new DominantWaitRule("SQLI-WAIT-003", WaitCategory.Locks, 0.20, 0.5, 5, "Sessioner venter meget på låse",
             WaitKnowledge.Locks.Meaning, WaitKnowledge.Locks.Actions, Docs.Learn("Transaction locking guide", "relational-databases/sql-server-transaction-locking-and-row-versioning-guide")),
-        new DominantWaitRule("SQLI-WAIT-004", WaitCategory.PageIo, 0.30, 1, 8, "Forespørgsler venter meget på at læse data fra disk",
+        new DominantWaitRule("SQLI-WAIT-004", WaitCategory.BufferIo, 0.30, 1, 8, "Forespørgsler venter meget på at læse data fra disk",
             WaitKnowledge.BufferIo.Meaning, WaitKnowledge.BufferIo.Actions, WaitStatsDocs),
         new DominantWaitRule("SQLI-WAIT-006", WaitCategory.Parallelism, 0.30, 2, 16, "Parallelle forespørgsler venter meget på hinanden",
             WaitKnowledge.Parallelism.Meaning, WaitKnowledge.Parallelism.Actions, WaitStatsDocs),
-        new DominantWaitRule("SQLI-WAIT-007", WaitCategory.LatchPage, 0.20, 0.5, 4, "Contention på sider i hukommelsen (PAGELATCH)",
+        new DominantWaitRule("SQLI-WAIT-007", WaitCategory.PageLatch, 0.20, 0.5, 4, "Contention på sider i hukommelsen (PAGELATCH)",
             WaitKnowledge.PageLatch.Meaning, WaitKnowledge.PageLatch.Actions, Docs.Learn("tempdb", "relational-databases/databases/tempdb-database")),
     ];
 }
@@ -45,19 +45,19 @@ public sealed class ThreadPoolWaitRule : Rule
         var profile = WaitProfile.From(context);
         // Any category total of 1 second or more in the interval is an emergency; there is no
         // share or waiter threshold for this category.
-        if (profile.WaitMs(WaitCategory.ThreadPool) < 1_000)
+        if (profile.WaitMs(WaitCategory.WorkerThreads) < 1_000)
         {
             return RuleEvaluation.Passed();
         }
 
-        return Found(CreateFinding(Severity.Emergency,
+        return Found(CreateFinding(Severity.Critical,
             Title,
             "THREADPOOL-ventetider betyder, at nye opgaver ikke kunne få en worker thread. Imens hænger nye " +
             "forbindelser og forespørgsler, og serveren virker død udefra. Årsagen er næsten altid massiv " +
             "blocking (mange sessioner, der venter på den samme lås) eller mange samtidige parallelle forespørgsler.",
             "Find head blocker (se blocking-fund) og løs den. Brug Dedicated Admin Connection (ADMIN:), hvis " +
             "almindelige forbindelser hænger. Hæv ikke 'max worker threads' som løsning; det flytter kun problemet.",
-            profile.Evidence(WaitCategory.ThreadPool),
+            profile.Evidence(WaitCategory.WorkerThreads),
             references: [Docs.Learn("max worker threads", "database-engine/configure-windows/configure-the-max-worker-threads-server-configuration-option")]));
     }
 }
@@ -88,7 +88,7 @@ public sealed class WriteLogLatencyRule : Rule
             return RuleEvaluation.Passed();
         }
 
-        return Found(CreateFinding(averageMs >= 15 ? Severity.Critical : Severity.Warning,
+        return Found(CreateFinding(averageMs >= 15 ? Severity.Critical : Severity.Medium,
             Title + " (gns. " + Format.Number(averageMs, 1) + " ms)",
             "Hver commit venter, til loggen er skrevet til disk. Gennemsnitligt over 5 ms pr. WRITELOG-wait " +
             "gør alle skrivende transaktioner langsommere og begrænser, hvor mange commits serveren kan nå " +
@@ -96,7 +96,7 @@ public sealed class WriteLogLatencyRule : Rule
             "Tjek skrivelatens på logfilerne (se I/O-fund). Placér loggen på hurtig storage med lav latens, " +
             "adskilt fra datafiler. Undgå mange små transaktioner i løkker; saml dem i batches. Overvej " +
             "delayed durability kun, hvis datatab ved nedbrud er acceptabelt.",
-            profile.Evidence(WaitCategory.LogIo),
+            profile.Evidence(WaitCategory.TransactionLog),
             references: [Docs.Learn("Transaction log architecture", "relational-databases/sql-server-transaction-log-architecture-and-management-guide")]));
     }
 }
@@ -124,7 +124,7 @@ public sealed class SignalWaitRule : Rule
             return RuleEvaluation.Passed();
         }
 
-        return Found(CreateFinding(share >= 0.40 ? Severity.Critical : Severity.Warning,
+        return Found(CreateFinding(share >= 0.40 ? Severity.Critical : Severity.Medium,
             Title + ": " + Format.Number(share * 100, 0) + " % af ventetiden",
             "Signal wait er tiden fra en task har fået sin ressource, til den får en CPU igen. Over ca. 25 % " +
             "betyder, at schedulers er overbelastede: der er mere arbejde end CPU.",
@@ -228,7 +228,7 @@ public sealed class DominantWaitRule : Rule
 
         // Severity depends only on waiter count, not on share; e.g. the lock rule goes critical at
         // 5 average waiters.
-        return Found(CreateFinding(averageWaiters >= highAverageWaiters ? Severity.Critical : Severity.Warning,
+        return Found(CreateFinding(averageWaiters >= highAverageWaiters ? Severity.Critical : Severity.Medium,
             title,
             explanation,
             recommendation,

@@ -16,7 +16,7 @@ public sealed class NewPrivilegeRule : Rule
     public override string Title => "Ny forhøjet rettighed på serveren";
 
     public override IReadOnlyCollection<Capability> RequiredCapabilities { get; } =
-        new[] { Capability.VisibleServerState };
+        new[] { Capability.ViewServerStatePermission };
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -33,7 +33,7 @@ public sealed class NewPrivilegeRule : Rule
                 // All other added privileges are reported as Warning.
                 var highRisk = PrivilegeAnalysis.IsHighRisk(change.Privilege);
                 var severity = highRisk
-                    ? Severity.Critical : Severity.Warning;
+                    ? Severity.Critical : Severity.Medium;
                 var kind = change.ViaGroup is null ? change.PrincipalType : "Windows-bruger via gruppe";
 
                 var evidence = new List<Evidence>

@@ -17,7 +17,7 @@ public sealed class TooManySysadminsRule : Rule
     public override string Title => "For mange personer og konti med sysadmin";
 
     public override IReadOnlyCollection<Capability> RequiredCapabilities { get; } =
-        new[] { Capability.VisibleServerState };
+        new[] { Capability.ViewServerStatePermission };
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -61,7 +61,7 @@ public sealed class TooManySysadminsRule : Rule
         return RuleEvaluation.Found(new Finding[]
         {
             CreateFinding(
-                Severity.Warning,
+                Severity.Medium,
                 $"{accounts.Count} personer og konti har sysadmin (grænse {snapshot.MaxSysadminAccounts})",
                 "Alle med sysadmin kan læse og ændre alle data og alle indstillinger, og deres "
                 + "fejl eller kompromitterede konti rammer hele instansen. Jo flere der har den, "

@@ -36,7 +36,7 @@ public sealed class MissedScheduledTaskRule : ScopedRule<ServerRuleContext>
                                 || (t.NextRunTime is { } next && next < context.Now - late
                                     && (t.LastRunTime is null || t.LastRunTime < next))))
                 .Select(t => CreateFinding(
-                    Severity.Warning,
+                    Severity.Medium,
                     t.MissedRuns > 0
                         ? $"Opgaven {TaskResults.Display(t.FullName)} har sprunget {t.MissedRuns} kørsler over"
                         : "Opgaven " + TaskResults.Display(t.FullName) + " kørte ikke "

@@ -38,7 +38,7 @@ public sealed class ServerCpuRule : ScopedRule<ServerRuleContext>
         var peak = snapshot.Samples.Where(s => s.At > context.Now - period).Max(s => s.CpuPercent ?? 0);
         // An average of 98 % or more is treated as saturation and raised to Critical; below that,
         // anything over the threshold is Error.
-        var severity = average >= 98 ? Severity.Critical : Severity.Error;
+        var severity = average >= 98 ? Severity.Critical : Severity.High;
 
         return RuleEvaluation.Found(CreateFinding(severity,
             $"CPU har været {WindowsServerRules.Number(average.Value)} % i gennemsnit de seneste {threshold.SustainedMinutes} minutter",

@@ -37,7 +37,7 @@ public sealed class ServerMemoryRule : ScopedRule<ServerRuleContext>
         // Error only when both are extreme, for example 1.5 % and 200 MB; otherwise the shortage
         // is a Warning.
         var critical = availablePercent < 2 && availableMb < 256;
-        return RuleEvaluation.Found(CreateFinding(critical ? Severity.Error : Severity.Warning,
+        return RuleEvaluation.Found(CreateFinding(critical ? Severity.High : Severity.Medium,
             $"Kun {WindowsServerRules.Number(availableMb.Value)} MB ledig hukommelse ({WindowsServerRules.Number(availablePercent.Value, 1)} %)",
             "Når Windows løber tør for ledig hukommelse, flyttes data til sidefilen på disken, og alt bliver langsomt. Processer kan fejle med \"out of memory\", og SQL Server kan blive tvunget til at give hukommelse tilbage.",
             "Find den proces, der bruger hukommelsen (Jobliste, kolonnen Hukommelse/Commit). På en SQL Server-host: sæt max server memory, så Windows har mindst 2–4 GB (mere på store servere). På en AOS eller terminalserver: se antal sessioner og brugere. Overvej mere RAM.",

@@ -42,7 +42,7 @@ public sealed class SyntheticCheckSlowRule : ScopedRule<SyntheticCheckRuleContex
                 : RuleEvaluation.Passed();
         }
 
-        return RuleEvaluation.Found(CreateFinding(Severity.Warning,
+        return RuleEvaluation.Found(CreateFinding(Severity.Medium,
             $"{context.Check.Name} svarer langsomt ({recent.Min(r => r.DurationMs).ToString("N0", CultureInfo.GetCultureInfo("da-DK"))}–{recent.Max(r => r.DurationMs).ToString("N0", CultureInfo.GetCultureInfo("da-DK"))} ms)",
             "Tjekket lykkes, men svaret har de seneste gange taget længere end grænsen. Brugerne oplever det som en langsom applikation, længe før den holder op med at svare.",
             "Se belastningen på serveren (CPU, hukommelse, disk) og på databasen bag i samme tidsrum, fx med Analyse af tidsrum.",
@@ -89,8 +89,8 @@ public sealed class CertificateExpiryRule : ScopedRule<SyntheticCheckRuleContext
         var severity = daysLeft <= 0
             ? Severity.Critical
             : daysLeft <= context.Settings.CertificateCriticalDays
-                ? Severity.Error
-                : Severity.Warning;
+                ? Severity.High
+                : Severity.Medium;
 
         var when = daysLeft <= 0
             ? $"Certifikatet for {context.Check.Name} er udløbet"

@@ -117,8 +117,8 @@ public sealed class WindowsEventLogRule : ScopedRule<ServerRuleContext>
         // less is treated as 1. Sorting by category descending puts higher enum values first, then
         // the oldest first occurrence, then the key, so the list is the same on every run.
         var groups = snapshot.Recent
-            .Where(g => g.Category != ServerEventCategory.WinReliabilityWindow)
-            .Where(g => g.Category != ServerEventCategory.Recurring || g.Count >= Math.Max(1, settings.RepeatThreshold))
+            .Where(g => g.Category != ServerEventCategory.UnexpectedShutdown)
+            .Where(g => g.Category != ServerEventCategory.Error || g.Count >= Math.Max(1, settings.RepeatThreshold))
             .OrderByDescending(g => g.Category)
             .ThenBy(g => g.FirstAt)
             .ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase)
@@ -181,33 +181,33 @@ public sealed class WindowsEventLogRule : ScopedRule<ServerRuleContext>
     /// </summary>
     private static Severity SeverityOf(ServerEventGroup group) => group.Category switch
     {
-        ServerEventCategory.DiskControllerError
-            or ServerEventCategory.ResourceExhaustion
-            or ServerEventCategory.CriticalEvent => Severity.High,
+        ServerEventCategory.Disk
+            or ServerEventCategory.Resources
+            or ServerEventCategory.Critical => Severity.High,
         ServerEventCategory.ServiceFailure => group.Count >= 3 ? Severity.High : Severity.Medium,
-        ServerEventCategory.AppCrash or ServerEventCategory.DynamicsAxError => Severity.Medium,
+        ServerEventCategory.ApplicationCrash or ServerEventCategory.DynamicsAx => Severity.Medium,
         _ => Severity.Low
     };
 
     private static string Explanation(ServerEventCategory category) => category switch
     {
-        ServerEventCategory.DiskControllerError =>
+        ServerEventCategory.Disk =>
             "Windows har haft fejl mod en disk, controller eller filsystemet: timeouts, nulstillinger eller"
             + " sider, der ikke kunne læses eller skrives. Det går forud for datatab og meget langsom I/O,"
             + " også i SQL Server (fejl 823/824/833).",
-        ServerEventCategory.ResourceExhaustion =>
+        ServerEventCategory.Resources =>
             "Windows er løbet tør for en ressource (hukommelse, nonpaged pool, virtuel hukommelse). Programmer"
             + " og tjenester fejler, når de ikke kan få mere.",
-        ServerEventCategory.CriticalEvent =>
+        ServerEventCategory.Critical =>
             "Windows har logget en kritisk hændelse: den højeste alvorsgrad, som bruges, når noget vigtigt"
             + " ikke virker.",
         ServerEventCategory.ServiceFailure =>
             "En tjeneste stoppede uventet eller kunne ikke starte. Det, tjenesten leverer, er væk, indtil den"
             + " startes igen (eller Windows genstarter den).",
-        ServerEventCategory.DynamicsAxError =>
+        ServerEventCategory.DynamicsAx =>
             "Dynamics AX' Application Object Server (AOS) har logget fejl. De kan betyde, at brugere eller"
             + " batchjob får fejl, eller at AOS'en har problemer med databasen.",
-        ServerEventCategory.AppCrash =>
+        ServerEventCategory.ApplicationCrash =>
             "Et program eller en tjeneste er gået ned eller holdt op med at svare. Det, programmet lavede,"
             + " blev afbrudt.",
         _ =>
@@ -216,19 +216,19 @@ public sealed class WindowsEventLogRule : ScopedRule<ServerRuleContext>
 
     private static string Recommendation(ServerEventCategory category) => category switch
     {
-        ServerEventCategory.DiskControllerError =>
+        ServerEventCategory.Disk =>
             "Se hændelsen i Logbog (Event Viewer) på serveren, og tjek disk, controller, drivere og"
             + " SAN/hypervisor. Kør CHECKDB på databaser på drevet, og sørg for gyldige backups.",
-        ServerEventCategory.ResourceExhaustion =>
+        ServerEventCategory.Resources =>
             "Find processen, der bruger ressourcen (Jobliste, poolmon for nonpaged pool), og se SQLI-WIN-002"
             + " og -004.",
         ServerEventCategory.ServiceFailure =>
             "Se den næste hændelse fra tjenesten selv for årsagen, og tjek tjenestekontoens adgangskode og"
             + " afhængigheder.",
-        ServerEventCategory.DynamicsAxError =>
+        ServerEventCategory.DynamicsAx =>
             "Se hele hændelsen i Logbog på AOS-serveren og AOS'ens egen log. Gentagne databasefejl: se også"
             + " SQL Server-fundene for AX-databasen.",
-        ServerEventCategory.AppCrash =>
+        ServerEventCategory.ApplicationCrash =>
             "Hændelsen nævner programmet og modulet, der fejlede. Søg på dem, installér opdateringer, og se"
             + " om nedbruddet gentager sig.",
         _ =>
@@ -270,7 +270,7 @@ public sealed class ServerRestartRule : ScopedRule<ServerRuleContext>
         // hour before boot. This lets an event logged around the restart still match, while older
         // crashes are ignored. For example, a boot at 08:00 accepts events from 07:00 on.
         var unexpected = events?.Recent.FirstOrDefault(g =>
-            g.Category == ServerEventCategory.WinReliabilityWindow
+            g.Category == ServerEventCategory.UnexpectedShutdown
             && g.LastAt >= boot.AddHours(-1));
 
         var evidence = new List<Evidence>
@@ -302,7 +302,7 @@ public sealed class ServerRestartRule : ScopedRule<ServerRuleContext>
         if (events is null)
         {
             return RuleEvaluation.Found(CreateFinding(
-                Severity.Informational,
+                Severity.Info,
                 "Serveren er genstartet " + WindowsServerRules.Time(boot)
                     + " (årsagen kan ikke ses)",
                 "Serveren er genstartet det seneste døgn. Agenten kan ikke læse Windows' hændelseslog på"
@@ -327,7 +327,7 @@ public sealed class ServerRestartRule : ScopedRule<ServerRuleContext>
         }
 
         return RuleEvaluation.Found(CreateFinding(
-            Severity.Informational,
+            Severity.Info,
             "Serveren er genstartet " + WindowsServerRules.Time(boot),
             "Serveren er genstartet det seneste døgn, uden tegn på at det skete uventet (fx planlagte"
                 + " Windows-opdateringer). Fundet er til orientering og forsvinder af sig selv efter et døgn.",

@@ -215,7 +215,7 @@ public sealed partial class InstanceMonitor
             {
                 findingCount += result.Findings.Count;
                 // Both outcomes count as not measurable in the cycle log line.
-                if (result.Outcome is RuleOutcome.Unavailable or RuleOutcome.NotApplicable)
+                if (result.Outcome is RuleOutcome.NotMeasurable or RuleOutcome.NotApplicable)
                 {
                     notMeasurable++;
                 }

@@ -123,9 +123,9 @@ namespace OblaLin.Agent.Updates
                 // Selve opdateringen hentes til cache.
                 row.AvailableRelease = result.OperatorMessage;
                 AppRelease release = result.Current.Release;
-                // In any mode but AutoDev the row is returned here. SaveUpdateStatusAsync and the
+                // In any mode but Automatic the row is returned here. SaveUpdateStatusAsync and the
                 // Available step below are then not reached for an "update" result.
-                if (settings.Mode != AppUpdateMode.AutoDev)
+                if (settings.Mode != AppUpdateMode.Automatic)
                 {
                     return row;
                 }
@@ -138,14 +138,14 @@ namespace OblaLin.Agent.Updates
                     .ConfigureAwait(false);
             }
 
-            // Queuing happens only in AutoDev or AutoTest, only for UpdateBundle delivery, and
+            // Queuing happens only in Automatic mode, only for UpdateBundle delivery, and
             // only when TryQueueWithinWindow agrees. Every other case just sets a waiting message,
             // with the block reason when one is given.
             if (result.Available is not null)
             {
-                // Prøvemiljøet (AutoDev/-Test) sætter stille en opdatering i kø inden
+                // Automatisk tilstand sætter stille en opdatering i kø inden
                 // for sit vindue. Kun UpdateBundle er stille.
-                if ((settings.Mode == AppUpdateMode.AutoDev || settings.Mode == AppUpdateMode.AutoTest)
+                if (settings.Mode == AppUpdateMode.Automatic
                     && result.Available.Release.Delivery == ReleaseDelivery.UpdateBundle
                     && SilentUpdateWindow.TryQueueWithinWindow(
                             result.Available.Release, installed, time.GetUtcNow().UtcDateTime, options.Value.NaturalWindow,

@@ -233,7 +233,7 @@ namespace OblaLin.Web.Components.Pages
         public static string SourceText(ErrorLogSource source) => source switch
         {
             ErrorLogSource.ErrorLog => "fejlloggen",
-            ErrorLogSource.Trace => "default trace (alvorlige fejl og mislykkede logins)",
+            ErrorLogSource.DefaultTrace => "default trace (alvorlige fejl og mislykkede logins)",
             _ => "exception ring buffer (kun fejlnumre)"
         };
 

@@ -56,9 +56,9 @@ public partial class Instance
         var states = await Repository.GetRuleStatesAsync(id);
         // Rules still waiting for enough history are listed with the unmeasurable ones, not as
         // passed.
-        _notMeasurable = states.Where(r => r.Outcome is RuleOutcome.NotMeasurable or RuleOutcome.NeedsMoreHistory).ToList();
+        _notMeasurable = states.Where(r => r.Outcome is RuleOutcome.NotMeasurable).ToList();
         _notApplicable = states.Where(r => r.Outcome == RuleOutcome.NotApplicable).ToList();
-        _manual = states.Where(r => r.Outcome == RuleOutcome.RequiresManualCheck).ToList();
+        _manual = states.Where(r => r.Outcome == RuleOutcome.ManualCheck).ToList();
 
         // Fills one entry per defined metric, so the markup's GetValueOrDefault only falls back to
         // an empty array for metrics missing from the definitions.

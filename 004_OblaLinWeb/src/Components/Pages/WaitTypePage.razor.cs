@@ -82,7 +82,7 @@ public class WaitTypePage : ComponentBase
 
         // Resolution is chosen from how far _from lies behind now, not from the window's length. A
         // short window that starts before the _rawDays raw retention still reads hourly values.
-        _hourly = TimeWindow.ChooseResolution(_from, now, _rawDays) == WindowResolution.Hour;
+        _hourly = TimeWindow.ChooseResolution(_from, now, _rawDays) == WindowResolution.Hourly;
 
         var series = await Repository.GetWaitTypeSeriesAsync(_instance.InstanceId, WaitType, _from, _to, _hourly);
         // The repository values are divided by 1000 to match the " s/min" unit of the chart. For

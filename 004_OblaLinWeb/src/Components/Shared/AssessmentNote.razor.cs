@@ -26,7 +26,7 @@ public class AssessmentNote : ComponentBase
     {
         AssessmentLevel.Ok => "ok",
         AssessmentLevel.Note => "note",
-        AssessmentLevel.Action => "act",
+        AssessmentLevel.Act => "act",
         _ => string.Empty,
     };
 

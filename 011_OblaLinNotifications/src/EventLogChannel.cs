@@ -12,6 +12,9 @@ namespace OblaLin.Notifications;
 /// </summary>
 public interface IEventLogWriter
 {
+    /// <summary>
+    /// The source and eventId are passed through unchanged, so callers choose them per event.
+    /// </summary>
     void Write(string source, string message, EventLevel level, int eventId);
 }
 

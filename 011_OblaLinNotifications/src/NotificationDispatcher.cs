@@ -1,6 +1,5 @@
 using Microsoft.Extensions.Logging;
 using OblaLin.Core.Findings;
-using System.Runtime.Versioning;
 
 namespace OblaLin.Notifications;
 

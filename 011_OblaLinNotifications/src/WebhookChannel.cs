@@ -1,4 +1,4 @@
-using System.Net.Http.Json;
+using OblaLin.Core.Findings;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;

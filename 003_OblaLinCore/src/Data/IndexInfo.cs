@@ -43,6 +43,8 @@ public sealed record IndexInfo
     /// <summary>Used pages of 8 KB in megabytes.</summary>
     public double SizeMb => UsedPages * 8 / 1024.0;
 
+    public string QualifiedTable => $"{Schema}.{Table}";
+
     /// <summary>Identifies the index within its database from one capture to the next.</summary>
     public string Key => $"{Schema}.{Table}.{IndexId}";
 }

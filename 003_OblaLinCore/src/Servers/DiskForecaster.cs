@@ -36,7 +36,7 @@ public static class DiskForecaster
             .ToList();
 
         if (points.Count == 0)
-            return new DiskForecast(volume, null, 0, 0, 0, 0, "ingen målinger endnu");
+            return new DiskForecast(volume, null, 0, 0, 0, 0, "ingen målinger endnu", EnoughHistory: false);
 
         // Kun målingerne siden drevets størrelse sidst ændrede sig (mere end 0,5 GB eller 1 procent) tæller:
         // fri plads fra før en udvidelse hører til et andet drev.
@@ -57,7 +57,7 @@ public static class DiskForecaster
         if (points.Count < settings.MinimumSamples || span.TotalDays < settings.MinimumHistoryDays)
             return new DiskForecast(volume, null, 0, points.Count, span.TotalDays, 0,
                 string.Create(CultureInfo.InvariantCulture,
-                    $"for lidt historik til en prognose ({span.TotalDays:0.#} af {settings.MinimumHistoryDays:0.#} dage)"));
+                    $"for lidt historik til en prognose ({span.TotalDays:0.#} af {settings.MinimumHistoryDays:0.#} dage)"), EnoughHistory: false);
 
         // The slope is in free GB per day, so growth is its negation: positive growth means the
         // free space is shrinking.

@@ -72,7 +72,7 @@ public sealed class AvailabilityGroupHealthRule : Rule
                     new Evidence("Log send queue", database.LogSendQueueKb is { } q ? $"{Format.Number(q / 1024d, 0)} MB" : "–"),
                 ],
                 subject: $"ag-database: {database.Group}/{database.Replica}/{database.Database}",
-                remediationSnippet: database.IsSuspended
+                fixScript: database.IsSuspended
                     ? $"ALTER DATABASE [{database.Database.Replace("]", "]]", StringComparison.Ordinal)}] SET HADR RESUME;"
                     : null,
                 references: [Docs]));

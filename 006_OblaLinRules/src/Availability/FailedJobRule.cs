@@ -37,7 +37,7 @@ public sealed class FailedJobRule : Rule
                 "Læs fejlbeskeden fra det fejlende trin (nedenfor eller i jobhistorikken), ret årsagen, og kør jobbet igen. Sørg for, at fejlende jobs sender en notifikation til en operator.",
                 [
                     new Evidence("Fejlende trin", job.LastFailedStepName ?? "–"),
-                    new Evidence("Fejl", job.LastFailedStepMessage ?? "–", isMultiline: true),
+                    new Evidence("Fejl", job.LastFailedStepMessage ?? "–"),
                     new Evidence("Fejl det seneste døgn", job.FailuresLastDay.ToString(System.Globalization.CultureInfo.InvariantCulture)),
                 ],
                 subject: $"job: {job.Name}",

@@ -65,7 +65,7 @@ public sealed class ReplicationAgentFailedRule : Rule
                 new Evidence("Status", a.StatusText),
                 new Evidence("Seneste kørsel", a.LastRunAt?.UtcDateTime.ToString("yyyy-MM-dd HH:mm 'UTC'", CultureInfo.InvariantCulture) ?? "–"),
                 new Evidence("Fejl det seneste døgn", snapshot.ErrorsLastDay.ToString(CultureInfo.InvariantCulture)),
-                new Evidence("Meddelelse", a.Comment ?? "–", isMultiline: true),
+                new Evidence("Meddelelse", a.Comment ?? "–"),
             ],
             subject: $"replication: {a.Name}")));
     }

@@ -84,7 +84,7 @@ public sealed class BlockingRule : Rule
                         ? $"Session {head.SessionId} har en åben transaktion uden at lave noget og blokerer {victims.Count} session(er)"
                         : $"Session {head.SessionId} blokerer {victims.Count} session(er) i op til {Format.Number(longestWaitMs / 1000.0, 0)} s",
                     explanation, action, evidence,
-                    dedupeKey: $"session: {head.SessionId}",
+                    subject: $"session: {head.SessionId}",
                     references: [Docs.Learn(
                         "Understand and resolve blocking",
                         "relational-databases/sql-server-transaction-locking-and-row-versioning-guide")]));

@@ -54,7 +54,7 @@ public sealed class LargeTransactionRule : Rule
 
                 return CreateFinding(
                     Severity.Medium, title, explanation, action, evidence,
-                    dedupeKey: $"transaction log: {t.SessionId}/{t.BeganAt.UtcDateTime:yyyyMMddHHmmss}");
+                    subject: $"transaction log: {t.SessionId}/{t.BeganAt.UtcDateTime:yyyyMMddHHmmss}");
             }));
     }
 }

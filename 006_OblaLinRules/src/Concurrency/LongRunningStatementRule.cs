@@ -60,7 +60,7 @@ public sealed class LongRunningStatementRule : Rule
 
                 return CreateFinding(
                     Severity.Medium, title, explanation, action, evidence,
-                    dedupeKey: $"request: {r.SessionId}/{r.StartedAt.UtcDateTime:yyyyMMddHHmmss}");
+                    subject: $"request: {r.SessionId}/{r.StartedAt.UtcDateTime:yyyyMMddHHmmss}");
             }));
     }
 }

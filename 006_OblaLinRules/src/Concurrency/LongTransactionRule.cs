@@ -64,7 +64,7 @@ public sealed class LongTransactionRule : Rule
 
                 return CreateFinding(
                     severity, title, explanation, action, evidence,
-                    dedupeKey: $"transaction: {t.SessionId}/{t.BeganAt.UtcDateTime:yyyyMMddHHmmss}");
+                    subject: $"transaction: {t.SessionId}/{t.BeganAt.UtcDateTime:yyyyMMddHHmmss}");
             }));
     }
 }

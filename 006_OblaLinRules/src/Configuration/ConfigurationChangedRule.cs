@@ -55,7 +55,7 @@ public sealed class ConfigurationChangedRule : Rule
                         new Evidence("Til", c.NewValue ?? "–", Sensitive: account),
                         new Evidence("Opdaget", c.DetectedAt.UtcDateTime.ToString("yyyy-MM-dd HH:mm 'UTC'", CultureInfo.InvariantCulture))
                     ],
-                    dedupeKey: $"config: {c.Area}/{c.Name}/{c.DetectedAt.UtcDateTime:yyyyMMddHHmm}");
+                    subject: $"config: {c.Area}/{c.Name}/{c.DetectedAt.UtcDateTime:yyyyMMddHHmm}");
             }));
     }
 }

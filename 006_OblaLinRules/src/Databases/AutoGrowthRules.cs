@@ -93,7 +93,7 @@ public sealed class FileGrowthRule : Rule
                             new Evidence("Autogrowth", file.IsPercentGrowth ? $"{file.Growth} %" : $"{file.Growth} MB")
                         },
                         subject: "file: " + database.Name + "/" + file.LogicalName,
-                        script: $"ALTER DATABASE [{database.Name.Replace("]", "]]", StringComparison.Ordinal)}] MODIFY FILE (NAME = N'{file.LogicalName.Replace("'", "''", StringComparison.Ordinal)}', FILEGROWTH = {(file.Type == "LOG" ? 1024 : 512)}MB);"));
+                        fixScript: $"ALTER DATABASE [{database.Name.Replace("]", "]]", StringComparison.Ordinal)}] MODIFY FILE (NAME = N'{file.LogicalName.Replace("'", "''", StringComparison.Ordinal)}', FILEGROWTH = {(file.Type == "LOG" ? 1024 : 512)}MB);"));
                 }
             }
         }

@@ -60,15 +60,15 @@ public sealed class AxBlockingUserRule : DynamicsAxRule
                       "sessionen der, hvis det ikke kan vente.",
                 [
                     new Evidence("Database", database.Database),
-                    new Evidence("AX-bruger", identity.AxUser ?? "ukendt", sensitive: true),
+                    new Evidence("AX-bruger", identity.AxUser ?? "ukendt", Sensitive: true),
                     new Evidence("AX-session", identity.AxSessionId?.ToString(CultureInfo.InvariantCulture) ?? "–"),
                     new Evidence("Kilde", identity.Source),
                     new Evidence("SQL-session", $"{head.SessionId} ({head.Status}), {head.OpenTransactionCount} åbne transaktioner"),
-                    new Evidence("Vært / program", head.HostName + " / " + head.ProgramName, sensitive: true),
-                    new Evidence("CONTEXT_INFO (rå)", identity.RawContext ?? "–", sensitive: true),
+                    new Evidence("Vært / program", head.HostName + " / " + head.ProgramName, Sensitive: true),
+                    new Evidence("CONTEXT_INFO (rå)", identity.RawContext ?? "–", Sensitive: true),
                     new Evidence("Blokerede sessioner", chain.Count.ToString(CultureInfo.InvariantCulture)),
                     new Evidence("Længste ventetid", Format.Number(waitMs / 1000.0, 0) + " s"),
-                    new Evidence("Sætning", head.SqlText is { Length: > 500 } s ? s[..500] + " …" : head.SqlText ?? "–", sensitive: true),
+                    new Evidence("Sætning", head.SqlText is { Length: > 500 } s ? s[..500] + " …" : head.SqlText ?? "–", Sensitive: true),
                     Version(database.Version)
                 ], subject: DynamicsAxFindings.Subject(database.Database,
                     "blokering: session " + head.SessionId.ToString(CultureInfo.InvariantCulture))));

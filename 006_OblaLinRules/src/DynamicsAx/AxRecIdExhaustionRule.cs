@@ -83,7 +83,7 @@ public sealed class AxRecIdExhaustionRule : DynamicsAxRule
                     new Evidence("Forbrug pr. dag", r.Forecast is { PerDay: > 0 } f
                         ? Format.Number(f.PerDay, 0) : "ukendt endnu"),
                     new Evidence("Løber tør", r.Forecast?.DaysLeft is { } d ? DaysText(d) : "–"),
-                    Version(database.Version)
+                    Version(database.Version ?? AxVersion.Unknown)
                 ], subject: DynamicsAxFindings.Subject(database.Database, "recid: " + r.Key));
         }
     }

@@ -50,7 +50,7 @@ public abstract class DynamicsAxNumberSequenceRule : DynamicsAxRule
                 new("Højeste (HIGHEST)", Format.Number(sequence.Highest)),
                 new("Format", sequence.Format ?? "–"),
             }.Concat(evidence ?? [])
-             .Concat([Version(database.Version)]),
+             .Concat([Version(database.Version ?? AxVersion.Unknown)]),
             DynamicsAxFindings.Subject(database.Database, $"nummerserie: {sequence.Key}"));
     }
 

@@ -70,6 +70,8 @@ public abstract class Rule : IRule
         var list = findings.ToArray();
         return list.Length == 0 ? RuleEvaluation.Passed() : RuleEvaluation.Found(list);
     }
+
+    protected static Evidence Evidence(string name, string value, bool sensitive = false) => new(name, value, sensitive);
 }
 
 /// <summary>Byggeklodser til regel-implementationer (dato- og talformat m.m.).</summary>

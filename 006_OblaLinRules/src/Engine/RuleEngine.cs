@@ -121,14 +121,22 @@ public sealed class RuleEngine
             };
         }
 
-        // Exceptions from the rule are turned into results so the remaining rules still run.
+        return Run(rule.Id, rule.Title, () => rule.Evaluate(context));
+    }
+
+    /// <summary>
+    /// Exceptions from the rule are turned into results so the remaining rules still run; shared
+    /// with <see cref="Servers.ScopedRuleEngine"/>.
+    /// </summary>
+    internal static RuleResult Run(string id, string title, Func<RuleEvaluation> evaluate)
+    {
         try
         {
-            var evaluation = rule.Evaluate(context);
+            var evaluation = evaluate();
             return new RuleResult
             {
-                RuleId = rule.Id,
-                RuleTitle = rule.Title,
+                RuleId = id,
+                RuleTitle = title,
                 Outcome = evaluation.Outcome,
                 Findings = evaluation.Findings,
                 Reason = evaluation.Reason
@@ -140,8 +148,8 @@ public sealed class RuleEngine
             // ikke målbar, men heller ikke en fejl i koden (#268).
             return new RuleResult
             {
-                RuleId = rule.Id,
-                RuleTitle = rule.Title,
+                RuleId = id,
+                RuleTitle = title,
                 Outcome = ex.NotApplicable ? RuleOutcome.NotApplicable : RuleOutcome.NotMeasurable,
                 Reason = ex.Message
             };
@@ -151,8 +159,8 @@ public sealed class RuleEngine
             // Én regel må ikke vælte hele kørslen.
             return new RuleResult
             {
-                RuleId = rule.Id,
-                RuleTitle = rule.Title,
+                RuleId = id,
+                RuleTitle = title,
                 Outcome = RuleOutcome.Error,
                 Reason = $"{ex.GetType().Name}: {ex.Message}"
             };

@@ -212,8 +212,8 @@ public sealed class MissingIndexRule : Rule
             "forslaget her sammenholdt med tabellens nuværende indexes.",
             action,
             evidence,
-            ResourceKey: $"missing-index: {db.Name}.{schema}.{table}({string.Join(",", keyColumns)})",
-            Fix: fix,
+            subject: $"missing-index: {db.Name}.{schema}.{table}({string.Join(",", keyColumns)})",
+            fixScript: fix,
             IndexText.Docs("Tune nonclustered indexes with missing index suggestions", "relational-databases/indexes/tune-nonclustered-missing-index-suggestions"));
     }
 }

@@ -47,8 +47,8 @@ public sealed class StoppedServiceRule : Rule
                     new Evidence("Tjeneste", s.Name),
                     new Evidence("Status", s.Status ?? "ukendt"),
                     new Evidence("Start", s.StartupType ?? "–"),
-                    new Evidence("Konto", s.Account ?? "–", sensitive: true),
+                    new Evidence("Konto", s.Account ?? "–", Sensitive: true),
                 ],
-                ResourceKey: $"service: {s.Name}")));
+                subject: $"service: {s.Name}")));
     }
 }

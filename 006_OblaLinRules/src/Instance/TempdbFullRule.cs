@@ -49,6 +49,6 @@ public sealed class TempdbFullRule : Rule
                 new Evidence("Brugerobjekter", Format.Number(t.UserObjectsMegabytes) + " MB"),
                 new Evidence("Interne objekter", Format.Number(t.InternalObjectsMegabytes) + " MB"),
             ],
-            ResourceKey: "tempdb: full"));
+            subject: "tempdb: full"));
     }
 }

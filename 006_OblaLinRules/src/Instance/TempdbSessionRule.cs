@@ -40,9 +40,9 @@ public sealed class TempdbSessionRule : Rule
                     new Evidence("Over grænsen siden", t.HeavySessionsSince[s.Key].UtcDateTime.ToString("yyyy-MM-dd HH:mm 'UTC'",
                         CultureInfo.InvariantCulture)),
                     new Evidence("Session", s.SessionId.ToString(CultureInfo.InvariantCulture)),
-                    new Evidence("Login", s.LoginName ?? "–", sensitive: true),
-                    new Evidence("Program", s.ProgramName ?? "–", sensitive: true),
+                    new Evidence("Login", s.LoginName ?? "–", Sensitive: true),
+                    new Evidence("Program", s.ProgramName ?? "–", Sensitive: true),
                 ],
-                ResourceKey: $"tempdb session: {s.SessionId}/{s.Since.UtcDateTime:yyyyMMddHHmmss}")));
+                subject: $"tempdb session: {s.SessionId}/{s.Since.UtcDateTime:yyyyMMddHHmmss}")));
     }
 }

@@ -51,7 +51,7 @@ public sealed class VersionStoreRule : Rule
                 $"session {oldest.SessionId}, {Format.Age(TimeSpan.FromSeconds(oldest.ElapsedSeconds))}"));
             // Login and program are joined and trimmed so a missing part leaves no stray space;
             // marked sensitive because it identifies a user.
-            evidence.Add(new Evidence("Dens login og program", (oldest.LoginName + " " + oldest.ProgramName).Trim(), sensitive: true));
+            evidence.Add(new Evidence("Dens login og program", (oldest.LoginName + " " + oldest.ProgramName).Trim(), Sensitive: true));
         }
 
         return RuleEvaluation.Found(CreateFinding(
@@ -67,6 +67,6 @@ public sealed class VersionStoreRule : Rule
             "side, og få den afsluttet. Se hvilke databaser, der laver flest versioner. Sørg for, at tempdb har plads nok, " +
             "så den ikke løber fuld imens.",
             evidence,
-            ResourceKey: "tempdb: version store"));
+            subject: "tempdb: version store"));
     }
 }

@@ -36,7 +36,7 @@ public sealed class MemoryGrantsPendingRule : Rule
             return RuleEvaluation.Passed();
         }
 
-        return Found(CreateFinding(
+        return RuleEvaluation.Found(CreateFinding(
             Severity.Critical,
             Title,
             "Forespørgsler med sorteringer og hash joins skal have tildelt hukommelse, før de starter. Når der " +

@@ -77,9 +77,9 @@ public sealed class PlanRegressionRule : Rule
                         new Evidence("Ekstra tid seneste døgn", QueryStoreText.Seconds(extraUs), false),
                     ],
                     subject: $"query: {database.Name}/{query.Key}",
-                    fix: QueryStoreText.Use(database.Name) + "\nEXEC sys.sp_query_store_force_plan @query_id = "
+                    fixScript: QueryStoreText.Use(database.Name) + "\nEXEC sys.sp_query_store_force_plan @query_id = "
                         + $"{query.Key}, @plan_id = {best.PlanId};",
-                    learn: [QueryStoreText.Docs])));
+                    references: [QueryStoreText.Docs])));
             }
         }
 

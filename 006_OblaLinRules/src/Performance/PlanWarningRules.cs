@@ -26,7 +26,7 @@ public sealed class ImplicitConversionRule : PlanRule
                     + "i Entity Framework .IsUnicode(false) på egenskaben. Alternativt kan kolonnen ændres til nvarchar, hvis data kræver det.",
                 [.. Basics(s), .. s.Warnings.SeekPreventingConversions.Take(5).Select(static c => new Evidence("Konvertering", c, true))],
                 Subject(s),
-                learn: [Docs.Learn("Data type precedence", "t-sql/data-types/data-type-precedence-transact-sql")]);
+                references: [Docs.Learn("Data type precedence", "t-sql/data-types/data-type-precedence-transact-sql")]);
 }
 
 public sealed class NoJoinPredicateRule : PlanRule
@@ -50,7 +50,7 @@ public sealed class NoJoinPredicateRule : PlanRule
                 "Find forespørgslen, og tilføj den manglende join-betingelse. Brug eksplicit JOIN … ON-syntaks, så betingelsen ikke kan glemmes.",
                 Basics(s),
                 Subject(s),
-                learn: [Docs.Learn("Joins", "relational-databases/performance/joins")]);
+                references: [Docs.Learn("Joins", "relational-databases/performance/joins")]);
 }
 
 /// <summary>
@@ -82,7 +82,7 @@ public sealed class ScalarUdfRule : PlanRule
                     + "Omskriv funktionen til en inline table-valued function (RETURNS TABLE AS RETURN SELECT …) og brug den med CROSS APPLY, eller flyt logikken direkte ind i forespørgslen.",
                 [.. Basics(s), new Evidence("Funktioner", string.Join(", ", s.Warnings.ScalarUdfs), false)],
                 Subject(s),
-                learn: [Docs.Learn("Scalar UDF inlining", "relational-databases/user-defined-functions/scalar-udf-inlining")]);
+                references: [Docs.Learn("Scalar UDF inlining", "relational-databases/user-defined-functions/scalar-udf-inlining")]);
 }
 
 /// <summary>
@@ -127,7 +127,7 @@ public sealed class SpillRule : PlanRule
                 + "lokale variabler eller komplekse prædikater. Memory grant feedback (2019+ / batch mode fra 2017) retter gentagne tilfælde automatisk.",
             evidence,
             Subject(s),
-            learn: [Docs.Learn("Memory grant feedback", "relational-databases/performance/intelligent-query-processing-memory-grant-feedback")]);
+            references: [Docs.Learn("Memory grant feedback", "relational-databases/performance/intelligent-query-processing-memory-grant-feedback")]);
     }
 }
 
@@ -176,6 +176,6 @@ public sealed class ExcessiveGrantRule : PlanRule
                 + "SELECT-lister. Som midlertidig løsning: MAX_GRANT_PERCENT-hint eller Resource Governor.",
             evidence,
             Subject(s),
-            learn: [Docs.Learn("sys.dm_exec_query_stats", "relational-databases/system-dynamic-management-views/sys-dm-exec-query-stats-transact-sql")]);
+            references: [Docs.Learn("sys.dm_exec_query_stats", "relational-databases/system-dynamic-management-views/sys-dm-exec-query-stats-transact-sql")]);
     }
 }

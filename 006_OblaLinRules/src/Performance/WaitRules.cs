@@ -50,7 +50,7 @@ public sealed class ThreadPoolWaitRule : Rule
             return RuleEvaluation.Passed();
         }
 
-        return Found(CreateFinding(Severity.Critical,
+        return RuleEvaluation.Found(CreateFinding(Severity.Critical,
             Title,
             "THREADPOOL-ventetider betyder, at nye opgaver ikke kunne få en worker thread. Imens hænger nye " +
             "forbindelser og forespørgsler, og serveren virker død udefra. Årsagen er næsten altid massiv " +
@@ -88,7 +88,7 @@ public sealed class WriteLogLatencyRule : Rule
             return RuleEvaluation.Passed();
         }
 
-        return Found(CreateFinding(averageMs >= 15 ? Severity.Critical : Severity.Medium,
+        return RuleEvaluation.Found(CreateFinding(averageMs >= 15 ? Severity.Critical : Severity.Medium,
             Title + " (gns. " + Format.Number(averageMs, 1) + " ms)",
             "Hver commit venter, til loggen er skrevet til disk. Gennemsnitligt over 5 ms pr. WRITELOG-wait " +
             "gør alle skrivende transaktioner langsommere og begrænser, hvor mange commits serveren kan nå " +
@@ -124,7 +124,7 @@ public sealed class SignalWaitRule : Rule
             return RuleEvaluation.Passed();
         }
 
-        return Found(CreateFinding(share >= 0.40 ? Severity.Critical : Severity.Medium,
+        return RuleEvaluation.Found(CreateFinding(share >= 0.40 ? Severity.Critical : Severity.Medium,
             Title + ": " + Format.Number(share * 100, 0) + " % af ventetiden",
             "Signal wait er tiden fra en task har fået sin ressource, til den får en CPU igen. Over ca. 25 % " +
             "betyder, at schedulers er overbelastede: der er mere arbejde end CPU.",
@@ -228,7 +228,7 @@ public sealed class DominantWaitRule : Rule
 
         // Severity depends only on waiter count, not on share; e.g. the lock rule goes critical at
         // 5 average waiters.
-        return Found(CreateFinding(averageWaiters >= highAverageWaiters ? Severity.Critical : Severity.Medium,
+        return RuleEvaluation.Found(CreateFinding(averageWaiters >= highAverageWaiters ? Severity.Critical : Severity.Medium,
             title,
             explanation,
             recommendation,

@@ -1,6 +1,5 @@
 using System.Globalization;
 using OblaLin.Core.Findings;
-using OblaLin.Core.Queries;
 using OblaLin.Core.Servers;
 using OblaLin.Rules.Engine;
 

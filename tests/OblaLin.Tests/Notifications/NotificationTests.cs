@@ -37,7 +37,6 @@ public class NotificationTests
         using var smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3")
         {
             ArgumentList = { "-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{port}", "-c", "aiosmtpd.handlers.Mailbox", Path.Combine(mailDir, "box") },
-            RedirectStandardError = true,
         })!;
         try
         {
@@ -58,12 +57,13 @@ public class NotificationTests
             Assert.Equal("OblaLin: [Høj] SQL01: Transaktionsloggen vokser", message.Subject);
             Assert.Equal(
                 "[Høj] SQL01: Transaktionsloggen vokser\r\nLoggen er vokset 40 % på en time.\r\nhttps://oblalin.example/fund/42\r\n\r\n",
-                message.TextBody.ReplaceLineEndings("\r\n"));
+                message.TextBody!.ReplaceLineEndings("\r\n"));
             Assert.Contains("<a href=\"https://oblalin.example/fund/42\">Åbn i OblaLin</a>", message.HtmlBody);
         }
         finally
         {
             smtp.Kill();
+            smtp.WaitForExit();
             Directory.Delete(mailDir, true);
         }
     }

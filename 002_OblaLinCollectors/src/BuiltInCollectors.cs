@@ -1,6 +1,3 @@
-using System;
-using System.Collections.Generic;
-
 namespace OblaLin.Collectors;
 
 /// <summary>Creates the built-in collector set in a stable order.</summary>

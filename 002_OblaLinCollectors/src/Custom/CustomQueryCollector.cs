@@ -2,7 +2,6 @@ using System.Data.Common;
 using System.Globalization;
 using OblaLin.Collectors.DynamicsAx;
 using OblaLin.Core.CustomRules;
-using OblaLin.Core.Instances;
 
 namespace OblaLin.Collectors.Custom;
 

@@ -107,7 +107,7 @@ public sealed class AxDatabaseDetector
             var rows = await Db.QueryAsync(context.Connection, BuildDetectionSql(database),
                 r => new AxDetectionRow(r.String(0), r.String(1), r.String(2), r.NullableString(3) ?? "?",
                     r.NullableInt(4) ?? 0, r.NullableInt(5) ?? 0, r.Bool(6), r.NullableString(7)),
-                timeout: 15, context.CancellationToken).ConfigureAwait(false);
+                timeoutSeconds: 15, context.CancellationToken).ConfigureAwait(false);
 
             // A null result means the database is not AX. It is cached with no problem note.
             var ax = AxDetection.Recognise(database, rows, names);

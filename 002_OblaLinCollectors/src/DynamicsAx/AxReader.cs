@@ -19,7 +19,7 @@ internal static class AxReader
             return (null, query.NotMeasurable);
         try
         {
-            var rows = await Db.QueryAsync(context.Connection, AxSql.InDatabase(database.Database, sql, database.Isolation), map, timeout: 15, context.CancellationToken).ConfigureAwait(false);
+            var rows = await Db.QueryAsync(context.Connection, AxSql.InDatabase(database.Database, sql, database.Isolation), map, timeoutSeconds: 15, context.CancellationToken).ConfigureAwait(false);
             return (rows, null);
         }
         catch (System.Data.Common.DbException ex) when (!context.CancellationToken.IsCancellationRequested)

@@ -1,5 +1,4 @@
 using System.Data.Common;
-using OblaLin.Core.Collection;
 using OblaLin.Core.Data;
 using OblaLin.Core.Instances;
 

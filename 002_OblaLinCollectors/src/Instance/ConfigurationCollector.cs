@@ -1,6 +1,4 @@
-using OblaLin.Core.Collection;
 using OblaLin.Core.Data;
-using OblaLin.Core.Instances;
 
 namespace OblaLin.Collectors.Instance;
 

@@ -1,7 +1,3 @@
-using System;
-using System.Collections.Generic;
-using System.Diagnostics.CodeAnalysis;
-using System.Threading.Tasks;
 using OblaLin.Core.Instances;
 using OblaLin.Core.Data;
 

@@ -141,7 +141,10 @@ public sealed class FileIoCollector : Collector<CumulativeSample<FileIoSnapshot,
     {
         // Read once and reused, both for the stored name and for the volume fallback.
         string physicalName = r.String(3);
-        FileIoStat stat = new()
+        // Both NULL and an empty mount point fall back to deriving the volume from the physical
+        // name.
+        string? volume = r.NullableString(10);
+        return new FileIoStat
         {
             DatabaseName = r.NullableString(0) ?? "?",
             FileId = r.Int(1),
@@ -153,12 +156,8 @@ public sealed class FileIoCollector : Collector<CumulativeSample<FileIoSnapshot,
             Writes = r.Long(7),
             BytesWritten = r.Long(8),
             WriteStallMs = r.Long(9),
+            Volume = volume is { Length: > 0 } ? volume : DiskVolumes.FromPhysicalName(physicalName),
         };
-        // Both NULL and an empty mount point fall back to deriving the volume from the physical
-        // name.
-        string? volume = r.NullableString(10);
-        stat.Volume = volume is { Length: > 0 } ? volume : DiskVolumes.FromPhysicalName(physicalName);
-        return stat;
     }
 }
 

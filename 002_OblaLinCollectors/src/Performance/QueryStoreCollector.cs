@@ -1,7 +1,4 @@
-using System.Collections.Generic;
 using System.Data.Common;
-using System.Threading;
-using System.Threading.Tasks;
 using OblaLin.Core.Data;
 using OblaLin.Core.Instances;
 

@@ -1,4 +1,3 @@
-using OblaLin.Core.Collection;
 using OblaLin.Core.Data;
 using OblaLin.Core.Instances;
 using OblaLin.Core.Models;

@@ -266,6 +266,46 @@ public abstract class AxSchemaAdapter
         return (Trim(row.Company) ?? "*") + "/" + row.Code.Trim();
     }
 
+    /// <summary>En nummerserie med fyldningsgrad, formatets kapacitet, oprydning og forudsigelse.</summary>
+    public AxNumberSequence Interpret(AxNumberSequenceRow row, IEnumerable<AxSample> samples, DateTime nowUtc, int forecastDays, TimeZoneInfo zone = null)
+    {
+        ArgumentNullException.ThrowIfNull(row);
+        // The fill level is (NEXTREC - LOWEST) / (HIGHEST - LOWEST), as the query sorts by; a
+        // zero-width range counts as unused.
+        var width = row.Highest - row.Lowest;
+        var percent = width > 0 ? Math.Clamp((row.Next - row.Lowest) / (double)width * 100.0, 0, 100) : 0;
+        // The format's digits are its # placeholders, e.g. "SO-#####" holds 5 digits and at most
+        // 99,999; a format without # gives no capacity.
+        int? digits = row.Format?.Count(c => c == '#') is > 0 and <= 18 and var d ? d : null;
+        return new AxNumberSequence
+        {
+            Key = SequenceKey(row),
+            Code = row.Code.Trim(),
+            Company = Trim(row.Company),
+            Text = Trim(row.Text),
+            Lowest = row.Lowest,
+            Highest = row.Highest,
+            Next = row.Next,
+            Format = Trim(row.Format),
+            FormatDigits = digits,
+            FormatCapacity = digits is { } n ? (long)Math.Pow(10, n) - 1 : null,
+            Max = row.Highest,
+            UsedPercent = percent,
+            Remaining = Math.Max(0, row.Highest - row.Next),
+            Blocked = row.Blocked,
+            Continuous = row.Continuous,
+            Cyclic = row.Cyclic,
+            Manual = row.Manual,
+            Referenced = row.Referenced,
+            // A NULL cleanup date means the column could not be read; AX itself stores 1900 for
+            // never, which ToUtc turns into a null time.
+            LastCleanUtc = ToUtc(row.LastCleanDate, row.LastCleanSeconds, row.ServerUtcOffsetMinutes, zone),
+            CleanupKnown = row.LastCleanDate is not null,
+            CleanIntervalHours = row.CleanIntervalHours,
+            Forecast = AxForecast.From(samples, nowUtc, row.Next, row.Highest, forecastDays),
+        };
+    }
+
     /// <summary>Nøglen på en recId-sekvens.</summary>
     public static string RecIdKey(AxRecIdRow row)
     {

@@ -414,7 +414,7 @@ public sealed class SyntheticCheckRunner
             opened = await sqlConnections.OpenAsync(new ConnectionTarget
             {
                 Server = dataSource,
-                Authentication = settings.Authentication == "SqlLogin" ? AuthenticationMode.SqlLogin : AuthenticationMode.WindowsAuthentication,
+                Authentication = settings.Authentication == "SqlLogin" ? AuthenticationMode.SqlLogin : AuthenticationMode.Windows,
                 UserName = settings.Authentication == "SqlLogin" ? settings.UserName : null,
                 Password = run.Password,
                 Encryption = settings.Encryption == "Optional" ? EncryptionMode.Optional : EncryptionMode.Mandatory,

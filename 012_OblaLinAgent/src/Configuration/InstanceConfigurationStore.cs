@@ -166,7 +166,7 @@ public sealed partial class InstanceConfigurationStore
         {
             Name = row.Name,
             Server = row.DataSource,
-            Authentication = Enum.TryParse(row.Authentication, out AuthenticationMode mode) ? mode : AuthenticationMode.WindowsIntegrated,
+            Authentication = Enum.TryParse(row.Authentication, out AuthenticationMode mode) ? mode : AuthenticationMode.Windows,
             UserName = row.UserName,
             Encryption = Enum.TryParse(row.Encryption, out EncryptionMode encryption) ? encryption : EncryptionMode.Mandatory,
             TrustServerCertificate = row.TrustServerCertificate
@@ -174,7 +174,7 @@ public sealed partial class InstanceConfigurationStore
 
         // Only these two modes use a password; for any other mode the stored cipher is ignored and
         // any recorded credential error is left as it stands.
-        if (instance.Authentication is not (AuthenticationMode.SqlServer or AuthenticationMode.MicrosoftEntraPassword))
+        if (instance.Authentication is not (AuthenticationMode.SqlLogin or AuthenticationMode.MicrosoftEntraPassword))
         {
             return (instance, null);
         }

@@ -141,7 +141,7 @@ public static class InstanceFinder
                 Server: IsDefault(name) ? serverName : serverName + "\\" + name,
                 InstanceName: name,
                 Version: fields.GetValueOrDefault("Version"),
-                Port: port,
+                TcpPort: port,
                 IsClustered: string.Equals(fields.GetValueOrDefault("IsClustered"), "Yes", StringComparison.OrdinalIgnoreCase),
                 Source: "SQL Server Browser"));
         }
@@ -179,7 +179,7 @@ public static class InstanceFinder
                     Server: IsDefault(name) ? Environment.MachineName : Environment.MachineName + "\\" + name,
                     InstanceName: name,
                     Version: setup?.GetValue("Version") as string,
-                    Port: null,
+                    TcpPort: null,
                     IsClustered: false,
                     Source: "registreringsdatabasen"));
             }

@@ -155,4 +155,77 @@ public sealed partial class InsightRepository
 
         return new FindingChanges(inserted, resolved);
     }
+
+    /// <summary>
+    /// The scan of a Windows server or synthetic check, saved as an instance scan is but into
+    /// ServerRuleStates and ServerFindings, keyed by scope and scope id. One transaction again, so a
+    /// deadlock retry starts from an unchanged state.
+    /// </summary>
+    private async Task<FindingChanges> SaveScopedRuleResultsOnceAsync(string scope, int scopeId, IReadOnlyList<RuleResult> results, DateTimeOffset evaluatedAt, CancellationToken cancellationToken)
+    {
+        var now = Utc(evaluatedAt);
+        var inserted = new List<(long FindingId, Finding Finding)>();
+        var resolved = new List<ResolvedFinding>();
+
+        await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = (SqlTransaction)await connection.BeginTransactionAsync(cancellationToken).ConfigureAwait(false);
+
+        // The same serialization as for instance findings, on a lock of the scoped findings' own.
+        var lockResult = await connection.ExecuteScalarAsync<int>(
+            """
+            DECLARE @result int;
+            EXEC @result = sp_getapplock @Resource = N'OblaLin:ServerFindings', @LockMode = N'Exclusive', @LockOwner = N'Transaction', @LockTimeout = 60000;
+            SELECT @result;
+            """, transaction: transaction).ConfigureAwait(false);
+        if (lockResult < 0)
+            throw new TimeoutException($"Kunne ikke få lås på fundene (sp_getapplock {lockResult}).");
+
+        foreach (var ruleResult in results)
+        {
+            await connection.ExecuteAsync(
+                """
+                MERGE insight.ServerRuleStates AS t
+                USING (SELECT @scope AS Scope, @scopeId AS ScopeId, @ruleId AS RuleId) AS s ON t.Scope = s.Scope AND t.ScopeId = s.ScopeId AND t.RuleId = s.RuleId
+                WHEN MATCHED THEN UPDATE SET RuleTitle = @title, Outcome = @outcome, Reason = @reason, EvaluatedAt = @now
+                WHEN NOT MATCHED THEN INSERT (Scope, ScopeId, RuleId, RuleTitle, Outcome, Reason, EvaluatedAt) VALUES (@scope, @scopeId, @ruleId, @title, @outcome, @reason, @now);
+                """, new { scope, scopeId, ruleId = ruleResult.RuleId, title = ruleResult.RuleTitle, outcome = (byte)ruleResult.Outcome, reason = ruleResult.Reason, now }, transaction).ConfigureAwait(false);
+
+            // As for instances, only Passed and Findings results say which subjects are present.
+            if (ruleResult.Outcome is not (RuleOutcome.Passed or RuleOutcome.Findings)) continue;
+
+            resolved.AddRange(await connection.QueryAsync<ResolvedFinding>(
+                """
+                UPDATE insight.ServerFindings SET ResolvedAt = @now
+                OUTPUT inserted.FindingId, inserted.RuleId, inserted.Subject, inserted.Title, inserted.Severity
+                WHERE Scope = @scope AND ScopeId = @scopeId AND RuleId = @ruleId AND ResolvedAt IS NULL
+                  AND Subject NOT IN (SELECT value FROM OPENJSON(@current));
+                """, new { scope, scopeId, ruleId = ruleResult.RuleId, now, current = JsonSerializer.Serialize(ruleResult.Findings.Select(f => f.Subject ?? string.Empty), Json) },
+                transaction).ConfigureAwait(false));
+
+            foreach (var finding in ruleResult.Findings)
+            {
+                var id = await connection.QuerySingleOrDefaultAsync<long?>(
+                    """
+                    UPDATE insight.ServerFindings
+                    SET Severity = @severity, Title = @title, Explanation = @explanation, Recommendation = @recommendation,
+                        EvidenceJson = @evidence, ReferencesJson = @references, LastSeenAt = @now
+                    WHERE Scope = @scope AND ScopeId = @scopeId AND RuleId = @ruleId AND Subject = @subject AND ResolvedAt IS NULL;
+
+                    IF @@ROWCOUNT = 0
+                        INSERT insight.ServerFindings (Scope, ScopeId, RuleId, Subject, Severity, Title, Explanation, Recommendation, EvidenceJson, ReferencesJson, FirstSeenAt, LastSeenAt)
+                        OUTPUT inserted.FindingId
+                        VALUES (@scope, @scopeId, @ruleId, @subject, @severity, @title, @explanation, @recommendation, @evidence, @references, @now, @now);
+                    """, new
+                    {
+                        scope, scopeId, ruleId = finding.RuleId, subject = finding.Subject ?? string.Empty, severity = (byte)finding.Severity,
+                        title = finding.Title, explanation = finding.Explanation, recommendation = finding.Recommendation,
+                        evidence = JsonSerializer.Serialize(finding.Evidence, Json), references = JsonSerializer.Serialize(finding.References, Json), now
+                    }, transaction).ConfigureAwait(false);
+                if (id != null) inserted.Add((id.GetValueOrDefault(), finding));
+            }
+        }
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+
+        return new FindingChanges(inserted, resolved);
+    }
 }

@@ -105,15 +105,15 @@ public sealed partial class InsightRepository
         // first one is kept. The SQL DISTINCT only removes rows that are identical in every
         // column, so two differing runs under one key would both pass NOT EXISTS and be inserted.
         // Times go out as second-precision strings so OPENJSON reads them into datetime2(0).
-        var rows = snapshot.Databases.SelectMany(d => d.Runs.Select(r => new
+        var rows = snapshot.Databases.SelectMany(d => d.NewRuns.Select(r => new
         {
             Database = d.Database,
             r.RunKey,
             r.JobKey,
             Caption = r.Caption is { Length: > MaxAxTextLength } caption ? InsightRepository.Truncate(caption, MaxAxTextLength) : r.Caption,
             r.Company,
-            StartedAt = InsightRepository.Iso(InsightRepository.Utc(r.StartedAt)),
-            EndedAt = InsightRepository.Iso(InsightRepository.Utc(r.EndedAt)),
+            StartedAt = InsightRepository.Iso(InsightRepository.Utc(r.StartedUtc)),
+            EndedAt = InsightRepository.Iso(InsightRepository.Utc(r.EndedUtc)),
             Status = (byte)r.Status
         }))
             // A key past its column width would fail the whole batch on the truncation error, where
@@ -191,10 +191,10 @@ public sealed partial class InsightRepository
                 "  AND r.EndedAt >= @from AND r.EndedAt <= @to\n" +
                 "ORDER BY r.EndedAt DESC;",
                 new { instanceId, database, jobKey, from = Utc(from), to = Utc(to), top }).ConfigureAwait(false);
-        // Status is stored as a tinyint and cast back to BatchJobStatus. The times are re-marked
+        // Status is stored as a tinyint and cast back to AxBatchStatus. The times are re-marked
         // as UTC.
         return rows.Select(r => new StoredAxBatchRun(
-            r.InstanceName, r.DatabaseName, r.JobKey, r.RunKey, r.Caption, r.Company, AsUtc(r.StartedAt), AsUtc(r.EndedAt), (BatchJobStatus)r.Status)).ToList();
+            r.InstanceName, r.DatabaseName, r.JobKey, r.RunKey, r.Caption, r.Company, AsUtc(r.StartedAt), AsUtc(r.EndedAt), (AxBatchStatus)r.Status)).ToList();
     }
 
     /// <summary>
@@ -316,8 +316,8 @@ public sealed partial class InsightRepository
                     g.Error,
                     g.Severity,
                     g.Count,
-                    FirstAt = Iso(g.FirstAt),
-                    LastAt = Iso(g.LastAt),
+                    FirstAt = Iso(Utc(g.FirstAt)),
+                    LastAt = Iso(Utc(g.LastAt)),
                     Sample = g.Sample is { Length: > 500 } s ? s[..500] : g.Sample
                 }), Json)
             }).ConfigureAwait(false);

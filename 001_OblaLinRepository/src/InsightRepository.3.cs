@@ -2,8 +2,6 @@ using System.Text.Json;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using OblaLin.Core.Data;
-using OblaLin.Core.Domain;
-using OblaLin.Rules.License;
 
 namespace OblaLin.Repository;
 

@@ -360,6 +360,6 @@ public sealed partial class InsightRepository
             new { instanceId }).ConfigureAwait(false);
         // Outcome is stored as a byte and cast straight to RuleOutcome, so the stored numbers must
         // keep matching that enum.
-        return rows.Select(r => new StoredRuleState(r.RuleId, r.RuleTitle, (OblaLin.Core.Rules.RuleOutcome)r.Outcome, r.Reason, r.EvaluatedAt)).ToList();
+        return rows.Select(r => new StoredRuleState(r.RuleId, r.RuleTitle, (OblaLin.Rules.Engine.RuleOutcome)r.Outcome, r.Reason, r.EvaluatedAt)).ToList();
     }
 }

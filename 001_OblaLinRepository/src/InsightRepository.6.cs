@@ -1,11 +1,8 @@
 using System.Data.Common;
 using System.Text.Json;
 using Dapper;
-using OblaLin.Core.Checks;
 using OblaLin.Core.Data;
 using OblaLin.Core.Findings;
-using OblaLin.Core.Inventory;
-using OblaLin.Core.Runtime;
 using OblaLin.Core.Servers;
 using OblaLin.Rules.Engine;
 

@@ -113,4 +113,7 @@ public sealed partial class InsightRepository
             }).ConfigureAwait(false);
         return SupportCloseOutcome.Requested;
     }
+
+    /// <summary>The value, or null when it is longer than <paramref name="max"/> characters.</summary>
+    private static string? NullIfTooLong(string? value, int max) => value is { Length: var length } && length > max ? null : value;
 }

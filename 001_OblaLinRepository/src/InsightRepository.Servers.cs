@@ -1,7 +1,5 @@
 using System.Text.Json;
 using Dapper;
-using OblaLin.Core.Monitoring;
-using OblaLin.Core.Rules;
 using OblaLin.Core.Servers;
 
 namespace OblaLin.Repository;

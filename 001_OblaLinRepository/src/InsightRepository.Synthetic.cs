@@ -192,6 +192,34 @@ public sealed partial class InsightRepository
             "SELECT * FROM insight.UpdateStatus WHERE Id = 1;").ConfigureAwait(false);
     }
 
+    /// <summary>No update feed is set up until the agent reports one.</summary>
+    public const string? DefaultFeed = null;
+
+    /// <summary>The release channel a status row names until the agent reports its own.</summary>
+    public const string DefaultScope = "stable";
+
+    /// <summary>The update mode a status row names until the agent reports its own.</summary>
+    public const string DefaultUpdateMode = "Notify";
+
+    /// <summary>
+    /// Records the serial of the update manifest in use and returns the highest serial recorded, so
+    /// a feed that goes back to an older manifest shows as a serial above the one it serves. The
+    /// status row is created with its defaults when no check has saved it yet.
+    /// </summary>
+    public async Task<long?> ManifestSerialAsync(long serial, CancellationToken cancellationToken = default)
+    {
+        await using SqlConnection connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
+        var defaults = new UpdateStatusRow();
+        return await connection.ExecuteScalarAsync<long?>("""
+            MERGE insight.UpdateStatus AS t
+            USING (SELECT 1 AS Id) AS s ON t.Id = s.Id
+            WHEN MATCHED AND (t.ManifestSerial IS NULL OR t.ManifestSerial < @serial) THEN UPDATE SET ManifestSerial = @serial
+            WHEN NOT MATCHED THEN INSERT (Id, Feed, Channel, Mode, RulePacks, InstalledVersion, RulePackVersion, RulePackSource, AvailableSecurity, UpdatedAt, ManifestSerial)
+                VALUES (1, @Feed, @Channel, @Mode, 0, N'', N'', N'', 0, @now, @serial);
+            SELECT ManifestSerial FROM insight.UpdateStatus WHERE Id = 1;
+            """, new { serial, defaults.Feed, defaults.Channel, defaults.Mode, now = Utc(DateTimeOffset.UtcNow) }).ConfigureAwait(false);
+    }
+
     // ----- wait sampling -----
 
     private static async Task SaveWaitSamplesAsync(SqlConnection connection, int instanceId,

@@ -98,6 +98,9 @@ public sealed partial class InsightRepository
 
     public const int AxBatchRunsPerJob = 20;
 
+    /// <summary>The width of the AX texts stored with a batch run (AxBatchRuns.Caption is nvarchar(200)).</summary>
+    private const int MaxAxTextLength = 200;
+
     public const int MaxFindingPage = 1000;
 
     /// <summary>

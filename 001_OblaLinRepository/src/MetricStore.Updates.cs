@@ -8,23 +8,27 @@ namespace OblaLin.Repository;
 /// </summary>
 public sealed record UpdateStatusRow
 {
-    public string Feed { get; init; } = InsightRepository.DefaultFeed;
+    public string? Feed { get; init; } = InsightRepository.DefaultFeed;
     public string Channel { get; init; } = InsightRepository.DefaultScope;
     public string Mode { get; init; } = InsightRepository.DefaultUpdateMode;
     public bool RulePacks { get; init; }
     public string InstalledVersion { get; init; } = string.Empty;
     public string RulePackVersion { get; init; } = string.Empty;
     public string RulePackSource { get; init; } = string.Empty;
-    public string? AvailableVersion { get; init; }
+    public string? AvailableVersion { get; set; }
     public bool AvailableSecurity { get; init; }
     public string? AvailableNotesUrl { get; init; }
     public string? StagedVersion { get; init; }
     public DateTime? LastCheckAt { get; init; }
-    public string? LastError { get; init; }
+    public string? LastError { get; set; }
     public string? LastResultOutcome { get; init; }
     public string? LastResultMessage { get; init; }
     public DateTime? LastResultAt { get; init; }
     public DateTime UpdatedAt { get; init; }
+    /// <summary>The highest update-manifest serial recorded, see <see cref="InsightRepository.ManifestSerialAsync"/>.</summary>
+    public long? ManifestSerial { get; init; }
+    /// <summary>What the agent's last check came to, for the command line; not stored.</summary>
+    public string? Status { get; set; }
 }
 
 /// <summary>

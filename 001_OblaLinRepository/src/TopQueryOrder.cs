@@ -1,5 +1,4 @@
 using System.Text.Json;
-using OblaLin.Core.Queries;
 
 namespace OblaLin.Repository;
 

@@ -153,7 +153,7 @@ public static class InstanceSetup
                         name, input.Server!.Trim(), input.Port,
                         input.Authentication, input.Authentication == AgentConnectionStrings.SqlLogin ? input.UserName!.Trim() : null,
                         encryptedPassword, keyId, input.Encryption, input.TrustServerCertificate, input.MonitorNewDatabases,
-                        FromConfigFile: false),
+                        Paused: false),
                     by, DateTimeOffset.UtcNow, cancellationToken)
                 .ConfigureAwait(false);
         }
@@ -165,12 +165,12 @@ public static class InstanceSetup
         // Only the connection test's id is returned, so the page waits on the test. Database
         // discovery is queued after it and is not tracked by the outcome.
         long testRequest = await repository.AddAgentRequestAsync(
-                AgentRequestKind.ConnectionTest, id, parametersJson: null, by, DateTimeOffset.UtcNow, cancellationToken)
+                AgentRequestKind.ConnectionTest, id, parameters: null, by, DateTimeOffset.UtcNow, cancellationToken)
             .ConfigureAwait(false);
 
         // This one fetches the databases.
         await repository.AddAgentRequestAsync(
-                AgentRequestKind.DatabaseDiscovery, id, parametersJson: null, by, DateTimeOffset.UtcNow, cancellationToken)
+                AgentRequestKind.DatabaseDiscovery, id, parameters: null, by, DateTimeOffset.UtcNow, cancellationToken)
             .ConfigureAwait(false);
 
         return new Outcome(Id: id, RequestId: testRequest);
@@ -245,7 +245,7 @@ public static class InstanceSetup
         ConfigurationChangeOutcome outcome = await repository.UpdateConfiguredInstanceAsync(id,
                 new ConfiguredInstanceChange(
                     input.Server!.Trim(), input.Port, input.Authentication,
-                    userName, encryptedPassword, keyId, NoTrustAccepted: input.Authentication != AgentConnectionStrings.SqlLogin,
+                    userName, encryptedPassword, keyId, ClearPassword: input.Authentication != AgentConnectionStrings.SqlLogin,
                     input.Encryption, input.TrustServerCertificate),
                 by, DateTimeOffset.UtcNow, cancellationToken)
             .ConfigureAwait(false);
@@ -259,7 +259,7 @@ public static class InstanceSetup
         }
 
         long testRequest = await repository.AddAgentRequestAsync(
-                AgentRequestKind.ConnectionTest, id, parametersJson: null, by, DateTimeOffset.UtcNow, cancellationToken)
+                AgentRequestKind.ConnectionTest, id, parameters: null, by, DateTimeOffset.UtcNow, cancellationToken)
             .ConfigureAwait(false);
         return new Outcome(id, RequestId: testRequest);
     }
@@ -277,7 +277,7 @@ public static class InstanceSetup
         }
 
         long requestId = await repository.AddAgentRequestAsync(
-                kind, id, parametersJson: null, by, DateTimeOffset.UtcNow, cancellationToken)
+                kind, id, parameters: null, by, DateTimeOffset.UtcNow, cancellationToken)
             .ConfigureAwait(false);
         return new Outcome(id, RequestId: requestId);
     }
@@ -298,7 +298,7 @@ public static class InstanceSetup
         }
 
         long requestId = await repository.AddAgentRequestAsync(
-                AgentRequestKind.InstanceDiscovery, id: null,
+                AgentRequestKind.InstanceDiscovery, configuredInstanceId: null,
                 AgentRequestJson.Serialize(new InstanceDiscoveryParameters(host)),
                 by, DateTimeOffset.UtcNow, cancellationToken)
             .ConfigureAwait(false);

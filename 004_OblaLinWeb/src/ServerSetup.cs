@@ -103,7 +103,7 @@ public static partial class ServerSetup
         {
             id = await repository.AddWindowsServerAsync(
                 new NewWindowsServer(name!, input.Host!, input.Role ?? "Other", input.WatchedServices ?? Array.Empty<string>(),
-                    input.IgnoredServices ?? Array.Empty<string>(), Cluster: false),
+                    input.IgnoredServices ?? Array.Empty<string>(), Paused: false),
                 by, DateTimeOffset.UtcNow, cancellationToken).ConfigureAwait(false);
         }
         catch (SqlException exception) when (exception.Number is 2601 or 2627)

@@ -109,7 +109,7 @@ public sealed record ReportData
             Period = await repository.GetPeriodStatsAsync(from, to, cancellationToken).ConfigureAwait(false),
             RulePack = (await repository.GetUpdateStatusAsync(cancellationToken).ConfigureAwait(false))?.RulePackVersion,
             ConfigurationChanges = await repository.GetConfigurationChangesAsync(
-                from: from, to: to, limit: 500, cancellationToken: cancellationToken).ConfigureAwait(false)
+                instanceId: null, from: from, to: to, top: 500, cancellationToken: cancellationToken).ConfigureAwait(false)
         };
 
         // Every required member has been set at this point, so the record is complete and Count

@@ -139,7 +139,7 @@ public static class ApiV1Endpoints
         // become 1 rather than an error. The same clamped size is added to the offset for the next
         // token, so pages never overlap or skip rows.
         var size = Math.Clamp(limit ?? 100, 1, 1000);
-        var (findings, more) = await repository.SearchFindingsAsync(
+        var (findings, more) = await repository.GetFindingsFilteredAsync(
             new FindingQuery
             {
                 Status = findingStatus.Value, From = from, To = to, Instance = instance, Database = database,

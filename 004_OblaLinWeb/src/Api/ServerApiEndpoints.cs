@@ -658,7 +658,7 @@ public static class ServerApiEndpoints
         if (await repository.GetWindowsServerAsync(id, ct).ConfigureAwait(false) is null)
             return Results.NotFound();
         ServerDiskSnapshot? snapshot = await repository
-            .GetServerSnapshotAsync<ServerDiskSnapshot>(id, "disks", ct)
+            .ServerSnapshotAsync<ServerDiskSnapshot>(id, "disks", ct)
             .ConfigureAwait(false);
         // Before the first disk snapshot the reply keeps the same shape with a null time and an
         // empty list.
@@ -707,7 +707,7 @@ public static class ServerApiEndpoints
         if (row is null)
             return Results.NotFound();
         ServerServiceSnapshot? snapshot = await repository
-            .GetServerSnapshotAsync<ServerServiceSnapshot>(id, "services", ct)
+            .ServerSnapshotAsync<ServerServiceSnapshot>(id, "services", ct)
             .ConfigureAwait(false);
 
         // Without a services snapshot the watched and ignored lists are still returned, with a
@@ -743,7 +743,7 @@ public static class ServerApiEndpoints
         DateTimeOffset now = DateTimeOffset.UtcNow;
         Sensitive s = Sensitive.For(options);
         ServerEventSnapshot? snapshot = await repository
-            .GetServerSnapshotAsync<ServerEventSnapshot>(id, "events", ct)
+            .ServerSnapshotAsync<ServerEventSnapshot>(id, "events", ct)
             .ConfigureAwait(false);
         // The period is clamped to 1..90 days, and at most MaxFindingPage groups are read, with no
         // paging for the rest.
@@ -782,7 +782,7 @@ public static class ServerApiEndpoints
         if (row is null)
             return Results.NotFound();
         ServerTaskSnapshot? snapshot = await repository
-            .GetServerSnapshotAsync<ServerTaskSnapshot>(id, "tasks", ct)
+            .ServerSnapshotAsync<ServerTaskSnapshot>(id, "tasks", ct)
             .ConfigureAwait(false);
         // Without a tasks snapshot the reply has visible 0, null coverage and no tasks.
         return Results.Ok(new

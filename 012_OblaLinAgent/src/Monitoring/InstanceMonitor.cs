@@ -175,7 +175,7 @@ public sealed partial class InstanceMonitor
             await RefreshBaselineAsync(instanceId, now, cancellationToken).ConfigureAwait(false);
 
             var results = rules.Evaluate(new RuleContext(info, capabilities, now, _data));
-            var changes = await repository.SaveRuleResultsAsync(instanceId, results, now, cancellationToken)
+            var changes = await repository.ApplyInstanceScanAsync(instanceId, results, now, cancellationToken)
                 .ConfigureAwait(false);
 
             // Recovered first, ahead of this cycle's opened and resolved
@@ -194,7 +194,7 @@ public sealed partial class InstanceMonitor
 
             events.AddRange(changes.Opened.Select(o =>
                 OblaLin.Notifications.NotificationFactory.Opened(
-                    instance.Name, o.findingId, o.finding, webUrl, now)));
+                    instance.Name, o.FindingId, o.Finding, webUrl, now)));
             events.AddRange(changes.Resolved.Select(r =>
                 OblaLin.Notifications.NotificationFactory.Resolved(
                     instance.Name, r.FindingId, r.RuleId, r.Title,
@@ -418,7 +418,7 @@ public sealed partial class InstanceMonitor
         {
             var snapshot = await repository.GetSnapshotAsync<AxBatchSnapshot>(
                 instanceId, collector.Name, cancellationToken).ConfigureAwait(false);
-            var history = await repository.GetAxBatchHistoryAsync(
+            var history = await repository.AxBatchHistoryAsync(
                 instanceId, now.AddDays(-90), cancellationToken).ConfigureAwait(false);
             // Each scope has its own queues, so first-seen is per database:
             // the same recId can exist in several scopes at once.

@@ -431,7 +431,7 @@ public sealed partial class SyntheticCheckService : BackgroundService
 
         // Returns only the findings that changed. Unchanged findings therefore produce no
         // notifications below.
-        FindingChanges changes = await _repository.SaveScopedRuleResultsAsync("Check", check.CheckId, rules, result.At, cancellationToken).ConfigureAwait(false);
+        FindingChanges changes = await _repository.ApplyScopedScanAsync("Check", check.CheckId, rules, result.At, cancellationToken).ConfigureAwait(false);
 
         // Ændrede fund sendes som beskeder.
         List<Notification> notifications = [.. ServerNotifications.For(check.Name, changes, _notificationOptions.Value.WebUrl, result.At)];

@@ -100,13 +100,13 @@ namespace OblaLin.Agent.Updates
 
             var row = new UpdateStatusRow
             {
-                CheckedAtUtc = DateTime.UtcNow,
+                LastCheckAt = DateTime.UtcNow,
                 Status = result.OperatorMessage is null ? result.Status : $"{result.Status}: {result.OperatorMessage}",
                 ManifestSerial = result.Current is null ? null : await repository.ManifestSerialAsync(result.Current.Serial, cancellationToken).ConfigureAwait(false),
-                RuleVersion = knowledge.Current.Version.ToString(),
-                ProductVersion = installed.Version,
-                FeedConfigured = settings.Sources.Count > 0
-                    && settings.Sources.Any(s => s.Uri.IsAbsoluteUri && (s.Uri.IsFile || s.Uri.Scheme == Uri.UriSchemeHttps)),
+                RulePackVersion = knowledge.Current.Version.ToString(),
+                InstalledVersion = installed.Version,
+                Mode = settings.Mode.ToString(),
+                Feed = settings.Sources.FirstOrDefault(s => s.Uri.IsAbsoluteUri && (s.Uri.IsFile || s.Uri.Scheme == Uri.UriSchemeHttps))?.Uri.ToString(),
             };
 
             if (result.Status == "update" && result.Current is not null)
@@ -121,7 +121,7 @@ namespace OblaLin.Agent.Updates
                     .ConfigureAwait(false);
 
                 // Selve opdateringen hentes til cache.
-                row.AvailableRelease = result.OperatorMessage;
+                row.AvailableVersion = result.Current.Release.Version;
                 AppRelease release = result.Current.Release;
                 // In any mode but Automatic the row is returned here. SaveUpdateStatusAsync and the
                 // Available step below are then not reached for an "update" result.

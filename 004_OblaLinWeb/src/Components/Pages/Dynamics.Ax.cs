@@ -42,7 +42,7 @@ public class AxBatchPage : ComponentBase
         {
             // Each instance contributes at most 200 runs from the chosen period. The merged list
             // can therefore hold up to 200 × number of instances before it is trimmed below.
-            runs.AddRange(await Repository.GetAxBatchRunsAsync(view.Instance.InstanceId, limit: 200, from: now.AddDays(-Dage.Value), to: now));
+            runs.AddRange(await Repository.GetAxBatchRunsAsync(view.Instance.InstanceId, database: null, jobKey: null, top: 200, from: now.AddDays(-Dage.Value), to: now));
         }
         // The runs are merged across instances, newest end time first, and cut to 200 in total.
         // For example, three instances returning 200 runs each give 600 rows, of which only the

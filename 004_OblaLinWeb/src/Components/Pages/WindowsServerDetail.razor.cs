@@ -95,10 +95,10 @@ public class WindowsServerDetail : ComponentBase
         _memory = performance.Where(p => p.AvailableMb != null)
             .Select(p => new MetricPoint(p.SampledAt, p.AvailableMb!.Value / 1024)).ToList();
 
-        _disks = await Repository.GetServerSnapshotAsync<ServerDiskSnapshot>(Id, "disks");
-        _services = await Repository.GetServerSnapshotAsync<ServerServiceSnapshot>(Id, "services");
-        _tasks = await Repository.GetServerSnapshotAsync<ServerTaskSnapshot>(Id, "tasks");
-        _eventSnapshot = await Repository.GetServerSnapshotAsync<ServerEventSnapshot>(Id, "events");
+        _disks = await Repository.ServerSnapshotAsync<ServerDiskSnapshot>(Id, "disks", default);
+        _services = await Repository.ServerSnapshotAsync<ServerServiceSnapshot>(Id, "services", default);
+        _tasks = await Repository.ServerSnapshotAsync<ServerTaskSnapshot>(Id, "tasks", default);
+        _eventSnapshot = await Repository.ServerSnapshotAsync<ServerEventSnapshot>(Id, "events", default);
         // Events are capped at 500 rows. The grouping below therefore sums counts only over those
         // rows.
         _events = await Repository.GetServerEventsAsync(Id, now.AddDays(-1), now, 500);

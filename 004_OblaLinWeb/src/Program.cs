@@ -3,6 +3,7 @@ using System.Text.Unicode;
 using Microsoft.AspNetCore.Authentication;
 using OblaLin.Repository;
 using OblaLin.Reports;
+using OblaLin.Updates;
 using OblaLin.Web;
 using OblaLin.Web.Api;
 using OblaLin.Web.Components;

@@ -26,6 +26,9 @@ public sealed record UpdateManifest
     /// </summary>
     public required DateTimeOffset PublishedAt { get; init; }
 
+    /// <summary>Løbenummer; et feed, der går tilbage til et ældre manifest, ses på et lavere nummer.</summary>
+    public long Serial { get; init; }
+
     /// <summary>Tidspunktet, hvor manifestet udløber.</summary>
     public required DateTimeOffset ExpiresAt { get; init; }
 
@@ -61,6 +64,9 @@ public sealed record AppRelease
     /// </summary>
     public string? NotesUrl { get; init; }
 
+    /// <summary>Hvordan udgivelsen leveres, se <see cref="ReleaseDelivery"/>.</summary>
+    public string Delivery { get; init; } = ReleaseDelivery.Installer;
+
     /// <summary>Installere i releasen, én pr. platform.</summary>
     public IReadOnlyList<ReleaseAsset> Assets { get; init; } = [];
 }
@@ -69,3 +75,13 @@ public sealed record AppRelease
 /// One installer file for the named platform.
 /// </summary>
 public sealed record ReleaseAsset(string Platform, FileRef File);
+
+/// <summary>Hvordan en udgivelse leveres.</summary>
+public static class ReleaseDelivery
+{
+    /// <summary>En opdateringspakke, som OblaLin Update kan installere stille.</summary>
+    public const string UpdateBundle = "UpdateBundle";
+
+    /// <summary>En installer, som en administrator kører.</summary>
+    public const string Installer = "Installer";
+}

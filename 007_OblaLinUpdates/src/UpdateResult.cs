@@ -20,4 +20,14 @@ public sealed record UpdateResult(
     string FromVersion,
     string ToVersion,
     string Message,
-    DateTimeOffset At);
+    DateTimeOffset At)
+{
+    /// <summary>What the agent's check came to: off, current, update or error.</summary>
+    public string Status { get; init; } = string.Empty;
+
+    /// <summary>The verified manifest the check read; null when none was read.</summary>
+    public UpdateManifest? Current { get; init; }
+
+    /// <summary>The manifest, when it offers a release newer than the installed one.</summary>
+    public UpdateManifest? Available { get; init; }
+}

@@ -24,6 +24,7 @@ using OblaLin.Repository;
 using OblaLin.Rules;
 using OblaLin.Rules.Engine;
 using OblaLin.Rules.Lifecycle;
+using OblaLin.Updates;
 
 internal class Program
 {

@@ -460,8 +460,8 @@ public sealed partial class InstanceMonitor
                 Databases = [],
             }) with
             {
+                History = history,
             };
-            seeded.History = history;
             return seeded;
         }
 

@@ -1,14 +1,10 @@
 namespace OblaLin.Agent.Monitoring;
 
-using OblaLin.Agent.Agent;
 using OblaLin.Agent.Configuration;
 using OblaLin.Agent.Hub;
 using OblaLin.Collectors;
-using OblaLin.Core.Contracts;
 using OblaLin.Core.CustomRules;
 using OblaLin.Core.Data;
-using OblaLin.Core.Data.Collection;
-using OblaLin.Core.Privileges;
 using OblaLin.Connectivity;
 using OblaLin.Licensing;
 using OblaLin.Repository;

@@ -87,7 +87,7 @@ namespace OblaLin.Agent.Updates
             }
 
             var settings = options.Value;
-            AppVersion installed = AppBuildInfo.Current;
+            AppVersion installed = AppVersion.Running;
             var checker = new UpdateChecker(
                 httpClientFactory.CreateClient(UpdateChecker.UpdateHttpClientName),
                 settings.Sources,
@@ -95,16 +95,22 @@ namespace OblaLin.Agent.Updates
             // With updates off no request is made, but a row with status "off" is still built and
             // saved.
             UpdateResult result = settings.Mode == AppUpdateMode.Off
-                ? new UpdateResult { Status = "off" }
+                ? new UpdateResult(UpdateOutcome.NothingToDo, installed.ToString(), installed.ToString(), string.Empty, time.GetUtcNow()) { Status = "off" }
                 : await checker.CheckAsync(installed, cancellationToken).ConfigureAwait(false);
+            if (result.Status == "error")
+            {
+                LogCheckError(log, result.Message);
+            }
 
             var row = new UpdateStatusRow
             {
                 LastCheckAt = DateTime.UtcNow,
-                Status = result.OperatorMessage is null ? result.Status : $"{result.Status}: {result.OperatorMessage}",
+                Status = string.IsNullOrEmpty(result.Message) ? result.Status : $"{result.Status}: {result.Message}",
+                LastError = result.Status == "error" ? result.Message : null,
                 ManifestSerial = result.Current is null ? null : await repository.ManifestSerialAsync(result.Current.Serial, cancellationToken).ConfigureAwait(false),
                 RulePackVersion = knowledge.Current.Version.ToString(),
-                InstalledVersion = installed.Version,
+                RulePackSource = knowledge.Current.Source,
+                InstalledVersion = installed.ToString(),
                 Mode = settings.Mode.ToString(),
                 Feed = settings.Sources.FirstOrDefault(s => s.Uri.IsAbsoluteUri && (s.Uri.IsFile || s.Uri.Scheme == Uri.UriSchemeHttps))?.Uri.ToString(),
             };
@@ -116,12 +122,17 @@ namespace OblaLin.Agent.Updates
                 // Regelpakken hentes til cache.
                 CachedRulePack? cached = await new RuleKnowledgeCache(directories.Cache).PullAsync(
                         result.Current,
-                        uri => checker.FetchPayloadAsync(result.Current.RulePack.Source, result.Current.RulePack.Sha256, cancellationToken),
+                        file => checker.FetchPayloadAsync(file, cancellationToken),
                         cancellationToken)
                     .ConfigureAwait(false);
+                if (cached is not null && cached.Pack.Version > knowledge.Current.Version)
+                {
+                    LogRulePackLoaded(log, cached.Pack.Version, knowledge.Current.Version);
+                    knowledge.Replace(cached.Pack);
+                }
 
                 // Selve opdateringen hentes til cache.
-                row.AvailableVersion = result.Current.Release.Version;
+                row.AvailableVersion = result.Current.Release!.Version;
                 AppRelease release = result.Current.Release;
                 // In any mode but Automatic the row is returned here. SaveUpdateStatusAsync and the
                 // Available step below are then not reached for an "update" result.
@@ -132,7 +143,7 @@ namespace OblaLin.Agent.Updates
                 var cache = new ReleaseBundleCache(directories.Cache);
                 ReleasePull files = await cache.PullAsync(
                         release,
-                        uri => checker.FetchPayloadAsync(release.Verification.Source, release.PayloadSha256, cancellationToken),
+                        file => checker.FetchPayloadAsync(file, cancellationToken),
                         directories.BundleDrop,
                         cancellationToken)
                     .ConfigureAwait(false);
@@ -145,11 +156,12 @@ namespace OblaLin.Agent.Updates
             {
                 // Automatisk tilstand sætter stille en opdatering i kø inden
                 // for sit vindue. Kun UpdateBundle er stille.
+                string? blocked = null;
                 if (settings.Mode == AppUpdateMode.Automatic
                     && result.Available.Release.Delivery == ReleaseDelivery.UpdateBundle
                     && SilentUpdateWindow.TryQueueWithinWindow(
-                            result.Available.Release, installed, time.GetUtcNow().UtcDateTime, options.Value.NaturalWindow,
-                            out QueuedUpdateJob job, out string? blocked))
+                            result.Available.Release!, installed, time.GetUtcNow().UtcDateTime, options.Value.NaturalWindow,
+                            out QueuedUpdateJob job, out blocked))
                     {
                         string? name;
                         try
@@ -159,22 +171,22 @@ namespace OblaLin.Agent.Updates
                         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                         {
                             name = null;
-                            result.OperatorMessage = $"OblaLin Pro {result.Available.Release.Version} kunne ikke sættes i kø: {ex.Message}";
+                            result = result with { Message = $"OblaLin Pro {result.Available.Release.Version} kunne ikke sættes i kø: {ex.Message}" };
                             row.Status = "error";
                             row.LastError = ex.Message;
                         }
                         // The release is logged as available only when the job file was written.
                         if (name is not null)
                         {
-                            result.OperatorMessage = $"OblaLin Pro {result.Available.Release.Version} sat i kø i OblaLin Update. Den installeres efter det naturlige vindue.";
+                            result = result with { Message = $"OblaLin Pro {result.Available.Release.Version} sat i kø i OblaLin Update. Den installeres efter det naturlige vindue." };
                             LogReleaseAvailable(log, result.Available.Release.Version, installed, settings.Mode);
                         }
                     }
                     else
                     {
-                        result.OperatorMessage = blocked is null
+                        result = result with { Message = blocked is null
                             ? $"OblaLin Pro {result.Available.Release.Version} venter til næste cyklus eller godkendelse"
-                            : $"OblaLin Pro {result.Available.Release.Version} venter: {blocked}";
+                            : $"OblaLin Pro {result.Available.Release.Version} venter: {blocked}" };
                     }
             }
 

@@ -1,7 +1,7 @@
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Configuration.Ini;
 
-namespace OblaLin.Web;
+namespace OblaLin.Updates;
 
 /// <summary>
 /// The INI settings file the installer writes, kept apart from the host's own appsettings — which an upgrade

@@ -48,31 +48,31 @@ public static class RepositorySetup
         }
     }
 
-    /// <summary>Creates the connection string's database from master when it does not exist; returns its name when it did not.</summary>
+    /// <summary>Creates the connection string's database from master when it cannot be opened because it does not exist; returns its name then.</summary>
     private static async Task<string?> CreateDatabaseAsync(string connectionString)
     {
         var builder = new SqlConnectionStringBuilder(connectionString);
-        var database = builder.InitialCatalog;
-        if (string.IsNullOrEmpty(database))
+        try
         {
+            await using var existing = new SqlConnection(connectionString);
+            await existing.OpenAsync().ConfigureAwait(false);
             return null;
         }
+        catch (SqlException ex) when (ex.Number == 4060 && builder.InitialCatalog.Length > 0)
+        {
+            // 4060: the database named in the connection string does not exist (or the login may not open it).
+        }
 
+        var database = builder.InitialCatalog;
         builder.InitialCatalog = "master";
         await using var connection = new SqlConnection(builder.ConnectionString);
         await connection.OpenAsync().ConfigureAwait(false);
         await using var command = connection.CreateCommand();
-        command.CommandText = """
-            IF DB_ID(@name) IS NULL
-            BEGIN
-                DECLARE @sql nvarchar(max) = N'CREATE DATABASE ' + QUOTENAME(@name);
-                EXEC (@sql);
-                SELECT 1;
-            END
-            ELSE
-                SELECT 0;
-            """;
-        command.Parameters.AddWithValue("@name", database);
-        return (int)(await command.ExecuteScalarAsync().ConfigureAwait(false))! == 1 ? database : null;
+        // A name cannot be a parameter; it is quoted as an identifier.
+        command.CommandText = "CREATE DATABASE [" + database.Replace("]", "]]", StringComparison.Ordinal) + "];";
+        await command.ExecuteNonQueryAsync().ConfigureAwait(false);
+        // The pool remembers the failed open for a while; it would refuse the new database at once.
+        SqlConnection.ClearAllPools();
+        return database;
     }
 }

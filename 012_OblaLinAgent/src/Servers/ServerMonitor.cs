@@ -207,7 +207,7 @@ public sealed partial class ServerMonitor(
     public static async Task<WindowsServerTestResult> TestAsync(IWindowsServerSource source, string host, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(source);
-        var account = OperatingSystem.IsWindows() ? CimWindowsServerSource.AgentAccount(host) : Environment.UserName;
+        var account = CimWindowsServerSource.AgentAccount(host);
         try
         {
             using var session = await source.ConnectAsync(host, cancellationToken).ConfigureAwait(false);

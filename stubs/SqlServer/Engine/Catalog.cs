@@ -1,0 +1,140 @@
+// Stand-in for SQL Server: the in-memory catalog of the T-SQL engine: databases, schemas, tables, columns, indexes.
+using Microsoft.SqlServer.TransactSql.ScriptDom;
+
+namespace SqlServerStandIn.Engine;
+
+internal sealed class Database(string name, int id)
+{
+    private int _nextObjectId = 1_000_000 + id * 100_000;
+    private int _nextSchemaId = 5;
+
+    public string Name { get; } = name;
+    public int Id { get; } = id;
+    public Dictionary<string, Schema> Schemas { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    public int NewObjectId() => _nextObjectId += 16;
+
+    public Schema? FindSchema(string name) => Schemas.GetValueOrDefault(name);
+
+    /// <summary>Adds a schema; the fixed ones (dbo 1, guest 2, INFORMATION_SCHEMA 3, sys 4) keep SQL Server's ids.</summary>
+    public Schema AddSchema(string name, int? id = null)
+    {
+        var schema = new Schema(name, id ?? _nextSchemaId++, this);
+        Schemas[name] = schema;
+        return schema;
+    }
+
+    /// <summary>The table an object id stands for, in any schema.</summary>
+    public Table? FindObject(int objectId) =>
+        Schemas.Values.SelectMany(s => s.Tables.Values).FirstOrDefault(t => t.ObjectId == objectId);
+}
+
+internal sealed class Schema(string name, int id, Database database)
+{
+    public string Name { get; } = name;
+    public int Id { get; } = id;
+    public Database Database { get; } = database;
+    public Dictionary<string, Table> Tables { get; } = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Table-valued functions of this schema (such as DMV functions a later part adds).</summary>
+    public Dictionary<string, TableFunction> Functions { get; } = new(StringComparer.OrdinalIgnoreCase);
+}
+
+/// <summary>A table-valued function: its columns and the rows it gives for the arguments.</summary>
+internal sealed record TableFunction(IReadOnlyList<Column> Columns, Func<Session, IReadOnlyList<object?>, IEnumerable<object?[]>> Rows);
+
+internal sealed class Column(string name, SqlType type, bool nullable = true)
+{
+    public string Name { get; set; } = name;
+    public SqlType Type { get; set; } = type;
+    public bool Nullable { get; set; } = nullable;
+    public long? IdentitySeed { get; set; }
+    public long IdentityIncrement { get; set; } = 1;
+    public ScalarExpression? Default { get; set; }
+    public string? DefaultName { get; set; }
+    public bool IsIdentity => IdentitySeed.HasValue;
+
+    public Column Clone() => (Column)MemberwiseClone();
+}
+
+/// <summary>A primary key, unique constraint or index. Unique ones keep their keys for the duplicate check.</summary>
+internal sealed class TableIndex(string name, int[] columns, bool unique, bool primaryKey, bool constraint, bool clustered)
+{
+    public string Name { get; } = name;
+    public int[] Columns { get; set; } = columns;
+    public bool Unique { get; } = unique;
+    public bool PrimaryKey { get; } = primaryKey;
+    public bool IsConstraint { get; } = constraint;
+    public bool Clustered { get; } = clustered;
+
+    /// <summary>The WHERE of a filtered index and the test that applies it to a row.</summary>
+    public BooleanExpression? Filter { get; init; }
+    public Func<object?[], bool>? FilterTest { get; set; }
+
+    public Dictionary<object?[], object?[]> Keys { get; } = new(Collation.RowComparer.Instance);
+
+    public object?[] KeyOf(object?[] row)
+    {
+        var key = new object?[Columns.Length];
+        for (var i = 0; i < key.Length; i++) key[i] = row[Columns[i]];
+        return key;
+    }
+
+    public bool Covers(object?[] row) => FilterTest is null || FilterTest(row);
+}
+
+/// <summary>A CHECK constraint and the test that applies it to a row.</summary>
+internal sealed record CheckConstraint(string Name, BooleanExpression Predicate, Func<object?[], bool?> Test);
+
+internal sealed class Table
+{
+    private Dictionary<string, int> _columnIndex = new(StringComparer.OrdinalIgnoreCase);
+
+    public Table(string name, Schema? schema, int objectId, IEnumerable<Column> columns)
+    {
+        Name = name;
+        Schema = schema;
+        ObjectId = objectId;
+        SetColumns(columns.ToList());
+    }
+
+    public string Name { get; }
+    /// <summary>Null for a table variable.</summary>
+    public Schema? Schema { get; }
+    public int ObjectId { get; }
+    public List<Column> Columns { get; private set; } = [];
+    public List<object?[]> Rows { get; set; } = [];
+    public List<TableIndex> Indexes { get; } = [];
+    public List<CheckConstraint> Checks { get; } = [];
+
+    /// <summary>The last identity value handed out; null until the first.</summary>
+    public long? IdentityCurrent { get; set; }
+
+    /// <summary>When set, the rows are computed on every read (system views a later part adds).</summary>
+    public Func<Session, IEnumerable<object?[]>>? Provider { get; init; }
+
+    public bool IsVariable => Schema is null;
+
+    /// <summary>schema.table, as SQL Server names the object in messages.</summary>
+    public string QualifiedName => Schema is null ? Name : $"{Schema.Name}.{Name}";
+
+    public int IdentityColumn => Columns.FindIndex(c => c.IsIdentity);
+
+    public void SetColumns(List<Column> columns)
+    {
+        Columns = columns;
+        _columnIndex = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
+        for (var i = 0; i < columns.Count; i++) _columnIndex.TryAdd(columns[i].Name, i);
+    }
+
+    public int FindColumn(string name) => _columnIndex.TryGetValue(name, out var i) ? i : -1;
+
+    public IEnumerable<object?[]> Read(Session session) => Provider is null ? Rows : Provider(session);
+
+    /// <summary>Formats a key as SQL Server's duplicate-key messages do: (1, abc, &lt;NULL&gt;).</summary>
+    public static string FormatKey(object?[] key) =>
+        "(" + string.Join(", ", key.Select(v => v is null ? "<NULL>" : SqlTypes.Format(v, SqlTypes.OfValue(v)))) + ")";
+
+    public static string NewConstraintName(string prefix, string table, int objectId) =>
+        $"{prefix}__{(table.Length > 8 ? table[..8] : table)}__{((uint)objectId * 2654435761u):X8}{(uint)objectId:X8}";
+}

@@ -1,0 +1,171 @@
+// Stand-in for SQL Server: one connection's state in the T-SQL engine: database, settings, transaction, undo log.
+namespace SqlServerStandIn.Engine;
+
+internal sealed class Session : ISqlSession
+{
+    private readonly SqlEngine _engine;
+    private readonly SqlLogin _login;
+    private bool _disposed;
+
+    public Session(SqlEngine engine, short id, SqlLogin login, string database)
+    {
+        _engine = engine;
+        _login = login;
+        SessionId = id;
+        Database = database;
+    }
+
+    public short SessionId { get; }
+    public string Database { get; set; }
+    public SqlLogin Login => _login;
+    public SqlEngine Engine => _engine;
+    public DateTime LoginTime { get; } = DateTime.Now;
+
+    public long TransactionDescriptor { get; private set; }
+    public int TranCount { get; private set; }
+
+    public bool NoCount { get; set; }
+    public bool XactAbort { get; set; }
+
+    /// <summary>@@IDENTITY: the last identity value this session generated, in any scope.</summary>
+    public decimal? LastIdentity { get; set; }
+    public int RowCount { get; set; }
+    public int LastError { get; set; }
+
+    /// <summary>Undo steps of the open transaction, or of the running statement in autocommit mode.</summary>
+    public UndoLog Undo { get; } = new();
+
+    public IReadOnlyList<SqlOutput> ExecuteBatch(string sql, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(sql);
+        lock (_engine.Gate)
+        {
+            var executor = new Executor(this, cancellationToken);
+            executor.RunBatch(sql, new ExecScope());
+            return executor.Output;
+        }
+    }
+
+    public IReadOnlyList<SqlOutput> ExecuteRpc(string procedure, IReadOnlyList<SqlParameterValue> parameters, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(procedure);
+        ArgumentNullException.ThrowIfNull(parameters);
+        lock (_engine.Gate)
+        {
+            var executor = new Executor(this, cancellationToken);
+            executor.RunRpc(procedure, parameters);
+            return executor.Output;
+        }
+    }
+
+    public void BeginTransaction()
+    {
+        lock (_engine.Gate) Begin();
+    }
+
+    public void CommitTransaction()
+    {
+        lock (_engine.Gate)
+        {
+            if (TranCount == 0)
+                throw new SqlErrorException(3902, 16, 1, "The COMMIT TRANSACTION request has no corresponding BEGIN TRANSACTION.");
+            Commit();
+        }
+    }
+
+    public void RollbackTransaction()
+    {
+        lock (_engine.Gate)
+        {
+            if (TranCount == 0)
+                throw new SqlErrorException(3903, 16, 1, "The ROLLBACK TRANSACTION request has no corresponding BEGIN TRANSACTION.");
+            Rollback();
+        }
+    }
+
+    public void Reset()
+    {
+        lock (_engine.Gate)
+        {
+            if (TranCount > 0) Rollback();
+            _engine.AppLocks.ReleaseAll(this);
+            Monitor.PulseAll(_engine.Gate);
+            Database = _engine.Databases.ContainsKey(_login.Database ?? "master") ? _engine.Databases[_login.Database ?? "master"].Name : "master";
+            NoCount = false;
+            XactAbort = false;
+            LastIdentity = null;
+            RowCount = 0;
+            LastError = 0;
+        }
+    }
+
+    public void Dispose()
+    {
+        if (_disposed) return;
+        _disposed = true;
+        lock (_engine.Gate)
+        {
+            if (TranCount > 0) Rollback();
+        }
+        _engine.CloseSession(this);
+    }
+
+    /// <summary>BEGIN TRANSACTION: the outermost one opens the transaction and its descriptor.</summary>
+    public void Begin()
+    {
+        if (TranCount++ == 0)
+        {
+            TransactionDescriptor = _engine.NewTransactionId();
+            Undo.Clear();
+        }
+    }
+
+    /// <summary>COMMIT: only the outermost one makes the changes final and releases the transaction's locks.</summary>
+    public void Commit()
+    {
+        if (--TranCount > 0) return;
+        Undo.Clear();
+        EndTransaction();
+    }
+
+    /// <summary>ROLLBACK: undoes every change of the transaction (table variables keep theirs) whatever the nesting.</summary>
+    public void Rollback()
+    {
+        Undo.RollbackTransaction();
+        TranCount = 0;
+        EndTransaction();
+    }
+
+    private void EndTransaction()
+    {
+        TransactionDescriptor = 0;
+        _engine.AppLocks.ReleaseTransaction(this);
+        Monitor.PulseAll(_engine.Gate);
+    }
+}
+
+/// <summary>The steps that undo changes, newest last. Steps on table variables survive a transaction rollback, as in SQL Server,
+/// but not the rollback of a failing statement.</summary>
+internal sealed class UndoLog
+{
+    private readonly List<(Action Undo, bool TableVariable)> _steps = [];
+
+    public int Count => _steps.Count;
+
+    public void Add(Action undo, bool tableVariable = false) => _steps.Add((undo, tableVariable));
+
+    public void RollbackTo(int mark)
+    {
+        for (var i = _steps.Count - 1; i >= mark; i--) _steps[i].Undo();
+        _steps.RemoveRange(mark, _steps.Count - mark);
+    }
+
+    public void RollbackTransaction()
+    {
+        for (var i = _steps.Count - 1; i >= 0; i--)
+            if (!_steps[i].TableVariable) _steps[i].Undo();
+        _steps.Clear();
+    }
+
+    public void Clear() => _steps.Clear();
+}

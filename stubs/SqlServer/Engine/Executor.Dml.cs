@@ -157,6 +157,7 @@ internal sealed partial class Executor
             table = bindings[index].Table!;
         }
         var ctx = new Ctx(this, new RowScope(bindings));
+        Bind(where, ctx);
         if (where?.SearchCondition is { } condition) rows = rows.Where(r => Test(condition, ctx.WithRow(r)) == true).ToList();
         // Each target row is changed once even when the join matches it several times.
         var seen = new HashSet<object?[]>(ReferenceEqualityComparer.Instance);
@@ -189,6 +190,7 @@ internal sealed partial class Executor
         var spec = statement.UpdateSpecification;
         var (table, bindings, rows, target) = DmlRows(spec.Target, spec.FromClause, spec.WhereClause, spec.TopRowFilter);
         var ctx = new Ctx(this, new RowScope(bindings));
+        foreach (var clause in spec.SetClauses) Bind((clause as AssignmentSetClause)?.NewValue, ctx);
         var changes = new List<(object?[] Row, object?[] Old, object?[] New, object?[]?[] Joined)>();
         foreach (var joined in rows)
         {
@@ -249,6 +251,7 @@ internal sealed partial class Executor
         var bindings = new List<Binding> { new(targetName, table.Columns, spec.TableAlias is not null) { Table = table } };
         bindings.AddRange(sourceBindings);
         var ctx = new Ctx(this, new RowScope(bindings));
+        Bind(spec.SearchCondition, ctx);
         var targetRows = table.Rows.ToList();
         var matchedBy = new Dictionary<object?[], int>(ReferenceEqualityComparer.Instance);
         var updates = new List<(object?[] Row, object?[] Old, object?[] New, object?[]?[] Joined)>();

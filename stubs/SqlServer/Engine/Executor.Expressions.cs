@@ -514,4 +514,33 @@ internal sealed partial class Executor
         }
         return SqlTypes.Decimal(p, s);
     }
+
+    /// <summary>Resolves every column and variable an expression names (not inside subqueries), so a misspelt name fails
+    /// with 207/137 as SQL Server's compile step does, even when no row reaches the expression.</summary>
+    public void Bind(TSqlFragment? fragment, Ctx ctx)
+    {
+        fragment?.Accept(new Binder(this, ctx));
+    }
+
+    private sealed class Binder(Executor executor, Ctx ctx) : TSqlFragmentVisitor
+    {
+        public override void ExplicitVisit(ScalarSubquery node)
+        {
+        }
+
+        public override void ExplicitVisit(ColumnReferenceExpression node)
+        {
+            if (node.ColumnType == ColumnType.Regular) executor.ResolveColumn(node, ctx);
+        }
+
+        public override void ExplicitVisit(VariableReference node) => executor.FindVariable(node.Name);
+
+        public override void ExplicitVisit(FunctionCall node)
+        {
+            var name = node.FunctionName.Value.ToUpperInvariant();
+            var skip = name is "DATEADD" or "DATEDIFF" or "DATEDIFF_BIG" ? 1 : 0;
+            foreach (var parameter in node.Parameters.Skip(skip)) parameter.Accept(this);
+            node.OverClause?.Accept(this);
+        }
+    }
 }

@@ -121,6 +121,9 @@ internal sealed partial class Executor
         var (bindings, rows) = spec.FromClause is null ? ([], [[]]) : EvalFrom(spec.FromClause.TableReferences, outer);
         var scope = new RowScope(bindings);
         var baseCtx = new Ctx(this, scope, null, outer);
+        Bind(spec.WhereClause, baseCtx);
+        Bind(spec.GroupByClause, baseCtx);
+        Bind(spec.HavingClause, baseCtx);
         if (spec.WhereClause?.SearchCondition is { } where)
             rows = rows.Where(r => Test(where, baseCtx.WithRow(r)) == true).ToList();
 
@@ -425,6 +428,7 @@ internal sealed partial class Executor
         var (rightBindings, rightRows) = EvalTableReference(join.SecondTableReference, outer);
         var bindings = leftBindings.Concat(rightBindings).ToList();
         var ctx = new Ctx(this, new RowScope(bindings), null, outer);
+        Bind(join.SearchCondition, ctx);
         var result = new List<object?[]?[]>();
         var rightMatched = new bool[rightRows.Count];
         var keepLeft = join.QualifiedJoinType is QualifiedJoinType.LeftOuter or QualifiedJoinType.FullOuter;

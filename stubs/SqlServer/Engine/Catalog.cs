@@ -107,6 +107,30 @@ internal sealed class Table
     public List<TableIndex> Indexes { get; } = [];
     public List<CheckConstraint> Checks { get; } = [];
 
+    /// <summary>Goes up with every change of the rows, so cached lookups know when they are stale.</summary>
+    public int Version { get; set; }
+
+    private readonly Dictionary<string, (int Version, Dictionary<object?[], List<object?[]>> Map)> _lookups = new();
+
+    /// <summary>The rows grouped by the values of some columns (rows with a NULL among them left out), built on demand and
+    /// kept until the rows change: the stand-in's index seek.</summary>
+    public Dictionary<object?[], List<object?[]>> Lookup(int[] columns)
+    {
+        var name = string.Join(",", columns);
+        if (_lookups.TryGetValue(name, out var cached) && cached.Version == Version) return cached.Map;
+        var map = new Dictionary<object?[], List<object?[]>>(Collation.RowComparer.Instance);
+        foreach (var row in Rows)
+        {
+            var key = new object?[columns.Length];
+            for (var i = 0; i < key.Length; i++) key[i] = row[columns[i]];
+            if (Array.IndexOf(key, null) >= 0) continue;
+            if (!map.TryGetValue(key, out var list)) map[key] = list = [];
+            list.Add(row);
+        }
+        _lookups[name] = (Version, map);
+        return map;
+    }
+
     /// <summary>The last identity value handed out; null until the first.</summary>
     public long? IdentityCurrent { get; set; }
 

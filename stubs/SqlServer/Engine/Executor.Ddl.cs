@@ -243,6 +243,7 @@ internal sealed partial class Executor
     /// <summary>After the columns changed: rebuilds the row tests and the keys of every index.</summary>
     private void RearmTests(Table table)
     {
+        table.Version++;
         foreach (var index in table.Indexes)
         {
             if (index.Filter is { } filter)

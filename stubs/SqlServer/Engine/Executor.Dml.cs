@@ -263,11 +263,23 @@ internal sealed partial class Executor
             (c.Condition == condition || (condition == MergeCondition.NotMatchedByTarget && c.Condition == MergeCondition.NotMatched))
             && (c.SearchCondition is null || Test(c.SearchCondition, rowCtx) == true));
 
+        // Equalities between target and source columns let each source row look its target rows up by hash.
+        var (build, probe) = KeyExpressions(spec.SearchCondition, ctx, b => b == 0);
+        var noTarget = new object?[]?[] { null };
+        var hashed = build.Count > 0
+            ? HashRows(targetRows.Select(t => Concat([t], new object?[]?[sourceBindings.Count])).ToList(), build, ctx)
+            : null;
         for (var s = 0; s < sourceRows.Count; s++)
         {
             var source = sourceRows[s];
             var any = false;
-            foreach (var targetRow in targetRows)
+            IEnumerable<object?[]> candidates = targetRows;
+            if (hashed is not null)
+            {
+                var key = KeyOf(probe, ctx.WithRow(Concat(noTarget, source)));
+                candidates = Array.IndexOf(key, null) < 0 && hashed.TryGetValue(key, out var found) ? found.Select(i => targetRows[i]) : [];
+            }
+            foreach (var targetRow in candidates)
             {
                 var joined = Concat([targetRow], source);
                 var rowCtx = ctx.WithRow(joined);
@@ -402,10 +414,12 @@ internal sealed partial class Executor
             if (index.Keys.ContainsKey(index.KeyOf(row))) throw Duplicate(table, index, index.KeyOf(row));
         AddKeys(table, row);
         table.Rows.Add(row);
+        table.Version++;
         Session.Undo.Add(() =>
         {
             RemoveKeys(table, row);
             table.Rows.Remove(row);
+            table.Version++;
         }, table.IsVariable);
     }
 
@@ -422,11 +436,13 @@ internal sealed partial class Executor
         }
         Array.Copy(values, row, row.Length);
         AddKeys(table, row);
+        table.Version++;
         Session.Undo.Add(() =>
         {
             RemoveKeys(table, row);
             Array.Copy(old, row, row.Length);
             AddKeys(table, row);
+            table.Version++;
         }, table.IsVariable);
     }
 
@@ -436,6 +452,7 @@ internal sealed partial class Executor
         var set = new HashSet<object?[]>(rows, ReferenceEqualityComparer.Instance);
         foreach (var row in rows) RemoveKeys(table, row);
         table.Rows.RemoveAll(set.Contains);
+        table.Version++;
         Session.Undo.Add(() =>
         {
             foreach (var row in rows)
@@ -443,6 +460,7 @@ internal sealed partial class Executor
                 table.Rows.Add(row);
                 AddKeys(table, row);
             }
+            table.Version++;
         }, table.IsVariable);
     }
 

@@ -118,7 +118,7 @@ internal sealed partial class Executor
     /// to each row in turn and the rows are returned without columns.</summary>
     private QueryResult RunQuery(QuerySpecification spec, Ctx? outer, bool assignments)
     {
-        var (bindings, rows) = spec.FromClause is null ? ([], [[]]) : EvalFrom(spec.FromClause.TableReferences, outer);
+        var (bindings, rows) = spec.FromClause is null ? ([], [[]]) : EvalFrom(spec.FromClause.TableReferences, outer, spec.WhereClause?.SearchCondition);
         var scope = new RowScope(bindings);
         var baseCtx = new Ctx(this, scope, null, outer);
         Bind(spec.WhereClause, baseCtx);
@@ -332,8 +332,15 @@ internal sealed partial class Executor
 
     // ---- FROM
 
-    public (List<Binding> Bindings, List<object?[]?[]> Rows) EvalFrom(IList<TableReference> references, Ctx? outer)
+    public (List<Binding> Bindings, List<object?[]?[]> Rows) EvalFrom(IList<TableReference> references, Ctx? outer, BooleanExpression? where = null)
     {
+        // A lone table with WHERE equalities on its columns is read through a hash lookup.
+        if (references is [NamedTableReference named] && FindCte(named.SchemaObject) is null && where is not null)
+        {
+            var table = ResolveTable(named.SchemaObject);
+            var binding = new Binding(named.Alias?.Value ?? table.Name, table.Columns, named.Alias is not null) { Table = table };
+            if (Seek(table, where, new Ctx(this, new RowScope([binding]), null, outer)) is { } found) return ([binding], found);
+        }
         var (bindings, rows) = EvalTableReference(references[0], outer);
         for (var i = 1; i < references.Count; i++)
         {
@@ -433,10 +440,22 @@ internal sealed partial class Executor
         var rightMatched = new bool[rightRows.Count];
         var keepLeft = join.QualifiedJoinType is QualifiedJoinType.LeftOuter or QualifiedJoinType.FullOuter;
         var keepRight = join.QualifiedJoinType is QualifiedJoinType.RightOuter or QualifiedJoinType.FullOuter;
+        // Equalities between the two sides make it a hash join: only rows with the same key are tested.
+        var leftCount = leftBindings.Count;
+        var (build, probe) = keepRight ? ([], []) : KeyExpressions(join.SearchCondition, ctx, b => b >= leftCount);
+        var hashed = build.Count > 0 ? HashRows(rightRows.Select(r => Concat(new object?[]?[leftCount], r)).ToList(), build, ctx) : null;
+        var all = Enumerable.Range(0, rightRows.Count).ToList();
+        var noRight = new object?[]?[rightBindings.Count];
         foreach (var left in leftRows)
         {
             var matched = false;
-            for (var r = 0; r < rightRows.Count; r++)
+            var candidates = all;
+            if (hashed is not null)
+            {
+                var key = KeyOf(probe, ctx.WithRow(Concat(left, noRight)));
+                candidates = Array.IndexOf(key, null) < 0 && hashed.TryGetValue(key, out var found) ? found : [];
+            }
+            foreach (var r in candidates)
             {
                 var row = Concat(left, rightRows[r]);
                 if (Test(join.SearchCondition, ctx.WithRow(row)) != true) continue;
@@ -444,7 +463,7 @@ internal sealed partial class Executor
                 rightMatched[r] = true;
                 result.Add(row);
             }
-            if (!matched && keepLeft) result.Add(Concat(left, new object?[]?[rightBindings.Count]));
+            if (!matched && keepLeft) result.Add(Concat(left, noRight));
         }
         if (keepRight)
             for (var r = 0; r < rightRows.Count; r++)

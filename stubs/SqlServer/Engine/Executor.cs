@@ -301,19 +301,7 @@ internal sealed partial class Executor(Session session, CancellationToken cancel
     /// <summary>SET @v = x, SET @v += x and the like, converting to the variable's type (strings are cut, not refused).</summary>
     public void Assign(Variable variable, AssignmentKind kind, object? value)
     {
-        if (kind != AssignmentKind.Equals)
-        {
-            var op = kind switch
-            {
-                AssignmentKind.AddEquals => BinaryExpressionType.Add,
-                AssignmentKind.SubtractEquals => BinaryExpressionType.Subtract,
-                AssignmentKind.MultiplyEquals => BinaryExpressionType.Multiply,
-                AssignmentKind.DivideEquals => BinaryExpressionType.Divide,
-                AssignmentKind.ModEquals => BinaryExpressionType.Modulo,
-                _ => throw SqlError.NotSupported(kind.ToString()),
-            };
-            value = Arithmetic(op, variable.Value, value);
-        }
+        if (kind != AssignmentKind.Equals) value = Arithmetic(CompoundOperator(kind), variable.Value, value);
         variable.Value = SqlTypes.Convert(value, variable.Type);
     }
 

@@ -1,5 +1,5 @@
-// Stand-in for SQL Server: DDL of the T-SQL engine: CREATE/DROP DATABASE-less schema work (CREATE SCHEMA, CREATE/ALTER/DROP
-// TABLE, CREATE/DROP INDEX) and CREATE DATABASE, each undone by a rollback as far as the transaction reaches.
+// Stand-in for SQL Server: DDL of the T-SQL engine: CREATE DATABASE, CREATE/DROP SCHEMA, CREATE/ALTER/DROP TABLE and
+// CREATE/DROP INDEX; what runs inside a transaction is undone by its rollback.
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace SqlServerStandIn.Engine;
@@ -15,6 +15,8 @@ internal sealed partial class Executor
             case CreateIndexStatement create: CreateIndex(create); break;
             case AlterTableAddTableElementStatement alter: AlterTableAdd(alter); break;
             case AlterTableDropTableElementStatement alter: AlterTableDrop(alter); break;
+            case AlterTableAlterColumnStatement alter: AlterColumn(alter); break;
+            case AlterTableConstraintModificationStatement alter: ResolveTable(alter.SchemaObjectName); break;
             case DropTableStatement drop: DropTables(drop); break;
             case DropIndexStatement drop: DropIndexes(drop); break;
             case DropSchemaStatement drop: DropSchema(drop); break;
@@ -303,6 +305,30 @@ internal sealed partial class Executor
                 foreach (var constraint in columnDefinition.Constraints) AddConstraint(table, constraint, column.Name);
         }
         foreach (var constraint in definition.TableConstraints) AddConstraint(table, constraint, null);
+    }
+
+    /// <summary>ALTER COLUMN to a new type and nullability: every stored value is converted as an UPDATE would store it.</summary>
+    private void AlterColumn(AlterTableAlterColumnStatement statement)
+    {
+        var table = ResolveTable(statement.SchemaObjectName);
+        var index = ColumnIndex(table, statement.ColumnIdentifier.Value);
+        if (statement.DataType is null) throw SqlError.NotSupported(statement.AlterTableAlterColumnOption.ToString());
+        SaveForUndo(table);
+        var column = table.Columns[index].Clone();
+        column.Type = SqlTypes.FromReference(statement.DataType);
+        column.Nullable = statement.AlterTableAlterColumnOption != AlterTableAlterColumnOption.NotNull && !column.IsIdentity;
+        var rows = table.Rows.Select(r => (object?[])r.Clone()).ToList();
+        foreach (var row in rows)
+        {
+            row[index] = SqlTypes.Convert(row[index], column.Type, forStore: true);
+            if (row[index] is null && !column.Nullable)
+                throw new SqlError(515, 16, $"Cannot insert the value NULL into column '{column.Name}', table '{TableDisplayName(table)}'; column does not allow nulls. UPDATE fails.", ErrorScope.Statement, 2);
+        }
+        var columns = table.Columns.ToList();
+        columns[index] = column;
+        table.SetColumns(columns);
+        table.Rows = rows;
+        RearmTests(table);
     }
 
     private void AlterTableDrop(AlterTableDropTableElementStatement statement)

@@ -184,6 +184,11 @@ internal sealed partial class Executor(Session session, CancellationToken cancel
             Session.Undo.RollbackTo(Math.Min(mark, Session.Undo.Count));
             throw;
         }
+        catch (Exception e) when (e is not BatchAbortException)
+        {
+            // A construct or value the stand-in does not handle: reported as an error instead of ending the connection.
+            return Fail(new SqlError(50000, 16, $"The SQL Server stand-in could not run this statement: {e.Message}", ErrorScope.Batch), statement, mark);
+        }
     }
 
     /// <summary>Reports an error of a statement and decides how far it reaches: the statement, the batch, or (XACT_ABORT ON)
@@ -194,6 +199,7 @@ internal sealed partial class Executor(Session session, CancellationToken cancel
         if (e.LineNumber == 0) e.LineNumber = statement.StartLine;
         Report(e);
         Session.LastError = e.Number;
+        Session.RowCount = 0;
         if (Session.XactAbort && e.Severity >= 11)
         {
             if (Session.TranCount > 0) Session.Rollback();

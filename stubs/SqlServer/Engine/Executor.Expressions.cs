@@ -408,7 +408,14 @@ internal sealed partial class Executor
             case UnaryExpression unary:
                 return TypeOf(unary.Expression, ctx);
             case BinaryExpression binary:
-                return ArithmeticType(binary.BinaryExpressionType, TypeOf(binary.FirstExpression, ctx), TypeOf(binary.SecondExpression, ctx));
+                {
+                    // NULL takes the type of the other operand.
+                    var first = TypeOf(binary.FirstExpression, ctx);
+                    var second = TypeOf(binary.SecondExpression, ctx);
+                    if (binary.FirstExpression is NullLiteral) first = second;
+                    if (binary.SecondExpression is NullLiteral) second = first;
+                    return ArithmeticType(binary.BinaryExpressionType, first, second);
+                }
             case FunctionCall call:
                 return FunctionType(call, ctx);
             case LeftFunctionCall left:

@@ -131,7 +131,8 @@ internal sealed partial class Executor
             table = TargetTable(target);
             var name = target is NamedTableReference n ? n.Alias?.Value ?? table.Name : ((VariableTableReference)target).Variable.Name;
             bindings = [new Binding(name, table.Columns, false) { Table = table }];
-            rows = table.Rows.Select(r => new[] { r }).ToList<object?[]?[]>();
+            rows = Seek(table, where?.SearchCondition, new Ctx(this, new RowScope(bindings)))
+                ?? table.Rows.Select(r => new[] { r }).ToList<object?[]?[]>();
             index = 0;
         }
         else

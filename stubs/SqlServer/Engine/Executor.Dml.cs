@@ -65,20 +65,25 @@ internal sealed partial class Executor
             row[columns[i]] = SqlTypes.Convert(values[i], table.Columns[columns[i]].Type, forStore: true);
             given[columns[i]] = true;
         }
+        long? identity = null;
         for (var c = 0; c < row.Length; c++)
         {
             var column = table.Columns[c];
             if (column.IsIdentity)
             {
-                var next = table.IdentityCurrent is { } current ? current + column.IdentityIncrement : column.IdentitySeed!.Value;
-                table.IdentityCurrent = next;
-                row[c] = SqlTypes.Convert(next, column.Type);
-                Scope.ScopeIdentity = next;
-                Session.LastIdentity = next;
+                // A failed insert still uses up its identity value, as in SQL Server.
+                identity = table.IdentityCurrent is { } current ? current + column.IdentityIncrement : column.IdentitySeed!.Value;
+                table.IdentityCurrent = identity;
+                row[c] = SqlTypes.Convert(identity, column.Type);
             }
             else if (!given[c]) row[c] = DefaultOf(table, c);
         }
         InsertRow(table, row, "INSERT");
+        if (identity is { } value)
+        {
+            Scope.ScopeIdentity = value;
+            Session.LastIdentity = value;
+        }
         return row;
     }
 

@@ -181,7 +181,10 @@ internal sealed partial class Executor(Session session, CancellationToken cancel
         }
         catch (OperationCanceledException)
         {
+            // An attention ends the statement; under XACT_ABORT ON it also rolls the transaction back.
             Session.Undo.RollbackTo(Math.Min(mark, Session.Undo.Count));
+            if (Session.XactAbort && Session.TranCount > 0) Session.Rollback();
+            else if (Session.TranCount == 0) Session.Undo.Clear();
             throw;
         }
         catch (Exception e) when (e is not BatchAbortException)

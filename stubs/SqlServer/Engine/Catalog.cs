@@ -24,9 +24,6 @@ internal sealed class Database(string name, int id)
         return schema;
     }
 
-    /// <summary>The table an object id stands for, in any schema.</summary>
-    public Table? FindObject(int objectId) =>
-        Schemas.Values.SelectMany(s => s.Tables.Values).FirstOrDefault(t => t.ObjectId == objectId);
 }
 
 internal sealed class Schema(string name, int id, Database database)
@@ -141,8 +138,6 @@ internal sealed class Table
 
     /// <summary>schema.table, as SQL Server names the object in messages.</summary>
     public string QualifiedName => Schema is null ? Name : $"{Schema.Name}.{Name}";
-
-    public int IdentityColumn => Columns.FindIndex(c => c.IsIdentity);
 
     public void SetColumns(List<Column> columns)
     {

@@ -17,9 +17,7 @@ internal sealed class Session : ISqlSession
 
     public short SessionId { get; }
     public string Database { get; set; }
-    public SqlLogin Login => _login;
     public SqlEngine Engine => _engine;
-    public DateTime LoginTime { get; } = DateTime.Now;
 
     public long TransactionDescriptor { get; private set; }
     public int TranCount { get; private set; }

@@ -21,9 +21,6 @@ public sealed class SqlEngine : ISqlEngine
             AddDatabase(name, id);
     }
 
-    /// <summary>When the engine started, as SQL Server reports its start time.</summary>
-    public DateTime StartTime { get; } = DateTime.Now;
-
     /// <summary>Held for the whole of each request.</summary>
     internal object Gate { get; } = new();
 

@@ -22,12 +22,10 @@ internal static partial class SqlTypes
     public static readonly SqlType SysName = new(SqlKind.NVarChar, 128);
 
     public static SqlType NVarChar(int length) => new(SqlKind.NVarChar, length);
-    public static SqlType VarChar(int length) => new(SqlKind.VarChar, length);
     public static SqlType Decimal(int precision, int scale) => new(SqlKind.Decimal, 0, (byte)precision, (byte)scale);
 
     public static bool IsString(SqlKind k) => k is SqlKind.Char or SqlKind.VarChar or SqlKind.NChar or SqlKind.NVarChar or SqlKind.Xml;
     public static bool IsUnicode(SqlKind k) => k is SqlKind.NChar or SqlKind.NVarChar or SqlKind.Xml;
-    public static bool IsBinary(SqlKind k) => k is SqlKind.Binary or SqlKind.VarBinary;
     public static bool IsInteger(SqlKind k) => k is SqlKind.Bit or SqlKind.TinyInt or SqlKind.SmallInt or SqlKind.Int or SqlKind.BigInt;
     public static bool IsExactNumeric(SqlKind k) => IsInteger(k) || k is SqlKind.Decimal or SqlKind.Money or SqlKind.SmallMoney;
     public static bool IsNumeric(SqlKind k) => IsExactNumeric(k) || k is SqlKind.Float or SqlKind.Real;
@@ -52,14 +50,6 @@ internal static partial class SqlTypes
         _ => k.ToString().ToLowerInvariant(),
     };
 
-    /// <summary>The type as it would be written in T-SQL, such as nvarchar(128) or decimal(9,2).</summary>
-    public static string Describe(SqlType t) => t.Kind switch
-    {
-        SqlKind.Char or SqlKind.VarChar or SqlKind.NChar or SqlKind.NVarChar or SqlKind.Binary or SqlKind.VarBinary =>
-            $"{Name(t.Kind)}({(t.Length == SqlType.Max ? "max" : t.Length.ToString(CultureInfo.InvariantCulture))})",
-        SqlKind.Decimal => $"decimal({t.Precision},{t.Scale})",
-        _ => Name(t.Kind),
-    };
 
     public static SqlType Higher(SqlType a, SqlType b) => Precedence(b.Kind) > Precedence(a.Kind) ? b : a;
 

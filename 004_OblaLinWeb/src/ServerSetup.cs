@@ -288,6 +288,58 @@ public static partial class ServerSetup
     }
 
     /// <summary>
+    /// Gør et tjek klar til at gemme: indstillingerne tilpasses typen, tomme felter får standarden,
+    /// og adgangskoden til et SQL-login forsegles med agentens nøgle.
+    /// </summary>
+    private static async Task<(SyntheticCheckInput? Check, string? Error)> PrepareAsync(
+        InsightRepository repository, CheckInput input, SyntheticCheckRow? existing, CancellationToken cancellationToken)
+    {
+        SyntheticCheckSettings settings = Normalize(input.Kind, input.Settings);
+        int interval = input.IntervalSeconds ?? SyntheticCheckLimits.DefaultIntervalSeconds;
+        // An empty timeout means the standard one, which is longer for an AX logon.
+        int timeout = input.TimeoutSeconds ?? (input.Kind == SyntheticCheckKind.AxLogon
+            ? SyntheticCheckLimits.DefaultAxTimeoutSeconds : SyntheticCheckLimits.DefaultTimeoutSeconds);
+        if (SyntheticCheckValidation.Validate(input.Name, input.Kind, settings, interval, timeout, input.ServerId != null) is { } invalid)
+        {
+            return (null, invalid);
+        }
+
+        // Only a SQL check with a SQL login keeps a password; any other check has its stored one cleared.
+        bool sqlLogin = input.Kind == SyntheticCheckKind.Sql && settings.Authentication == AgentConnectionStrings.SqlLogin;
+        byte[]? cipher = null;
+        string? keyId = null;
+        if (sqlLogin)
+        {
+            // The password is sealed to server, port and login, so an empty box keeps the stored one only while
+            // those stay the same.
+            if (string.IsNullOrEmpty(input.Password))
+            {
+                if (existing is null || !existing.HasSecret)
+                {
+                    return (null, "Angiv adgangskoden til SQL-login'et.");
+                }
+                if (existing.Settings.SecretContext() != settings.SecretContext())
+                {
+                    return (null, "Indtast adgangskoden igen: den følger ikke med, når server, port eller login ændres.");
+                }
+            }
+            else
+            {
+                AgentKeyRow? agent = await repository.GetCurrentAgentKeyAsync(cancellationToken).ConfigureAwait(false);
+                if (agent is null)
+                {
+                    return (null, InstanceSetup.NoAgentKeyText);
+                }
+                cipher = CredentialEnvelope.Seal(input.Password, agent.KeyId, agent.PublicKey, settings.SecretContext());
+                keyId = agent.KeyId;
+            }
+        }
+
+        return (new SyntheticCheckInput(input.Name.Trim(), input.Kind, input.ServerId, settings, cipher, keyId,
+            interval, timeout, ClearSecret: !sqlLogin), null);
+    }
+
+    /// <summary>
     /// Tilpasser indstillingerne til typen. Felter der ikke svarer til typen bevares ikke.
     /// Tomme tekster gemmes som ikke angivet, så feltet bruger standarden i stedet for ingenting.
     /// </summary>

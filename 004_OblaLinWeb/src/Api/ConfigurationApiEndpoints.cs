@@ -6,7 +6,6 @@ using OblaLin.Core.Configuration;
 using OblaLin.Core.Servers;
 using OblaLin.Core.SyntheticChecks;
 using OblaLin.Repository;
-using OblaLin.Web.Auth;
 
 namespace OblaLin.Web.Api;
 

@@ -112,7 +112,7 @@ public class WindowsServerDetail : ComponentBase
         // The test result is deserialized from the latest request's Result. When there is no
         // request, _test?.Result passes null.
         _testResult = AgentRequestJson.Deserialize<WindowsServerTestResult>(_test?.Result);
-        _grant = await ServerSetup.GrantScriptAsync(Repository, _server);
+        _grant = await ServerSetup.GrantScriptAsync(Repository, _server, CancellationToken.None);
         // Change rights need the request user, so without an HttpContext the page always renders
         // read-only.
         _mayChange = Http != null && InstanceSetup.MayChange(Http.User, Options.Value);

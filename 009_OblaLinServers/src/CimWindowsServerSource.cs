@@ -217,9 +217,13 @@ public sealed partial class CimWindowsServerSource(
         }
     }
 
-    /// <summary>The agent's account as the administrator writes it on the host.</summary>
+    /// <summary>
+    /// The agent's account as the administrator writes it on the host; outside Windows, where
+    /// there is no Windows identity, the process's user in the same DOMAIN\name form.
+    /// </summary>
     public static string AgentAccount(string host) => ServerGrantScript.AccountFor(
-        WindowsIdentity.GetCurrent().Name, host, Environment.MachineName, Environment.UserDomainName);
+        OperatingSystem.IsWindows() ? WindowsIdentity.GetCurrent().Name : Environment.UserDomainName + "\\" + Environment.UserName,
+        host, Environment.MachineName, Environment.UserDomainName);
 
     // ---------------------------------------------------- mapping primitives
 
@@ -747,7 +751,8 @@ public sealed partial class CimWindowsServerSource(
                             0x80070005u, "AccessDenied", denied.Message,
                             "events", host, account, protocol);
                     }
-                    catch (EventLogException protocolFailure)
+                    catch (Exception protocolFailure)
+                        when (protocolFailure is EventLogException or PlatformNotSupportedException)
                     {
                         // Only a protocol failure is remembered for the host, so later reads go
                         // straight to CIM and do not pay for the failing attempt again.
@@ -771,8 +776,7 @@ public sealed partial class CimWindowsServerSource(
                     // The `max` NEWEST records of the window, in bounded memory: a log
                     // that outgrew the cap is exactly the one whose newest events must not
                     // be displaced by whatever the query happened to return first.
-                    PriorityQueue<EventEntry, (DateTimeOffset At, long Id)> kept = new(
-                        Comparer<(DateTimeOffset At, long Id)>.Create((a, b) => b.CompareTo(a)));
+                    PriorityQueue<EventEntry, (DateTimeOffset At, long Id)> kept = new();
                     int seen = 0;
                     Read("root\\cimv2", CimQueries.EventQuery(log, from), "events", e =>
                     {
@@ -797,7 +801,7 @@ public sealed partial class CimWindowsServerSource(
                         {
                             kept.Enqueue(entry, key);
                         }
-                        else if (kept.TryPeek(out _, out var oldest) && key.CompareTo(oldest) < 0)
+                        else if (kept.TryPeek(out _, out var oldest) && key.CompareTo(oldest) > 0)
                         {
                             // Newer than that log's oldest kept record: displace it.
                             kept.EnqueueDequeue(entry, key);
@@ -1056,7 +1060,7 @@ public sealed partial class CimWindowsServerSource(
                 }
                 else
                 {
-                    results.Add(await GetInfoAsync(task, cancellationToken).ConfigureAwait(false));
+                    results.Add(await GetInfoAsync(session, protocol, task, cancellationToken).ConfigureAwait(false));
                 }
             }
 

@@ -4,7 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 namespace OblaLin.Servers.Synthetic;
-public interface IBusinessConnectorLocator { BusinessConnectorInstallation Find(); }
+public interface IBusinessConnectorLocator { BusinessConnectorInstallation? Find(); }
 /// <summary>
 /// Runs an external program with arguments and environment, ending it on timeout or cancellation;
 /// Find returns the installed business connector client.

@@ -76,14 +76,14 @@ public sealed class SyntheticCheckRunner
         long started = time.GetTimestamp();
         try
         {
-            return run.Settings.Type switch
+            return run.Kind switch
             {
-                SyntheticCheckType.Tcp => await TcpAsync(run, at, started, timeout.Token).ConfigureAwait(false),
-                SyntheticCheckType.Http => await HttpAsync(run, at, started, timeout.Token).ConfigureAwait(false),
-                SyntheticCheckType.Sql => await SqlAsync(run, at, started, timeout.Token).ConfigureAwait(false),
-                SyntheticCheckType.Dns => await DnsAsync(run, at, started, timeout.Token).ConfigureAwait(false),
-                SyntheticCheckType.Ax => await AxAsync(run, at, started, timeout.Token).ConfigureAwait(false),
-                _ => throw new NotSupportedException("Synthetisk tjek af typen " + run.Settings.Type + " understøttes ikke."),
+                SyntheticCheckKind.Tcp => await TcpAsync(run, at, started, timeout.Token).ConfigureAwait(false),
+                SyntheticCheckKind.Http => await HttpAsync(run, at, started, timeout.Token).ConfigureAwait(false),
+                SyntheticCheckKind.Sql => await SqlAsync(run, at, started, timeout.Token).ConfigureAwait(false),
+                SyntheticCheckKind.Dns => await DnsAsync(run, at, started, timeout.Token).ConfigureAwait(false),
+                SyntheticCheckKind.AxLogon => await AxAsync(run, at, started, timeout.Token).ConfigureAwait(false),
+                _ => throw new NotSupportedException("Synthetisk tjek af typen " + run.Kind + " understøttes ikke."),
             };
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)

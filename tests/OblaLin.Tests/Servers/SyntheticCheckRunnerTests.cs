@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Microsoft.Data.SqlClient;
 using OblaLin.Connectivity;
 using OblaLin.Core.SyntheticChecks;
 using OblaLin.Servers.Synthetic;
@@ -8,10 +9,10 @@ using OblaLin.Servers.Synthetic;
 namespace OblaLin.Tests.Servers;
 
 /// <summary>
-/// The synthetic checks against listeners on 127.0.0.1, and the AX logon through the Business
-/// Connector stand-in (built beside the tests).
+/// The synthetic checks against listeners on 127.0.0.1, the SQL Server stand-in, and the AX logon
+/// through the Business Connector stand-in (built beside the tests).
 /// </summary>
-public sealed class SyntheticCheckRunnerTests
+public sealed class SyntheticCheckRunnerTests(SqlServerFixture server) : IClassFixture<SqlServerFixture>
 {
     private static readonly SyntheticCheckRunner Runner = new(new SqlConnectionFactory(), new BusinessConnectorLocator(), new ProcessRunner(), TimeProvider.System);
 
@@ -117,5 +118,39 @@ public sealed class SyntheticCheckRunnerTests
         Assert.False(down.Success);
         Assert.StartsWith("AOS-porten svarer ikke.", down.Message);
         Assert.DoesNotContain(down.Details, d => d.Name == "Business Connector");
+    }
+
+    [Fact]
+    public async Task Sql_check_logs_in_and_counts_the_rows_of_its_query()
+    {
+        SqlConnectionStringBuilder target = new(server.ConnectionString);
+        await using (SqlConnection connection = new(server.ConnectionString))
+        {
+            await connection.OpenAsync();
+            await using SqlCommand setup = new("CREATE TABLE dbo.Ordre (Id int NOT NULL); INSERT INTO dbo.Ordre (Id) VALUES (1), (2), (3);", connection);
+            await setup.ExecuteNonQueryAsync();
+        }
+
+        string[] address = target.DataSource.Split(',');
+        SyntheticCheckSettings settings = new()
+        {
+            Server = address[0], Port = int.Parse(address[1]), Database = target.InitialCatalog, Authentication = "SqlLogin",
+            UserName = target.UserID, Encryption = "Optional", Query = "SELECT Id FROM dbo.Ordre"
+        };
+
+        SyntheticCheckResult counted = await Run(SyntheticCheckKind.Sql, settings, target.Password);
+        Assert.True(counted.Success, counted.Message);
+        Assert.Contains(counted.Details, d => d.Name == "Rækker" && d.Value == "3");
+
+        SyntheticCheckResult login = await Run(SyntheticCheckKind.Sql, settings, "forkert");
+        Assert.StartsWith("Login på SQL Server fejlede: ", login.Message);
+
+        SyntheticCheckResult query = await Run(SyntheticCheckKind.Sql, settings with { Query = "SELECT Id FROM dbo.Findes_ikke" }, target.Password);
+        Assert.StartsWith("Forespørgslen fejlede: ", query.Message);
+
+        // Neither a missing password nor a query that writes reaches the server.
+        Assert.StartsWith("Der er ikke gemt en adgangskode", (await Run(SyntheticCheckKind.Sql, settings)).Message);
+        Assert.StartsWith("Forespørgslen køres ikke: ", (await Run(SyntheticCheckKind.Sql, settings with { Query = "DELETE FROM dbo.Ordre" }, target.Password)).Message);
+        Assert.False(login.Success || query.Success);
     }
 }

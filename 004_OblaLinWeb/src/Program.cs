@@ -173,7 +173,7 @@ app.MapGet("/rapporter/driftsrapport.pdf", async (int? dage, InsightRepository r
     // request.
     var zone = web.TimeZone is { Length: > 0 } id ? TimeZoneInfo.FindSystemTimeZoneById(id) : TimeZoneInfo.Local;
     var now = DateTimeOffset.UtcNow;
-    var data = await ReportData.LoadAsync(repository, web.Organization, now.AddDays(-days), now, zone, ct: ct);
+    var data = await ReportData.LoadAsync(repository, web.Organization, now.AddDays(-days), now, zone, TimeProvider.System, ct);
     return Results.File(ManagementReport.Render(data), "application/pdf", $"driftsrapport-{now:yyyy-MM-dd}.pdf");
 });
 
@@ -212,7 +212,7 @@ app.MapGet("/analyse.pdf", async (string instans, string fra, string til, string
     }
     var now = DateTimeOffset.UtcNow;
     var analysis = await TimeWindowAnalysis.LoadAsync(repository, instance, from, to, now,
-        retention: new RetentionOptions().RawDays, order: AnalysisOrder.Parse(sortering), ct: ct);
+        rawDays: new RetentionOptions().RawDays, order: AnalysisOrder.Parse(sortering), cancellationToken: ct);
     // ':' is not allowed in Windows file names, so a time like 14:30 in the window start becomes
     // 14-30.
     var name = $"analyse-{string.Concat(instance.Name.Select(c => char.IsLetterOrDigit(c) || c == '-' ? c : '_'))}-{TimeWindow.ToInput(from, display.Zone).Replace(':', '-')}.pdf";

@@ -1,6 +1,5 @@
 namespace OblaLin.Reports;
 
-using OblaLin.Core.Data;
 using OblaLin.Repository;
 
 /// <summary>Formularens rækkefølgenøgle over i det repositoryet går efter.</summary>

@@ -4,14 +4,6 @@ using OblaLin.Core.Data;
 
 namespace OblaLin.Reports;
 
-/// <summary>0 = Optimal, 1 = Action Required, 2 = Critical.</summary>
-public enum AssessmentLevel
-{
-	Optimal = 0,
-	ActionRequired = 1,
-	Critical = 2
-}
-
 /// <summary>One metric's verdict: a traffic light, a one-sentence read, and the next step.</summary>
 public sealed record Assessment(
 	AssessmentLevel Level,
@@ -55,7 +47,7 @@ public sealed record MetricContext(
 		// 8192.
 		if (memorySet == true && server?.PhysicalMemoryMb is > 0)
 		{
-			bytes = Math.Min(bytes.Value, server.PhysicalMemoryMb);
+			bytes = Math.Min(bytes.Value, server.PhysicalMemoryMb.Value);
 		}
 
 		// The value is in megabytes, so 8192 becomes 8 GB.

@@ -1,5 +1,5 @@
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.Rendering;
 using OblaLin.Core.Data;
 using OblaLin.Repository;
 
@@ -39,7 +39,7 @@ public sealed record PrivilegeAudit(DateTimeOffset From, DateTimeOffset To, IRea
         // The Inter font resolver is installed before any rendering, since the Normal style asks
         // for Inter.
         InterFontResolver.Install();
-        var document = new MigraDoc.DocumentObjectModel.Document();
+        var document = new MigraDocCore.DocumentObjectModel.Document();
         document.Info.Title = $"Rettighedsrevision {Time(From, zone)} – {Time(To, zone)}";
         document.Info.Author = "OblaLin Pro";
         Styles(document);
@@ -195,7 +195,7 @@ public sealed record PrivilegeAudit(DateTimeOffset From, DateTimeOffset To, IRea
     /// </summary>
     private static string Time(DateTimeOffset utc, TimeZoneInfo zone) => TimeZoneInfo.ConvertTime(utc, zone).ToString("dd-MM-yyyy HH:mm", Danish);
 
-    private static void Styles(MigraDoc.DocumentObjectModel.Document document)
+    private static void Styles(MigraDocCore.DocumentObjectModel.Document document)
     {
         var normal = document.Styles["Normal"];
         normal.Font.Name = "Inter";
@@ -224,7 +224,7 @@ public sealed record PrivilegeAudit(DateTimeOffset From, DateTimeOffset To, IRea
         muted.Font.Size = 8;
     }
 
-    private static MigraDoc.DocumentObjectModel.Tables.Table Table(Section section, params double[] widthsCm)
+    private static MigraDocCore.DocumentObjectModel.Tables.Table Table(Section section, params double[] widthsCm)
     {
         var table = section.AddTable();
         table.Borders.Bottom = new Border { Width = 0.5, Color = Border };
@@ -233,7 +233,7 @@ public sealed record PrivilegeAudit(DateTimeOffset From, DateTimeOffset To, IRea
         return table;
     }
 
-    private static void Header(MigraDoc.DocumentObjectModel.Tables.Table table, params string[] titles)
+    private static void Header(MigraDocCore.DocumentObjectModel.Tables.Table table, params string[] titles)
     {
         var row = table.AddRow();
         // HeadingFormat repeats this row at the top of every page the table runs onto.
@@ -244,7 +244,7 @@ public sealed record PrivilegeAudit(DateTimeOffset From, DateTimeOffset To, IRea
             row.Cells[i].AddParagraph(titles[i]);
     }
 
-    private static void Row(MigraDoc.DocumentObjectModel.Tables.Table table, bool bad, params string[] values)
+    private static void Row(MigraDocCore.DocumentObjectModel.Tables.Table table, bool bad, params string[] values)
     {
         var row = table.AddRow();
         row.Borders.Bottom = new Border { Width = 0.25, Color = Border };

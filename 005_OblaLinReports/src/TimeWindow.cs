@@ -1,8 +1,6 @@
 namespace OblaLin.Reports;
 
 using System.Globalization;
-using OblaLin.Core.Data;
-using OblaLin.Repository;
 
 /// <summary>
 /// Oversættelse af et klokkeslæt i analysevinduet til et tidspunkt i UTC, og

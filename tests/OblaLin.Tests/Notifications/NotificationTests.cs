@@ -146,7 +146,7 @@ public class NotificationTests
         Assert.Equal(Severity.Critical, Assert.Single(Assert.Single(withResolved.Batches)).Severity);
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
@@ -155,7 +155,7 @@ public class NotificationTests
         return port;
     }
 
-    private static async Task WaitForPort(int port)
+    internal static async Task WaitForPort(int port)
     {
         for (var attempt = 0; ; attempt++)
         {

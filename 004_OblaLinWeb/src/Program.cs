@@ -212,7 +212,7 @@ app.MapGet("/analyse.pdf", async (string instans, string fra, string til, string
     }
     var now = DateTimeOffset.UtcNow;
     var analysis = await TimeWindowAnalysis.LoadAsync(repository, instance, from, to, now,
-        new RetentionOptions().RawDays, AnalysisOrder.Parse(sortering), ct);
+        rawDays: new RetentionOptions().RawDays, order: AnalysisOrder.Parse(sortering), cancellationToken: ct);
     // ':' is not allowed in Windows file names, so a time like 14:30 in the window start becomes
     // 14-30.
     var name = $"analyse-{string.Concat(instance.Name.Select(c => char.IsLetterOrDigit(c) || c == '-' ? c : '_'))}-{TimeWindow.ToInput(from, display.Zone).Replace(':', '-')}.pdf";

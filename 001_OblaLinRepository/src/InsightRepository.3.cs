@@ -2,8 +2,6 @@ using System.Text.Json;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using OblaLin.Core.Data;
-using OblaLin.Core.Domain;
-using OblaLin.Rules.License;
 
 namespace OblaLin.Repository;
 
@@ -351,7 +349,7 @@ public sealed partial class InsightRepository
         // GetConfiguredInstanceAsync skips removed rows, so a removed instance is reported as
         // NotFound.
         var inst = await GetConfiguredInstanceAsync(id, cancellationToken).ConfigureAwait(false);
-        return inst is null ? ConfigurationChangeOutcome.NotFound : inst.FromConfigFile ? ConfigurationChangeOutcome.ConfigManaged : ConfigurationChangeOutcome.NotFound;
+        return inst is null ? ConfigurationChangeOutcome.NotFound : inst.FromConfigFile ? ConfigurationChangeOutcome.FromConfigFile : ConfigurationChangeOutcome.NotFound;
     }
 
     public async Task<IReadOnlyList<ConfiguredDatabaseRow>> GetConfiguredDatabasesAsync(int id, CancellationToken cancellationToken = default)

@@ -2,7 +2,6 @@ using System.Data.Common;
 using System.Globalization;
 using OblaLin.Collectors.DynamicsAx;
 using OblaLin.Core.CustomRules;
-using OblaLin.Core.Instances;
 
 namespace OblaLin.Collectors.Custom;
 
@@ -67,7 +66,7 @@ public sealed class CustomQueryCollector : Collector<CustomQueryResults>
             HashSet<string>? axDatabases = null;
             foreach (var rule in rules)
             {
-            if (rule.Scope == CustomRuleScope.Master)
+            if (rule.Scope == CustomRuleScope.Server)
             {
                 results[rule.Id] = await RunAsync(context, rule, "master", addDatabase: false).ConfigureAwait(false);
                 continue;

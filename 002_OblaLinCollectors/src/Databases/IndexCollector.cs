@@ -1,9 +1,4 @@
-using System;
-using System.Collections.Generic;
 using System.Data.Common;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using OblaLin.Core.Data;
 using OblaLin.Core.Instances;
 
@@ -14,7 +9,7 @@ public sealed class IndexCollector : Collector<IndexSnapshot>
 {
     public override string Name => "indexes";
     public override TimeSpan DefaultInterval => TimeSpan.FromHours(6);
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.VisibleData];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     internal const string DatabasesSql =
         """

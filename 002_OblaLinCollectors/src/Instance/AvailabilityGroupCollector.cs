@@ -1,5 +1,4 @@
 using System.Data.Common;
-using OblaLin.Core.Collection;
 using OblaLin.Core.Data;
 using OblaLin.Core.Instances;
 
@@ -46,7 +45,7 @@ public sealed class AvailabilityGroupCollector : Collector<AvailabilityGroupSnap
 
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(1);
 
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.AlwaysOn];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.HadrEnabled];
 
     protected override async Task<AvailabilityGroupSnapshot?> CollectAsync(CollectorContext context, AvailabilityGroupSnapshot? previous)
     {

@@ -37,7 +37,7 @@ public sealed class CpuCollector : Collector<CpuUtilization>
     /// Declares that the instance must have the DmvQueryStats capability before this collector
     /// runs.
     /// </summary>
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DmvQueryStats];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     /// <summary>
     /// Reads the latest 60 samples: the SQL Server process's CPU percentage and the system idle percentage,
@@ -119,7 +119,7 @@ public sealed class FileIoCollector : Collector<CumulativeSample<FileIoSnapshot,
 
     public override string Name => "file-io";
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(5);
-    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DmvQueryStats];
+    public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];
 
     protected override async Task<CumulativeSample<FileIoSnapshot, FileIoDelta>?> CollectAsync(CollectorContext context, CumulativeSample<FileIoSnapshot, FileIoDelta>? previous)
     {
@@ -141,7 +141,10 @@ public sealed class FileIoCollector : Collector<CumulativeSample<FileIoSnapshot,
     {
         // Read once and reused, both for the stored name and for the volume fallback.
         string physicalName = r.String(3);
-        FileIoStat stat = new()
+        // Both NULL and an empty mount point fall back to deriving the volume from the physical
+        // name.
+        string? volume = r.NullableString(10);
+        return new FileIoStat
         {
             DatabaseName = r.NullableString(0) ?? "?",
             FileId = r.Int(1),
@@ -153,12 +156,8 @@ public sealed class FileIoCollector : Collector<CumulativeSample<FileIoSnapshot,
             Writes = r.Long(7),
             BytesWritten = r.Long(8),
             WriteStallMs = r.Long(9),
+            Volume = volume is { Length: > 0 } ? volume : DiskVolumes.FromPhysicalName(physicalName),
         };
-        // Both NULL and an empty mount point fall back to deriving the volume from the physical
-        // name.
-        string? volume = r.NullableString(10);
-        stat.Volume = volume is { Length: > 0 } ? volume : DiskVolumes.FromPhysicalName(physicalName);
-        return stat;
     }
 }
 

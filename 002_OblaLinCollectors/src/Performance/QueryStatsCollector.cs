@@ -1,8 +1,4 @@
-using System.Collections.Generic;
-using System.Data.Common;
 using System.Globalization;
-using System.Threading;
-using System.Threading.Tasks;
 using OblaLin.Core.Data;
 using OblaLin.Core.Instances;
 
@@ -103,7 +99,7 @@ public sealed class QueryStatsCollector : Collector<CumulativeSample<QueryStatsS
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(5);
 
     public override IReadOnlyCollection<Capability> RequiredCapabilities =>
-        new[] { Capability.HasViewServerState };
+        new[] { Capability.ViewServerStatePermission };
 
     protected override async Task<CumulativeSample<QueryStatsSnapshot, QueryStatsDelta>> CollectAsync(
         CollectorContext context, CumulativeSample<QueryStatsSnapshot, QueryStatsDelta>? previous)

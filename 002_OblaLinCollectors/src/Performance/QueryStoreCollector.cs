@@ -1,7 +1,4 @@
-using System.Collections.Generic;
 using System.Data.Common;
-using System.Threading;
-using System.Threading.Tasks;
 using OblaLin.Core.Data;
 using OblaLin.Core.Instances;
 
@@ -34,7 +31,7 @@ public sealed class QueryStoreCollector : Collector<QueryStoreSnapshot>
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(30);
 
     public override IReadOnlyCollection<Capability> RequiredCapabilities =>
-        new[] { Capability.IsPrimaryOrOnlineServer };
+        new[] { Capability.QueryStore };
 
     protected override async Task<QueryStoreSnapshot> CollectAsync(CollectorContext context, QueryStoreSnapshot? previous)
     {

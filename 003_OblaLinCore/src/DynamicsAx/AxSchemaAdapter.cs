@@ -165,7 +165,7 @@ public abstract class AxSchemaAdapter
                    $"som {AxVersions.Text(database.Version)} forventes at have.";
         var denied = tables.Where(t => !database.CanRead(t)).ToList();
         // Null means every table exists and can be read.
-        return denied.Count == 0 ? null : AxReadAccess.NotMeasurable(database, denied: denied);
+        return denied.Count == 0 ? null : AxReadAccess.NotMeasurable(database, tables: denied);
     }
 
     /// <summary>Job-nøglen.</summary>
@@ -222,9 +222,9 @@ public abstract class AxSchemaAdapter
             MedianSeconds = single,
             P90Seconds = percentile,
             LastRunSeconds = last?.Duration.TotalSeconds,
+            LastRunStatus = last?.Status,
+            LastRunEndedUtc = last?.EndedUtc,
         };
-        job.LastRunStatus = last?.Status;
-        job.LastRunEndedUtc = last?.EndedUtc;
         return job;
     }
 
@@ -264,6 +264,46 @@ public abstract class AxSchemaAdapter
         ArgumentNullException.ThrowIfNull(row);
         // A sequence with no company is keyed under "*" so it still gets a stable key.
         return (Trim(row.Company) ?? "*") + "/" + row.Code.Trim();
+    }
+
+    /// <summary>En nummerserie med fyldningsgrad, formatets kapacitet, oprydning og forudsigelse.</summary>
+    public AxNumberSequence Interpret(AxNumberSequenceRow row, IEnumerable<AxSample> samples, DateTime nowUtc, int forecastDays, TimeZoneInfo zone = null)
+    {
+        ArgumentNullException.ThrowIfNull(row);
+        // The fill level is (NEXTREC - LOWEST) / (HIGHEST - LOWEST), as the query sorts by; a
+        // zero-width range counts as unused.
+        var width = row.Highest - row.Lowest;
+        var percent = width > 0 ? Math.Clamp((row.Next - row.Lowest) / (double)width * 100.0, 0, 100) : 0;
+        // The format's digits are its # placeholders, e.g. "SO-#####" holds 5 digits and at most
+        // 99,999; a format without # gives no capacity.
+        int? digits = row.Format?.Count(c => c == '#') is > 0 and <= 18 and var d ? d : null;
+        return new AxNumberSequence
+        {
+            Key = SequenceKey(row),
+            Code = row.Code.Trim(),
+            Company = Trim(row.Company),
+            Text = Trim(row.Text),
+            Lowest = row.Lowest,
+            Highest = row.Highest,
+            Next = row.Next,
+            Format = Trim(row.Format),
+            FormatDigits = digits,
+            FormatCapacity = digits is { } n ? (long)Math.Pow(10, n) - 1 : null,
+            Max = row.Highest,
+            UsedPercent = percent,
+            Remaining = Math.Max(0, row.Highest - row.Next),
+            Blocked = row.Blocked,
+            Continuous = row.Continuous,
+            Cyclic = row.Cyclic,
+            Manual = row.Manual,
+            Referenced = row.Referenced,
+            // A NULL cleanup date means the column could not be read; AX itself stores 1900 for
+            // never, which ToUtc turns into a null time.
+            LastCleanUtc = ToUtc(row.LastCleanDate, row.LastCleanSeconds, row.ServerUtcOffsetMinutes, zone),
+            CleanupKnown = row.LastCleanDate is not null,
+            CleanIntervalHours = row.CleanIntervalHours,
+            Forecast = AxForecast.From(samples, nowUtc, row.Next, row.Highest, forecastDays),
+        };
     }
 
     /// <summary>Nøglen på en recId-sekvens.</summary>
@@ -329,7 +369,7 @@ public abstract class AxSchemaAdapter
         }
         else
         {
-            cleanupDate = result.Column("LATESTCLEANDATE", "datetime", required: false, lost: "seneste oprydning af kontinuerlige nummerserier kendes ikke.");
+            cleanupDate = result.Column("LATESTCLEANDATE", "datetime", required: false, whatIsLost: "seneste oprydning af kontinuerlige nummerserier kendes ikke.");
             cleanupTime = result.Column("LATESTCLEANTIME", "int", required: false);
         }
 

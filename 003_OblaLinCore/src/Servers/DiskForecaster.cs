@@ -36,7 +36,7 @@ public static class DiskForecaster
             .ToList();
 
         if (points.Count == 0)
-            return new DiskForecast(volume, null, 0, 0, 0, 0, "ingen målinger endnu");
+            return new DiskForecast(volume, null, 0, 0, 0, 0, "ingen målinger endnu", EnoughHistory: false);
 
         // Kun målingerne siden drevets størrelse sidst ændrede sig (mere end 0,5 GB eller 1 procent) tæller:
         // fri plads fra før en udvidelse hører til et andet drev.
@@ -57,7 +57,7 @@ public static class DiskForecaster
         if (points.Count < settings.MinimumSamples || span.TotalDays < settings.MinimumHistoryDays)
             return new DiskForecast(volume, null, 0, points.Count, span.TotalDays, 0,
                 string.Create(CultureInfo.InvariantCulture,
-                    $"for lidt historik til en prognose ({span.TotalDays:0.#} af {settings.MinimumHistoryDays:0.#} dage)"));
+                    $"for lidt historik til en prognose ({span.TotalDays:0.#} af {settings.MinimumHistoryDays:0.#} dage)"), EnoughHistory: false);
 
         // The slope is in free GB per day, so growth is its negation: positive growth means the
         // free space is shrinking.
@@ -70,23 +70,23 @@ public static class DiskForecaster
 
         // A full drive reports 0 days whatever the trend, before growth or fit are looked at.
         if (freeNow <= 0)
-            return new DiskForecast(volume, 0, growthPerDay, points.Count, span.TotalDays, fit, null, Significant: true);
+            return new DiskForecast(volume, 0, growthPerDay, points.Count, span.TotalDays, fit, null, EnoughHistory: true);
 
         // This is checked before the fit, so a flat or growing free space is reported as never
         // filling even when the points scatter.
         if (growthPerDay < settings.MinimumGrowthGbPerDay)
-            return new DiskForecast(volume, null, growthPerDay, points.Count, span.TotalDays, fit, "fyldes ikke op", Significant: true);
+            return new DiskForecast(volume, null, growthPerDay, points.Count, span.TotalDays, fit, "fyldes ikke op", EnoughHistory: true);
 
         if (fit < settings.MinimumFit)
-            return new DiskForecast(volume, null, growthPerDay, points.Count, span.TotalDays, fit, "ingen tydelig tendens (pladsen svinger)", Significant: true);
+            return new DiskForecast(volume, null, growthPerDay, points.Count, span.TotalDays, fit, "ingen tydelig tendens (pladsen svinger)", EnoughHistory: true);
 
         // Days to full is free space over daily growth, less the time since the latest sample. For
         // example, 50 GB free at 2 GB/day with 3 elapsed days gives 25 - 3 = 22 days, clamped at
         // 0.
         var days = Math.Max(0, freeNow / growthPerDay - elapsedDays);
         return days > settings.MaximumDays
-            ? new DiskForecast(volume, null, growthPerDay, points.Count, span.TotalDays, fit, "fuld om mere end et år", Significant: true)
-            : new DiskForecast(volume, days, growthPerDay, points.Count, span.TotalDays, fit, Significant: true);
+            ? new DiskForecast(volume, null, growthPerDay, points.Count, span.TotalDays, fit, "fuld om mere end et år", EnoughHistory: true)
+            : new DiskForecast(volume, days, growthPerDay, points.Count, span.TotalDays, fit, EnoughHistory: true);
     }
 
     /// <summary>

@@ -42,8 +42,8 @@ public sealed class BlockingRule : Rule
             // Escalates at five minutes of waiting (ten times 30 seconds) or at ten blocked
             // sessions, whichever comes first.
             var severity = longestWaitMs >= MinBlockedMs * 10 || victims.Count >= 10
-                ? Severity.Problem
-                : Severity.Warning;
+                ? Severity.High
+                : Severity.Medium;
 
             // A sleeping head holding a transaction means the application is idle inside it, which
             // calls for a different explanation and action.
@@ -84,7 +84,7 @@ public sealed class BlockingRule : Rule
                         ? $"Session {head.SessionId} har en åben transaktion uden at lave noget og blokerer {victims.Count} session(er)"
                         : $"Session {head.SessionId} blokerer {victims.Count} session(er) i op til {Format.Number(longestWaitMs / 1000.0, 0)} s",
                     explanation, action, evidence,
-                    dedupeKey: $"session: {head.SessionId}",
+                    subject: $"session: {head.SessionId}",
                     references: [Docs.Learn(
                         "Understand and resolve blocking",
                         "relational-databases/sql-server-transaction-locking-and-row-versioning-guide")]));

@@ -16,7 +16,7 @@ public sealed class LongRunningStatementRule : Rule
     public override string Title => "Sætning har kørt længe";
 
     public override IReadOnlyCollection<Capability> RequiredCapabilities =>
-        [Capability.ServerStateAccess];
+        [Capability.ViewServerStatePermission];
 
     public override RuleEvaluation Evaluate(RuleContext context)
     {
@@ -59,8 +59,8 @@ public sealed class LongRunningStatementRule : Rule
                 ];
 
                 return CreateFinding(
-                    Severity.Warning, title, explanation, action, evidence,
-                    dedupeKey: $"request: {r.SessionId}/{r.StartedAt.UtcDateTime:yyyyMMddHHmmss}");
+                    Severity.Medium, title, explanation, action, evidence,
+                    subject: $"request: {r.SessionId}/{r.StartedAt.UtcDateTime:yyyyMMddHHmmss}");
             }));
     }
 }

@@ -41,9 +41,9 @@ public sealed class AxRecIdExhaustionRule : DynamicsAxRule
         // Critical. 64-bit sequences never become more than a Warning unless Remaining is 0.
         return r.Bits == 32
             ? r.UsedPercent >= t.RecId32CriticalPercent || days <= t.RecId32ForecastDays / 2d ? Severity.Critical
-            : r.UsedPercent >= t.RecId32WarnPercent || days <= t.RecId32ForecastDays ? Severity.Warning
+            : r.UsedPercent >= t.RecId32WarnPercent || days <= t.RecId32ForecastDays ? Severity.Medium
             : null
-            : r.UsedPercent >= t.RecId64WarnPercent || days <= t.ForecastWarnDays ? Severity.Warning : null;
+            : r.UsedPercent >= t.RecId64WarnPercent || days <= t.ForecastWarnDays ? Severity.Medium : null;
     }
 
     private IEnumerable<Finding> Check(AxSequenceDatabase database, AxThresholds thresholds, DateTimeOffset now)
@@ -83,7 +83,7 @@ public sealed class AxRecIdExhaustionRule : DynamicsAxRule
                     new Evidence("Forbrug pr. dag", r.Forecast is { PerDay: > 0 } f
                         ? Format.Number(f.PerDay, 0) : "ukendt endnu"),
                     new Evidence("Løber tør", r.Forecast?.DaysLeft is { } d ? DaysText(d) : "–"),
-                    Version(database.Version)
+                    Version(database.Version ?? AxVersion.Unknown)
                 ], subject: DynamicsAxFindings.Subject(database.Database, "recid: " + r.Key));
         }
     }

@@ -57,7 +57,7 @@ public sealed class PlanRegressionRule : Rule
                 // positive recent average.
                 var ratio = worst.AverageDurationUs / best.AverageDurationUs;
                 // 600,000,000 µs is 10 minutes of extra duration in the last day.
-                var severity = extraUs >= 600_000_000 ? Severity.Mismatch : Severity.Tune;
+                var severity = extraUs >= 600_000_000 ? Severity.Medium : Severity.Low;
 
                 findings.Add((extraUs, CreateFinding(
                     severity,
@@ -77,9 +77,9 @@ public sealed class PlanRegressionRule : Rule
                         new Evidence("Ekstra tid seneste døgn", QueryStoreText.Seconds(extraUs), false),
                     ],
                     subject: $"query: {database.Name}/{query.Key}",
-                    fix: QueryStoreText.Use(database.Name) + "\nEXEC sys.sp_query_store_force_plan @query_id = "
+                    fixScript: QueryStoreText.Use(database.Name) + "\nEXEC sys.sp_query_store_force_plan @query_id = "
                         + $"{query.Key}, @plan_id = {best.PlanId};",
-                    learn: [QueryStoreText.Docs])));
+                    references: [QueryStoreText.Docs])));
             }
         }
 

@@ -100,13 +100,13 @@ namespace OblaLin.Agent.Updates
 
             var row = new UpdateStatusRow
             {
-                CheckedAtUtc = DateTime.UtcNow,
+                LastCheckAt = DateTime.UtcNow,
                 Status = result.OperatorMessage is null ? result.Status : $"{result.Status}: {result.OperatorMessage}",
                 ManifestSerial = result.Current is null ? null : await repository.ManifestSerialAsync(result.Current.Serial, cancellationToken).ConfigureAwait(false),
-                RuleVersion = knowledge.Current.Version.ToString(),
-                ProductVersion = installed.Version,
-                FeedConfigured = settings.Sources.Count > 0
-                    && settings.Sources.Any(s => s.Uri.IsAbsoluteUri && (s.Uri.IsFile || s.Uri.Scheme == Uri.UriSchemeHttps)),
+                RulePackVersion = knowledge.Current.Version.ToString(),
+                InstalledVersion = installed.Version,
+                Mode = settings.Mode.ToString(),
+                Feed = settings.Sources.FirstOrDefault(s => s.Uri.IsAbsoluteUri && (s.Uri.IsFile || s.Uri.Scheme == Uri.UriSchemeHttps))?.Uri.ToString(),
             };
 
             if (result.Status == "update" && result.Current is not null)
@@ -121,11 +121,11 @@ namespace OblaLin.Agent.Updates
                     .ConfigureAwait(false);
 
                 // Selve opdateringen hentes til cache.
-                row.AvailableRelease = result.OperatorMessage;
+                row.AvailableVersion = result.Current.Release.Version;
                 AppRelease release = result.Current.Release;
-                // In any mode but AutoDev the row is returned here. SaveUpdateStatusAsync and the
+                // In any mode but Automatic the row is returned here. SaveUpdateStatusAsync and the
                 // Available step below are then not reached for an "update" result.
-                if (settings.Mode != AppUpdateMode.AutoDev)
+                if (settings.Mode != AppUpdateMode.Automatic)
                 {
                     return row;
                 }
@@ -138,14 +138,14 @@ namespace OblaLin.Agent.Updates
                     .ConfigureAwait(false);
             }
 
-            // Queuing happens only in AutoDev or AutoTest, only for UpdateBundle delivery, and
+            // Queuing happens only in Automatic mode, only for UpdateBundle delivery, and
             // only when TryQueueWithinWindow agrees. Every other case just sets a waiting message,
             // with the block reason when one is given.
             if (result.Available is not null)
             {
-                // Prøvemiljøet (AutoDev/-Test) sætter stille en opdatering i kø inden
+                // Automatisk tilstand sætter stille en opdatering i kø inden
                 // for sit vindue. Kun UpdateBundle er stille.
-                if ((settings.Mode == AppUpdateMode.AutoDev || settings.Mode == AppUpdateMode.AutoTest)
+                if (settings.Mode == AppUpdateMode.Automatic
                     && result.Available.Release.Delivery == ReleaseDelivery.UpdateBundle
                     && SilentUpdateWindow.TryQueueWithinWindow(
                             result.Available.Release, installed, time.GetUtcNow().UtcDateTime, options.Value.NaturalWindow,

@@ -12,6 +12,15 @@ internal sealed class Database(string name, int id)
     public int Id { get; } = id;
     public Dictionary<string, Schema> Schemas { get; } = new(StringComparer.OrdinalIgnoreCase);
 
+    /// <summary>What sys.databases shows of the database, set by CREATE and ALTER DATABASE.</summary>
+    public DatabaseSettings Settings { get; } = new();
+
+    /// <summary>The files sys.master_files and sys.database_files show.</summary>
+    public List<DatabaseFile> Files { get; } = [];
+
+    /// <summary>The last rowversion value handed out in the database.</summary>
+    public long RowVersion { get; set; }
+
     public int NewObjectId() => _nextObjectId += 16;
 
     public Schema? FindSchema(string name) => Schemas.GetValueOrDefault(name);
@@ -24,6 +33,40 @@ internal sealed class Database(string name, int id)
         return schema;
     }
 
+}
+
+/// <summary>The options of a database as sys.databases and DATABASEPROPERTYEX report them.</summary>
+internal sealed class DatabaseSettings
+{
+    public DateTime CreateDate { get; set; }
+    public string Recovery { get; set; } = "FULL";
+    public int CompatibilityLevel { get; set; }
+    public string PageVerify { get; set; } = "CHECKSUM";
+    public bool AutoClose { get; set; }
+    public bool AutoShrink { get; set; }
+    public bool ReadOnly { get; set; }
+    public bool Trustworthy { get; set; }
+    public bool AutoCreateStatistics { get; set; } = true;
+    public bool AutoUpdateStatistics { get; set; } = true;
+    public bool QueryStore { get; set; }
+    public bool SnapshotIsolation { get; set; }
+    public bool ReadCommittedSnapshot { get; set; }
+    public bool Offline { get; set; }
+    public bool IsDistributor { get; set; }
+    public DateTime? LastGoodCheckDb { get; set; }
+}
+
+/// <summary>A database file; sizes in 8 KB pages, growth in pages or percent, max size -1 for unlimited.</summary>
+internal sealed class DatabaseFile(int id, bool log, string name, string physicalName)
+{
+    public int Id { get; } = id;
+    public bool IsLog { get; } = log;
+    public string Name { get; set; } = name;
+    public string PhysicalName { get; set; } = physicalName;
+    public int Size { get; set; } = 1024;
+    public int Growth { get; set; } = 8192;
+    public bool IsPercentGrowth { get; set; }
+    public int MaxSize { get; set; } = log ? 268435456 : -1;
 }
 
 internal sealed class Schema(string name, int id, Database database)
@@ -51,6 +94,9 @@ internal sealed class Column(string name, SqlType type, bool nullable = true)
     public string? DefaultName { get; set; }
     public bool IsIdentity => IdentitySeed.HasValue;
 
+    /// <summary>A rowversion (timestamp) column, filled from the database's counter on insert.</summary>
+    public bool IsRowVersion { get; set; }
+
     public Column Clone() => (Column)MemberwiseClone();
 }
 
@@ -63,6 +109,10 @@ internal sealed class TableIndex(string name, int[] columns, bool unique, bool p
     public bool PrimaryKey { get; } = primaryKey;
     public bool IsConstraint { get; } = constraint;
     public bool Clustered { get; } = clustered;
+
+    /// <summary>Which key columns sort descending, and the INCLUDE columns of a nonclustered index.</summary>
+    public bool[] Descending { get; init; } = [];
+    public int[] Included { get; init; } = [];
 
     /// <summary>The WHERE of a filtered index and the test that applies it to a row.</summary>
     public BooleanExpression? Filter { get; init; }
@@ -135,6 +185,9 @@ internal sealed class Table
     public Func<Session, IEnumerable<object?[]>>? Provider { get; init; }
 
     public bool IsVariable => Schema is null;
+
+    /// <summary>A system view the engine computes (sys.databases, sys.objects ...): it takes no rows from DML.</summary>
+    public bool SystemView { get; init; }
 
     /// <summary>schema.table, as SQL Server names the object in messages.</summary>
     public string QualifiedName => Schema is null ? Name : $"{Schema.Name}.{Name}";

@@ -20,11 +20,10 @@ internal sealed partial class Executor
             case DropTableStatement drop: DropTables(drop); break;
             case DropIndexStatement drop: DropIndexes(drop); break;
             case DropSchemaStatement drop: DropSchema(drop); break;
-            case CreateDatabaseStatement create:
-                if (Session.TranCount > 0)
-                    throw new SqlError(226, 16, "CREATE DATABASE statement not allowed within multi-statement transaction.", ErrorScope.Statement, 6);
-                Engine.CreateDatabase(create.DatabaseName.Value);
-                break;
+            case CreateDatabaseStatement create: CreateDatabase(create); break;
+            case AlterDatabaseSetStatement alter: AlterDatabase(alter); break;
+            case AlterDatabaseModifyFileStatement modify: AlterDatabaseFiles(modify.DatabaseName, [modify.FileDeclaration], add: false, log: false); break;
+            case AlterDatabaseAddFileStatement add: AlterDatabaseFiles(add.DatabaseName, add.FileDeclarations, add: true, log: add.IsLog); break;
             default:
                 throw SqlError.NotSupported(statement.GetType().Name.Replace("Statement", ""));
         }
@@ -78,14 +77,17 @@ internal sealed partial class Executor
                 AddConstraint(table, constraint, definitionColumn.ColumnIdentifier.Value);
         foreach (var constraint in definition.TableConstraints) AddConstraint(table, constraint, null);
         foreach (var index in definition.Indexes)
-            AddIndex(table, index.Name.Value, index.Columns, index.Unique, index.IndexType?.IndexTypeKind == IndexTypeKind.Clustered, index.FilterPredicate);
+            AddIndex(table, index.Name.Value, index.Columns, index.Unique, index.IndexType?.IndexTypeKind == IndexTypeKind.Clustered, index.FilterPredicate, index.IncludeColumns);
         return table;
     }
 
     private Column BuildColumn(ColumnDefinition definition)
     {
         if (definition.DataType is null) throw SqlError.NotSupported("computed columns");
-        var column = new Column(definition.ColumnIdentifier.Value, SqlTypes.FromReference(definition.DataType));
+        var column = new Column(definition.ColumnIdentifier.Value, SqlTypes.FromReference(definition.DataType))
+        {
+            IsRowVersion = definition.DataType is SqlDataTypeReference { SqlDataTypeOption: SqlDataTypeOption.Rowversion or SqlDataTypeOption.Timestamp },
+        };
         if (definition.IdentityOptions is { } identity)
         {
             var ctx = new Ctx(this);
@@ -181,12 +183,18 @@ internal sealed partial class Executor
         return row => evaluator.Test(predicate, new Ctx(evaluator, scope, [row]));
     }
 
-    private void AddIndex(Table table, string name, IList<ColumnWithSortOrder> columns, bool unique, bool clustered, BooleanExpression? filter)
+    private void AddIndex(Table table, string name, IList<ColumnWithSortOrder> columns, bool unique, bool clustered, BooleanExpression? filter,
+        IList<ColumnReferenceExpression> include)
     {
         if (table.Indexes.Any(i => i.Name.Equals(name, StringComparison.OrdinalIgnoreCase)))
             throw new SqlError(1913, 16, $"The operation failed because an index or statistics with name '{name}' already exists on table '{table.QualifiedName}'.", ErrorScope.Statement);
         var indexes = columns.Select(c => ColumnIndex(table, c.Column.MultiPartIdentifier.Identifiers[^1].Value)).ToArray();
-        var index = new TableIndex(name, indexes, unique, false, false, clustered) { Filter = filter };
+        var index = new TableIndex(name, indexes, unique, false, false, clustered)
+        {
+            Filter = filter,
+            Descending = columns.Select(c => c.SortOrder == SortOrder.Descending).ToArray(),
+            Included = include.Select(c => ColumnIndex(table, c.MultiPartIdentifier.Identifiers[^1].Value)).ToArray(),
+        };
         if (filter is not null)
         {
             var test = RowPredicate(table, filter);
@@ -213,7 +221,7 @@ internal sealed partial class Executor
     {
         var table = FindTable(statement.OnName)
             ?? throw new SqlError(1088, 16, $"Cannot find the object \"{Display(statement.OnName)}\" because it does not exist or you do not have permissions.", ErrorScope.Statement, 12);
-        AddIndex(table, statement.Name.Value, statement.Columns, statement.Unique, statement.Clustered == true, statement.FilterPredicate);
+        AddIndex(table, statement.Name.Value, statement.Columns, statement.Unique, statement.Clustered == true, statement.FilterPredicate, statement.IncludeColumns);
         var index = table.Indexes[^1];
         Session.Undo.Add(() => table.Indexes.Remove(index));
     }

@@ -16,7 +16,7 @@ internal sealed partial class Executor
         var ctx = new Ctx(this);
         var columns = spec.Columns.Count > 0
             ? spec.Columns.Select(c => ColumnOf(table, c)).ToList()
-            : Enumerable.Range(0, table.Columns.Count).Where(i => !table.Columns[i].IsIdentity).ToList();
+            : Enumerable.Range(0, table.Columns.Count).Where(i => !table.Columns[i].IsIdentity && !table.Columns[i].IsRowVersion).ToList();
         foreach (var c in columns)
             if (table.Columns[c].IsIdentity)
                 throw new SqlError(544, 16, $"Cannot insert explicit value for identity column in table '{table.Name}' when IDENTITY_INSERT is set to OFF.", ErrorScope.Statement, 1);
@@ -76,6 +76,8 @@ internal sealed partial class Executor
                 table.IdentityCurrent = identity;
                 row[c] = SqlTypes.Convert(identity, column.Type);
             }
+            else if (column.IsRowVersion && !given[c] && table.Schema is { } schema)
+                row[c] = SqlTypes.Convert(++schema.Database.RowVersion, column.Type);
             else if (!given[c]) row[c] = DefaultOf(table, c);
         }
         InsertRow(table, row, "INSERT");
@@ -103,7 +105,8 @@ internal sealed partial class Executor
     /// <summary>The table a DML statement writes: a table (by up to three-part name) or a table variable.</summary>
     private Table TargetTable(TableReference target) => target switch
     {
-        NamedTableReference named => ResolveTable(named.SchemaObject),
+        NamedTableReference named => ResolveTable(named.SchemaObject) is { SystemView: false } table ? table
+            : throw new SqlError(259, 16, "Ad hoc updates to system catalogs are not allowed."),
         VariableTableReference variable => FindVariable(variable.Variable.Name).Table ?? throw SqlError.MustDeclareTable(variable.Variable.Name),
         _ => throw SqlError.NotSupported(target.GetType().Name),
     };
@@ -335,7 +338,7 @@ internal sealed partial class Executor
             var action = (InsertMergeAction)Choose(MergeCondition.NotMatchedByTarget, rowCtx)!.Action;
             var columns = action.Columns.Count > 0
                 ? action.Columns.Select(c => ColumnOf(table, c)).ToList()
-                : Enumerable.Range(0, table.Columns.Count).Where(i => !table.Columns[i].IsIdentity).ToList();
+                : Enumerable.Range(0, table.Columns.Count).Where(i => !table.Columns[i].IsIdentity && !table.Columns[i].IsRowVersion).ToList();
             var values = action.Source.IsDefaultValues ? [] : action.Source.RowValues[0].ColumnValues
                 .Select((v, i) => v is DefaultLiteral ? DefaultOf(table, columns[i]) : Eval(v, rowCtx)).ToArray();
             if (action.Source.IsDefaultValues) columns = [];

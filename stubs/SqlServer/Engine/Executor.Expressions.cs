@@ -50,7 +50,9 @@ internal sealed partial class Executor
             case CastCall cast:
                 return SqlTypes.Convert(Eval(cast.Parameter, ctx), SqlTypes.FromReference(cast.DataType, castDefaults: true));
             case ConvertCall convert:
-                return SqlTypes.Convert(Eval(convert.Parameter, ctx), SqlTypes.FromReference(convert.DataType, castDefaults: true));
+                return convert.Style is null
+                    ? SqlTypes.Convert(Eval(convert.Parameter, ctx), SqlTypes.FromReference(convert.DataType, castDefaults: true))
+                    : ConvertStyle(Eval(convert.Parameter, ctx), SqlTypes.FromReference(convert.DataType, castDefaults: true), Eval(convert.Style, ctx));
             case SearchedCaseExpression searched:
                 foreach (var when in searched.WhenClauses)
                     if (Test(when.WhenExpression, ctx) == true) return Eval(when.ThenExpression, ctx);
@@ -94,6 +96,8 @@ internal sealed partial class Executor
         "@@IDENTITY" => Session.LastIdentity,
         "@@ERROR" => Session.LastError,
         "@@SPID" => Session.SessionId,
+        "@@SERVERNAME" => Engine.Options.ServerName,
+        "@@VERSION" => VersionText(),
         _ => throw SqlError.MustDeclare(name),
     };
 
@@ -101,6 +105,8 @@ internal sealed partial class Executor
     {
         "@@IDENTITY" => SqlTypes.Decimal(38, 0),
         "@@SPID" => new SqlType(SqlKind.SmallInt),
+        "@@SERVERNAME" => SqlTypes.SysName,
+        "@@VERSION" => SqlTypes.NVarChar(300),
         _ => SqlTypes.Int,
     };
 
@@ -445,9 +451,11 @@ internal sealed partial class Executor
         SqlTypes.IsString(argument.Kind) ? argument : SqlTypes.StringOf(false, SqlTypes.LengthOf(argument));
 
     /// <summary>The type of CASE and COALESCE: the highest precedence among the branches, strings as long as the longest.</summary>
-    private SqlType CommonType(IEnumerable<ScalarExpression?> expressions, Ctx ctx)
+    private SqlType CommonType(IEnumerable<ScalarExpression?> expressions, Ctx ctx) =>
+        CommonType(expressions.Where(e => e is not null and not NullLiteral).Select(e => TypeOf(e!, ctx)).ToList());
+
+    private static SqlType CommonType(List<SqlType> types)
     {
-        var types = expressions.Where(e => e is not null and not NullLiteral).Select(e => TypeOf(e!, ctx)).ToList();
         if (types.Count == 0) return SqlTypes.Int;
         var top = types.Aggregate(SqlTypes.Higher);
         if (SqlTypes.IsString(top.Kind))

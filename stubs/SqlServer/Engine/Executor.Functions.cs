@@ -14,6 +14,7 @@ internal sealed partial class Executor
             return values[ctx.Item];
         }
         if (IsAggregate(call)) return EvalAggregate(call, ctx);
+        if (call.CallTarget is not null) return CallMethod(call, ctx);
         var name = call.FunctionName.Value.ToUpperInvariant();
         var args = call.Parameters;
         switch (name)
@@ -55,12 +56,13 @@ internal sealed partial class Executor
                     return Json.Modify(json is null ? null : Text(json), path, Eval(args[2], ctx));
                 }
             default:
-                throw SqlError.UnknownFunction(call.FunctionName.Value);
+                return SystemFunction(call, ctx);
         }
     }
 
     private SqlType FunctionType(FunctionCall call, Ctx ctx)
     {
+        if (call.CallTarget is not null) return MethodType(call, ctx);
         var name = call.FunctionName.Value.ToUpperInvariant();
         var args = call.Parameters;
         return name switch
@@ -78,7 +80,7 @@ internal sealed partial class Executor
             "DATEDIFF" or "OBJECT_ID" or "SCHEMA_ID" => SqlTypes.Int,
             "ISNULL" => args[0] is NullLiteral ? TypeOf(args[1], ctx) : TypeOf(args[0], ctx),
             "JSON_MODIFY" => SqlTypes.NVarCharMax,
-            _ => throw SqlError.UnknownFunction(call.FunctionName.Value),
+            _ => SystemFunctionType(call, ctx),
         };
     }
 

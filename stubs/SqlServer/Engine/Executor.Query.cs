@@ -102,8 +102,28 @@ internal sealed partial class Executor
     {
         QuerySpecification spec => RunQuery(spec, outer, assignments: false),
         QueryParenthesisExpression parenthesis => RunQuery(parenthesis.QueryExpression, outer),
+        BinaryQueryExpression union => RunUnion(union, outer),
         _ => throw SqlError.NotSupported(query.GetType().Name),
     };
+
+    /// <summary>UNION and UNION ALL: the columns named by the first query, typed as both sides need.</summary>
+    private QueryResult RunUnion(BinaryQueryExpression union, Ctx? outer)
+    {
+        if (union.BinaryQueryExpressionType != BinaryQueryExpressionType.Union || union.OrderByClause is not null || union.OffsetClause is not null)
+            throw SqlError.NotSupported(union.BinaryQueryExpressionType.ToString().ToUpperInvariant());
+        var first = RunQuery(union.FirstQueryExpression, outer);
+        var second = RunQuery(union.SecondQueryExpression, outer);
+        if (first.Columns.Count != second.Columns.Count)
+            throw new SqlError(205, 16, "All queries combined using a UNION, INTERSECT or EXCEPT operator must have an equal number of expressions in their target lists.", ErrorScope.Batch);
+        var columns = first.Columns.Select((c, i) => new Column(c.Name, CommonType([c.Type, second.Columns[i].Type]), c.Nullable || second.Columns[i].Nullable)).ToList();
+        var rows = first.Rows.Concat(second.Rows).Select(r => r.Select((v, i) => Coerce(v, columns[i].Type)).ToArray()).ToList();
+        if (!union.All)
+        {
+            var seen = new HashSet<object?[]>(Collation.RowComparer.Instance);
+            rows = rows.Where(seen.Add).ToList();
+        }
+        return new QueryResult(columns, rows);
+    }
 
     private static Shape ShapeOf(QuerySpecification spec) => Shapes.GetValue(spec, s =>
     {
@@ -178,7 +198,8 @@ internal sealed partial class Executor
             if (offset.FetchExpression is not null) limited = limited.Take((int)Math.Min(RowLimit(offset.FetchExpression, baseCtx), int.MaxValue));
         }
         if (spec.TopRowFilter is { } top) limited = limited.Take(TopCount(top, baseCtx));
-        return new QueryResult(columns, limited.Select(p => p.Values).ToList());
+        var result = new QueryResult(columns, limited.Select(p => p.Values).ToList());
+        return spec.ForClause is null ? result : ForXml(result, spec.ForClause);
     }
 
     public int TopCount(TopRowFilter top, Ctx ctx)
@@ -372,6 +393,7 @@ internal sealed partial class Executor
                         return ([new Binding(named.Alias?.Value ?? cte.ExpressionName.Value, result.Columns)], result.Rows.Select(r => new[] { r }).ToList<object?[]?[]>());
                     }
                     var table = ResolveTable(named.SchemaObject);
+                    CheckRead(table);
                     var binding = new Binding(named.Alias?.Value ?? table.Name, table.Columns, named.Alias is not null) { Table = table };
                     return ([binding], table.Read(Session).Select(r => new[] { r }).ToList<object?[]?[]>());
                 }
@@ -398,11 +420,15 @@ internal sealed partial class Executor
             case SchemaObjectFunctionTableReference function:
                 {
                     var db = DatabaseOf(function.SchemaObject);
-                    var schema = db.FindSchema(function.SchemaObject.SchemaIdentifier?.Value ?? "dbo");
-                    var tvf = schema?.Functions.GetValueOrDefault(function.SchemaObject.BaseIdentifier.Value)
+                    var schemaName = function.SchemaObject.SchemaIdentifier?.Value ?? "dbo";
+                    var name = function.SchemaObject.BaseIdentifier.Value;
+                    // The DMV functions live in master's sys schema and are found from every database.
+                    var tvf = db.FindSchema(schemaName)?.Functions.GetValueOrDefault(name)
+                        ?? (schemaName.Equals("sys", StringComparison.OrdinalIgnoreCase) ? Engine.Databases["master"].FindSchema("sys")!.Functions.GetValueOrDefault(name) : null)
                         ?? throw SqlError.InvalidObject(Display(function.SchemaObject));
+                    if (schemaName.Equals("sys", StringComparison.OrdinalIgnoreCase)) CheckFunction(name);
                     var ctx = outer ?? new Ctx(this);
-                    var arguments = function.Parameters.Select(p => Eval(p, ctx)).ToList();
+                    var arguments = function.Parameters.Select(p => p is DefaultLiteral ? null : Eval(p, ctx)).ToList();
                     var rows = tvf.Rows(Session, arguments).Select(r => new[] { r }).ToList<object?[]?[]>();
                     return ([new Binding(function.Alias?.Value ?? function.SchemaObject.BaseIdentifier.Value, tvf.Columns)], rows);
                 }

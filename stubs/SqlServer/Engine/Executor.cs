@@ -170,6 +170,16 @@ internal sealed partial class Executor(Session session, CancellationToken cancel
         try
         {
             _ctes.Clear();
+            Session.Command = statement switch
+            {
+                SelectStatement => "SELECT",
+                InsertStatement => "INSERT",
+                UpdateStatement => "UPDATE",
+                DeleteStatement => "DELETE",
+                MergeStatement => "MERGE",
+                DbccStatement => "DBCC",
+                _ => "EXECUTE",
+            };
             Execute(statement);
             Session.LastError = 0;
             if (Session.TranCount == 0) Session.Undo.Clear();
@@ -247,6 +257,8 @@ internal sealed partial class Executor(Session session, CancellationToken cancel
                 Session.Rollback();
                 break;
             case UseStatement use: Use(use.DatabaseName.Value); break;
+            case DbccStatement dbcc: ExecuteDbcc(dbcc); break;
+            case DenyStatement deny: Deny(deny); break;
             case PrintStatement print:
                 Output.Add(new SqlMessage(0, 0, 1, Text(Eval(print.Expression, new Ctx(this))), print.StartLine));
                 break;
@@ -262,6 +274,7 @@ internal sealed partial class Executor(Session session, CancellationToken cancel
     {
         if (!Engine.Databases.TryGetValue(database, out var db))
             throw new SqlError(911, 16, $"Database '{database}' does not exist. Make sure that the name is entered correctly.", ErrorScope.Batch);
+        CheckAccess(db);
         Session.Database = db.Name;
     }
 
@@ -339,7 +352,18 @@ internal sealed partial class Executor(Session session, CancellationToken cancel
                         p.Variable?.Name,
                         Eval(p.ParameterValue, ctx),
                         p.IsOutput && p.ParameterValue is VariableReference v ? FindVariable(v.Name) : null)).ToList();
-                    var status = CallProcedure(ProcedureName(name), arguments);
+                    // A procedure of another database (EXEC [db].sys.sp_executesql) runs in that database.
+                    var database = Session.Database;
+                    if (reference.ProcedureReference?.Name is { DatabaseIdentifier: not null } qualified) Session.Database = DatabaseOf(qualified).Name;
+                    int status;
+                    try
+                    {
+                        status = CallProcedure(ProcedureName(name), arguments);
+                    }
+                    finally
+                    {
+                        Session.Database = database;
+                    }
                     if (spec.Variable is not null) Assign(FindVariable(spec.Variable.Name), AssignmentKind.Equals, status);
                     break;
                 }
@@ -353,12 +377,15 @@ internal sealed partial class Executor(Session session, CancellationToken cancel
     {
         _depth++;
         var ctes = _ctes.ToList();
+        var database = Session.Database;
         try
         {
             RunBatch(sql, scope);
         }
         finally
         {
+            // A USE inside dynamic SQL ends with it.
+            Session.Database = database;
             _depth--;
             _ctes.Clear();
             _ctes.AddRange(ctes);
@@ -369,6 +396,9 @@ internal sealed partial class Executor(Session session, CancellationToken cancel
     {
         switch (name.ToLowerInvariant())
         {
+            case "xp_msver": return MsVer();
+            case "xp_readerrorlog": return ReadErrorLog(arguments.Select(a => a.Value).ToList());
+            case "sp_adddistributiondb": return AddDistributionDatabase(Argument(arguments, ["database"], "database", null) as string);
             case "sp_getapplock": return GetAppLock(arguments);
             case "sp_releaseapplock": return ReleaseAppLock(arguments);
             case "sp_executesql":
@@ -484,18 +514,25 @@ internal sealed partial class Executor(Session session, CancellationToken cancel
     public Database DatabaseOf(SchemaObjectName name)
     {
         if (name.DatabaseIdentifier is null) return CurrentDatabase;
-        return Engine.Databases.TryGetValue(name.DatabaseIdentifier.Value, out var db) ? db
+        var db = Engine.Databases.TryGetValue(name.DatabaseIdentifier.Value, out var found) ? found
             : throw new SqlError(911, 16, $"Database '{name.DatabaseIdentifier.Value}' does not exist. Make sure that the name is entered correctly.", ErrorScope.Batch);
+        CheckAccess(db);
+        return db;
     }
 
     public static string Display(SchemaObjectName name) => string.Join(".", name.Identifiers.Select(i => i.Value));
 
     /// <summary>A table by its (up to three-part) name; the schema defaults to dbo. Null when it does not exist.</summary>
-    public Table? FindTable(SchemaObjectName name)
+    public Table? FindTable(SchemaObjectName name) =>
+        FindTable(DatabaseOf(name), name.SchemaIdentifier?.Value is { Length: > 0 } s ? s : "dbo", name.BaseIdentifier.Value);
+
+    /// <summary>A table of a schema; a system object is found from any database and under dbo too, as in SQL Server
+    /// (master.dbo.sysprocesses, [db].dbo.sysobjects, tempdb.sys.dm_db_file_space_usage).</summary>
+    private Table? FindTable(Database db, string schemaName, string name)
     {
-        var db = DatabaseOf(name);
-        var schema = db.FindSchema(name.SchemaIdentifier?.Value is { Length: > 0 } s ? s : "dbo");
-        return schema?.Tables.GetValueOrDefault(name.BaseIdentifier.Value);
+        if (db.FindSchema(schemaName)?.Tables.GetValueOrDefault(name) is { } table) return table;
+        if (!schemaName.Equals("dbo", StringComparison.OrdinalIgnoreCase) && !schemaName.Equals("sys", StringComparison.OrdinalIgnoreCase)) return null;
+        return db.FindSchema("sys")?.Tables.GetValueOrDefault(name) ?? Engine.Databases["master"].FindSchema("sys")?.Tables.GetValueOrDefault(name);
     }
 
     public Table ResolveTable(SchemaObjectName name) => FindTable(name) ?? throw SqlError.InvalidObject(Display(name));
@@ -508,7 +545,7 @@ internal sealed partial class Executor(Session session, CancellationToken cancel
         var db = parts.Count == 3 ? (Engine.Databases.GetValueOrDefault(parts[0]) ?? null) : CurrentDatabase;
         if (db is null) return null;
         var schemaName = parts.Count >= 2 && parts[^2].Length > 0 ? parts[^2] : "dbo";
-        return db.FindSchema(schemaName)?.Tables.GetValueOrDefault(parts[^1]);
+        return FindTable(db, schemaName, parts[^1]);
     }
 
     private static List<string> SplitName(string text)

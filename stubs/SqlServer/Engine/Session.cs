@@ -19,6 +19,19 @@ internal sealed class Session : ISqlSession
     public string Database { get; set; }
     public SqlEngine Engine => _engine;
 
+    /// <summary>The login, host and program the client gave, as sys.dm_exec_sessions shows them.</summary>
+    public SqlLogin Login => _login;
+    public DateTime LoginTime { get; } = (DateTime)SqlTypes.Convert(DateTime.Now, SqlTypes.DateTime)!;
+
+    /// <summary>The text of the running request, or of the last one once it ended (most_recent_sql_handle).</summary>
+    public string? RequestText { get; private set; }
+    public DateTime? RequestStart { get; private set; }
+    public DateTime? LastRequestEnd { get; private set; }
+    public bool Running { get; private set; }
+
+    /// <summary>The kind of statement running (sys.dm_exec_requests.command).</summary>
+    public string Command { get; set; } = "SELECT";
+
     public long TransactionDescriptor { get; private set; }
     public int TranCount { get; private set; }
 
@@ -39,7 +52,15 @@ internal sealed class Session : ISqlSession
         lock (_engine.Gate)
         {
             var executor = new Executor(this, cancellationToken);
-            executor.RunBatch(sql, new ExecScope());
+            StartRequest(sql);
+            try
+            {
+                executor.RunBatch(sql, new ExecScope());
+            }
+            finally
+            {
+                EndRequest();
+            }
             return executor.Output;
         }
     }
@@ -51,9 +72,31 @@ internal sealed class Session : ISqlSession
         lock (_engine.Gate)
         {
             var executor = new Executor(this, cancellationToken);
-            executor.RunRpc(procedure, parameters);
+            StartRequest(procedure.EndsWith("sp_executesql", StringComparison.OrdinalIgnoreCase) && parameters.Count > 0 && parameters[0].Value is string statement
+                ? statement : procedure);
+            try
+            {
+                executor.RunRpc(procedure, parameters);
+            }
+            finally
+            {
+                EndRequest();
+            }
             return executor.Output;
         }
+    }
+
+    private void StartRequest(string text)
+    {
+        RequestText = text;
+        RequestStart = (DateTime)SqlTypes.Convert(DateTime.Now, SqlTypes.DateTime)!;
+        Running = true;
+    }
+
+    private void EndRequest()
+    {
+        Running = false;
+        LastRequestEnd = (DateTime)SqlTypes.Convert(DateTime.Now, SqlTypes.DateTime)!;
     }
 
     public void BeginTransaction()

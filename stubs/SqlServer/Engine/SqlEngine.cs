@@ -12,14 +12,33 @@ public sealed class SqlEngine : ISqlEngine
     private readonly Dictionary<string, TSqlScript> _parsed = new(StringComparer.Ordinal);
     private readonly List<Action<Database>> _systemObjects = [];
     private int _nextDatabaseId = 5;
-    private int _nextSessionId = 51;
     private long _nextTransactionId = 0x1_0000_0000;
 
-    public SqlEngine()
+    public SqlEngine(SqlEngineOptions? options = null)
     {
+        Options = options ?? new SqlEngineOptions();
+        var parts = Options.Version.Split('.').Select(p => int.TryParse(p, out var n) ? n : 0).Concat([0, 0, 0, 0]).Take(4).ToArray();
+        Version = new Version(parts[0], parts[1], parts[2], parts[3]);
+        StartTime = (DateTime)SqlTypes.Convert(DateTime.Now, SqlTypes.DateTime)!;
         foreach (var (name, id) in new[] { ("master", 1), ("tempdb", 2), ("model", 3), ("msdb", 4) })
             AddDatabase(name, id);
+        SystemObjects.Install(this);
     }
+
+    public SqlEngineOptions Options { get; }
+
+    /// <summary>The version reported, for the columns and objects that depend on it.</summary>
+    internal Version Version { get; }
+
+    /// <summary>sqlserver_start_time: when the engine was made, in server local time.</summary>
+    internal DateTime StartTime { get; }
+
+    /// <summary>Trace flags switched on globally (DBCC TRACEON (n, -1)).</summary>
+    internal SortedSet<int> TraceFlags { get; } = [];
+
+    /// <summary>Permissions taken away by DENY: login, permission, and the securable (empty for the server, a database name,
+    /// or database.schema.object), all upper case.</summary>
+    internal HashSet<(string Login, string Permission, string Securable)> Denials { get; } = [];
 
     /// <summary>Held for the whole of each request.</summary>
     internal object Gate { get; } = new();
@@ -38,7 +57,8 @@ public sealed class SqlEngine : ISqlEngine
             var database = login.Database is { Length: > 0 } name ? name : "master";
             if (!Databases.ContainsKey(database))
                 throw new SqlErrorException(4060, 11, 1, $"Cannot open database \"{database}\" requested by the login. The login failed.");
-            var session = new Session(this, (short)_nextSessionId++, login, Databases[database].Name);
+            SystemObjects.RegisterLogin(this, login.LoginName);
+            var session = new Session(this, NewSessionId(), login, Databases[database].Name);
             Sessions.Add(session);
             return session;
         }
@@ -54,22 +74,60 @@ public sealed class SqlEngine : ISqlEngine
         }
     }
 
+    /// <summary>The lowest session id from 51 that no open session and no session row a script inserted holds, as SQL Server
+    /// reuses ids.</summary>
+    private short NewSessionId()
+    {
+        var taken = Sessions.Select(s => (int)s.SessionId).ToHashSet();
+        taken.UnionWith(SystemObjects.SeededSessionIds(this));
+        var id = 51;
+        while (taken.Contains(id)) id++;
+        return (short)id;
+    }
+
     internal long NewTransactionId() => ++_nextTransactionId;
 
-    internal Database CreateDatabase(string name)
+    /// <summary>Creates a database with the given files (a data and a log file of the default size when none are given), the
+    /// recovery model of model and the release's compatibility level.</summary>
+    internal Database CreateDatabase(string name, IEnumerable<DatabaseFile>? files = null)
     {
         if (Databases.ContainsKey(name))
             throw new SqlError(1801, 16, $"Database '{name}' already exists. Choose a different database name.", ErrorScope.Statement, 3);
-        return AddDatabase(name, _nextDatabaseId++);
+        var database = AddDatabase(name, _nextDatabaseId++, files?.ToList());
+        database.Settings.CreateDate = (DateTime)SqlTypes.Convert(DateTime.Now, SqlTypes.DateTime)!;
+        database.Settings.Recovery = Databases["model"].Settings.Recovery;
+        // From SQL Server 2022 on, Query Store is on in new databases.
+        database.Settings.QueryStore = Version.Major >= 16;
+        return database;
     }
 
-    private Database AddDatabase(string name, int id)
+    private Database AddDatabase(string name, int id, List<DatabaseFile>? files = null)
     {
         var database = new Database(name, id);
         database.AddSchema("dbo", 1);
         database.AddSchema("guest", 2);
         database.AddSchema("INFORMATION_SCHEMA", 3);
         database.AddSchema("sys", 4);
+        database.Settings.CreateDate = StartTime;
+        database.Settings.Recovery = name is "model" ? "FULL" : "SIMPLE";
+        database.Settings.Trustworthy = name is "msdb";
+        database.Settings.CompatibilityLevel = Version.Major == 10 && Version.Minor == 50 ? 100 : Version.Major * 10;
+        var (data, log) = name switch
+        {
+            "master" => ("master", "mastlog"),
+            "tempdb" => ("tempdev", "templog"),
+            "model" => ("modeldev", "modellog"),
+            "msdb" => ("MSDBData", "MSDBLog"),
+            _ => (name, name + "_log"),
+        };
+        var (dataFile, logFile) = name switch
+        {
+            "tempdb" => ("tempdb.mdf", "templog.ldf"),
+            "msdb" => ("MSDBData.mdf", "MSDBLog.ldf"),
+            _ => (data + ".mdf", log + ".ldf"),
+        };
+        database.Files.AddRange(files is { Count: > 0 } ? files
+            : [new DatabaseFile(1, false, data, Options.DataPath + dataFile), new DatabaseFile(2, true, log, Options.DataPath + logFile)]);
         Databases[name] = database;
         foreach (var populate in _systemObjects) populate(database);
         return database;

@@ -48,10 +48,10 @@ internal sealed partial class Executor
             case RightFunctionCall right:
                 return Substring(right.Parameters, ctx, "right");
             case CastCall cast:
-                return SqlTypes.Convert(Eval(cast.Parameter, ctx), SqlTypes.FromReference(cast.DataType, castDefaults: true));
+                return CastString(Eval(cast.Parameter, ctx), cast.Parameter, SqlTypes.FromReference(cast.DataType, castDefaults: true), ctx);
             case ConvertCall convert:
                 return convert.Style is null
-                    ? SqlTypes.Convert(Eval(convert.Parameter, ctx), SqlTypes.FromReference(convert.DataType, castDefaults: true))
+                    ? CastString(Eval(convert.Parameter, ctx), convert.Parameter, SqlTypes.FromReference(convert.DataType, castDefaults: true), ctx)
                     : ConvertStyle(Eval(convert.Parameter, ctx), SqlTypes.FromReference(convert.DataType, castDefaults: true), Eval(convert.Style, ctx));
             case SearchedCaseExpression searched:
                 foreach (var when in searched.WhenClauses)
@@ -88,6 +88,12 @@ internal sealed partial class Executor
                 throw SqlError.NotSupported(expression.GetType().Name);
         }
     }
+
+    /// <summary>CAST and CONVERT; a varchar value becomes binary as single bytes, an nvarchar one as UTF-16.</summary>
+    private object? CastString(object? value, ScalarExpression parameter, SqlType to, Ctx ctx) =>
+        value is string text && to.Kind is SqlKind.Binary or SqlKind.VarBinary && !SqlTypes.IsUnicode(TypeOf(parameter, ctx).Kind)
+            ? SqlTypes.Convert(System.Text.Encoding.Latin1.GetBytes(text), to)
+            : SqlTypes.Convert(value, to);
 
     private object? GlobalVariable(string name) => name.ToUpperInvariant() switch
     {
@@ -189,6 +195,12 @@ internal sealed partial class Executor
         {
             if (op == BinaryExpressionType.Add) return sa + sb;
             throw new SqlError(8117, 16, $"Operand data type varchar is invalid for {OperatorName(op)} operator.", ErrorScope.Batch);
+        }
+        // A binary operand of a bitwise operator counts as the integer its bytes spell (status & 0x100000).
+        if (op is BinaryExpressionType.BitwiseAnd or BinaryExpressionType.BitwiseOr or BinaryExpressionType.BitwiseXor)
+        {
+            if (a is byte[] x && b is not byte[]) a = x.Aggregate(0L, (n, octet) => n << 8 | octet);
+            if (b is byte[] y && a is not byte[]) b = y.Aggregate(0L, (n, octet) => n << 8 | octet);
         }
         if (a is string) a = SqlTypes.ConvertImplicit(a, SqlTypes.OfValue(b));
         if (b is string) b = SqlTypes.ConvertImplicit(b, SqlTypes.OfValue(a));

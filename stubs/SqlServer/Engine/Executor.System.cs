@@ -131,7 +131,8 @@ internal sealed partial class Executor
             "OBJECT_NAME" or "OBJECT_SCHEMA_NAME" or "TYPE_NAME" or "SUSER_SNAME" => SqlTypes.SysName,
             "COL_LENGTH" => new SqlType(SqlKind.SmallInt),
             "QUOTENAME" => SqlTypes.NVarChar(258),
-            "UPPER" or "RTRIM" or "SUBSTRING" or "STUFF" => StringResultType(TypeOf(args[0], ctx)),
+            "UPPER" or "RTRIM" or "SUBSTRING" or "STUFF" => StringResultType(TypeOf(args[0], ctx)) is var t && t.Kind is SqlKind.Char or SqlKind.NChar
+                ? SqlTypes.StringOf(t.Kind == SqlKind.NChar, t.Length) : StringResultType(TypeOf(args[0], ctx)),
             "DATALENGTH" => SqlTypes.LengthOf(TypeOf(args[0], ctx)) == SqlType.Max ? SqlTypes.BigInt : SqlTypes.Int,
             "NCHAR" => new SqlType(SqlKind.NChar, 1),
             "SWITCHOFFSET" => SqlTypes.DateTimeOffset,

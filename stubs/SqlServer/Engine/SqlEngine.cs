@@ -112,6 +112,8 @@ public sealed class SqlEngine : ISqlEngine
         database.Settings.Recovery = name is "model" ? "FULL" : "SIMPLE";
         database.Settings.Trustworthy = name is "msdb";
         database.Settings.CompatibilityLevel = Version.Major == 10 && Version.Minor == 50 ? 100 : Version.Major * 10;
+        // PAGE_VERIFY CHECKSUM came with SQL Server 2005.
+        if (Version.Major < 9) database.Settings.PageVerify = "TORN_PAGE_DETECTION";
         var (data, log) = name switch
         {
             "master" => ("master", "mastlog"),

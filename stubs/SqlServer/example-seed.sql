@@ -41,6 +41,11 @@ INSERT INTO msdb.dbo.sysjobhistory (job_id, step_id, step_name, message, run_sta
 INSERT INTO sys.dm_exec_sessions (session_id, login_time, host_name, program_name, login_name, status, is_user_process, database_id, open_transaction_count)
 VALUES (55, DATEADD(day, -3, GETDATE()), N'SQL01', N'SQLAgent - Generic Refresher', N'CONTOSO\sqlagent', N'sleeping', 0, 4, 0);
 
+-- The services beside the engine.
+INSERT INTO sys.dm_server_services (servicename, startup_type_desc, status_desc, service_account, instant_file_initialization_enabled) VALUES
+    (N'SQL Server (MSSQLSERVER)', N'Automatic', N'Running', N'NT Service\MSSQLSERVER', N'N'),
+    (N'SQL Server Agent (MSSQLSERVER)', N'Automatic', N'Running', N'NT Service\SQLSERVERAGENT', N'N');
+
 -- Wait statistics and performance counters since the start.
 INSERT INTO sys.dm_os_wait_stats (wait_type, waiting_tasks_count, wait_time_ms, signal_wait_time_ms) VALUES
     (N'PAGEIOLATCH_SH', 120000, 9800000, 15000), (N'LCK_M_U', 340, 2400000, 900), (N'CXPACKET', 80000, 3100000, 400000),

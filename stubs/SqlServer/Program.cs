@@ -8,6 +8,7 @@ int port = 14330;
 string login = "oblalin";
 string? password = null;
 var seeds = new List<string>();
+var options = new SqlEngineOptions();
 bool valid = args.Length % 2 == 0;
 for (int i = 0; valid && i < args.Length; i += 2)
 {
@@ -18,16 +19,18 @@ for (int i = 0; valid && i < args.Length; i += 2)
         case "--login": login = value; break;
         case "--password": password = value; break;
         case "--seed": seeds.Add(value); break;
+        case "--version": valid = Version.TryParse(value, out _); options = options with { Version = value }; break;
+        case "--sysadmin": valid = bool.TryParse(value, out bool sysadmin); options = options with { Sysadmin = sysadmin }; break;
         default: valid = false; break;
     }
 }
 if (!valid || password is null)
 {
-    Console.Error.WriteLine("usage: SqlServerStandIn --password <pw> [--port <n>] [--login <name>] [--seed <file.sql>]...");
+    Console.Error.WriteLine("usage: SqlServerStandIn --password <pw> [--port <n>] [--login <name>] [--version <n.n.n.n>] [--sysadmin true|false] [--seed <file.sql>]...");
     return 2;
 }
 
-var engine = new SqlEngine();
+var engine = new SqlEngine(options);
 foreach (string seed in seeds)
 {
     if (!Seed(seed))

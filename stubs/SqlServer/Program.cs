@@ -1,6 +1,5 @@
 // Stand-in for SQL Server: the program. Seeds the engine from T-SQL scripts, then serves it over TDS on 127.0.0.1.
 using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
 using SqlServerStandIn;
 using SqlServerStandIn.Tds;
 
@@ -60,40 +59,18 @@ void Stop(PosixSignalContext context)
     stopped.TrySetResult();
 }
 
-// Runs a script batch by batch (split on lines that are only GO); false after the first error.
+// Runs a seed script; false after the first error.
 bool Seed(string file)
 {
-    using var session = engine.OpenSession(new SqlLogin(login, null, Environment.MachineName, "SqlServerStandIn seed", "SqlServerStandIn"));
-    string[] lines = File.ReadAllLines(file);
-    int start = 0;
-    for (int i = 0; i <= lines.Length; i++)
+    foreach (var message in engine.RunScript(File.ReadAllText(file), login))
     {
-        if (i < lines.Length && !Regex.IsMatch(lines[i], @"^\s*GO\s*$", RegexOptions.IgnoreCase))
+        if (message.Severity <= 10)
+        {
+            Console.WriteLine(message.Text);
             continue;
-        string batch = string.Join('\n', lines[start..i]);
-        int firstLine = start + 1;
-        start = i + 1;
-        if (string.IsNullOrWhiteSpace(batch))
-            continue;
-        IReadOnlyList<SqlOutput> outputs;
-        try
-        {
-            outputs = session.ExecuteBatch(batch, CancellationToken.None);
         }
-        catch (SqlErrorException e)
-        {
-            outputs = [new SqlMessage(e.Number, e.Severity, e.State, e.Message)];
-        }
-        foreach (var message in outputs.OfType<SqlMessage>())
-        {
-            if (message.Severity <= 10)
-            {
-                Console.WriteLine(message.Text);
-                continue;
-            }
-            Console.Error.WriteLine($"{file}, line {firstLine + message.LineNumber - 1}: Msg {message.Number}, Level {message.Severity}, State {message.State}: {message.Text}");
-            return false;
-        }
+        Console.Error.WriteLine($"{file}, line {message.LineNumber}: Msg {message.Number}, Level {message.Severity}, State {message.State}: {message.Text}");
+        return false;
     }
     return true;
 }

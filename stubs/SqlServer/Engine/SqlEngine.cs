@@ -1,4 +1,5 @@
 // Stand-in for SQL Server: the in-memory T-SQL engine behind the TDS listener.
+using System.Text.RegularExpressions;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 using SqlServerStandIn.Engine;
 
@@ -62,6 +63,38 @@ public sealed class SqlEngine : ISqlEngine
             Sessions.Add(session);
             return session;
         }
+    }
+
+    /// <summary>Runs a script (a seed) batch by batch, split on lines that are only GO, in a session of the login; stops after
+    /// the first batch that raised an error. The messages carry the script's line numbers.</summary>
+    public IReadOnlyList<SqlMessage> RunScript(string script, string login)
+    {
+        ArgumentNullException.ThrowIfNull(script);
+        var messages = new List<SqlMessage>();
+        using var session = OpenSession(new SqlLogin(login, null, Environment.MachineName, "SqlServerStandIn seed", "SqlServerStandIn"));
+        var lines = script.ReplaceLineEndings("\n").Split('\n');
+        var start = 0;
+        for (var i = 0; i <= lines.Length; i++)
+        {
+            if (i < lines.Length && !Regex.IsMatch(lines[i], @"^\s*GO\s*$", RegexOptions.IgnoreCase)) continue;
+            var batch = string.Join('\n', lines[start..i]);
+            var firstLine = start + 1;
+            start = i + 1;
+            if (string.IsNullOrWhiteSpace(batch)) continue;
+            IReadOnlyList<SqlOutput> outputs;
+            try
+            {
+                outputs = session.ExecuteBatch(batch, CancellationToken.None);
+            }
+            catch (SqlErrorException e)
+            {
+                outputs = [new SqlMessage(e.Number, e.Severity, e.State, e.Message)];
+            }
+            var batchMessages = outputs.OfType<SqlMessage>().Select(m => m with { LineNumber = firstLine + m.LineNumber - 1 }).ToList();
+            messages.AddRange(batchMessages);
+            if (batchMessages.Any(m => m.Severity > 10)) break;
+        }
+        return messages;
     }
 
     internal void CloseSession(Session session)

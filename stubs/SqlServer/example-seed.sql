@@ -13,6 +13,7 @@ ALTER DATABASE Sales SET QUERY_STORE = ON;
 ALTER DATABASE AXDB SET READ_COMMITTED_SNAPSHOT ON;
 ALTER DATABASE Sales MODIFY FILE (NAME = Sales, SIZE = 2048MB, FILEGROWTH = 256MB);
 ALTER DATABASE Sales MODIFY FILE (NAME = Sales_log, SIZE = 512MB, FILEGROWTH = 10%);
+ALTER DATABASE tempdb MODIFY FILE (NAME = tempdev, SIZE = 1024MB);
 DBCC CHECKDB (N'Sales') WITH NO_INFOMSGS;
 DBCC TRACEON (1222, -1);
 GO
@@ -105,7 +106,9 @@ INSERT INTO sys.dm_exec_cached_plans (plan_handle, usecounts, size_in_bytes, obj
 
 -- tempdb's space.
 INSERT INTO tempdb.sys.dm_db_file_space_usage (file_id, unallocated_extent_page_count, version_store_reserved_page_count, user_object_reserved_page_count,
-    internal_object_reserved_page_count) VALUES (1, 640, 256, 64, 32);
+    internal_object_reserved_page_count) VALUES (1, 110000, 2560, 12800, 2048);
+INSERT INTO sys.dm_db_session_space_usage (session_id, user_objects_alloc_page_count, user_objects_dealloc_page_count, internal_objects_alloc_page_count,
+    internal_objects_dealloc_page_count) VALUES (62, 12800, 0, 2560, 512);
 GO
 
 -- Query Store of Sales: the query's plan changed today and runs ten times slower.

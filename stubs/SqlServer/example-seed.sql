@@ -25,12 +25,12 @@ CREATE INDEX IX_Orders_Customer_Date ON dbo.Orders (CustomerId, OrderDate DESC);
 INSERT INTO dbo.Orders (CustomerId, OrderDate, Amount) VALUES (1, GETDATE(), 100), (2, GETDATE(), 250.50), (1, DATEADD(day, -1, GETDATE()), 75);
 GO
 
--- Backup history: Sales is backed up, Stock's full backup is ten days old, AXDB has no log backup.
+-- Backup history since the databases were made: Sales has a full and a log backup, AXDB only a full one, Stock none.
 INSERT INTO msdb.dbo.backupset (database_name, type, backup_start_date, backup_finish_date) VALUES
-    (N'Sales', 'D', DATEADD(hour, -20, GETDATE()), DATEADD(hour, -19, GETDATE())),
-    (N'Sales', 'L', DATEADD(minute, -25, GETDATE()), DATEADD(minute, -24, GETDATE())),
-    (N'Stock', 'D', DATEADD(day, -10, GETDATE()), DATEADD(day, -10, GETDATE())),
-    (N'AXDB', 'D', DATEADD(hour, -30, GETDATE()), DATEADD(hour, -29, GETDATE()));
+    (N'Sales', 'D', GETDATE(), GETDATE()), (N'Sales', 'L', GETDATE(), GETDATE()), (N'AXDB', 'D', GETDATE(), GETDATE());
+-- The virtual log files of Sales' log.
+INSERT INTO sys.dm_db_log_info (database_id, file_id, vlf_size_mb) VALUES
+    (DB_ID(N'Sales'), 2, 127.9), (DB_ID(N'Sales'), 2, 128), (DB_ID(N'Sales'), 2, 128), (DB_ID(N'Sales'), 2, 128.1);
 
 -- An agent job that failed last night, and the agent's own session.
 INSERT INTO msdb.dbo.sysjobs (job_id, name, enabled) VALUES ('5E1C0F0A-8F6B-4C55-9E2D-1A6A3B1F0001', N'Nightly ETL', 1);

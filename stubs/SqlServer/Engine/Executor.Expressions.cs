@@ -48,9 +48,11 @@ internal sealed partial class Executor
             case RightFunctionCall right:
                 return Substring(right.Parameters, ctx, "right");
             case CastCall cast:
-                return SqlTypes.Convert(Eval(cast.Parameter, ctx), SqlTypes.FromReference(cast.DataType, castDefaults: true));
+                return CastString(Eval(cast.Parameter, ctx), cast.Parameter, SqlTypes.FromReference(cast.DataType, castDefaults: true), ctx);
             case ConvertCall convert:
-                return SqlTypes.Convert(Eval(convert.Parameter, ctx), SqlTypes.FromReference(convert.DataType, castDefaults: true));
+                return convert.Style is null
+                    ? CastString(Eval(convert.Parameter, ctx), convert.Parameter, SqlTypes.FromReference(convert.DataType, castDefaults: true), ctx)
+                    : ConvertStyle(Eval(convert.Parameter, ctx), SqlTypes.FromReference(convert.DataType, castDefaults: true), Eval(convert.Style, ctx));
             case SearchedCaseExpression searched:
                 foreach (var when in searched.WhenClauses)
                     if (Test(when.WhenExpression, ctx) == true) return Eval(when.ThenExpression, ctx);
@@ -87,6 +89,12 @@ internal sealed partial class Executor
         }
     }
 
+    /// <summary>CAST and CONVERT; a varchar value becomes binary as single bytes, an nvarchar one as UTF-16.</summary>
+    private object? CastString(object? value, ScalarExpression parameter, SqlType to, Ctx ctx) =>
+        value is string text && to.Kind is SqlKind.Binary or SqlKind.VarBinary && !SqlTypes.IsUnicode(TypeOf(parameter, ctx).Kind)
+            ? SqlTypes.Convert(System.Text.Encoding.Latin1.GetBytes(text), to)
+            : SqlTypes.Convert(value, to);
+
     private object? GlobalVariable(string name) => name.ToUpperInvariant() switch
     {
         "@@ROWCOUNT" => Session.RowCount,
@@ -94,6 +102,8 @@ internal sealed partial class Executor
         "@@IDENTITY" => Session.LastIdentity,
         "@@ERROR" => Session.LastError,
         "@@SPID" => Session.SessionId,
+        "@@SERVERNAME" => Engine.Options.ServerName,
+        "@@VERSION" => VersionText(),
         _ => throw SqlError.MustDeclare(name),
     };
 
@@ -101,6 +111,8 @@ internal sealed partial class Executor
     {
         "@@IDENTITY" => SqlTypes.Decimal(38, 0),
         "@@SPID" => new SqlType(SqlKind.SmallInt),
+        "@@SERVERNAME" => SqlTypes.SysName,
+        "@@VERSION" => SqlTypes.NVarChar(300),
         _ => SqlTypes.Int,
     };
 
@@ -183,6 +195,12 @@ internal sealed partial class Executor
         {
             if (op == BinaryExpressionType.Add) return sa + sb;
             throw new SqlError(8117, 16, $"Operand data type varchar is invalid for {OperatorName(op)} operator.", ErrorScope.Batch);
+        }
+        // A binary operand of a bitwise operator counts as the integer its bytes spell (status & 0x100000).
+        if (op is BinaryExpressionType.BitwiseAnd or BinaryExpressionType.BitwiseOr or BinaryExpressionType.BitwiseXor)
+        {
+            if (a is byte[] x && b is not byte[]) a = x.Aggregate(0L, (n, octet) => n << 8 | octet);
+            if (b is byte[] y && a is not byte[]) b = y.Aggregate(0L, (n, octet) => n << 8 | octet);
         }
         if (a is string) a = SqlTypes.ConvertImplicit(a, SqlTypes.OfValue(b));
         if (b is string) b = SqlTypes.ConvertImplicit(b, SqlTypes.OfValue(a));
@@ -445,9 +463,11 @@ internal sealed partial class Executor
         SqlTypes.IsString(argument.Kind) ? argument : SqlTypes.StringOf(false, SqlTypes.LengthOf(argument));
 
     /// <summary>The type of CASE and COALESCE: the highest precedence among the branches, strings as long as the longest.</summary>
-    private SqlType CommonType(IEnumerable<ScalarExpression?> expressions, Ctx ctx)
+    private SqlType CommonType(IEnumerable<ScalarExpression?> expressions, Ctx ctx) =>
+        CommonType(expressions.Where(e => e is not null and not NullLiteral).Select(e => TypeOf(e!, ctx)).ToList());
+
+    private static SqlType CommonType(List<SqlType> types)
     {
-        var types = expressions.Where(e => e is not null and not NullLiteral).Select(e => TypeOf(e!, ctx)).ToList();
         if (types.Count == 0) return SqlTypes.Int;
         var top = types.Aggregate(SqlTypes.Higher);
         if (SqlTypes.IsString(top.Kind))

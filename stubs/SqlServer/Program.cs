@@ -1,6 +1,5 @@
 // Stand-in for SQL Server: the program. Seeds the engine from T-SQL scripts, then serves it over TDS on 127.0.0.1.
 using System.Runtime.InteropServices;
-using System.Text.RegularExpressions;
 using SqlServerStandIn;
 using SqlServerStandIn.Tds;
 
@@ -8,6 +7,7 @@ int port = 14330;
 string login = "oblalin";
 string? password = null;
 var seeds = new List<string>();
+var options = new SqlEngineOptions();
 bool valid = args.Length % 2 == 0;
 for (int i = 0; valid && i < args.Length; i += 2)
 {
@@ -18,16 +18,18 @@ for (int i = 0; valid && i < args.Length; i += 2)
         case "--login": login = value; break;
         case "--password": password = value; break;
         case "--seed": seeds.Add(value); break;
+        case "--version": valid = Version.TryParse(value, out _); options = options with { Version = value }; break;
+        case "--sysadmin": valid = bool.TryParse(value, out bool sysadmin); options = options with { Sysadmin = sysadmin }; break;
         default: valid = false; break;
     }
 }
 if (!valid || password is null)
 {
-    Console.Error.WriteLine("usage: SqlServerStandIn --password <pw> [--port <n>] [--login <name>] [--seed <file.sql>]...");
+    Console.Error.WriteLine("usage: SqlServerStandIn --password <pw> [--port <n>] [--login <name>] [--version <n.n.n.n>] [--sysadmin true|false] [--seed <file.sql>]...");
     return 2;
 }
 
-var engine = new SqlEngine();
+var engine = new SqlEngine(options);
 foreach (string seed in seeds)
 {
     if (!Seed(seed))
@@ -57,40 +59,18 @@ void Stop(PosixSignalContext context)
     stopped.TrySetResult();
 }
 
-// Runs a script batch by batch (split on lines that are only GO); false after the first error.
+// Runs a seed script; false after the first error.
 bool Seed(string file)
 {
-    using var session = engine.OpenSession(new SqlLogin(login, null, Environment.MachineName, "SqlServerStandIn seed", "SqlServerStandIn"));
-    string[] lines = File.ReadAllLines(file);
-    int start = 0;
-    for (int i = 0; i <= lines.Length; i++)
+    foreach (var message in engine.RunScript(File.ReadAllText(file), login))
     {
-        if (i < lines.Length && !Regex.IsMatch(lines[i], @"^\s*GO\s*$", RegexOptions.IgnoreCase))
+        if (message.Severity <= 10)
+        {
+            Console.WriteLine(message.Text);
             continue;
-        string batch = string.Join('\n', lines[start..i]);
-        int firstLine = start + 1;
-        start = i + 1;
-        if (string.IsNullOrWhiteSpace(batch))
-            continue;
-        IReadOnlyList<SqlOutput> outputs;
-        try
-        {
-            outputs = session.ExecuteBatch(batch, CancellationToken.None);
         }
-        catch (SqlErrorException e)
-        {
-            outputs = [new SqlMessage(e.Number, e.Severity, e.State, e.Message)];
-        }
-        foreach (var message in outputs.OfType<SqlMessage>())
-        {
-            if (message.Severity <= 10)
-            {
-                Console.WriteLine(message.Text);
-                continue;
-            }
-            Console.Error.WriteLine($"{file}, line {firstLine + message.LineNumber - 1}: Msg {message.Number}, Level {message.Severity}, State {message.State}: {message.Text}");
-            return false;
-        }
+        Console.Error.WriteLine($"{file}, line {message.LineNumber}: Msg {message.Number}, Level {message.Severity}, State {message.State}: {message.Text}");
+        return false;
     }
     return true;
 }

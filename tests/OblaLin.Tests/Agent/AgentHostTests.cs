@@ -1,0 +1,185 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using OblaLin.Core.Configuration;
+using OblaLin.Core.SyntheticChecks;
+using OblaLin.Licensing;
+using OblaLin.Repository;
+
+namespace OblaLin.Tests.Agent;
+
+/// <summary>
+/// The agent as its Program starts it: OblaLin.Agent.dll in a process of its own, configured through the
+/// environment, against the SQL Server stand-in (repository), the CIM stand-in and an HTTP receiver.
+/// </summary>
+public sealed class AgentHostTests(SqlServerFixture server) : IClassFixture<SqlServerFixture>
+{
+    [Fact]
+    public async Task The_started_agent_answers_the_webs_requests_watches_servers_reports_an_unreachable_instance_and_sends_nothing_to_the_hub()
+    {
+        var root = Directory.CreateTempSubdirectory("oblalin-agent").FullName;
+        using var receiver = new Receiver();
+        var repository = new InsightRepository(server.ConnectionString);
+        await repository.MigrateAsync();
+        var now = DateTimeOffset.UtcNow;
+
+        // What the web stores and queues.
+        Directory.CreateDirectory(Path.Combine(root, "cim"));
+        await File.WriteAllTextAsync(Path.Combine(root, "cim", "app01.json"), """
+            { "namespaces": { "root/cimv2": {
+                "Win32_OperatingSystem": [ { "Caption": "Microsoft Windows Server 2022 Standard", "Version": "10.0.20348", "BuildNumber": "20348",
+                    "LastBootUpTime": "20260501000000.000000+000", "TotalVisibleMemorySize": 8388608, "CSName": "APP01" } ],
+                "Win32_ComputerSystem": [ { "NumberOfLogicalProcessors": 4 } ],
+                "Win32_Service": [ { "Name": "AOS60$01", "DisplayName": "Microsoft Dynamics AX Object Server", "State": "Stopped", "StartMode": "Auto", "DelayedAutoStart": false, "ExitCode": 1067 } ] } } }
+            """);
+        var serverId = await repository.AddWindowsServerAsync(new NewWindowsServer("APP01", "app01", "Application", [], []), "web", now);
+        var checkId = await repository.AddSyntheticCheckAsync(new SyntheticCheckInput("Modtageren", SyntheticCheckKind.Tcp, null,
+            new SyntheticCheckSettings { Host = "127.0.0.1", Port = receiver.Url.Port }, null, null, 3600, 5), "web", now);
+        long[] requests =
+        [
+            await repository.AddServerRequestAsync("ServerTest", serverId, "web", now),
+            await repository.AddServerRequestAsync("SyntheticCheckRun", checkId, "web", now),
+            await repository.AddAgentRequestAsync(AgentRequestKind.InstanceDiscovery, null, AgentRequestJson.Serialize(new InstanceDiscoveryParameters("127.0.0.1")), "web", now),
+        ];
+
+        // A licence of the right shape, signed by a key the build does not trust.
+        using var stranger = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var licence = SignedDocument.Sign(new License
+        {
+            LicenseId = "L-1", Customer = "Kunde A/S", Plan = LicensePlan.Enterprise, IssuedAt = now.AddDays(-1), ExpiresAt = now.AddYears(1), KeyId = "alvodex-2026",
+        }, stranger);
+
+        // The agent's own output: beside the tests the web's shared framework stands in for its packages.
+        var output = new DirectoryInfo(AppContext.BaseDirectory);
+        var solution = output;
+        while (!Directory.Exists(Path.Combine(solution.FullName, "012_OblaLinAgent")))
+        {
+            solution = solution.Parent!;
+        }
+
+        var agent = new ProcessStartInfo("dotnet", [Path.Combine(solution.FullName, "012_OblaLinAgent", "bin", output.Parent!.Name, output.Name, "OblaLin.Agent.dll")])
+        {
+            WorkingDirectory = root, RedirectStandardOutput = true, RedirectStandardError = true,
+            Environment =
+            {
+                ["DOTNET_ENVIRONMENT"] = "Production",
+                ["OBLALIN_CIM_HOSTS"] = Path.Combine(root, "cim"),
+                ["OblaLin__Repository__ConnectionString"] = server.ConnectionString,
+                ["OblaLin__Tick"] = "00:00:01",
+                ["OblaLin__Instances__0__Name"] = "NEDE",
+                ["OblaLin__Instances__0__Server"] = "127.0.0.1," + ClosedPort(),
+                ["OblaLin__Updates__DataDirectory"] = Path.Combine(root, "data"),
+                ["OblaLin__Notifications__EventLog__Enabled"] = "false",
+                ["OblaLin__Notifications__Webhook__Enabled"] = "true",
+                ["OblaLin__Notifications__Webhook__Url"] = new Uri(receiver.Url, "webhook").ToString(),
+                ["OblaLin__Notifications__Webhook__MinSeverity"] = "Info",
+                ["OblaLin__Hub__Enabled"] = "true",
+                ["OblaLin__Hub__Url"] = new Uri(receiver.Url, "hub/").ToString(),
+                ["OblaLin__Hub__License"] = licence,
+            },
+        };
+        var log = new System.Text.StringBuilder();
+        using var process = new Process { StartInfo = agent };
+        process.OutputDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { lock (log) log.AppendLine(e.Data); };
+        process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        try
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(90);
+            AgentRequestRow?[] answered = [];
+            while (DateTime.UtcNow < deadline)
+            {
+                answered = await Task.WhenAll(requests.Select(id => repository.GetAgentRequestAsync(id)));
+                if (answered.All(r => r!.IsFinished) && receiver.Received("InstanceUnreachable")
+                    && (await repository.GetServerFindingsAsync("Server", serverId)).Count > 0)
+                {
+                    break;
+                }
+
+                Assert.False(process.HasExited, log.ToString());
+                await Task.Delay(500);
+            }
+
+            Assert.All(answered, r => Assert.Equal("Done", r!.Status));
+            var test = AgentRequestJson.Deserialize<OblaLin.Core.Servers.WindowsServerTestResult>(answered[0]!.Result!)!;
+            Assert.Equal((true, "APP01"), (test.Reachable, test.ComputerName));
+            Assert.True(AgentRequestJson.Deserialize<SyntheticCheckResult>(answered[1]!.Result!)!.Success);
+            Assert.Equal("127.0.0.1", AgentRequestJson.Deserialize<InstanceDiscoveryResult>(answered[2]!.Result!)!.Host);
+
+            Assert.Contains(await repository.GetServerFindingsAsync("Server", serverId), f => f.RuleId == "SQLI-WIN-007");
+            Assert.Contains(receiver.Bodies, b => b.Contains("\"kind\":\"InstanceUnreachable\"", StringComparison.Ordinal) && b.Contains("NEDE", StringComparison.Ordinal));
+            Assert.NotNull((await repository.GetCurrentAgentKeyAsync())?.PublicKey);
+
+            // The licence the web shows is the agent's verdict, and it lets nothing reach the hub.
+            var hub = (await repository.GetHubStatusAsync())!;
+            Assert.Equal(("Invalid", false), (hub.LicenseState, hub.AllowsSupportCases));
+            Assert.DoesNotContain(receiver.Paths, p => p.StartsWith("/hub", StringComparison.Ordinal));
+        }
+        finally
+        {
+            process.Kill(entireProcessTree: true);
+            await process.WaitForExitAsync();
+            Directory.Delete(root, true);
+        }
+    }
+
+    private static int ClosedPort()
+    {
+        using var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
+    /// <summary>Answers every request with 200 and keeps what came.</summary>
+    private sealed class Receiver : IDisposable
+    {
+        private readonly HttpListener _listener = new();
+
+        public Receiver()
+        {
+            Url = new Uri($"http://127.0.0.1:{ClosedPort()}/");
+            _listener.Prefixes.Add(Url.ToString());
+            _listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (_listener.IsListening)
+                {
+                    try
+                    {
+                        var context = await _listener.GetContextAsync();
+                        using var reader = new StreamReader(context.Request.InputStream);
+                        var body = await reader.ReadToEndAsync();
+                        lock (Paths)
+                        {
+                            Paths.Add(context.Request.Url!.AbsolutePath);
+                            Bodies.Add(body);
+                        }
+
+                        context.Response.Close();
+                    }
+                    catch (Exception) when (!_listener.IsListening)
+                    {
+                    }
+                }
+            });
+        }
+
+        public Uri Url { get; }
+        public List<string> Paths { get; } = [];
+
+        public bool Received(string text)
+        {
+            lock (Paths)
+            {
+                return Bodies.Any(b => b.Contains(text, StringComparison.Ordinal));
+            }
+        }
+
+        public List<string> Bodies { get; } = [];
+
+        public void Dispose() => _listener.Close();
+    }
+}

@@ -1,11 +1,10 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using OblaLin.Core.Configuration;
 using OblaLin.Core.SyntheticChecks;
 using OblaLin.Licensing;
 using OblaLin.Repository;
+using OblaLin.Tests.Notifications;
 
 namespace OblaLin.Tests.Agent;
 
@@ -19,7 +18,7 @@ public sealed class AgentHostTests(SqlServerFixture server) : IClassFixture<SqlS
     public async Task The_started_agent_answers_the_webs_requests_watches_servers_reports_an_unreachable_instance_and_sends_nothing_to_the_hub()
     {
         var root = Directory.CreateTempSubdirectory("oblalin-agent").FullName;
-        using var receiver = new Receiver();
+        using var receiver = new NotificationTests.Receiver();
         var repository = new InsightRepository(server.ConnectionString);
         await repository.MigrateAsync();
         var now = DateTimeOffset.UtcNow;
@@ -68,7 +67,7 @@ public sealed class AgentHostTests(SqlServerFixture server) : IClassFixture<SqlS
                 ["OblaLin__Repository__ConnectionString"] = server.ConnectionString,
                 ["OblaLin__Tick"] = "00:00:01",
                 ["OblaLin__Instances__0__Name"] = "NEDE",
-                ["OblaLin__Instances__0__Server"] = "127.0.0.1," + ClosedPort(),
+                ["OblaLin__Instances__0__Server"] = "127.0.0.1," + NotificationTests.FreePort(),
                 ["OblaLin__Updates__DataDirectory"] = Path.Combine(root, "data"),
                 ["OblaLin__Notifications__EventLog__Enabled"] = "false",
                 ["OblaLin__Notifications__Webhook__Enabled"] = "true",
@@ -93,7 +92,7 @@ public sealed class AgentHostTests(SqlServerFixture server) : IClassFixture<SqlS
             while (DateTime.UtcNow < deadline)
             {
                 answered = await Task.WhenAll(requests.Select(id => repository.GetAgentRequestAsync(id)));
-                if (answered.All(r => r!.IsFinished) && receiver.Received("InstanceUnreachable")
+                if (answered.All(r => r!.IsFinished) && Received(receiver).Any(r => r.Body.Contains("InstanceUnreachable", StringComparison.Ordinal))
                     && (await repository.GetServerFindingsAsync("Server", serverId)).Count > 0)
                 {
                     break;
@@ -110,13 +109,13 @@ public sealed class AgentHostTests(SqlServerFixture server) : IClassFixture<SqlS
             Assert.Equal("127.0.0.1", AgentRequestJson.Deserialize<InstanceDiscoveryResult>(answered[2]!.Result!)!.Host);
 
             Assert.Contains(await repository.GetServerFindingsAsync("Server", serverId), f => f.RuleId == "SQLI-WIN-007");
-            Assert.Contains(receiver.Bodies, b => b.Contains("\"kind\":\"InstanceUnreachable\"", StringComparison.Ordinal) && b.Contains("NEDE", StringComparison.Ordinal));
+            Assert.Contains(Received(receiver), r => r.Body.Contains("\"kind\":\"InstanceUnreachable\"", StringComparison.Ordinal) && r.Body.Contains("NEDE", StringComparison.Ordinal));
             Assert.NotNull((await repository.GetCurrentAgentKeyAsync())?.PublicKey);
 
             // The licence the web shows is the agent's verdict, and it lets nothing reach the hub.
             var hub = (await repository.GetHubStatusAsync())!;
             Assert.Equal(("Invalid", false), (hub.LicenseState, hub.AllowsSupportCases));
-            Assert.DoesNotContain(receiver.Paths, p => p.StartsWith("/hub", StringComparison.Ordinal));
+            Assert.DoesNotContain(Received(receiver), r => r.Path.StartsWith("/hub", StringComparison.Ordinal));
         }
         finally
         {
@@ -126,60 +125,11 @@ public sealed class AgentHostTests(SqlServerFixture server) : IClassFixture<SqlS
         }
     }
 
-    private static int ClosedPort()
+    private static List<(string Path, string? Signature, string Body)> Received(NotificationTests.Receiver receiver)
     {
-        using var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        return ((IPEndPoint)listener.LocalEndpoint).Port;
-    }
-
-    /// <summary>Answers every request with 200 and keeps what came.</summary>
-    private sealed class Receiver : IDisposable
-    {
-        private readonly HttpListener _listener = new();
-
-        public Receiver()
+        lock (receiver.Received)
         {
-            Url = new Uri($"http://127.0.0.1:{ClosedPort()}/");
-            _listener.Prefixes.Add(Url.ToString());
-            _listener.Start();
-            _ = Task.Run(async () =>
-            {
-                while (_listener.IsListening)
-                {
-                    try
-                    {
-                        var context = await _listener.GetContextAsync();
-                        using var reader = new StreamReader(context.Request.InputStream);
-                        var body = await reader.ReadToEndAsync();
-                        lock (Paths)
-                        {
-                            Paths.Add(context.Request.Url!.AbsolutePath);
-                            Bodies.Add(body);
-                        }
-
-                        context.Response.Close();
-                    }
-                    catch (Exception) when (!_listener.IsListening)
-                    {
-                    }
-                }
-            });
+            return [.. receiver.Received];
         }
-
-        public Uri Url { get; }
-        public List<string> Paths { get; } = [];
-
-        public bool Received(string text)
-        {
-            lock (Paths)
-            {
-                return Bodies.Any(b => b.Contains(text, StringComparison.Ordinal));
-            }
-        }
-
-        public List<string> Bodies { get; } = [];
-
-        public void Dispose() => _listener.Close();
     }
 }

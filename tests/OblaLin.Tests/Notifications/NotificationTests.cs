@@ -198,7 +198,7 @@ public class NotificationTests
     }
 
     /// <summary>Answers every POST with 200, except on paths with "fejl", which get 500.</summary>
-    private sealed class Receiver : IDisposable
+    internal sealed class Receiver : IDisposable
     {
         private readonly HttpListener _listener = new();
 

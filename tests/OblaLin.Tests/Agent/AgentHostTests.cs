@@ -125,6 +125,52 @@ public sealed class AgentHostTests(SqlServerFixture server) : IClassFixture<SqlS
         }
     }
 
+    [Fact]
+    public async Task The_monthly_report_is_mailed_as_a_pdf_once_when_its_day_and_hour_have_come()
+    {
+        var repository = new InsightRepository(server.ConnectionString);
+        await repository.MigrateAsync();
+        var root = Directory.CreateTempSubdirectory("oblalin-month").FullName;
+        var port = NotificationTests.FreePort();
+        using var smtp = Process.Start(new ProcessStartInfo("/usr/bin/python3")
+        {
+            ArgumentList = { "-m", "aiosmtpd", "-n", "-l", $"127.0.0.1:{port}", "-c", "aiosmtpd.handlers.Mailbox", Path.Combine(root, "box") },
+        })!;
+        try
+        {
+            await NotificationTests.WaitForPort(port);
+            var reports = new OblaLin.Agent.Reports.ReportOptions { Organization = "Kunde A/S", TimeZone = "UTC", Monthly = { Enabled = true, Day = 2, Hour = 7 } };
+            reports.Monthly.To.Add("dba@kunde.dk");
+            var clock = new NotificationTests.Clock(new DateTimeOffset(2026, 5, 2, 6, 59, 0, TimeSpan.Zero));
+            var service = new OblaLin.Agent.Reports.MonthlyReportService(
+                Microsoft.Extensions.Options.Options.Create(reports),
+                Microsoft.Extensions.Options.Options.Create(new OblaLin.Notifications.NotificationOptions
+                {
+                    Email = { Host = "127.0.0.1", Port = port, Security = "None", From = "oblalin@kunde.dk" },
+                }),
+                Microsoft.Extensions.Options.Options.Create(new OblaLin.Agent.Updates.UpdateOptions { DataDirectory = root }),
+                repository, clock, Microsoft.Extensions.Logging.Abstractions.NullLogger<OblaLin.Agent.Reports.MonthlyReportService>.Instance);
+
+            Assert.False(await service.RunOnceAsync(CancellationToken.None));
+            clock.Now = clock.Now.AddMinutes(1);
+            Assert.True(await service.RunOnceAsync(CancellationToken.None));
+            // The month's marker keeps a restart from sending it again.
+            Assert.False(await service.RunOnceAsync(CancellationToken.None));
+            Assert.Equal("2026-05", (await File.ReadAllTextAsync(Path.Combine(root, "reports", "monthly-last.txt"))).Trim());
+
+            var message = await MimeKit.MimeMessage.LoadAsync(Assert.Single(Directory.GetFiles(Path.Combine(root, "box", "new"))));
+            Assert.Equal("dba@kunde.dk", message.Headers["X-RcptTo"]);
+            var attachment = Assert.IsType<MimeKit.MimePart>(Assert.Single(message.Attachments));
+            Assert.Equal("application/pdf", attachment.ContentType.MimeType);
+        }
+        finally
+        {
+            smtp.Kill();
+            smtp.WaitForExit();
+            Directory.Delete(root, true);
+        }
+    }
+
     private static List<(string Path, string? Signature, string Body)> Received(NotificationTests.Receiver receiver)
     {
         lock (receiver.Received)

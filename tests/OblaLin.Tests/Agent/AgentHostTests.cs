@@ -35,11 +35,17 @@ public sealed class AgentHostTests(SqlServerFixture server) : IClassFixture<SqlS
         var serverId = await repository.AddWindowsServerAsync(new NewWindowsServer("APP01", "app01", "Application", [], []), "web", now);
         var checkId = await repository.AddSyntheticCheckAsync(new SyntheticCheckInput("Modtageren", SyntheticCheckKind.Tcp, null,
             new SyntheticCheckSettings { Host = "127.0.0.1", Port = receiver.Url.Port }, null, null, 3600, 5), "web", now);
+        // A password sealed by another installation's key (here one made for the test).
+        using var otherKey = RSA.Create(2048);
+        var sealedElsewhere = CredentialEnvelope.Seal("hemmelig", "ANDEN", otherKey.ExportSubjectPublicKeyInfo(), CredentialEnvelope.Context("127.0.0.1,1", "oblalin"));
+        var instanceId = await repository.AddConfiguredInstanceAsync(new NewConfiguredInstance("WEB01", "127.0.0.1", 1, AgentConnectionStrings.SqlLogin, "oblalin",
+            sealedElsewhere, "ANDEN", AgentConnectionStrings.Optional, false, true, Paused: true), "web", now);
         long[] requests =
         [
             await repository.AddServerRequestAsync("ServerTest", serverId, "web", now),
             await repository.AddServerRequestAsync("SyntheticCheckRun", checkId, "web", now),
             await repository.AddAgentRequestAsync(AgentRequestKind.InstanceDiscovery, null, AgentRequestJson.Serialize(new InstanceDiscoveryParameters("127.0.0.1")), "web", now),
+            await repository.AddAgentRequestAsync(AgentRequestKind.ConnectionTest, instanceId, null, "web", now),
         ];
 
         // A licence of the right shape, signed by a key the build does not trust.
@@ -107,6 +113,9 @@ public sealed class AgentHostTests(SqlServerFixture server) : IClassFixture<SqlS
             Assert.Equal((true, "APP01"), (test.Reachable, test.ComputerName));
             Assert.True(AgentRequestJson.Deserialize<SyntheticCheckResult>(answered[1]!.Result!)!.Success);
             Assert.Equal("127.0.0.1", AgentRequestJson.Deserialize<InstanceDiscoveryResult>(answered[2]!.Result!)!.Host);
+            var connection = AgentRequestJson.Deserialize<ConnectionTestResult>(answered[3]!.Result!)!;
+            Assert.False(connection.Connected);
+            Assert.Contains("anden agent-nøgle", connection.Error);
 
             Assert.Contains(await repository.GetServerFindingsAsync("Server", serverId), f => f.RuleId == "SQLI-WIN-007");
             Assert.Contains(Received(receiver), r => r.Body.Contains("\"kind\":\"InstanceUnreachable\"", StringComparison.Ordinal) && r.Body.Contains("NEDE", StringComparison.Ordinal));

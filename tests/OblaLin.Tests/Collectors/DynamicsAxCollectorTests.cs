@@ -2,7 +2,10 @@ using OblaLin.Core.DynamicsAx;
 
 namespace OblaLin.Tests.Collectors;
 
-/// <summary>A Dynamics AX 2012 R3 database (PARTITION columns, NUMBERSEQUENCESCOPE and a model database beside it).</summary>
+/// <summary>
+/// A Dynamics AX 2012 R3 database (PARTITION columns, NUMBERSEQUENCESCOPE and a model database
+/// beside it), and an Axapta 3.0 one (32-bit RECIDs, the BATCH table, local dates and times).
+/// </summary>
 public sealed class DynamicsAxCollectorTests
 {
     private const string Seed = """
@@ -67,5 +70,49 @@ public sealed class DynamicsAxCollectorTests
         Assert.InRange(invoice.LastCleanUtc!.Value, now.UtcDateTime.AddDays(-2).AddMinutes(-1), now.UtcDateTime.AddDays(-2).AddMinutes(1));
         var recId = Assert.Single(sequences.RecIds);
         Assert.Equal(("CustTable", 64, 5637150004L), (recId.TableName, recId.Bits, recId.Next));
+    }
+
+    private const string Axapta30Seed = """
+        CREATE DATABASE AX30;
+        GO
+        USE AX30;
+        CREATE TABLE dbo.SQLDICTIONARY (TABLEID int NOT NULL, FIELDID int NOT NULL, NAME nvarchar(40) NOT NULL, RECID int NOT NULL PRIMARY KEY);
+        CREATE TABLE dbo.DATAAREA (ID nvarchar(3) NOT NULL, NAME nvarchar(40) NOT NULL, ISVIRTUAL int NOT NULL, RECID int NOT NULL PRIMARY KEY);
+        CREATE TABLE dbo.BATCH (CLASSNUM int NOT NULL, COMPANY nvarchar(3) NOT NULL, GROUPID nvarchar(10) NOT NULL, STATUS int NOT NULL, STARTDATE datetime NOT NULL,
+            STARTTIME int NOT NULL, ENDDATE datetime NOT NULL, ENDTIME int NOT NULL, RECID int NOT NULL PRIMARY KEY);
+        CREATE TABLE dbo.NUMBERSEQUENCETABLE (NUMBERSEQUENCE nvarchar(20) NOT NULL, DATAAREAID nvarchar(3) NOT NULL, TXT nvarchar(60) NOT NULL, LOWEST int NOT NULL,
+            HIGHEST int NOT NULL, NEXTREC int NOT NULL, FORMAT nvarchar(40) NOT NULL, BLOCKED int NOT NULL, CONTINUOUS int NOT NULL, CYCLIC int NOT NULL,
+            MANUAL int NOT NULL, LATESTCLEANDATE datetime NOT NULL, LATESTCLEANTIME int NOT NULL, CLEANINTERVAL int NOT NULL, RECID int NOT NULL PRIMARY KEY);
+        CREATE TABLE dbo.NUMBERSEQUENCEREFERENCE (NUMBERSEQUENCE nvarchar(20) NOT NULL, DATAAREAID nvarchar(3) NOT NULL, RECID int NOT NULL PRIMARY KEY);
+        CREATE TABLE dbo.SYSTEMSEQUENCES (TABID int NOT NULL, DATAAREAID nvarchar(3) NOT NULL, NEXTVAL int NOT NULL, MAXVAL int NOT NULL, NAME nvarchar(40) NOT NULL,
+            RECID int NOT NULL PRIMARY KEY);
+        INSERT INTO dbo.SQLDICTIONARY VALUES (77, 0, N'CustTable', 1);
+        INSERT INTO dbo.DATAAREA VALUES (N'dmo', N'Demo', 0, 1);
+        INSERT INTO dbo.BATCH VALUES (123, N'dmo', N'NIGHT', 4, DATEADD(day, DATEDIFF(day, 0, GETDATE()) - 1, 0), 7200,
+            DATEADD(day, DATEDIFF(day, 0, GETDATE()) - 1, 0), 7500, 1);
+        INSERT INTO dbo.NUMBERSEQUENCETABLE VALUES (N'Cust', N'dmo', N'Customer', 0, 1000, 250, N'####', 0, 1, 0, 0,
+            DATEADD(day, DATEDIFF(day, 0, GETDATE()) - 1, 0), 3600, 24, 1);
+        INSERT INTO dbo.NUMBERSEQUENCEREFERENCE VALUES (N'Cust', N'dmo', 1);
+        INSERT INTO dbo.SYSTEMSEQUENCES VALUES (77, N'dmo', 1073741824, 0, N'SEQNO', 1);
+        """;
+
+    [Fact]
+    public async Task Axapta_30_tables_are_read_with_their_local_times_and_32_bit_recids()
+    {
+        await using var instance = new MonitoredInstance("9.0.5000.0", Axapta30Seed);
+        var data = await instance.CollectAsync(DateTimeOffset.UtcNow, "dynamics-ax", "dynamics-ax-batch", "dynamics-ax-sequences");
+
+        Assert.Equal(AxVersion.Axapta30, Assert.Single(Assert.IsType<AxDatabaseSnapshot>(data["dynamics-ax"]).Databases).Version);
+        var yesterday = DateTime.Today.AddDays(-1);
+        var job = Assert.Single(Assert.Single(Assert.IsType<AxBatchSnapshot>(data["dynamics-ax-batch"]).Databases).Jobs);
+        Assert.Equal(("Klasse 123 (gruppe NIGHT)", AxBatchStatus.Finished, yesterday.AddHours(2).ToUniversalTime(), yesterday.AddSeconds(7500).ToUniversalTime()),
+            (job.Caption, job.Status, job.PlannedStartUtc, job.EndedUtc));
+
+        var sequences = Assert.Single(Assert.IsType<AxSequenceSnapshot>(data["dynamics-ax-sequences"]).Databases);
+        var sequence = Assert.Single(sequences.NumberSequences);
+        Assert.Equal(("dmo", 25.0, 9999L, true, yesterday.AddHours(1).ToUniversalTime()),
+            (sequence.Company, sequence.UsedPercent, sequence.FormatCapacity, sequence.Referenced, sequence.LastCleanUtc));
+        var recId = Assert.Single(sequences.RecIds);
+        Assert.Equal(("CustTable", 32, 50.0), (recId.TableName, recId.Bits, Math.Round(recId.UsedPercent, 1)));
     }
 }

@@ -93,12 +93,12 @@ public sealed class PerformanceCollectorTests
         Assert.Equal(3, Assert.IsType<CumulativeSample<PerformanceCounterSnapshot, PerformanceCounterRates>>(first["performance-counters"]).Snapshot.MemoryGrantsPending);
         Assert.Equal(100, Assert.Single(Assert.IsType<CumulativeSample<QueryStatsSnapshot, QueryStatsDelta>>(first["query-stats"]).Snapshot.Queries).Executions);
 
-        Assert.Empty(instance.Engine.RunScript("""
+        Assert.DoesNotContain(instance.Engine.RunScript("""
             UPDATE sys.dm_os_wait_stats SET waiting_tasks_count = waiting_tasks_count + 10, wait_time_ms = wait_time_ms + 3000, signal_wait_time_ms = signal_wait_time_ms + 100;
             UPDATE sys.dm_io_virtual_file_stats SET num_of_reads = num_of_reads + 100, io_stall_read_ms = io_stall_read_ms + 2500;
             UPDATE sys.dm_os_performance_counters SET cntr_value = cntr_value + 30000 WHERE counter_name = N'Batch Requests/sec';
             UPDATE sys.dm_exec_query_stats SET execution_count = execution_count + 50, total_worker_time = total_worker_time + 1000000, last_execution_time = GETDATE();
-            """, "oblalin").Where(m => m.Severity > 10));
+            """, "oblalin"), m => m.Severity > 10);
         var second = await instance.CollectAsync(start.AddMinutes(5), cumulative);
 
         var waits = Assert.IsType<CumulativeSample<WaitStatsSnapshot, WaitStatsDelta>>(second["wait-stats"]).Delta!;

@@ -44,6 +44,12 @@ public sealed class InstanceCollectorTests
              1, N'SUSPEND_FROM_USER', 2048, 0, 512, 0, GETDATE());
         INSERT INTO sys.dm_hadr_cluster_members (member_name, member_type_desc, member_state, member_state_desc, number_of_quorum_votes)
         VALUES (N'SQL01', N'CLUSTER_NODE', 1, N'UP', 1), (N'SQL02', N'CLUSTER_NODE', 0, N'DOWN', 1);
+        EXEC sp_adddistributiondb @database = N'distribution';
+        GO
+        INSERT INTO distribution.dbo.MSdistribution_agents (name, publisher_db) VALUES (N'SQL01-Sales-Pub-SQL02-1', N'Sales');
+        INSERT INTO distribution.dbo.MSdistribution_history (agent_id, runstatus, time, delivery_latency, comments)
+        VALUES (1, 3, DATEADD(hour, -1, GETDATE()), 1000, N'Waiting'), (1, 6, GETDATE(), 900000, N'The process could not connect to Subscriber');
+        INSERT INTO distribution.dbo.MSrepl_errors (time) VALUES (GETDATE()), (DATEADD(day, -3, GETDATE()));
         """;
 
     [Fact]
@@ -86,7 +92,10 @@ public sealed class InstanceCollectorTests
         Assert.Equal((1024.0, 500.0, 20.0, 400.0), (tempdb.SizeMegabytes, tempdb.FreeMegabytes, tempdb.VersionStoreMegabytes, tempdb.UserObjectsMegabytes));
         Assert.Equal((70, 120.0), (Assert.Single(tempdb.TopSessions).SessionId, tempdb.TopSessions[0].UsedMegabytes));
 
-        Assert.False(Assert.IsType<ReplicationSnapshot>(data["replication"]).IsDistributor);
+        var replication = Assert.IsType<ReplicationSnapshot>(data["replication"]);
+        Assert.Equal((true, "distribution", 1), (replication.IsDistributor, replication.DistributionDatabase, replication.ErrorsLastDay));
+        var agent = Assert.Single(replication.Agents);
+        Assert.Equal(("Sales", 6, "The process could not connect to Subscriber"), (agent.PublisherDatabase, agent.RunStatus, agent.Comment));
 
         var groups = Assert.IsType<AvailabilityGroupSnapshot>(data["availability-groups"]);
         Assert.Equal(2, groups.Replicas.Count);

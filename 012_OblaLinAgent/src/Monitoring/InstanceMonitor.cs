@@ -174,7 +174,17 @@ public sealed partial class InstanceMonitor
             // the current baselines.
             await RefreshBaselineAsync(instanceId, now, cancellationToken).ConfigureAwait(false);
 
-            var results = rules.Evaluate(new RuleContext(info, capabilities, now, _data));
+            // Counted while it runs, so the update check does not swap the rule pack underneath it.
+            Interlocked.Increment(ref Updates.RuleEvaluationState.EvaluationCount);
+            IReadOnlyList<RuleResult> results;
+            try
+            {
+                results = rules.Evaluate(new RuleContext(info, capabilities, now, _data));
+            }
+            finally
+            {
+                Interlocked.Decrement(ref Updates.RuleEvaluationState.EvaluationCount);
+            }
             var changes = await repository.ApplyInstanceScanAsync(instanceId, results, now, cancellationToken)
                 .ConfigureAwait(false);
 

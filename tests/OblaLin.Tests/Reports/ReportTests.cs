@@ -14,7 +14,7 @@ using UglyToad.PdfPig;
 namespace OblaLin.Tests.Reports;
 
 // The reports read what the agent's own repository writers stored in the SQL Server stand-in.
-// The three tests share the class's database, each with an instance of its own.
+// The tests share the class's database, each with an instance of its own.
 public sealed class ReportTests(SqlServerFixture server) : RepositoryTest(server)
 {
     private async Task<(InsightRepository Repository, int InstanceId)> InstanceAsync(string name)
@@ -160,5 +160,26 @@ public sealed class ReportTests(SqlServerFixture server) : RepositoryTest(server
         Assert.Contains("Reagér SQL Server CPU:", text);
         Assert.Contains("session 61 Lagerstyring KUNDE\\lager 1 42 s", text);
         Assert.Contains("session 88 Fakturering", text);
+    }
+
+    [Fact]
+    public async Task Time_window_analysis_sorted_by_cpu_lists_the_statement_with_most_cpu_first()
+    {
+        var (repository, id) = await InstanceAsync("SQL04");
+        QueryStatDelta Query(string key, long workerUs, long elapsedUs) => new()
+        {
+            Key = key, DatabaseName = "Salg", Text = $"SELECT {key}", Executions = 10, WorkerTimeUs = workerUs, ElapsedTimeUs = elapsedUs,
+            LogicalReads = 100, PhysicalReads = 0, LogicalWrites = 0,
+        };
+        await repository.SaveCollectedAsync(id, "query-stats", new CumulativeSample<QueryStatsSnapshot, QueryStatsDelta>(
+            new QueryStatsSnapshot { CapturedAt = Now, ServerTime = Now.UtcDateTime, SqlServerStartTime = Now.UtcDateTime.AddDays(-1), Queries = [] },
+            new QueryStatsDelta { From = Now.AddMinutes(-5), To = Now, Queries = [Query("venter", 1_000, 90_000), Query("regner", 50_000, 60_000)] }));
+
+        var instance = (await repository.GetInstanceAsync("SQL04"))!;
+        var byCpu = await TimeWindowAnalysis.LoadAsync(repository, instance, Now.AddHours(-1), Now, Now, order: AnalysisOrder.Parse("cpu"));
+        var byDuration = await TimeWindowAnalysis.LoadAsync(repository, instance, Now.AddHours(-1), Now, Now, order: AnalysisOrder.Parse("varighed"));
+
+        Assert.Equal(["regner", "venter"], byCpu.TopQueries.Select(q => q.QueryKey));
+        Assert.Equal(["venter", "regner"], byDuration.TopQueries.Select(q => q.QueryKey));
     }
 }

@@ -6,8 +6,10 @@ namespace OblaLin.Tests.Servers;
 
 /// <summary>
 /// The CIM source against hosts described for the CIM stand-in (a JSON file per host in the
-/// folder OBLALIN_CIM_HOSTS names).
+/// folder OBLALIN_CIM_HOSTS names). The agent's server test points that variable elsewhere for a while,
+/// so the two never run side by side.
 /// </summary>
+[Collection(nameof(Agent.AgentTests))]
 public sealed class CimWindowsServerSourceTests
 {
     private static readonly DateTimeOffset Now = DateTimeOffset.UtcNow;

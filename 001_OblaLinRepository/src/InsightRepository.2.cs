@@ -150,7 +150,7 @@ public sealed partial class InsightRepository
             .Concat(d.RecIds.Select(r => (Database: d.Database, Kind: 'R', Key: r.Key, Value: r.Next))))
             // The store's SequenceKey is nvarchar(100): a longer key would fail the whole batch on the
             // truncation error. Losing the sample that exceeds the store is the safe miss.
-            .Where(s => s.Key.Length <= MaxQueriesPerSample)
+            .Where(s => s.Key.Length <= 100)
             .Select(s => new { s.Database, Kind = s.Kind.ToString(), s.Key, s.Value }).ToList();
 
         // MERGE fails when two source rows match the same target row. DISTINCT removes exact

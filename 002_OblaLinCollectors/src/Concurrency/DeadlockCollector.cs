@@ -72,7 +72,14 @@ public sealed class DeadlockCollector : Collector<DeadlockSnapshot>
         {
             // The bookmarked file can be purged between polls (file auto-grow /
             // rollover); re-read from scratch once rather than failing forever.
-            return await ReadFilesAsync(context, since, null, null).ConfigureAwait(false);
+            try
+            {
+                return await ReadFilesAsync(context, since, null, null).ConfigureAwait(false);
+            }
+            catch (DbException)
+            {
+                return await ReadRingBufferAsync(context, since).ConfigureAwait(false);
+            }
         }
         catch (DbException)
         {

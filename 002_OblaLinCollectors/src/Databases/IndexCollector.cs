@@ -143,7 +143,7 @@ public sealed class IndexCollector : Collector<IndexSnapshot>
     internal static string BuildStatisticsSql(string database)
     {
         var db = Db.Identifier(database);
-        return $"""
+        var sql = $"""
             SELECT s.name, o.name, si.name, STATS_DATE(si.id, si.indid),
                    COALESCE((SELECT TOP 1 t.rowcnt FROM {db}.sys.sysindexes t WHERE t.id = si.id AND t.indid IN (0, 1)), si.rowcnt), si.rowmodctr
             FROM {db}.sys.sysindexes si
@@ -151,5 +151,6 @@ public sealed class IndexCollector : Collector<IndexSnapshot>
             JOIN {db}.sys.schemas s ON s.schema_id = o.schema_id
             WHERE si.indid > 0 AND si.indid < 255;
             """;
+        return $"EXEC {db}.sys.sp_executesql N'{sql.Replace("'", "''")}';";
     }
 }

@@ -109,6 +109,14 @@ public sealed class AxBatchCollector : Collector<AxBatchSnapshot>
                 heldNotes.AddRange(previousDatabase.Notes.Where(
                     n => n != LockDeferralNote));
                 heldNotes.Add(LockDeferralNote);
+                foreach (var heldJob in previousDatabase.Jobs.Where(j => j.Status == AxBatchStatus.Executing))
+                {
+                    var heldKey = AxBatchHistory.Key(name, "#" + heldJob.RecId.ToString(CultureInfo.InvariantCulture));
+                    if (previous!.FirstSeenExecuting.TryGetValue(heldKey, out var heldSeen))
+                    {
+                        firstSeen[heldKey] = heldSeen;
+                    }
+                }
                 // NewRuns is emptied because those runs were already added to the history by the
                 // capture that read them; keeping them would count them twice.
                 return previousDatabase with { NewRuns = [], Notes = heldNotes };

@@ -38,6 +38,12 @@ public static class CustomRuleLoader
         var rules = new List<CustomRuleDefinition>();
         foreach (var rule in definitions)
         {
+            if (rule is null)
+            {
+                errors.Add($"{source}: regel er null og springes over.");
+                continue;
+            }
+
             var problems = rule.Validate();
             if (problems.Count > 0)
             {

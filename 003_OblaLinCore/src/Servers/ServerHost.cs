@@ -162,8 +162,8 @@ public static partial class ServerHost
     // Et DNS-navn: en eller flere etiketter af bogstaver, tal og bindestreg, adskilt af punktum.
     [GeneratedRegex(@"^[A-Za-z0-9]([A-Za-z0-9\-]{0,62})(\.[A-Za-z0-9]([A-Za-z0-9\-]{0,62}))*\.?$")]
     private static partial Regex HostPattern();
-    // Protokolpræfikset i en SQL Server-forbindelses Data Source.
-    [GeneratedRegex(@"^(tcp|np|lpc|admin):", RegexOptions.IgnoreCase)]
+    // Protokolpræfikset i en SQL Server-forbindelses Data Source, for named pipes med \\ foran værten.
+    [GeneratedRegex(@"^(tcp|np|lpc|admin):(\\\\)?", RegexOptions.IgnoreCase)]
     private static partial Regex ProtocolPrefix();
     [GeneratedRegex(@"^[^\\/""\x00-\x1f]+$")]
     private static partial Regex ServiceNamePattern();

@@ -12,10 +12,6 @@ public sealed record PrivilegeAudit(DateTimeOffset From, DateTimeOffset To, IRea
     {
         ArgumentNullException.ThrowIfNull(repository);
         var instances = instance == null ? await repository.GetInstancesAsync(cancellationToken).ConfigureAwait(false) : [instance];
-        // Changes are fetched once for the whole report, capped at 5000, and then split per
-        // instance below. A single busy instance can therefore use up the cap for all the others.
-        var changes = await repository.GetPrivilegeChangesAsync(instance?.InstanceId, from, to, 5000, cancellationToken).ConfigureAwait(false);
-
         var result = new List<PrivilegeAuditInstance>();
         // Instances are ordered by name, ignoring case, so the report order does not depend on the
         // order the repository returns them in.
@@ -24,6 +20,9 @@ public sealed record PrivilegeAudit(DateTimeOffset From, DateTimeOffset To, IRea
             // The snapshot can be null when an instance has not been measured yet. Instance()
             // prints a note and skips that instance's tables in that case.
             var snapshot = await repository.GetSnapshotAsync<PrivilegeSnapshot>(i.InstanceId, "privileges", cancellationToken).ConfigureAwait(false);
+            // Changes are fetched per instance, capped at 5000 each, so a busy instance cannot
+            // use up the cap for the others.
+            var changes = await repository.GetPrivilegeChangesAsync(i.InstanceId, from, to, 5000, cancellationToken).ConfigureAwait(false);
             result.Add(new PrivilegeAuditInstance(i, snapshot,
                 changes.Where(c => c.InstanceId == i.InstanceId).ToList()));
         }

@@ -62,7 +62,7 @@ public sealed class DuplicateIndexRule : Rule
         // An empty candidate key never counts as covered, so a heap is never reported.
         if (candidate.KeyColumns.Count == 0 || cover.KeyColumns.Count < candidate.KeyColumns.Count) return false;
         if (!cover.KeyColumns.Take(candidate.KeyColumns.Count).SequenceEqual(candidate.KeyColumns, StringComparer.OrdinalIgnoreCase)) return false;
-        if (candidate.IsUnique && cover.KeyColumns.Count != candidate.KeyColumns.Count) return false; // a wider key does not enforce the same uniqueness
+        if (candidate.IsUnique && (!cover.IsUnique || cover.KeyColumns.Count != candidate.KeyColumns.Count)) return false; // a non-unique or wider key does not enforce the same uniqueness
         // A clustered index holds every column at its leaf level, so only the key order matters,
         // and it covers only when its key is exactly equal.
         if (cover.Type == "CLUSTERED") return cover.KeyColumns.Count == candidate.KeyColumns.Count;

@@ -129,7 +129,10 @@ public sealed class MissingIndexRule : Rule
             .Where(i => i.Type == "NONCLUSTERED" && !i.IsDisabled && i.Filter is null
                         && equality.Count > 0 && i.KeyColumns.Count >= equality.Count
                         && i.KeyColumns.Take(equality.Count).Select(k => k.Replace(" DESC", string.Empty, StringComparison.Ordinal))
-                            .ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(equality))
+                            .ToHashSet(StringComparer.OrdinalIgnoreCase).SetEquals(equality)
+                        && inequality.All(c => i.KeyColumns.Skip(equality.Count)
+                            .Select(k => k.Replace(" DESC", string.Empty, StringComparison.Ordinal))
+                            .Contains(c, StringComparer.OrdinalIgnoreCase)))
             .OrderBy(i => i.IncludedColumns.Count)
             .FirstOrDefault();
 

@@ -42,6 +42,6 @@ public static partial class ServiceAccounts
                || host.StartsWith(machineName + ".", StringComparison.OrdinalIgnoreCase);
     }
 
-    [GeneratedRegex(@"^(tcp|np|lpc|admin):", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^(tcp|np|lpc|admin):(\\\\)?", RegexOptions.IgnoreCase)]
     private static partial Regex ProtocolPrefix();
 }

@@ -31,6 +31,19 @@ public class InstanceRuleTests
         var data = new CollectedData();
         data.Set(new ConfigurationSnapshot { CapturedAt = Now, Options = [new("xp_cmdshell", 1, 1), new("priority boost", 0, 0)] });
         data.Set(new TempdbSnapshot { CapturedAt = Now, SizeMegabytes = 1000, FreeMegabytes = 20, CanGrow = false });
+        IndexInfo Index(int id, string name, bool unique, string key) =>
+            new() { Schema = "dbo", Table = "Orders", IndexId = id, Name = name, Type = "NONCLUSTERED", IsUnique = unique, KeyColumns = [key] };
+        data.Set(new IndexSnapshot
+        {
+            CapturedAt = Now,
+            SqlServerStartTime = Now.UtcDateTime.AddDays(-30),
+            Databases = [new IndexDatabase
+            {
+                Name = "Sales",
+                Indexes = [Index(2, "UX_Orders_Number", true, "Number"), Index(3, "IX_Orders_Number", false, "Number"), Index(4, "IX_Orders_Customer", false, "CustomerId")],
+                MissingIndexes = [new MissingIndex { Table = "[Sales].[dbo].[Orders]", EqualityColumns = "[CustomerId]", InequalityColumns = "[OrderDate]", Seeks = 1000, AverageTotalUserCost = 100, AverageUserImpact = 90 }],
+            }],
+        });
 
         var info = Instance("15.0.4430.1");
         var results = Run(engine, info, data);
@@ -45,6 +58,10 @@ public class InstanceRuleTests
         Assert.Contains("N'xp_cmdshell', 0;", cmdshell.FixScript);
         Assert.Equal(RuleOutcome.Passed, results["SQLI-CFG-006"].Outcome);
         Assert.Equal("tempdb: full", Assert.Single(results["SQLI-TEMP-002"].Findings).Subject);
+        // Of a unique and a plain index on one key the plain one is the duplicate, so uniqueness is kept;
+        // a suggestion with an inequality column is not folded into an index that has only its equality column.
+        Assert.Equal("index: Sales.dbo.Orders.IX_Orders_Number", Assert.Single(results["SQLI-IDX-003"].Findings).Subject);
+        Assert.Contains("([CustomerId], [OrderDate])", Assert.Single(results["SQLI-IDX-001"].Findings).FixScript);
 
         // 2019 at its last CU: patched, but past mainstream support.
         Assert.Equal(RuleOutcome.Passed, results["SQLI-VER-002"].Outcome);

@@ -93,7 +93,7 @@ public sealed class RuleEngine
             if (structural && rule.ManualCheck is { } manual
                 && missing.All(InstanceCapabilities.IsMeasurement))
             {
-                // Kan ikke måles hos produktet, men brugeren selv kan tjekke (#174/#176).
+                // Kan ikke måles hos produktet, men brugeren selv kan tjekke.
                 return new RuleResult
                 {
                     RuleId = rule.Id,
@@ -145,7 +145,7 @@ public sealed class RuleEngine
         catch (Core.Collection.DataUnavailableException ex)
         {
             // Dataet mangler (tom eller for kort baggrundsindsamling): en proces-status -
-            // ikke målbar, men heller ikke en fejl i koden (#268).
+            // ikke målbar, men heller ikke en fejl i koden.
             return new RuleResult
             {
                 RuleId = id,

@@ -58,12 +58,12 @@ public sealed class AgentHostTests(SqlServerFixture server) : IClassFixture<SqlS
         // The agent's own output: beside the tests the web's shared framework stands in for its packages.
         var output = new DirectoryInfo(AppContext.BaseDirectory);
         var solution = output;
-        while (!Directory.Exists(Path.Combine(solution.FullName, "012_OblaLinAgent")))
+        while (!Directory.Exists(Path.Combine(solution.FullName, "OblaLin.Agent")))
         {
             solution = solution.Parent!;
         }
 
-        var agent = new ProcessStartInfo("dotnet", [Path.Combine(solution.FullName, "012_OblaLinAgent", "bin", output.Parent!.Name, output.Name, "OblaLin.Agent.dll")])
+        var agent = new ProcessStartInfo("dotnet", [Path.Combine(solution.FullName, "OblaLin.Agent", "bin", output.Parent!.Name, output.Name, "OblaLin.Agent.dll")])
         {
             WorkingDirectory = root, RedirectStandardOutput = true, RedirectStandardError = true,
             Environment =

@@ -255,12 +255,12 @@ public sealed class AgentTests
     private static string AgentFile(string name)
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(directory.FullName, "012_OblaLinAgent", name)))
+        while (!File.Exists(Path.Combine(directory.FullName, "OblaLin.Agent", name)))
         {
             directory = directory.Parent!;
         }
 
-        return Path.Combine(directory.FullName, "012_OblaLinAgent", name);
+        return Path.Combine(directory.FullName, "OblaLin.Agent", name);
     }
 
     private static UpdateManifest Manifest(string version) => new()

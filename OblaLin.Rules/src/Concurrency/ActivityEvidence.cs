@@ -18,7 +18,7 @@ internal static class ActivityEvidence
     /// minutes shows as "90 minutter", 150 minutes as "2,5 timer" or "2.5 timer" depending on
     /// Format.Number.
     /// </summary>
-    public static string Minutes(TimeSpan value) =>
+    public static string Duration(TimeSpan value) =>
         value.TotalHours >= 2
             ? Format.Number(value.TotalHours, 1) + " timer"
             : Format.Number(value.TotalMinutes, 0) + " minutter";

@@ -35,7 +35,7 @@ public sealed class LongRunningStatementRule : Rule
                 // hours-or-minutes wording.
                 var elapsed = TimeSpan.FromMilliseconds(r.ElapsedMs);
 
-                var title = $"Sætning i {r.DatabaseName ?? "en database"} har kørt i {ActivityEvidence.Minutes(elapsed)}";
+                var title = $"Sætning i {r.DatabaseName ?? "en database"} har kørt i {ActivityEvidence.Duration(elapsed)}";
 
                 var explanation =
                     $"En brugersætning har kørt i over {snapshot.RequestMinutes} minutter. Den bruger " +

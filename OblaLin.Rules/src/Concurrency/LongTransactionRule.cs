@@ -39,7 +39,7 @@ public sealed class LongTransactionRule : Rule
                 // hours or more.
                 var severity = age >= limit * 6 ? Severity.High : Severity.Medium;
 
-                var title = $"Transaktion i {t.DatabaseName ?? "en database"} har været åben i {ActivityEvidence.Minutes(age)}";
+                var title = $"Transaktion i {t.DatabaseName ?? "en database"} har været åben i {ActivityEvidence.Duration(age)}";
 
                 var explanation =
                     "En åben transaktion holder sine låse, så andre kan blive blokeret, og den forhindrer, " +

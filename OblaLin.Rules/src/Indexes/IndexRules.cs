@@ -137,10 +137,10 @@ public sealed class MissingIndexRule : Rule
             .FirstOrDefault();
 
         // Skrives tabellen langt mere, end den læses, er hvert ekstra index en dyr investering.
-        var heap = existing.FirstOrDefault(i => i.IndexId <= 1);
+        var baseIndex = existing.FirstOrDefault(i => i.IndexId <= 1);
         // Max(1, …) keeps the comparison meaningful when there are no reads: 50 updates against 0
         // reads compares with 10, so the note is added.
-        if (heap is not null && heap.UserUpdates > 10 * Math.Max(1, existing.Sum(i => i.Reads)))
+        if (baseIndex is not null && baseIndex.UserUpdates > 10 * Math.Max(1, existing.Sum(i => i.Reads)))
         {
             notes.Add("Tabellen skrives langt oftere, end den læses; hvert ekstra index gør alle skrivninger dyrere.");
         }

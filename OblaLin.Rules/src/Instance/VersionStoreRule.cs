@@ -26,9 +26,9 @@ public sealed class VersionStoreRule : Rule
 
         // Either condition alone is enough: a store at or above the threshold, or a steady rise
         // across the history even while still small.
-        var size = t.VersionStoreMegabytes >= t.VersionStoreThresholdMegabytes;
+        var tooLarge = t.VersionStoreMegabytes >= t.VersionStoreThresholdMegabytes;
         var growing = TempdbAnalysis.IsGrowing(t.VersionStoreHistory);
-        if (!size && !growing)
+        if (!tooLarge && !growing)
         {
             return RuleEvaluation.Passed();
         }
@@ -56,7 +56,7 @@ public sealed class VersionStoreRule : Rule
 
         return RuleEvaluation.Found(CreateFinding(
             Severity.Medium,
-            size
+            tooLarge
                 ? $"Version store i tempdb fylder {Format.Number(t.VersionStoreMegabytes)} MB"
                 : "Version store i tempdb vokser støt",
             "Version store holder gamle udgaver af rækker til snapshot isolation og READ_COMMITTED_SNAPSHOT (AX 2009/2012 " +

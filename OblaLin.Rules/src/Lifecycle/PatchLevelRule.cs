@@ -65,10 +65,10 @@ public sealed class PatchLevelRule : Rule
 
         // The date is taken in UTC so the result does not depend on the server's local time zone.
         var today = DateOnly.FromDateTime(context.Now.UtcDateTime);
-        // When the release has no lifecycle entry, extendedEnd is null, outsideSupport is false,
+        // When the release has no lifecycle entry, extendedEnd is null, inSupport is false,
         // and the finding is only a Suggestion.
         var extendedEnd = pack.Lifecycle.Find(instance.Release)?.ExtendedEnd;
-        var outsideSupport = extendedEnd is not null && today <= extendedEnd;
+        var inSupport = extendedEnd is not null && today <= extendedEnd;
         // The age counts whole days. With AsOf 2024-01-01 and today 2024-05-01 it is 121 days,
         // above the 120-day limit, so the catalog line is marked stale.
         var catalogAge = today.ToDateTime(TimeOnly.MinValue) - catalog.AsOf.ToDateTime(TimeOnly.MinValue);
@@ -88,14 +88,14 @@ public sealed class PatchLevelRule : Rule
         };
 
         var finding = CreateFinding(
-            outsideSupport ? Severity.Medium : Severity.Low,
+            inSupport ? Severity.Medium : Severity.Low,
             $"{instance.Release.DisplayName()} kører {instance.Version}; seneste er {latest.Name} ({latest.Build})",
-            outsideSupport
+            inSupport
                 ? "Instansen mangler opdateringer, som Microsoft har udgivet. Cumulative updates indeholder rettelser af fejl, performanceproblemer og sikkerhedshuller"
                     + (latest.Security ? ", og den seneste er en sikkerhedsopdatering." : ".")
                     + " Microsoft anbefaler at installere CU'er proaktivt."
                 : "Versionen er uden for Microsofts support, men instansen mangler også den seneste service pack, som i det mindste retter de kendte fejl fra versionens levetid.",
-            (outsideSupport
+            (inSupport
                 ? $"Installér {latest.Name} ({latest.Kb}). Test først i et testmiljø, og tag en fuld backup inden. "
                   + "Står instansen på GDR-sporet (kun sikkerhedsopdateringer), kan den flyttes til CU-sporet ved at installere seneste CU."
                 : $"Installér {latest.Name} ({latest.Kb}) som et første skridt, og planlæg opgradering til en supporteret version (se SQLI-VER-001).")

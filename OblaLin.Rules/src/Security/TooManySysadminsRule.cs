@@ -27,7 +27,7 @@ public sealed class TooManySysadminsRule : Rule
         // Members of unfolded Windows groups are counted together with direct logins. The total is
         // what gets compared with the limit.
         var accounts = PrivilegeAnalysis.Accounts(snapshot, "sysadmin");
-        var unfolded = PrivilegeAnalysis.UnfoldedGroupsMissing(snapshot, "sysadmin");
+        var notUnfolded = PrivilegeAnalysis.UnfoldedGroupsMissing(snapshot, "sysadmin");
 
         // A count equal to the limit passes. Only a count strictly above the limit is reported.
         if (accounts.Count <= snapshot.MaxSysadminAccounts)
@@ -48,11 +48,11 @@ public sealed class TooManySysadminsRule : Rule
 
         // Groups that could not be unfolded are listed, so the count can be read with them in
         // mind.
-        if (unfolded.Count > 0)
+        if (notUnfolded.Count > 0)
         {
             evidence.Add(Evidence(
                 "Grupper der ikke kunne foldes ud",
-                string.Join(", ", unfolded.Select(g => g.Name)),
+                string.Join(", ", notUnfolded.Select(g => g.Name)),
                 sensitive: true));
         }
 

@@ -93,9 +93,9 @@ public sealed class SyntheticCheckFailingRule : ScopedRule<SyntheticCheckRuleCon
         var latest = failures[0];
         // True when every result in the window failed. The run may then reach further back than
         // the data, so the count gets "mindst": 5 of 5 failed reads "mindst 5".
-        var exact = failures.Count == context.Recent.Count;
+        var allFailed = failures.Count == context.Recent.Count;
         // The invariant culture keeps the digits stable regardless of the host culture.
-        var run = (exact ? "mindst " : string.Empty) + failures.Count.ToString(CultureInfo.InvariantCulture);
+        var run = (allFailed ? "mindst " : string.Empty) + failures.Count.ToString(CultureInfo.InvariantCulture);
         var serviceRunning = string.Equals(latest.ServiceState, "Running", StringComparison.OrdinalIgnoreCase);
         var serviceMissing = string.Equals(latest.ServiceState, NotFound, StringComparison.OrdinalIgnoreCase);
         // The service wording needs both a configured service name and a state that was actually
@@ -126,8 +126,8 @@ public sealed class SyntheticCheckFailingRule : ScopedRule<SyntheticCheckRuleCon
             new("Fejl", latest.Message, true),
             new("Mål", c.Target, false),
             new("Fejlet i træk", run, false),
-            new("Fejler siden", exact ? SyntheticCheckRules.Time(failures[^1].At) + " eller tidligere (ældre resultater er ikke med i vurderingen)"
-                                      : SyntheticCheckRules.Time(failures[^1].At), false),
+            new("Fejler siden", allFailed ? SyntheticCheckRules.Time(failures[^1].At) + " eller tidligere (ældre resultater er ikke med i vurderingen)"
+                                          : SyntheticCheckRules.Time(failures[^1].At), false),
             new("Seneste forsøg", SyntheticCheckRules.Time(latest.At), false)
         };
 

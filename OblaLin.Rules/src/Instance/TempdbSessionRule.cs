@@ -29,7 +29,7 @@ public sealed class TempdbSessionRule : Rule
                         && t.CapturedAt - since >= TimeSpan.FromMinutes(15))
             .Select(s => CreateFinding(
                 Severity.Medium,
-                $"Session {s.SessionId} har brugt over {Format.Number((long)t.SessionThresholdMegabytes)} MB tempdb i over 15 minutter",
+                $"Session {s.SessionId} har brugt over {Format.Number(t.SessionThresholdMegabytes)} MB tempdb i over 15 minutter",
                 "En session holder store temp-tabeller, tabelvariabler eller interne objekter (sorteringer, hash-tabeller, spools) " +
                 "i tempdb. Det fylder tempdb for alle andre og tyder på en tung forespørgsel eller temp-tabeller, der ikke ryddes " +
                 "op.",

@@ -83,7 +83,7 @@ public sealed class DeclarativeRule : IRule
                     || Definition.Evidence.Contains(kvp.Key, StringComparer.OrdinalIgnoreCase))
                 .Select(kvp => new Evidence(kvp.Key, kvp.Value ?? "(null)", Definition.SensitiveColumns.Contains(kvp.Key, StringComparer.OrdinalIgnoreCase)))
                 .Concat(result.Truncated
-                    ? new[] { new Evidence("Bemærk", $"Kun de første {100} rækker er medtaget.") }
+                    ? new[] { new Evidence("Bemærk", $"Kun de første {CustomRuleDefinition.MaxRowsPerRule} rækker er medtaget.") }
                     : Array.Empty<Evidence>())
                 .ToList(),
             References = references

@@ -23,7 +23,7 @@ public sealed class AxRecIdExhaustionRule : DynamicsAxRule
         var (measured, empty) = Measured(snapshot.Databases, d => d.Database, d => d.RecIdsNotMeasurable);
         // A non-null empty result from Measured is returned as is. Otherwise each database gives
         // at most 25 findings, and because Check sorts by usage these are the most used sequences.
-        return empty ?? Result(measured.SelectMany(d => Check(d, snapshot.Thresholds, context.Now).Take(25)));
+        return empty ?? Result(measured.SelectMany(d => Check(d, snapshot.Thresholds, context.Now).Take(MaxFindingsPerDatabase)));
     }
 
     /// <summary>32-bit-serier alarmerer tidligt: dem er det slet ikke muligt at hæve grænsen på.</summary>

@@ -22,7 +22,7 @@ public abstract class DynamicsAxNumberSequenceRule : DynamicsAxRule
 
         // Each database yields at most 25 findings, taken after the subclass ordering, so the most
         // urgent sequences are the ones kept.
-        return uafklaret ?? Result(databases.SelectMany(d => Check(d, snapshot.Thresholds, context.Now).Take(25)));
+        return uafklaret ?? Result(databases.SelectMany(d => Check(d, snapshot.Thresholds, context.Now).Take(MaxFindingsPerDatabase)));
     }
 
     protected Finding SequenceFinding(

@@ -52,7 +52,7 @@ public sealed class DuplicateIndexRule : Rule
                     IndexText.Docs("Index design guide", "relational-databases/sql-server-index-design-guide")));
             }
         }
-        return Result(found.Take(10));
+        return Result(found.Take(IndexText.MaxFindingsPerRule));
     }
 
     /// <summary>True when <paramref name="cover"/> makes <paramref name="candidate"/> redundant.</summary>

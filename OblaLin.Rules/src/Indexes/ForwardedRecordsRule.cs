@@ -23,7 +23,7 @@ public sealed class ForwardedRecordsRule : Rule
             .SelectMany(db => db.Indexes.Where(i => i.Type == "HEAP" && i.Rows >= 10000 && i.ForwardedFetches >= 10000)
                 .Select(i => (Database: db.Name, Index: i)))
             .OrderByDescending(x => x.Index.ForwardedFetches)
-            .Take(10)
+            .Take(IndexText.MaxFindingsPerRule)
             .Select(x => CreateFinding(
                 Severity.Critical,
                 $"{x.Database}.{x.Index.QualifiedTable}: {Format.Number(x.Index.ForwardedFetches)} forwarded fetches",

@@ -33,7 +33,7 @@ public sealed class StaleStatisticsRule : Rule
                 .Select(s => (Database: db.Name, Statistic: s)))
             .OrderByDescending(x => !x.Statistic.LastUpdated.HasValue)
             .ThenByDescending(x => x.Statistic.Modifications)
-            .Take(10)
+            .Take(IndexText.MaxFindingsPerRule)
             .Select(x => CreateFinding(
                 Severity.Medium,
                 x.Statistic.LastUpdated.HasValue

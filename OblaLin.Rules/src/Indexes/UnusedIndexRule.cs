@@ -37,7 +37,7 @@ public sealed class UnusedIndexRule : Rule
                 // small and hardly updated: negligible cost
                 (Math.Max(x.Index.UserUpdates, x.Index.TrackedWrites) >= 1000 || x.Index.SizeMb >= 100))
             .OrderByDescending(x => Math.Max(x.Index.UserUpdates, x.Index.TrackedWrites) + x.Index.UsedPages)
-            .Take(10)
+            .Take(IndexText.MaxFindingsPerRule)
             .Select(x => CreateFinding(
                 x.Index.SizeMb >= 1024 ? Severity.Critical : Severity.Medium,
                 $"{x.Database}.{x.Index.QualifiedTable}: index {x.Index.Name} er ikke læst i {Format.Age(snapshot.TrackedFor(x.Index))}",

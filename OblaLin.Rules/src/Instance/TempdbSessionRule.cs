@@ -26,7 +26,7 @@ public sealed class TempdbSessionRule : Rule
 
         return Result(t.TopSessions
             .Where(s => t.HeavySessionsSince.TryGetValue(s.Key, out var since)
-                        && t.CapturedAt - since >= TimeSpan.FromMinutes(15))
+                        && t.CapturedAt - since >= TimeSpan.FromMinutes(TempdbAnalysis.HeavySessionMinutes))
             .Select(s => CreateFinding(
                 Severity.Medium,
                 $"Session {s.SessionId} har brugt over {Format.Number(t.SessionThresholdMegabytes)} MB tempdb i over 15 minutter",

@@ -30,7 +30,7 @@ public sealed class AnomalyRule : Rule
         var baseline = context.Data.Get<BaselineSnapshot>();
         // A metric's baseline is used only once it has at least 6 samples for this hour of the
         // week. Metrics with fewer samples are skipped.
-        var established = baseline.Metrics.Where(m => m.Value.Samples >= 6)
+        var established = baseline.Metrics.Where(m => m.Value.Samples >= BaselineCalculator.MinSamples)
             .ToDictionary(m => m.Key, m => m.Value);
 
         // If no metric is established, the rule throws instead of passing. This keeps missing

@@ -43,6 +43,6 @@ public sealed class FailedForcedPlanRule : Rule
                            [QueryStoreText.Docs]);
 
         // At most 10 findings, taken in snapshot order with no ranking.
-        return Result(findings.Take(10));
+        return Result(findings.Take(QueryStoreText.MaxFindingsPerRule));
     }
 }

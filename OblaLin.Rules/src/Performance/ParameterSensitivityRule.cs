@@ -86,6 +86,6 @@ public sealed class ParameterSensitivityRule : Rule
 
         // Keeps the 10 queries with the highest total duration across all databases, not the first
         // 10 found.
-        return Result(findings.OrderByDescending(f => f.Impact).Take(10).Select(f => f.Finding));
+        return Result(findings.OrderByDescending(f => f.Impact).Take(QueryStoreText.MaxFindingsPerRule).Select(f => f.Finding));
     }
 }

@@ -110,11 +110,11 @@ public sealed class SpillRule : PlanRule
             || spills / (double)s.Executions < MinSpillPagesPerExecution)
             return null;
 
-        // Pages are 8 KB, so pages × 8 ÷ 1024 gives MB per execution. Here the 1024 divisor is the
-        // threshold constant's value. For example, 2,048 pages per run gives 16 MB.
+        // Pages are 8 KB, so pages × 8 gives KB, and ÷ 1024 turns KB into MB per execution. For
+        // example, 2,048 pages per run gives 16 MB.
         List<Evidence> evidence = [.. Basics(s), new Evidence(
             "Spill pr. udførelse",
-            Format.Number(spills * 8.0 / MinSpillPagesPerExecution / s.Executions, 0) + " MB",
+            Format.Number(spills * 8.0 / 1024.0 / s.Executions, 0) + " MB",
             false)];
 
         return CreateFinding(

@@ -39,7 +39,7 @@ public sealed class AvailabilityGroupLagRule : Rule
                 p.Group == secondary.Group && p.Database == secondary.Database);
 
             // Data loss is the primary's last commit minus the secondary's, clamped at zero so
-            // clock skew cannot produce a negative value. For example, commits at 12:00:90 and
+            // clock skew cannot produce a negative value. For example, commits at 12:01:30 and
             // 12:00:00 give 90 s, which is over the 60 s limit.
             var dataLoss = primary?.LastCommitTime is { } p && secondary.LastCommitTime is { } s
                 ? Math.Max(0, (p - s).TotalSeconds)

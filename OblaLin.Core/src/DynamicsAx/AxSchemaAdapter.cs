@@ -97,13 +97,13 @@ public abstract class AxSchemaAdapter
         ArgumentNullException.ThrowIfNull(database);
         // The reason is returned as an unmeasurable result instead of a query when DATAAREA is
         // missing or cannot be read.
-        if (Unreadable(database, ["DATAAREA"]) is { } row) return AxQuery.Unmeasurable(row);
+        if (Unreadable(database, ["DATAAREA"]) is { } reason) return AxQuery.Unmeasurable(reason);
 
         var result = new AxSelect(database, "DATAAREA", "d").Add("ID", "nvarchar(10)").Add("NAME", "nvarchar(60)", required: false).Add("ISVIRTUAL", "int", required: false);
         // Only a required column (ID here) that is missing makes the query unmeasurable; NAME and
         // ISVIRTUAL may be missing.
-        if (result.MissingReason() is { } lastMiss)
-            return AxQuery.Unmeasurable(lastMiss);
+        if (result.MissingReason() is { } missing)
+            return AxQuery.Unmeasurable(missing);
         return AxQuery.Ok($"SELECT TOP (500) {result.SelectList} FROM {database.Qualified("DATAAREA")} d ORDER BY d.{AxSql.Identifier("ID")}");
     }
 
@@ -111,7 +111,7 @@ public abstract class AxSchemaAdapter
     public virtual AxQuery RecIds(AxDatabase database)
     {
         ArgumentNullException.ThrowIfNull(database);
-        if (Unreadable(database, ["SYSTEMSEQUENCES"]) is { } row) return AxQuery.Unmeasurable(row);
+        if (Unreadable(database, ["SYSTEMSEQUENCES"]) is { } reason) return AxQuery.Unmeasurable(reason);
 
         var result = new AxSelect(database, "SYSTEMSEQUENCES", "s");
         var notes = new List<string>();
@@ -146,8 +146,8 @@ public abstract class AxSchemaAdapter
         var seqno = database.HasColumn("SYSTEMSEQUENCES", "NAME")
             ? $" WHERE s.{AxSql.Identifier("NAME")} = N'SEQNO'" // recId-sekvenserne i AX hedder "SEQNO"
             : string.Empty;
-        if (result.MissingReason() is { } lastResultMiss)
-            return AxQuery.Unmeasurable(lastResultMiss);
+        if (result.MissingReason() is { } missing)
+            return AxQuery.Unmeasurable(missing);
         var sql = $"SELECT TOP ({MaxRecIdSequences}) {result.SelectList} FROM {database.Qualified("SYSTEMSEQUENCES")} s" +
                   $"{seqno} ORDER BY s.{AxSql.Identifier("NEXTVAL")} DESC";
         return AxQuery.Ok(sql, [.. notes, .. result.Notes]);
@@ -201,7 +201,7 @@ public abstract class AxSchemaAdapter
         ArgumentNullException.ThrowIfNull(history);
         var key = JobKey(row);
         var runs = history.Runs(database, key);
-        var (single, percentile) = AxBatchHistory.Statistics(runs);
+        var (median, p90) = AxBatchHistory.Statistics(runs);
         // The last run is the final one in the list returned by Runs, and its duration, status and
         // end time are reported.
         var last = runs.Count > 0 ? runs[^1] : null;
@@ -219,8 +219,8 @@ public abstract class AxSchemaAdapter
             EndedUtc = ToUtc(row.EndDate, row.EndSeconds, row.ServerUtcOffsetMinutes, zone),
             FirstSeenExecutingUtc = firstSeenExecuting,
             HistoryRuns = runs.Count,
-            MedianSeconds = single,
-            P90Seconds = percentile,
+            MedianSeconds = median,
+            P90Seconds = p90,
             LastRunSeconds = last?.Duration.TotalSeconds,
             LastRunStatus = last?.Status,
             LastRunEndedUtc = last?.EndedUtc,
@@ -322,8 +322,8 @@ public abstract class AxSchemaAdapter
         ArgumentNullException.ThrowIfNull(row);
         // The ceiling is int.MaxValue when NEXTVAL is a 32-bit column, else long.MaxValue; with
         // NEXTVAL 1,073,741,824 in an int column the sequence is about 50 percent used.
-        var types = nextValIsInt ? 2_147_483_647L : long.MaxValue;
-        var max = row.MaxVal is { } m && m > 0 && m < types ? m : types;
+        var ceiling = nextValIsInt ? int.MaxValue : long.MaxValue;
+        var max = row.MaxVal is { } m && m > 0 && m < ceiling ? m : ceiling;
         // MAXVAL counts only when it is positive and below the type's ceiling; otherwise the
         // ceiling itself is the limit, so a zero or oversized MAXVAL never makes the fill level
         // look lower or higher than the column can hold.
@@ -351,7 +351,7 @@ public abstract class AxSchemaAdapter
         string referencedExpression, IEnumerable<string> extraNotes)
     {
         ArgumentNullException.ThrowIfNull(database);
-        if (Unreadable(database, ["NUMBERSEQUENCETABLE"]) is { } row) return AxQuery.Unmeasurable(row);
+        if (Unreadable(database, ["NUMBERSEQUENCETABLE"]) is { } reason) return AxQuery.Unmeasurable(reason);
 
         var result = new AxSelect(database, "NUMBERSEQUENCETABLE", "n");
 
@@ -410,7 +410,7 @@ public abstract class AxSchemaAdapter
     protected static AxQuery LegacyBatchJobs(AxDatabase database)
     {
         ArgumentNullException.ThrowIfNull(database);
-        if (Unreadable(database, ["BATCH"]) is { } row) return AxQuery.Unmeasurable(row);
+        if (Unreadable(database, ["BATCH"]) is { } reason) return AxQuery.Unmeasurable(reason);
 
         var result = new AxSelect(database, "BATCH", "b");
         // The typed NULLs stand where BATCH has no caption or planned date and time, keeping the
@@ -441,7 +441,7 @@ public abstract class AxSchemaAdapter
     protected static AxQuery JobBatchJobs(AxDatabase database)
     {
         ArgumentNullException.ThrowIfNull(database);
-        if (Unreadable(database, ["BATCHJOB"]) is { } row) return AxQuery.Unmeasurable(row);
+        if (Unreadable(database, ["BATCHJOB"]) is { } reason) return AxQuery.Unmeasurable(reason);
 
         var result = new AxSelect(database, "BATCHJOB", "j");
         // The NULLs fill the class, group and seconds slots that BATCHJOB lacks, because its times
@@ -473,7 +473,7 @@ public abstract class AxSchemaAdapter
         // A version without BATCHJOBHISTORY gives null (no history) rather than an unmeasurable
         // result; only a present but unreadable table is reported.
         if (!database.HasTable("BATCHJOBHISTORY")) return null;
-        if (Unreadable(database, ["BATCHJOBHISTORY"]) is { } row) return AxQuery.Unmeasurable(row);
+        if (Unreadable(database, ["BATCHJOBHISTORY"]) is { } reason) return AxQuery.Unmeasurable(reason);
 
         var result = new AxSelect(database, "BATCHJOBHISTORY", "h");
         result.AddExpression("CAST(" + result.Column("RECID", "bigint") + " AS bigint)")

@@ -205,7 +205,7 @@ public abstract class AxSchemaAdapter
         // The last run is the final one in the list returned by Runs, and its duration, status and
         // end time are reported.
         var last = runs.Count > 0 ? runs[^1] : null;
-        var job = new AxBatchJob
+        return new AxBatchJob
         {
             Key = key,
             RecId = row.RecId,
@@ -225,7 +225,6 @@ public abstract class AxSchemaAdapter
             LastRunStatus = last?.Status,
             LastRunEndedUtc = last?.EndedUtc,
         };
-        return job;
     }
 
     /// <summary>En kørsel observeret fra et sporet EXECUTING til at jobbet ikke længere er det.</summary>

@@ -155,8 +155,7 @@ public sealed class InstanceCapabilities
         {
             // Only version-table capabilities get a release label; the label comes from the
             // minimum version's Release, so 10.50.2500 shows as 2008 R2.
-            var since = MinimumVersionFor(c) is { } v ? $"{c} (fra {v.Release.DisplayName()})" : c.ToString();
-            return since;
+            return MinimumVersionFor(c) is { } v ? $"{c} (fra {v.Release.DisplayName()})" : c.ToString();
         }));
     }
 

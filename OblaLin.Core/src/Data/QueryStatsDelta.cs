@@ -96,7 +96,7 @@ public sealed record QueryStatsDelta
 
         // Current entries come first so the 2000 cap drops the oldest carried-over queries, never
         // a query from this read.
-        return current.Concat(forgotten.OrderByDescending(q => q.LastExecutionAt)).Take(2000).ToList();
+        return current.Concat(forgotten.OrderByDescending(q => q.LastExecutionAt)).Take(QueryStatsSnapshot.MaxRemembered).ToList();
     }
 
     /// <summary>

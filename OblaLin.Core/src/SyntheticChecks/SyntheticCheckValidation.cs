@@ -26,9 +26,9 @@ public static class SyntheticCheckValidation
         if (!SyntheticCheckKind.IsKnown(kind))
             return "Typen skal være " + string.Join(", ", SyntheticCheckKind.All) + ".";
         // Allowed interval is 60 to 86400 seconds, so the smallest schedule runs once a minute.
-        if (intervalSeconds is < 60 or > 86400)
+        if (intervalSeconds is < SyntheticCheckLimits.MinIntervalSeconds or > SyntheticCheckLimits.MaxIntervalSeconds)
             return "Intervallet skal være mellem 1 minut og 24 timer.";
-        if (timeoutSeconds is < 1 or > 120)
+        if (timeoutSeconds is < 1 or > SyntheticCheckLimits.MaxTimeoutSeconds)
             return "Timeout skal være mellem 1 og 120 sekunder.";
         // The timeout must be strictly shorter than the interval, so one run ends before the next
         // is due; 60 and 60 is rejected.
@@ -129,7 +129,7 @@ public static class SyntheticCheckValidation
             return $"Login'et er {RedactedValue} fra API'et. Angiv det rigtige login igen.";
         if (settings.Encryption is not ("Mandatory" or "Optional"))
             return "Kryptering skal være Mandatory eller Optional.";
-        if (settings.Database is { } database && (database.Length > 128 || database.Any(char.IsControl)))
+        if (settings.Database is { } database && (database.Length > ServerAddress.MaxNameLength || database.Any(char.IsControl)))
             return "Databasenavnet er ugyldigt.";
         // An empty or null query passes here, leaving the check to use DefaultQuery.
         if (settings.Query is { Length: > 0 } query)

@@ -102,7 +102,7 @@ public sealed record FileIoDelta
 }
 
 /// <summary>
-/// One availability group's topology for the HA dashboard (DMVs.md §4.7):
+/// One availability group's topology for the HA dashboard:
 /// <c>sys.dm_hadr_availability_replica_states</c> — Primary/Secondary role and sync health per
 /// replica — plus <c>sys.dm_hadr_database_replica_states</c> — synchronization state/health and
 /// log-send/redo queue per database — for one named group.
@@ -120,7 +120,7 @@ public sealed record AvailabilityGroupSnapshot
     public required IReadOnlyList<DatabaseReplicaState> Databases { get; init; }
 
     /// <summary>
-    /// Cluster peers from <c>sys.dm_hadr_cluster_members</c> (§4.13) — every node, not just
+    /// Cluster peers from <c>sys.dm_hadr_cluster_members</c> — every node, not just
     /// those holding an availability replica. Empty (not null) by default; see
     /// <see cref="ClusterMember"/>.
     /// </summary>
@@ -129,7 +129,7 @@ public sealed record AvailabilityGroupSnapshot
 
 /// <summary>
 /// One <c>sys.dm_hadr_availability_replica_states</c> row — one replica of an availability
-/// group and the local instance's role/sync view of it (DMVs.md §4.7).
+/// group and the local instance's role/sync view of it.
 /// </summary>
 public sealed record ReplicaState
 {
@@ -151,7 +151,7 @@ public sealed record ReplicaState
 
 /// <summary>
 /// One <c>sys.dm_hadr_database_replica_states</c> row — one database's synchronization state on
-/// one replica (DMVs.md §4.7).
+/// one replica.
 /// </summary>
 public sealed record DatabaseReplicaState
 {
@@ -184,8 +184,7 @@ public sealed record DatabaseReplicaState
 }
 
 /// <summary>
-/// SQL Agent jobs from <c>msdb.dbo.sysjobs</c> with their latest outcome and schedule —
-/// DMVs.md §4.12.
+/// SQL Agent jobs from <c>msdb.dbo.sysjobs</c> with their latest outcome and schedule.
 /// </summary>
 public sealed record AgentJobSnapshot
 {

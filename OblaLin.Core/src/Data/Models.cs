@@ -1,6 +1,6 @@
 namespace OblaLin.Core.Data;
 
-/// <summary>F-516: 디스크 사용량의 .mdf/.ldf 1행.</summary>
+/// <summary>디스크 사용량의 .mdf/.ldf 1행.</summary>
 public sealed record DatabaseFileInfo
 {
     public required string LogicalName { get; init; }
@@ -23,7 +23,7 @@ public sealed record DatabaseFileInfo
     public required long MaxSizeMb { get; init; }
 }
 
-/// <summary>F-515: 한 번의 탐지 주기에서 새로 발견된 교착 스냅샷.</summary>
+/// <summary>한 번의 탐지 주기에서 새로 발견된 교착 스냅샷.</summary>
 public sealed record DeadlockSnapshot
 {
     /// <summary>이 스냅샷이 만들어진 시각.</summary>
@@ -42,7 +42,7 @@ public sealed record DeadlockSnapshot
     public long? LastFileOffset { get; init; }
 }
 
-/// <summary>F-515: 교착 그래프 하나를 파싱한 결과.</summary>
+/// <summary>교착 그래프 하나를 파싱한 결과.</summary>
 public sealed record DeadlockEvent
 {
     /// <summary>교착 발생 시각.</summary>
@@ -64,7 +64,7 @@ public sealed record DeadlockEvent
     public bool IsOwn => Processes.Count > 0 && Processes.All(p => p.ClientApp is { } app && app.StartsWith(OwnApplicationName, StringComparison.Ordinal));
 }
 
-/// <summary>F-515: DeadlockEvent 안의 process-list 1행.</summary>
+/// <summary>DeadlockEvent 안의 process-list 1행.</summary>
 public sealed record DeadlockProcess
 {
     /// <summary>

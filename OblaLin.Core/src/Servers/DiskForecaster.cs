@@ -4,7 +4,7 @@ namespace OblaLin.Core.Servers;
 
 /// <summary>
 /// Forudsiger hvornår et serverdrev løber fuldt, ud fra lineær regression over dets målinger
-/// (<see cref="DiskHistoryStore"/>): fri plads (y) som funktion af tid i dage (x), udvidet til den dag
+/// (<see cref="DiskHistoryPoint"/>): fri plads (y) som funktion af tid i dage (x), udvidet til den dag
 /// den rammer nul.
 ///
 /// Prognosen regnes fra betragtningstidspunktet. Målinger fra før drevets størrelse sidst ændrede sig

@@ -62,8 +62,8 @@ public static class InstanceSetupEndpoints
     {
         // NumberStyles.None accepts only plain digits, so "-1", " 1433" or "1,433" yield null
         // rather than a port.
-        var port = int.TryParse(form["port"].ToString(), NumberStyles.None, CultureInfo.InvariantCulture, out var port0)
-            ? port0
+        var port = int.TryParse(form["port"].ToString(), NumberStyles.None, CultureInfo.InvariantCulture, out var parsedPort)
+            ? parsedPort
             : (int?)null;
         var authentication = form["authentication"].ToString();
         var encryption = form["encryption"].ToString();
@@ -186,7 +186,7 @@ public static class InstanceSetupEndpoints
         // Database names are matched case-insensitively, so checkbox values differing only in case
         // from the stored name still count.
         var monitored = new HashSet<string>(form["monitor"].OfType<string>(), StringComparer.OrdinalIgnoreCase);
-        var availability = new HashSet<string>(form["ax"].OfType<string>(), StringComparer.OrdinalIgnoreCase);
+        var sendToHub = new HashSet<string>(form["ax"].OfType<string>(), StringComparer.OrdinalIgnoreCase);
         var databases = await repository.GetConfiguredDatabasesAsync(id, http.RequestAborted).ConfigureAwait(false);
 
         // A database shown but left unchecked is sent as not monitored, since absence from
@@ -196,7 +196,7 @@ public static class InstanceSetupEndpoints
             .Select(database => new DatabaseChoice(
                 database.DatabaseName,
                 monitored.Contains(database.DatabaseName),
-                availability.Contains(database.DatabaseName)))
+                sendToHub.Contains(database.DatabaseName)))
             .ToList();
         var (_, found) = await InstanceSetup.ChooseDatabasesAsync(
             repository, id, choices, form["monitorNew"] == "true",

@@ -765,31 +765,31 @@ public static class ApiV1Endpoints
         }
 
         var redact = RedactorFor(options);
-        var temporary = await repository.GetSnapshotAsync<TempdbSnapshot>(instance.InstanceId, "tempdb", ct).ConfigureAwait(false);
+        var tempdb = await repository.GetSnapshotAsync<TempdbSnapshot>(instance.InstanceId, "tempdb", ct).ConfigureAwait(false);
         // With no tempdb snapshot, only the instance name is returned, not an object of nulls. The
         // cast to object lets both branches of the conditional share one type.
-        return Results.Ok(temporary is null ? (object)new { Instance = instance.Name } : new
+        return Results.Ok(tempdb is null ? (object)new { Instance = instance.Name } : new
         {
             Instance = instance.Name,
-            SurveyedAt = temporary.CapturedAt,
-            SizeMegabytes = temporary.SizeMegabytes,
-            FreeMegabytes = temporary.FreeMegabytes,
-            FreePercent = temporary.FreePercent,
-            CanGrow = temporary.CanGrow,
-            VersionStoreMegabytes = temporary.VersionStoreMegabytes,
-            UserObjectsMegabytes = temporary.UserObjectsMegabytes,
-            InternalObjectsMegabytes = temporary.InternalObjectsMegabytes,
-            VersionStoreThresholdMegabytes = temporary.VersionStoreThresholdMegabytes,
-            VersionStoreHistory = temporary.VersionStoreHistory,
-            VersionGenerators = temporary.VersionGenerators,
-            OldestSnapshotTransaction = temporary.OldestSnapshotTransaction is null ? null : new
+            SurveyedAt = tempdb.CapturedAt,
+            SizeMegabytes = tempdb.SizeMegabytes,
+            FreeMegabytes = tempdb.FreeMegabytes,
+            FreePercent = tempdb.FreePercent,
+            CanGrow = tempdb.CanGrow,
+            VersionStoreMegabytes = tempdb.VersionStoreMegabytes,
+            UserObjectsMegabytes = tempdb.UserObjectsMegabytes,
+            InternalObjectsMegabytes = tempdb.InternalObjectsMegabytes,
+            VersionStoreThresholdMegabytes = tempdb.VersionStoreThresholdMegabytes,
+            VersionStoreHistory = tempdb.VersionStoreHistory,
+            VersionGenerators = tempdb.VersionGenerators,
+            OldestSnapshotTransaction = tempdb.OldestSnapshotTransaction is null ? null : new
             {
-                SessionId = temporary.OldestSnapshotTransaction.SessionId,
-                ElapsedSeconds = temporary.OldestSnapshotTransaction.ElapsedSeconds,
-                LoginName = redact.Value(temporary.OldestSnapshotTransaction.LoginName, sensitive : true),
-                ProgramName = redact.Value(temporary.OldestSnapshotTransaction.ProgramName, sensitive : true)
+                SessionId = tempdb.OldestSnapshotTransaction.SessionId,
+                ElapsedSeconds = tempdb.OldestSnapshotTransaction.ElapsedSeconds,
+                LoginName = redact.Value(tempdb.OldestSnapshotTransaction.LoginName, sensitive : true),
+                ProgramName = redact.Value(tempdb.OldestSnapshotTransaction.ProgramName, sensitive : true)
             },
-            TopSessions = temporary.TopSessions.Select(s => new
+            TopSessions = tempdb.TopSessions.Select(s => new
             {
                 s.SessionId,
                 s.Since,

@@ -182,7 +182,7 @@ public class AxBatchPage : ComponentBase
                             // A running duration takes precedence over lateness. "Forsinket" is
                             // shown only when the job is not running, and a dash when neither
                             // applies.
-                            builder.AddContent(57, running is { } r ? "kører " + Minutes(r) : late is { } late2 ? "forsinket " + Minutes(late2) : "–");
+                            builder.AddContent(57, running is { } r ? "kører " + Minutes(r) : late is { } lateBy ? "forsinket " + Minutes(lateBy) : "–");
                             builder.CloseElement();
 
                             builder.OpenElement(58, "td");

@@ -100,7 +100,7 @@ public class SyntheticCheckDetail : ComponentBase
         // kind's run. Without it, only a just-added check ("tilfoejet=1") looks up the latest run
         // request, because adding starts a first run; otherwise no run is tracked.
         _run = Koersel is { } id
-            ? await Repository.GetAgentRequestAsync(id) is { Kind: "SyntheticCheckRun", TargetId: var run } r && run == Id ? r : null
+            ? await Repository.GetAgentRequestAsync(id) is { Kind: "SyntheticCheckRun", TargetId: var targetId } request && targetId == Id ? request : null
             : Tilfoejet is 1
                 ? await Repository.GetLatestServerRequestAsync("SyntheticCheckRun", Id)
                 : null;

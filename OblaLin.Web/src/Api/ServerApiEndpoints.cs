@@ -450,7 +450,7 @@ public static class ServerApiEndpoints
                 await OverviewAsync(repository, ct).ConfigureAwait(false);
         // The counts cover every server and check; a removed or paused server has no entry and
         // shows zeros.
-        return Results.Ok(servers.Select(w => (object)Json(w, s,
+        return Results.Ok(servers.Select(w => Json(w, s,
             overviews.GetValueOrDefault(w.ServerId),
             counts.GetValueOrDefault(("Server", w.ServerId)))));
     }
@@ -981,7 +981,7 @@ public static class ServerApiEndpoints
         IReadOnlyList<SyntheticCheckRow> checks = await repository.GetSyntheticChecksAsync(ct).ConfigureAwait(false);
         IReadOnlyDictionary<(string Scope, int Id), IReadOnlyDictionary<Severity, int>> counts =
             await repository.GetServerFindingCountsAsync(ct).ConfigureAwait(false);
-        return Results.Ok(checks.Select(c => (object)Json(
+        return Results.Ok(checks.Select(c => Json(
             c, s, counts.GetValueOrDefault(("Check", c.CheckId)))));
     }
 

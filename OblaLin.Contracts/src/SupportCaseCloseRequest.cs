@@ -11,7 +11,7 @@ public sealed record SupportCaseCloseRequest(string? Comment, string? RequestedB
     public string? Validate()
     {
         if (Comment?.Length > MaxComment) return $"Kommentaren må højst være {MaxComment} tegn.";
-        if (RequestedBy?.Length > 256) return "Brugernavnet er for langt.";
+        if (RequestedBy?.Length > SupportCaseRequest.MaxRequestedBy) return "Brugernavnet er for langt.";
         return null;
     }
 }

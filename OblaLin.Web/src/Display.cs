@@ -77,7 +77,7 @@ public sealed class Display(IOptions<WebOptions> options)
     public static string Release(string productVersion, int? engineEdition = null)
     {
         // Azure (engine edition 8): ProductVersion siger intet om udgaven, den dækkes af Edition-feltet.
-        if (engineEdition is 8)
+        if (engineEdition is (int)EngineEdition.AzureSqlManagedInstance)
         {
             // With edition 8, ProductVersion is never parsed.
             return SqlServerRelease.AzureSqlManagedInstance.DisplayName();

@@ -70,11 +70,11 @@ public static class Support
 
         description.Append("\nHvad har I prøvet, og hvad har ændret sig?\n");
 
-        var title = finding.Title.Length > 200 ? finding.Title[..200] : finding.Title;
+        var title = finding.Title.Length > SupportCaseRequest.MaxTitle ? finding.Title[..SupportCaseRequest.MaxTitle] : finding.Title;
         var text = description.ToString();
         // The whole text is cut at 8000 characters, which may drop the closing question when the
         // explanation is long.
-        return (title, text.Length > 8000 ? text[..8000] : text);
+        return (title, text.Length > SupportCaseRequest.MaxDescription ? text[..SupportCaseRequest.MaxDescription] : text);
     }
 
     /// <summary>Kontaktnavnet ud fra Windows-brugeren — uden domænet foran.</summary>
@@ -137,7 +137,7 @@ public static class Support
             description = string.IsNullOrWhiteSpace(description) ? fundText : $"{description.Trim()}\n\n---\n{fundText}";
             // Trimmed again because the customer's text plus the separator plus an 8000-character
             // prefill can exceed the limit.
-            description = description.Length > 8000 ? description[..8000] : description;
+            description = description.Length > SupportCaseRequest.MaxDescription ? description[..SupportCaseRequest.MaxDescription] : description;
         }
 
         // Title and contact fields become empty strings rather than null, so Validate sees a

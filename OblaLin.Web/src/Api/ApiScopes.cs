@@ -27,7 +27,7 @@ public static class ApiScopes
             {
                 // The filter stops here and the handler never runs for this request.
                 return Results.Problem(
-                    statusCode: 403,
+                    statusCode: StatusCodes.Status403Forbidden,
                     title: "Tokenet må ikke læse",
                     detail: "API-tokenet mangler scope \"read\"." );
             }

@@ -255,7 +255,7 @@ public class Configuration : ComponentBase
         // 2147483647 is the largest int and is taken to mean no limit. >= also catches anything
         // above it. Other values are in MB, so 16384 is shown as 16.0 GB.
         builder.AddContent(108, Option("max server memory (MB)", mb =>
-            mb >= 2147483647L ? "ikke sat (ubegrænset)" : Display.Number(mb / 1024d, 1) + " GB"));
+            mb >= int.MaxValue ? "ikke sat (ubegrænset)" : Display.Number(mb / 1024d, 1) + " GB"));
         builder.CloseElement();
         builder.CloseElement();
         builder.AddMarkupContent(109, "\n                ");

@@ -371,7 +371,7 @@ public class InstanceSetupDetail : ComponentBase
         builder.OpenElement(130, "input");
         builder.AddAttribute(131, "name", "server");
         builder.AddAttribute(132, "required");
-        builder.AddAttribute(133, "maxlength", "256");
+        builder.AddAttribute(133, "maxlength", ServerAddress.MaxServerLength);
         builder.AddAttribute(134, "value", instance.Server);
         builder.CloseElement();
         builder.CloseElement();

@@ -251,7 +251,7 @@ public class InstanceSetupPage : ComponentBase
         __builder.OpenElement(79, "input");
         __builder.AddAttribute(80, "name", "server");
         __builder.AddAttribute(81, "required");
-        __builder.AddAttribute(82, "maxlength", "256");
+        __builder.AddAttribute(82, "maxlength", ServerAddress.MaxServerLength);
         // Pre-filled from the "server" query value, which the "Tilføj" links in the search result
         // set.
         __builder.AddAttribute(83, "value", Server);

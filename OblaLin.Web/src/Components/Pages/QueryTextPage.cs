@@ -3,6 +3,7 @@ namespace OblaLin.Web.Components.Pages;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
+using OblaLin.Core.Data;
 using OblaLin.Repository;
 using OblaLin.Web.Components.Shared;
 
@@ -104,7 +105,7 @@ public class QueryTextPage : ComponentBase
         builder.AddAttribute(35, "class", "muted");
         builder.AddMarkupContent(36, "Teksten er kundens data. Den vises kun her og sendes aldrig til OblaLin Hub. Højst ");
         // The stated character limit is fixed in this page, not read from the stored text.
-        builder.AddContent(37, 4000);
+        builder.AddContent(37, QueryStat.MaxTextLength);
         builder.AddContent(38, " tegn gemmes.");
         builder.CloseElement();
     }

@@ -75,7 +75,7 @@ public class SyntheticCheckDetail : ComponentBase
         {
             // Http is null when there is no request context, so the status code can only be set
             // when rendering as part of a request.
-            if (Http is not null) Http.Response.StatusCode = 404;
+            if (Http is not null) Http.Response.StatusCode = StatusCodes.Status404NotFound;
             return;
         }
 

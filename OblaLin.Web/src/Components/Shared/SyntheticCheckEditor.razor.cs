@@ -1,4 +1,6 @@
 using OblaLin.Core.SyntheticChecks;
+using OblaLin.Core.Configuration;
+using OblaLin.Core.Servers;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 
@@ -44,7 +46,7 @@ public class CheckForm : Microsoft.AspNetCore.Components.ComponentBase
         __builder.OpenElement(10, "input");
         __builder.AddAttribute(11, "name", "name");
         __builder.AddAttribute(12, "required");
-        __builder.AddAttribute(13, "maxlength", "128");
+        __builder.AddAttribute(13, "maxlength", ServerAddress.MaxNameLength);
         __builder.AddAttribute(14, "value", Check?.Name);
         __builder.AddAttribute(15, "placeholder", "AOS01 AX-logon");
         __builder.CloseElement();
@@ -119,7 +121,7 @@ public class CheckForm : Microsoft.AspNetCore.Components.ComponentBase
     __builder.AddAttribute(48, "maxlength", "4");
     // Reached only when the interval is null or divisible by 60, so the integer division loses
     // nothing. A new check shows 300 / 60 = 5 minutes.
-    __builder.AddAttribute(49, "value", ((Check?.IntervalSeconds) ?? 300) / 60);
+    __builder.AddAttribute(49, "value", ((Check?.IntervalSeconds) ?? SyntheticCheckLimits.DefaultIntervalSeconds) / 60);
     __builder.CloseElement();
             __builder.CloseElement();
         }
@@ -195,7 +197,7 @@ public class CheckForm : Microsoft.AspNetCore.Components.ComponentBase
         __builder.AddContent(96, "Server / navn ");
     __builder.OpenElement(97, "input");
     __builder.AddAttribute(98, "name", "host");
-    __builder.AddAttribute(99, "maxlength", "255");
+    __builder.AddAttribute(99, "maxlength", ServerHost.MaxLength);
     __builder.AddAttribute(100, "value", Settings.Host);
     __builder.AddAttribute(101, "placeholder", "aos01.firma.local");
     __builder.CloseElement();
@@ -283,7 +285,7 @@ public class CheckForm : Microsoft.AspNetCore.Components.ComponentBase
         __builder.AddContent(160, "Adresse ");
     __builder.OpenElement(161, "input");
     __builder.AddAttribute(162, "name", "url");
-    __builder.AddAttribute(163, "maxlength", "2000");
+    __builder.AddAttribute(163, "maxlength", SyntheticCheckValidation.MaxUrlLength);
     __builder.AddAttribute(164, "value", 
             Settings.Url);
     __builder.AddAttribute(165, "placeholder", "https://ep.firma.local/sites/DynamicsAx");
@@ -351,7 +353,7 @@ public class CheckForm : Microsoft.AspNetCore.Components.ComponentBase
         __builder.AddContent(207, "SQL Server ");
     __builder.OpenElement(208, "input");
     __builder.AddAttribute(209, "name", "server");
-    __builder.AddAttribute(210, "maxlength", "256");
+    __builder.AddAttribute(210, "maxlength", ServerAddress.MaxServerLength);
     __builder.AddAttribute(211, "value", Settings.Server);
     __builder.AddAttribute(212, "placeholder", "sql01\\AX");
     __builder.CloseElement();

@@ -8,11 +8,11 @@ namespace OblaLin.Web.Api;
 
 /// <summary>Et navngivent API-nøgletoken med sin scope-afmærkning. Den sidste
 /// oplysning afgør hvilke skriveendepunkter tokenet nu udgør en handlingskanal
-/// for (REST-API som fælles automationsflade, brief §13).</summary>
+/// for (REST-API som fælles automationsflade).</summary>
 public sealed record ApiToken(string Name, string Hash, IReadOnlyList<string> Scopes)
 {
     /// <summary>Tokener der før scopes fik lov til at bruge API'et som der
-    /// stod — kun til læsning (brief §13.4). Et skrivescope står aldrig på
+    /// stod — kun til læsning. Et skrivescope står aldrig på
     /// bare sin hash, kun bag et token med scopes.</summary>
     public const string Read = "read";
     public const string SupportWrite = "support:write";
@@ -139,7 +139,7 @@ public sealed class ApiTokenHandler : AuthenticationHandler<AuthenticationScheme
         Convert.ToHexString(SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(token)));
 
     /// <summary>Ny token: raw til brugeren, sha256:-hashen til konfigurationen.
-    /// Den rå værdi gemmes aldrig (brief §6).</summary>
+    /// Den rå værdi gemmes aldrig.</summary>
     public static (string Raw, string Entry) Create()
     {
         // 32 random bytes give 43 base64url characters once the single "=" is trimmed. With the

@@ -132,7 +132,7 @@ public static class InstanceSetupEndpoints
         var paused = form["paused"] == "true";
         var outcome = await repository.SetInstancePausedAsync(
             id, paused, http.User.Identity?.Name, DateTimeOffset.UtcNow, http.RequestAborted).ConfigureAwait(false);
-        // Any outcome other than Updated is reported as 404, including a file-managed instance,
+        // Any outcome other than Changed is reported as 404, including a file-managed instance,
         // which may still be paused here.
         return outcome == ConfigurationChangeOutcome.Changed
             ? Results.Redirect(DetailPage(id) + (paused ? "?pause=1" : "?genoptaget=1"))

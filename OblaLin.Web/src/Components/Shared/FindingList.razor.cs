@@ -33,7 +33,7 @@ public class FindingList : ComponentBase
         builder.OpenElement(5, "thead");
         builder.OpenElement(6, "tr");
         builder.AddMarkupContent(7, "<th>Alvor</th>");
-        // The header cell and the row cell at 192 must share the same ShowInstance condition, or
+        // The header cell and the row cell at 18 must share the same ShowInstance condition, or
         // the columns fall out of line.
         if (ShowInstance)
             builder.AddMarkupContent(8, "<th>Instans</th>");

@@ -114,7 +114,7 @@ public class PrivilegeDetails : ComponentBase
             builder.AddContent(41, " Dens medlemmer er ikke talt med.");
             builder.CloseElement();
         }
-        // Closes the grid2 div opened for the Sysadmin card.
+        // Closes the Sysadmin card section opened above.
         builder.CloseElement();
 
         builder.AddMarkupContent(42, "\n");

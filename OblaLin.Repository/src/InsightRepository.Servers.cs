@@ -66,7 +66,7 @@ public sealed partial class InsightRepository
     /// the instances an agent monitors: missing servers are added, servers no instance runs on are
     /// soft-removed (and their synthetic checks detached). Manually added servers are untouched.</summary>
     public async Task SyncSqlHostServersAsync(
-        IReadOnlyList<(string Host, string Role)> hosts,
+        IReadOnlyList<(string Host, string Name)> hosts,
         DateTimeOffset now,
         CancellationToken cancellationToken = default)
     {
@@ -77,11 +77,11 @@ public sealed partial class InsightRepository
         {
             var at = Utc(now);
             // Hosts are normalized before the duplicate check, so spellings that normalize to the
-            // same host collapse to one entry, and the first role given for it wins. The same
+            // same host collapse to one entry, and the first name given for it wins. The same
             // normalized list feeds both the removal filter and the inserts, so a host is never
             // removed and re-added in one pass.
             var normalized = hosts
-                .Select(h => (Host: ServerHost.Normalize(h.Host), h.Role))
+                .Select(h => (Host: ServerHost.Normalize(h.Host), h.Name))
                 .DistinctBy(h => h.Host, StringComparer.OrdinalIgnoreCase)
                 .ToList();
 
@@ -108,10 +108,10 @@ public sealed partial class InsightRepository
 
             // The existence test looks only at active rows and takes UPDLOCK and HOLDLOCK, so two
             // concurrent syncs cannot both insert the same host. A host whose earlier row was
-            // soft-removed gets a new row rather than being revived. If the role name is already
+            // soft-removed gets a new row rather than being revived. If the name is already
             // the name of another active server, the host name is used as the name instead.
-            // Inserted rows always get Role 'Sql'; the role value is used only as the name.
-            foreach (var (host, role) in normalized)
+            // Inserted rows always get Role 'Sql'.
+            foreach (var (host, name) in normalized)
             {
                 // A host configured with a name that is already used by another active server
                 // is added under its host name instead.
@@ -121,7 +121,7 @@ public sealed partial class InsightRepository
                         VALUES (CASE WHEN EXISTS (SELECT 1 FROM insight.WindowsServers WHERE Name = @name AND RemovedAt IS NULL) THEN @host ELSE @name END,
                                 @host, 'Sql', 'SqlHost', @at, N'OblaLin Agent (SQL Server-host)', @at, N'OblaLin Agent (SQL Server-host)');
                     """;
-                await connection.ExecuteAsync(upsertSql, new { host, name = role, at }, transaction).ConfigureAwait(false);
+                await connection.ExecuteAsync(upsertSql, new { host, name, at }, transaction).ConfigureAwait(false);
             }
 
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);

@@ -196,7 +196,7 @@ public sealed partial class InsightRepository
     public const string? DefaultFeed = null;
 
     /// <summary>The release channel a status row names until the agent reports its own.</summary>
-    public const string DefaultScope = "stable";
+    public const string DefaultChannel = "stable";
 
     /// <summary>The update mode a status row names until the agent reports its own.</summary>
     public const string DefaultUpdateMode = "Notify";

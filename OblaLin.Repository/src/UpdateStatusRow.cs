@@ -3,13 +3,13 @@ using Dapper;
 namespace OblaLin.Repository;
 
 /// <summary>
-/// Settings columns default to the repository's feed, scope and mode constants when a row leaves
+/// Settings columns default to the repository's feed, channel and mode constants when a row leaves
 /// them unset.
 /// </summary>
 public sealed record UpdateStatusRow
 {
     public string? Feed { get; init; } = InsightRepository.DefaultFeed;
-    public string Channel { get; init; } = InsightRepository.DefaultScope;
+    public string Channel { get; init; } = InsightRepository.DefaultChannel;
     public string Mode { get; init; } = InsightRepository.DefaultUpdateMode;
     public bool RulePacks { get; init; }
     public string InstalledVersion { get; init; } = string.Empty;

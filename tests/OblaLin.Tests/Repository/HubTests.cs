@@ -57,6 +57,6 @@ public sealed class HubTests(SqlServerFixture server) : RepositoryTest(server)
             Feed = null, Mode = "Automatic", InstalledVersion = "1.4.0", RulePackVersion = "2026.1", LastCheckAt = Now.UtcDateTime, UpdatedAt = Now.UtcDateTime,
         });
         var update = (await repository.GetUpdateStatusAsync())!;
-        Assert.Equal(((string?)null, InsightRepository.DefaultScope, "Automatic", "1.4.0", "2026.1", 7L), (update.Feed, update.Channel, update.Mode, update.InstalledVersion, update.RulePackVersion, update.ManifestSerial));
+        Assert.Equal(((string?)null, InsightRepository.DefaultChannel, "Automatic", "1.4.0", "2026.1", 7L), (update.Feed, update.Channel, update.Mode, update.InstalledVersion, update.RulePackVersion, update.ManifestSerial));
     }
 }

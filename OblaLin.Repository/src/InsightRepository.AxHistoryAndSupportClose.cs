@@ -108,7 +108,7 @@ public sealed partial class InsightRepository
             {
                 caseId,
                 requestedBy = NullIfTooLong(requestedBy, 256),
-                comment = NullIfTooLong(comment, MaxFindingPage),
+                comment = NullIfTooLong(comment, 1000),
                 now = Utc(now),
             }).ConfigureAwait(false);
         return SupportCloseOutcome.Requested;

@@ -125,13 +125,13 @@ public sealed partial class InsightRepository
     // Keeps the first details with their strings clipped, then drops from the end until the JSON fits the column.
     internal static string? SerializeDetails(IReadOnlyList<SyntheticCheckDetail> details)
     {
-        // Only the first AxBatchRunsPerJob details are kept; Name is clipped to
-        // MaxQueriesPerSample characters and Value to 400 before any size check, so each entry is
+        // Only the first 20 details are kept; Name is clipped to
+        // 100 characters and Value to 400 before any size check, so each entry is
         // already bounded when the loop starts.
-        List<SyntheticCheckDetail> kept = details.Take(AxBatchRunsPerJob)
+        List<SyntheticCheckDetail> kept = details.Take(20)
             .Select(d => d with
             {
-                Name = Cut(d.Name, MaxQueriesPerSample),
+                Name = Cut(d.Name, 100),
                 Value = Cut(d.Value, 400)
             }).ToList();
         // Entries are dropped from the end one at a time and the list is serialized again after

@@ -1,7 +1,7 @@
 namespace OblaLin.Repository;
 
 /// <summary>
-/// One row of <c>hub.ConfiguredDatabase</c>, as the web UI's per-database selection
+/// One row of <c>insight.ConfiguredDatabases</c>, as the web UI's per-database selection
 /// checklist reads and writes it — which databases of a configured instance are being
 /// monitored, plus the discovery metadata snapshotted there by the worker
 /// (docs/design/10-web-instance-management.md §4).

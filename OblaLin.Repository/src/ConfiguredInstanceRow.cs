@@ -1,7 +1,7 @@
 namespace OblaLin.Repository;
 
 /// <summary>
-/// One row of <c>hub.ConfiguredInstance</c>, as the web UI's instance management reads
+/// One row of <c>insight.ConfiguredInstances</c>, as the web UI's instance management reads
 /// and writes it. This is the *proposed* monitoring config (credentials, add / pause /
 /// remove); the worker's *effective* config lives in <c>worker.InstanceState</c> and
 /// lags this, reconciling on its next connect (docs/design/10-web-instance-management.md
@@ -13,7 +13,7 @@ namespace OblaLin.Repository;
 /// </summary>
 public sealed record ConfiguredInstanceRow
 {
-    /// <summary><c>hub.ConfiguredInstance.ConfiguredInstanceId</c>; stable identity the worker's InstanceId maps to once reconciled.</summary>
+    /// <summary><c>insight.ConfiguredInstances.ConfiguredInstanceId</c>; stable identity the worker's InstanceId maps to once reconciled.</summary>
     public int ConfiguredInstanceId { get; init; }
 
     /// <summary>

@@ -267,7 +267,7 @@ public sealed partial class InsightRepository
     }
 
     /// <summary>Redigerer forbindelse/legitimation; PasswordCipher udeladt (null) bevarer eksisterende adgangskode.
-    /// Kun uslettede web-instanser — config-styrede giver ConfigManaged.</summary>
+    /// Kun uslettede web-instanser — config-styrede giver FromConfigFile.</summary>
     public async Task<ConfigurationChangeOutcome> UpdateConfiguredInstanceAsync(
         int id, ConfiguredInstanceChange change, string by, DateTimeOffset now, CancellationToken cancellationToken = default)
     {
@@ -290,7 +290,7 @@ public sealed partial class InsightRepository
                 by, now = Utc(now),
             }).ConfigureAwait(false);
         // Zero affected rows does not tell why nothing changed, so a second read decides between
-        // ConfigManaged and NotFound.
+        // FromConfigFile and NotFound.
         return changed > 0 ? ConfigurationChangeOutcome.Changed : await WhyNotAsync(id, cancellationToken).ConfigureAwait(false);
     }
 
@@ -315,7 +315,7 @@ public sealed partial class InsightRepository
         return changed > 0 ? ConfigurationChangeOutcome.Changed : ConfigurationChangeOutcome.NotFound;
     }
 
-    /// <summary>Sletter web-forbindelsen (RemovedAt); historik bevares. Kun Source=Web — config-styrede giver ConfigManaged.</summary>
+    /// <summary>Sletter web-forbindelsen (RemovedAt); historik bevares. Kun Source=Web — config-styrede giver FromConfigFile.</summary>
     public async Task<ConfigurationChangeOutcome> RemoveConfiguredInstanceAsync(int id, string by, DateTimeOffset now, CancellationToken cancellationToken = default)
     {
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);

@@ -39,7 +39,7 @@ public sealed partial class InsightRepository
         => Utc(value).ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
     /// <summary>
     /// Mapped shape for the AX batch-run upsert: Dapper binds its properties to the
-    /// InsightAXBatchRun insert parameters.
+    /// insight.AxBatchRuns insert parameters.
     /// </summary>
     private sealed record AxBatchRunRow
     {
@@ -73,7 +73,7 @@ public sealed partial class InsightRepository
 
     /// <summary>
     /// Mapped shape for one AX counter sample: Dapper binds its properties to the
-    /// InsightAXSample insert parameters, distinguished by the Kind value.
+    /// insight.AxSequenceSamples insert parameters, distinguished by the Kind value.
     /// </summary>
     private sealed record AxSampleRow
     {
@@ -94,7 +94,7 @@ public sealed partial class InsightRepository
     }
 
     /// <summary>
-    /// Mapped shape of a row from the InsightFinding table: Dapper binds its properties to the
+    /// Mapped shape of a row from insight.Findings: Dapper binds its properties to the
     /// insert/update columns, by matching property name to column name. NOT NULL columns without
     /// a business value of their own - EvidenceJson, ReferencesJson, FixScript - carry their
     /// empty-JSON or empty-text default as the record initializer.
@@ -116,7 +116,7 @@ public sealed partial class InsightRepository
         /// <summary>Matched subject.</summary>
         public string Subject { get; init; } = string.Empty;
 
-        /// <summary>InsightSeverity value.</summary>
+        /// <summary>Severity value.</summary>
         public byte Severity { get; init; }
 
         /// <summary>Finding title shown on the dashboard.</summary>
@@ -149,7 +149,7 @@ public sealed partial class InsightRepository
 
     /// <summary>
     /// Defines the mapped shape of one row of the server-wide finding upsert: Dapper binds its
-    /// properties to the InsightServerFinding columns by matching property name to column name.
+    /// properties to the insight.ServerFindings columns by matching property name to column name.
     /// </summary>
     private sealed partial record ServerFindingRow
     {
@@ -212,7 +212,7 @@ public sealed partial class InsightRepository
         /// <summary>Matched subject.</summary>
         public string Subject { get; init; }
 
-        /// <summary>InsightSeverity value.</summary>
+        /// <summary>Severity value.</summary>
         public byte Severity { get; init; }
 
         /// <summary>Finding title shown on the dashboard.</summary>

@@ -2,7 +2,7 @@ using OblaLin.Core.Findings;
 
 namespace OblaLin.Repository;
 
-/// <summary>A persisted error-log event, as read back from core.ErrorLogEvent.</summary>
+/// <summary>A persisted error-log event, as read back from insight.ErrorLogEvents.</summary>
 public sealed record StoredErrorLogEvent(
     long EventId,
     DateTime CollectedAt,
@@ -19,7 +19,7 @@ public sealed record StoredErrorLogEvent(
 public sealed record FindingQuery
 {
     /// <summary>
-    /// Status defaults to Open, so a query that leaves it unset reads only open findings rather
+    /// Status defaults to Active, so a query that leaves it unset reads only active findings rather
     /// than every status.
     /// </summary>
     public FindingStatus Status { get; init; } = FindingStatus.Active;

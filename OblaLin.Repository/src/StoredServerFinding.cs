@@ -34,9 +34,9 @@ public sealed record StoredServerFinding
     public DateTime FirstSeenAt { get; init; }
     public DateTime LastSeenAt { get; init; }
     public DateTime? ResolvedAt { get; init; }
-    /// <summary>True when its server row has SoftDeletedAt set: retirement archived it once, occurrences stopped but the row is intact.</summary>
+    /// <summary>True when its server row has RemovedAt set: retirement archived it once, occurrences stopped but the row is intact.</summary>
     public bool ScopeRemoved { get; init; }
-    /// <summary>True when its server row has MonitoringPausedAt set: an operator paused detection on this server.</summary>
+    /// <summary>True when its server row has Paused set: an operator paused detection on this server.</summary>
     public bool ScopePaused { get; init; }
     /// <summary>True when detection is executing against this finding's server: it is neither archived nor paused.</summary>
     public bool ScopeMonitored => !ScopeRemoved && !ScopePaused;

@@ -3,7 +3,7 @@ using OblaLin.Core.Servers;
 
 namespace OblaLin.Repository;
 
-/// <summary>One row of <c>dbo.Servers</c>: a machine and what to watch on it.</summary>
+/// <summary>One row of <c>insight.WindowsServers</c>: a machine and what to watch on it.</summary>
 public sealed record WindowsServerRow
 {
     /// <summary>Identity of the server (0 for a SQL host being enriched in place).</summary>
@@ -18,7 +18,7 @@ public sealed record WindowsServerRow
     /// <summary>Role of the machine ("Database", "Application", "Web", "Other").</summary>
     public string Role { get; init; } = "Other";
 
-    /// <summary>"Manual" for a server added by hand, "SqlHost" for one derived from a connection.</summary>
+    /// <summary>"Web" for a server added by hand, "SqlHost" for one derived from a connection.</summary>
     public string Source { get; init; } = "Web";
 
     /// <summary>True while polling is paused for this machine.</summary>

@@ -3,8 +3,7 @@ namespace OblaLin.Repository;
 /// <summary>
 /// One row of <c>insight.ConfiguredDatabases</c>, as the web UI's per-database selection
 /// checklist reads and writes it — which databases of a configured instance are being
-/// monitored, plus the discovery metadata snapshotted there by the worker
-/// (docs/design/10-web-instance-management.md §4).
+/// monitored, plus the discovery metadata snapshotted there by the worker.
 /// Not serialized itself — no API response is a single database row directly (it always
 /// travels inside an <c>InstanceDetail<TDatabase></c>).
 /// </summary>
@@ -20,7 +19,7 @@ public sealed record ConfiguredDatabaseRow
     public bool Monitored { get; init; }
 
     /// <summary>The named Dynamics-AX->Hub intent, separate from the discovered
-    /// <see cref="IsDynamicsAx"/> flag (docs/design/10-web-instance-management.md §4).</summary>
+    /// <see cref="IsDynamicsAx"/> flag.</summary>
     public bool SendDynamicsAxToHub { get; init; }
 
     /// <summary>
@@ -62,7 +61,7 @@ public sealed record ConfiguredDatabaseRow
     /// </summary>
     public DateTime LastSeenAt { get; init; }
 
-    /// <summary>Set by discovery, never by the web UI (§4).</summary>
+    /// <summary>Set by discovery, never by the web UI.</summary>
     public bool Gone { get; init; }
 
     /// <summary>When one of this database's web-owned booleans

@@ -4,10 +4,9 @@ namespace OblaLin.Repository;
 /// One row of <c>insight.ConfiguredInstances</c>, as the web UI's instance management reads
 /// and writes it. This is the *proposed* monitoring config (credentials, add / pause /
 /// remove); the worker's *effective* config lives in <c>worker.InstanceState</c> and
-/// lags this, reconciling on its next connect (docs/design/10-web-instance-management.md
-/// §3). <see cref="PasswordCipher"/> is the protected AES-GCM secret-store value itself,
-/// and no other property on this row exposes decrypted material
-/// (docs/design/10-web-instance-management.md §2, invariant I10).
+/// lags this, reconciling on its next connect.
+/// <see cref="PasswordCipher"/> is the protected AES-GCM secret-store value itself,
+/// and no other property on this row exposes decrypted material.
 /// Not serialized itself — no API response is an instance row directly (an instance
 /// always travels with its databases in an <c>InstanceDetail<TDatabase></c>).
 /// </summary>

@@ -25,7 +25,7 @@ public sealed partial class InsightRepository
         return rows.ToList();
     }
 
-    // --- Hub outbox + mekanisk svar (38 §5) ---
+    // --- Hub outbox + mekanisk svar ---
 
     /// <summary>Lægger første version i kø (én pending pr. instans-navn; en ny version fortrænger ikke-sendt gammel).</summary>
     public async Task EnqueueSubmissionAsync(
@@ -91,7 +91,7 @@ public sealed partial class InsightRepository
             .ConfigureAwait(false);
     }
 
-    /// <summary>Cached hub-svar (38 §5).</summary>
+    /// <summary>Cached hub-svar.</summary>
     public async Task SaveHubInsightsAsync(string json, DateTimeOffset fetchedAt, CancellationToken cancellationToken = default)
     {
         await using var connection = await OpenAsync(cancellationToken).ConfigureAwait(false);
@@ -223,7 +223,7 @@ public sealed partial class InsightRepository
         return rows.ToList();
     }
 
-    // --- Konfigurationsstyring (01_SQL_Build.md §3) ---
+    // --- Konfigurationsstyring ---
 
     public async Task<IReadOnlyList<ConfiguredInstanceRow>> GetConfiguredInstancesAsync(CancellationToken cancellationToken = default)
     {

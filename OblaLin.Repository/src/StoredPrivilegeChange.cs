@@ -1,7 +1,6 @@
 namespace OblaLin.Repository;
 
-/// <summary>Persisted privilege change for the summary slice: the stored shim
-/// row plus its instance's name.</summary>
+/// <summary>A stored privilege change plus its instance's name.</summary>
 public sealed record StoredPrivilegeChange(
     long ChangeId,
     int InstanceId,

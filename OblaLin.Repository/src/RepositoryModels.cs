@@ -26,8 +26,8 @@ public sealed record SyntheticCheckRow
     /// <summary>
     /// The default of 300 runs the check every five minutes, each attempt limited to 15 seconds.
     /// </summary>
-    public int IntervalSeconds { get; init; } = 300;
-    public int TimeoutSeconds { get; init; } = 15;
+    public int IntervalSeconds { get; init; } = SyntheticCheckLimits.DefaultIntervalSeconds;
+    public int TimeoutSeconds { get; init; } = SyntheticCheckLimits.DefaultTimeoutSeconds;
     public bool Paused { get; init; }
     public DateTime CreatedAt { get; init; }
     public string? CreatedBy { get; init; }

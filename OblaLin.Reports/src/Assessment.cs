@@ -41,17 +41,17 @@ public sealed record MetricContext(
 		long? mb = memorySet == true
 			? configured
 			: server?.PhysicalMemoryMb is > 0 ? server.PhysicalMemoryMb : null;
-		double? bytes = mb is { } m ? m : null;
+		double? megabytes = mb is { } m ? m : null;
 
 		// The cap applies only to a configured limit, so 16384 MB set on an 8192 MB host gives
 		// 8192.
 		if (memorySet == true && server?.PhysicalMemoryMb is > 0)
 		{
-			bytes = Math.Min(bytes.Value, server.PhysicalMemoryMb.Value);
+			megabytes = Math.Min(megabytes.Value, server.PhysicalMemoryMb.Value);
 		}
 
 		// The value is in megabytes, so 8192 becomes 8 GB.
-		double? gb = bytes / 1024d;
+		double? gb = megabytes / 1024d;
 		return new MetricContext(gb, memorySet, batchRequests, cpuSql, cpuOther);
 	}
 }

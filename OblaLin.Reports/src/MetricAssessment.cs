@@ -167,9 +167,9 @@ public static class MetricAssessment
     {
         // The target scales with buffer pool size; an unknown size counts as 4 GB. For example, 16
         // GB gives 300 * 16 / 4 = 1200 s.
-        var target = PleSecondsPer4Gb * (context.BufferPoolGb ?? 4) / 4;
+        var scaledTarget = PleSecondsPer4Gb * (context.BufferPoolGb ?? 4) / 4;
         // For example, a 2 GB pool gives 150 s, which is lifted to 300 s here.
-        var target2 = Math.Max(PleSecondsPer4Gb, target); // never demand less than the default rule allows
+        var target = Math.Max(PleSecondsPer4Gb, scaledTarget); // never demand less than the default rule allows
         var average = Average(points);
         var lowest = points.Min(p => p.Value);
         var median = Median(points);
@@ -180,15 +180,15 @@ public static class MetricAssessment
         // Only an explicit false adds the advice. Null (unknown) adds nothing, and the empty
         // string is later tested by length to choose Note over Ok.
         var maxServerSet = context.MaxServerMemorySet is false ? " max server memory er ikke sat, så SQL Server kan tage hukommelse fra Windows og andre programmer; sæt den (se konfigurationen)." : "";
-        var measure = $"I gennemsnit {N(average, 0)} s, laveste {N(lowest, 0)} s. Grænsen er {N(target2, 0)} s" +
+        var measure = $"I gennemsnit {N(average, 0)} s, laveste {N(lowest, 0)} s. Grænsen er {N(target, 0)} s" +
                       (context.BufferPoolGb is { } gb ? $" ({N(PleSecondsPer4Gb, 0)} s pr. 4 GB af {N(gb, 0)} GB buffer pool)." : " (300 s pr. 4 GB buffer pool).");
         // The order matters: a low average is Act first. A drop or a single low point is only
         // Note, and a missing max server memory setting alone is also Note.
-        return average < target2
+        return average < target
             ? new Assessment(AssessmentLevel.Act, $"{measure} Data bliver ikke længe i hukommelsen, så der læses meget fra disk.{maxServerSet}",
                 "Find forespørgslerne, der læser mest (analysen sorteret efter læsninger), og giv dem bedre indexes; overvej mere hukommelse, når de er effektive.",
                 "analyse?sortering=laesninger")
-            : dropped || lowest < target2
+            : dropped || lowest < target
                 ? new Assessment(AssessmentLevel.Note, $"{measure} Faldt{(dropped ? " med mere end 50 %" : "")} undervejs: en forespørgsel har læst store mængder data og skubbet andet ud af hukommelsen.{maxServerSet}",
                     "Find tidspunktet for faldet i grafen og se, hvilke forespørgsler der læste mest i det tidsrum.", "analyse?sortering=laesninger")
                 : maxServerSet.Length > 0

@@ -96,7 +96,9 @@ public sealed record ReportData
         // status leaves RulePack null rather than failing. The limit of 500 caps the changes list,
         // so a busy window shows at most 500 rows. If a read is cancelled or throws, nothing is
         // returned and no partial report escapes.
-        var report = new ReportData
+        // Every required member has been set at this point, so the record is complete and Count
+        // and Unreachable can be called on it immediately.
+        return new ReportData
         {
             Organization = organization,
             From = from,
@@ -111,9 +113,5 @@ public sealed record ReportData
             ConfigurationChanges = await repository.GetConfigurationChangesAsync(
                 instanceId: null, from: from, to: to, top: 500, cancellationToken: cancellationToken).ConfigureAwait(false)
         };
-
-        // Every required member has been set at this point, so the record is complete and Count
-        // and Unreachable can be called on it immediately.
-        return report;
     }
 }

@@ -107,7 +107,7 @@ public sealed record TimeWindowAnalysis
         var server=await repository.GetSnapshotAsync<ServerSnapshot>(id,"server",cancellationToken).ConfigureAwait(false);
         // The metric context is built from the window's own batch request and CPU points, so those
         // metric names must stay in MetricDefinitions.
-        var analysis=new TimeWindowAnalysis{Instance=instance,From=from,To=to,Resolution=resolution,RawDays=rawDays,Metrics=metrics,
+        return new TimeWindowAnalysis{Instance=instance,From=from,To=to,Resolution=resolution,RawDays=rawDays,Metrics=metrics,
             Context=MetricContext.From(configuration,server,Points(metrics,"workload.batch_requests"),Points(metrics,"cpu.sqlserver"),
                 Points(metrics,"cpu.other")),
             Waits=WindowBaseline.CompareWaits(waits,waitMinutes,lagWaits),
@@ -121,7 +121,6 @@ public sealed record TimeWindowAnalysis
             QueryOrder=order,
             TopQueries=await repository.GetTopQueriesAsync(id,from,to,order,cancellationToken:cancellationToken)
                 .ConfigureAwait(false)};
-        return analysis;
     }
     /// <summary>
     /// True when any section has at least one row; Findings and the snapshots are not counted.

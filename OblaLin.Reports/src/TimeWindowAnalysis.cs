@@ -63,7 +63,7 @@ public sealed record TimeWindowAnalysis
         var resolution=TimeWindow.ChooseResolution(from,now,rawDays);
         // Lags of 7, 14, 21 and 28 days keep the same weekday and time of day as the chosen
         // window.
-        var lags=Enumerable.Range(1,4).Select(w=>TimeSpan.FromDays(7*w)).ToList();
+        var lags=Enumerable.Range(1,WindowBaseline.Weeks).Select(w=>TimeSpan.FromDays(7*w)).ToList();
         var metrics=new List<MetricComparison>();
         foreach(var (name,title,unit,decimals,inverse,max) in MetricDefinitions)
         {

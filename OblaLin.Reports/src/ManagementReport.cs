@@ -447,7 +447,7 @@ public static class ManagementReport
 
     private static string VersionText(Repository.InstanceOverview i) =>
         i.ProductVersion is { } version && SqlServerVersion.TryParse(version, out SqlServerVersion v)
-            ? $"{(i.EngineEdition == 8 ? SqlServerRelease.AzureSqlManagedInstance : v.Release).DisplayName()} {i.ProductLevel} {i.ProductUpdateLevel}".Trim() + $" ({version})"
+            ? $"{(i.EngineEdition == (int)EngineEdition.AzureSqlManagedInstance ? SqlServerRelease.AzureSqlManagedInstance : v.Release).DisplayName()} {i.ProductLevel} {i.ProductUpdateLevel}".Trim() + $" ({version})"
             : "Ukendt";
 
     private static string Date(ReportData data, DateTimeOffset value) =>

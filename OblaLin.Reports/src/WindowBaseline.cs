@@ -36,7 +36,7 @@ public sealed record MetricComparison(
 }
 
 /// <summary>
-/// How <c>--window</c> is judged against the past — pure, so the arithmetic is testable
+/// How a chosen window is judged against the past — pure, so the arithmetic is testable
 /// without a SQL Server.
 /// </summary>
 /// <remarks>

@@ -8,7 +8,7 @@ namespace OblaLin.Collectors.Concurrency;
 
 /// <summary>
 /// Deadlock graphs from the extended-events source. Two paths, chosen by the
-/// data source's <see cref="ServerCapabilities"/> (so it works on Azure SQL
+/// data source's <see cref="InstanceCapabilities"/> (so it works on Azure SQL
 /// Database, which has no readable Windows files):
 ///
 /// <para><b>system_health ring buffer</b> (Azure SQL DB / any server, default): the

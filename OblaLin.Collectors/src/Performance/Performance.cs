@@ -34,7 +34,7 @@ public sealed class CpuCollector : Collector<CpuUtilization>
     public override string Name => "cpu";
     public override TimeSpan DefaultInterval => TimeSpan.FromMinutes(5);
     /// <summary>
-    /// Declares that the instance must have the DmvQueryStats capability before this collector
+    /// Declares that the instance must have the DynamicManagementViews capability before this collector
     /// runs.
     /// </summary>
     public override IReadOnlyCollection<Capability> RequiredCapabilities => [Capability.DynamicManagementViews];

@@ -54,7 +54,7 @@ public sealed class AgentJobCollector : Collector<AgentJobSnapshot>
             Name = r.String(0),
             IsEnabled = r.Bool(1),
             LastRunStatus = r.NullableInt(2),
-            LastRunAt = r.IsNull(3) ? (DateTime?)null : ToDateTime(r.Int(3), r.Int(4)),
+            LastRunAt = r.IsNull(3) ? null : ToDateTime(r.Int(3), r.Int(4)),
             LastFailedStepName = r.NullableString(5),
             LastFailedStepMessage = r.NullableString(6),
             FailuresLastDay = r.NullableInt(7) ?? 0,

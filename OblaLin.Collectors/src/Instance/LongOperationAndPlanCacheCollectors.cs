@@ -72,13 +72,12 @@ public sealed class PlanCacheCollector : Collector<PlanCacheSnapshot>
 
     protected override async Task<PlanCacheSnapshot> CollectAsync(CollectorContext context, PlanCacheSnapshot? previous)
     {
-        var snapshot = await Db.QuerySingleAsync(context.Connection, Sql, r => new PlanCacheSnapshot {
+        return await Db.QuerySingleAsync(context.Connection, Sql, r => new PlanCacheSnapshot {
             CapturedAt = context.Now,
             TotalPlans = r.Long(0),
             TotalMb = r.Double(1),
             SingleUseAdhocPlans = r.Long(2),
             SingleUseAdhocMb = r.Double(3),
         }, context.CancellationToken).ConfigureAwait(false);
-        return snapshot;
     }
 }

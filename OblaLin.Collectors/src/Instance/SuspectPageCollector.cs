@@ -21,8 +21,8 @@ public sealed class SuspectPageCollector : Collector<SuspectPageSnapshot>
     {
         // The whole table is read with no filter or limit; every recorded page is returned each
         // time this runs.
-        var rows = await Db.QueryAsync(context.Connection, Sql, new Func<Row, SuspectPage>(r => new SuspectPage(
-            r.String(0), r.Int(1), r.Long(2), r.Int(3), r.Int(4), r.DateTime(5))),
+        var rows = await Db.QueryAsync(context.Connection, Sql, r => new SuspectPage(
+            r.String(0), r.Int(1), r.Long(2), r.Int(3), r.Int(4), r.DateTime(5)),
             context.CancellationToken);
         return new SuspectPageSnapshot(context.Now, rows);
     }

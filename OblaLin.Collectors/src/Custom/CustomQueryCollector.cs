@@ -131,10 +131,10 @@ public sealed class CustomQueryCollector : Collector<CustomQueryResults>
             truncated |= one.Truncated;
             // Caps the combined total at 100. For example, with 80 rows already held, only 20 of
             // the next database's rows are taken.
-            rows.AddRange(one.Rows.Take(100 - rows.Count));
+            rows.AddRange(one.Rows.Take(CustomRuleDefinition.MaxRowsPerRule - rows.Count));
             // Stopping here also leaves later databases unqueried, and the result is marked
             // truncated even when the row count lands on exactly 100.
-            if (rows.Count >= 100) { truncated = true; break; }
+            if (rows.Count >= CustomRuleDefinition.MaxRowsPerRule) { truncated = true; break; }
         }
 
         // Only the first three error messages are joined. The result is flagged as
@@ -153,7 +153,7 @@ public sealed class CustomQueryCollector : Collector<CustomQueryResults>
             command.CommandText = BuildRuleSql(database, rule.Query);
             // Seconds. This applies to each database separately, so one rule can take up to 30 s
             // times the number of databases.
-            command.CommandTimeout = 30;
+            command.CommandTimeout = Db.CommandTimeoutSeconds;
             await using var reader = await command.ExecuteReaderAsync(context.CancellationToken).ConfigureAwait(false);
 
             var rows = new List<IReadOnlyDictionary<string, string?>>();
@@ -162,7 +162,7 @@ public sealed class CustomQueryCollector : Collector<CustomQueryResults>
             {
                 // A 101st row is read only to learn that more exist. It is not kept, and reading
                 // stops there.
-                if (rows.Count == 100) { truncated = true; break; }
+                if (rows.Count == CustomRuleDefinition.MaxRowsPerRule) { truncated = true; break; }
                 var row = new Dictionary<string, string?>(StringComparer.OrdinalIgnoreCase);
                 // Added before the query's own columns, so a result column called "database"
                 // (case-insensitive) overwrites it.

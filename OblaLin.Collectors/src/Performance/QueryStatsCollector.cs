@@ -140,7 +140,7 @@ public sealed class QueryStatsCollector : Collector<CumulativeSample<QueryStatsS
                 LastExecutionAt = r.DateTime(8),
                 DatabaseName = r.NullableString(9),
                 // The column is already capped server-side; this guards the stored snapshot.
-                Text = r.NullableString(10) is { Length: > 4000 } t ? t[..4000] : r.NullableString(10),
+                Text = r.NullableString(10) is { Length: > QueryStat.MaxTextLength } t ? t[..QueryStat.MaxTextLength] : r.NullableString(10),
             };
         }, ct).ConfigureAwait(false);
 
@@ -187,6 +187,6 @@ public sealed class QueryStatsCollector : Collector<CumulativeSample<QueryStatsS
         return template
             .Replace("{since}", sinceLiteral, StringComparison.Ordinal)
             .Replace("{top}", TopPerMeasure.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal)
-            .Replace("{length}", 4000.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal);
+            .Replace("{length}", QueryStat.MaxTextLength.ToString(CultureInfo.InvariantCulture), StringComparison.Ordinal);
     }
 }

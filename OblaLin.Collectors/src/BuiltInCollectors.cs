@@ -55,7 +55,7 @@ public static class BuiltInCollectors
 /// <summary>
 /// Groups and DynamicsAx stay null by default and are passed on unchanged to their collectors.
 /// </summary>
-public sealed record CollectorSettings(OblaLin.Core.Data.IGroupMemberResolver? Groups = null, int MaxSysadminAccounts = 3,
+public sealed record CollectorSettings(OblaLin.Core.Data.IGroupMemberResolver? Groups = null, int MaxSysadminAccounts = OblaLin.Core.Data.SecurityConstants.DefaultMaxSysadmins,
     double ActivityThresholdPercent = 50, int LoginFailureBurst = 20, int TransactionMinutes = 10,
     int TransactionLogMegabytes = 1024, int RequestMinutes = 15, int VersionStoreMegabytes = 1024,
     int TempdbSessionMegabytes = 1024, OblaLin.Core.DynamicsAx.AxThresholds? DynamicsAx = null);

@@ -107,7 +107,7 @@ public static class DatabaseDiscovery
                         DynamicsAxSql(database.Name, instance.Version),
                         r => new AxDetectionRow(r.String(0), r.String(1), r.String(2), r.NullableString(3) ?? "?",
                             r.NullableInt(4) ?? 0, r.NullableInt(5) ?? 0, r.Bool(6), r.NullableString(7)),
-                        timeoutSeconds: 15, cancellationToken: cancellationToken).ConfigureAwait(false);
+                        timeoutSeconds: AxSql.CommandTimeoutSeconds, cancellationToken: cancellationToken).ConfigureAwait(false);
 
                 var answer = AxDetection.Recognise(database.Name, rows, names);
                 // Records are replaced with a copy, so the list keeps its ORDER BY name order and

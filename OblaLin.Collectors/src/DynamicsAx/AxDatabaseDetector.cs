@@ -107,7 +107,7 @@ public sealed class AxDatabaseDetector
             var rows = await Db.QueryAsync(context.Connection, BuildDetectionSql(database),
                 r => new AxDetectionRow(r.String(0), r.String(1), r.String(2), r.NullableString(3) ?? "?",
                     r.NullableInt(4) ?? 0, r.NullableInt(5) ?? 0, r.Bool(6), r.NullableString(7)),
-                timeoutSeconds: 15, context.CancellationToken).ConfigureAwait(false);
+                timeoutSeconds: AxSql.CommandTimeoutSeconds, context.CancellationToken).ConfigureAwait(false);
 
             // A null result means the database is not AX. It is cached with no problem note.
             var ax = AxDetection.Recognise(database, rows, names);
@@ -131,7 +131,7 @@ public sealed class AxDatabaseDetector
         {
             // Ved deadlock, låse-timeout eller ukendt fejlnummer beholdes den tidligere genkendelse,
             // og der prøves igen efter RefreshWithoutReadAccess.
-            if (earlier is not null && Db.ErrorNumber(ex) is null or 1205 or 1222)
+            if (earlier is not null && Db.ErrorNumber(ex) is null or 1205 or AxSql.LockTimeoutError)
                 return (context.Now - Refresh + RefreshWithoutReadAccess, earlier, null);
 
             // With no earlier detection, or on any other error number, the reason is cached with a

@@ -19,7 +19,7 @@ internal static class AxReader
             return (null, query.NotMeasurable);
         try
         {
-            var rows = await Db.QueryAsync(context.Connection, AxSql.InDatabase(database.Database, sql, database.Isolation), map, timeoutSeconds: 15, context.CancellationToken).ConfigureAwait(false);
+            var rows = await Db.QueryAsync(context.Connection, AxSql.InDatabase(database.Database, sql, database.Isolation), map, timeoutSeconds: AxSql.CommandTimeoutSeconds, context.CancellationToken).ConfigureAwait(false);
             return (rows, null);
         }
         catch (System.Data.Common.DbException ex) when (!context.CancellationToken.IsCancellationRequested)
@@ -28,7 +28,7 @@ internal static class AxReader
             // list the tables involved.
             var text = Db.ErrorNumber(ex) switch
             {
-                1222 => LockTimeoutText,
+                AxSql.LockTimeoutError => LockTimeoutText,
                 229 or 230 or 297 or 916 => $"Ikke målbar: adgang nægtet. {AxReadAccess.NotMeasurable(database, AxReadAccess.Tables(database))}",
                 _ => $"Ikke målbar: læsningen fejlede ({ex.Message}).",
             };

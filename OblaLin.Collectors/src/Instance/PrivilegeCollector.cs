@@ -20,7 +20,7 @@ public sealed class PrivilegeCollector : Collector<PrivilegeSnapshot>
     /// Hvordan en Windows-gruppe udfoldes til sine medlemmer.
     /// <c>null</c> = kan ikke (ikke-Windows, en Online-agent, en fjernserver).
     /// </param>
-    public PrivilegeCollector(IGroupMemberResolver? groups = null, int maxSysadminAccounts = 3)
+    public PrivilegeCollector(IGroupMemberResolver? groups = null, int maxSysadminAccounts = SecurityConstants.DefaultMaxSysadmins)
     {
         _maxSysadminAccounts = maxSysadminAccounts;
         // Without a resolver, every group gets this message as its expansion error.

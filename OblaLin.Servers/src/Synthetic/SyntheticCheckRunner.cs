@@ -649,9 +649,9 @@ public sealed class SyntheticCheckRunner
 
         (bool success, int? logonMs, string message) = AxLogonClient.Parse(result, installation);
         // Logon time appears as a detail only when the process output reported one.
-        if (logonMs is int ms2)
+        if (logonMs is int reportedLogonMs)
         {
-            details.Add(new("Logon tog", ms2.ToString(CultureInfo.InvariantCulture) + " ms", false));
+            details.Add(new("Logon tog", reportedLogonMs.ToString(CultureInfo.InvariantCulture) + " ms", false));
         }
 
         int total = Elapsed(started);

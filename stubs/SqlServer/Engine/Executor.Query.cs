@@ -46,9 +46,9 @@ internal sealed class RowScope(List<Binding> bindings)
 
 /// <summary>Where an expression is evaluated: the current row of each source, the group being aggregated, the window values,
 /// and the enclosing query for correlated references.</summary>
-internal sealed class Ctx(Executor x, RowScope? scope = null, object?[]?[]? row = null, Ctx? outer = null)
+internal sealed class Ctx(Executor executor, RowScope? scope = null, object?[]?[]? row = null, Ctx? outer = null)
 {
-    public Executor X { get; } = x;
+    public Executor Executor { get; } = executor;
     public RowScope? Scope { get; } = scope;
     public object?[]?[]? Row { get; set; } = row;
     public Ctx? Outer { get; } = outer;
@@ -56,7 +56,7 @@ internal sealed class Ctx(Executor x, RowScope? scope = null, object?[]?[]? row 
     public Dictionary<FunctionCall, object?[]>? Windows { get; set; }
     public int Item { get; set; }
 
-    public Ctx WithRow(object?[]?[] row) => new(X, Scope, row, Outer);
+    public Ctx WithRow(object?[]?[] row) => new(Executor, Scope, row, Outer);
 }
 
 internal sealed record QueryResult(List<Column> Columns, List<object?[]> Rows);

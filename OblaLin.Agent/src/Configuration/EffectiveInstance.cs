@@ -5,7 +5,7 @@ namespace OblaLin.Agent.Configuration;
 /// <summary>
 /// One monitored instance as the agent resolves it for a collection cycle,
 /// whether it came from the configuration file or from
-/// DBInsight_Config_Instances.
+/// insight.ConfiguredInstances.
 /// </summary>
 /// <param name="Id">The configured-instance id, or 0 for a file instance the repository has not stored yet.</param>
 /// <param name="Instance">The instance to connect to.</param>

@@ -11,7 +11,7 @@ using OblaLin.Core.Configuration;
 
 /// <summary>
 /// Resolves the effective monitored instances for each cycle by merging the
-/// configuration file with DBInsight_Config_Instances.
+/// configuration file with insight.ConfiguredInstances.
 /// </summary>
 public sealed partial class InstanceConfigurationStore
 {

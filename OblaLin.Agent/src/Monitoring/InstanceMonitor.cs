@@ -265,11 +265,9 @@ public sealed partial class InstanceMonitor
         // Rounds down to the start of the UTC hour and adds one. For example, a refresh at 14:37
         // UTC sets the next one to 15:00 UTC, so each hour's bucket is computed once at most, at
         // its first full cycle.
-        var nextBucket = new DateTimeOffset(
+        _nextBaseline = new DateTimeOffset(
             now.UtcDateTime.Year, now.UtcDateTime.Month, now.UtcDateTime.Day,
             now.UtcDateTime.Hour, 0, 0, TimeSpan.Zero).AddHours(1);
-
-        _nextBaseline = nextBucket;
     }
 
     /// <summary>
@@ -463,7 +461,7 @@ public sealed partial class InstanceMonitor
                 instanceId, now.AddDays(-sequenceCollector.HistoryDays), cancellationToken).ConfigureAwait(false);
             // A copy, so the history is attached without changing the
             // snapshot as it was read.
-            var seeded = (snapshot ?? new AxSequenceSnapshot
+            return (snapshot ?? new AxSequenceSnapshot
             {
                 CapturedAt = now,
                 Thresholds = new AxThresholds(),
@@ -472,7 +470,6 @@ public sealed partial class InstanceMonitor
             {
                 History = history,
             };
-            return seeded;
         }
 
         // Carry the time of the latest stored deadlock forward.

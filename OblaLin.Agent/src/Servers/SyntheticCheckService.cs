@@ -381,21 +381,19 @@ public sealed partial class SyntheticCheckService : BackgroundService
             ServerService? found = await session.GetServiceAsync(service, lookup.Token).ConfigureAwait(false);
 
             // En uset service fortæller også noget værd at vide: den findes ikke på den server, tjekket kører mod.
-            result = result with
+            return result with
             {
                 ServiceState = found?.State ?? "NotFound",
                 Details = [.. result.Details, new("Tjeneste", $"{service} på {server.Name}: {found?.State ?? "findes ikke"}", false)]
             };
-            return result;
         }
         catch (ServerAccessException exception)
         {
-            result = result with { Details = [.. result.Details, new("Tjeneste", $"{service} på {server.Name} kunne ikke aflæses: {exception.Message}", true)] };
-            return result;
+            return result with { Details = [.. result.Details, new("Tjeneste", $"{service} på {server.Name} kunne ikke aflæses: {exception.Message}", true)] };
         }
         catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested)
         {
-            result = result with
+            return result with
             {
                 Details =
                 [
@@ -403,7 +401,6 @@ public sealed partial class SyntheticCheckService : BackgroundService
                     new("Tjeneste", $"{service} på {server.Name} kunne ikke aflæses: serveren svarede ikke inden for {ServiceLookupTimeout.TotalSeconds:0} sekunder.", false)
                 ]
             };
-            return result;
         }
     }
 
@@ -427,7 +424,7 @@ public sealed partial class SyntheticCheckService : BackgroundService
             WarnMilliseconds = checkSettings.WarnMilliseconds,
             Https = checkSettings.Url?.Scheme == Uri.UriSchemeHttps
         };
-        IReadOnlyList<RuleResult> rules = ScopedRuleEngine.Evaluate(SyntheticCheckRules.Create(), new SyntheticCheckRuleContext(identity, result.At, history, (SyntheticCheckRuleSettings)settings));
+        IReadOnlyList<RuleResult> rules = ScopedRuleEngine.Evaluate(SyntheticCheckRules.Create(), new SyntheticCheckRuleContext(identity, result.At, history, settings));
 
         // Returns only the findings that changed. Unchanged findings therefore produce no
         // notifications below.

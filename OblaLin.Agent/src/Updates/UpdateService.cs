@@ -140,8 +140,7 @@ namespace OblaLin.Agent.Updates
                 {
                     return row;
                 }
-                var cache = new ReleaseBundleCache(directories.Cache);
-                ReleasePull files = await cache.PullAsync(
+                await new ReleaseBundleCache(directories.Cache).PullAsync(
                         release,
                         file => checker.FetchPayloadAsync(file, cancellationToken),
                         directories.BundleDrop,

@@ -244,7 +244,7 @@ internal sealed partial class Executor
         var (table, bindings, rows, target) = DmlRows(spec.Target, spec.FromClause, spec.WhereClause, spec.TopRowFilter);
         var deleted = rows.Select(r => r[target]!).ToList();
         DeleteRows(table, deleted);
-        WriteOutput(spec.OutputClause, spec.OutputIntoClause, table, rows.Select(r => ((object?[]?)null, (object?[]?)r[target], (object?[]?[]?)r)).ToList()!, bindings);
+        WriteOutput(spec.OutputClause, spec.OutputIntoClause, table, rows.Select(r => ((object?[]?)null, r[target], (object?[]?[]?)r)).ToList()!, bindings);
         Affected(deleted.Count);
     }
 
@@ -509,9 +509,8 @@ internal sealed partial class Executor
     private SqlError Duplicate(Table table, TableIndex index, object?[] key)
     {
         var value = Table.FormatKey(key);
-        var error = index.IsConstraint
+        return index.IsConstraint
             ? new SqlError(2627, 14, $"Violation of {(index.PrimaryKey ? "PRIMARY KEY" : "UNIQUE KEY")} constraint '{index.Name}'. Cannot insert duplicate key in object '{table.QualifiedName}'. The duplicate key value is {value}.", ErrorScope.Statement, 1)
             : new SqlError(2601, 14, $"Cannot insert duplicate key row in object '{table.QualifiedName}' with unique index '{index.Name}'. The duplicate key value is {value}.", ErrorScope.Statement, 1);
-        return error;
     }
 }

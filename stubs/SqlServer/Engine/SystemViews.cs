@@ -155,7 +155,7 @@ internal static partial class SystemObjects
             var r = requests.FirstOrDefault(q => Equals(q[0], s[0]));
             yield return
             [
-                s[0], r?[9] ?? (short)0, (long?)Number(r?[11]) ?? 0, r?[10] ?? "MISCELLANEOUS", r?[12] ?? "", r?[8] ?? s[9], 0, s[1],
+                s[0], r?[9] ?? (short)0, Number(r?[11]) ?? 0, r?[10] ?? "MISCELLANEOUS", r?[12] ?? "", r?[8] ?? s[9], 0, s[1],
                 r?[2] ?? s[7] ?? s[1], s[10] ?? 0, r?[3] ?? s[5], s[2] ?? "", s[3] ?? "", s[4] ?? "", s[6],
             ];
         }

@@ -293,7 +293,7 @@ public sealed partial class SyntheticCheckService : BackgroundService
 
         // The timeout is kept between 1 and 120 seconds. For example, 0 becomes 1 s and 300
         // becomes 120 s.
-        TimeSpan timeout = TimeSpan.FromSeconds(Math.Clamp(check.TimeoutSeconds, 1, 120));
+        TimeSpan timeout = TimeSpan.FromSeconds(Math.Clamp(check.TimeoutSeconds, 1, SyntheticCheckLimits.MaxTimeoutSeconds));
         SyntheticCheckResult result;
         try
         {

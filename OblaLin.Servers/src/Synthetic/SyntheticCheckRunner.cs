@@ -572,7 +572,7 @@ public sealed class SyntheticCheckRunner
         string host = settings.Host!;
         // Without a configured port, 2712 is used for both the port test and the default object
         // server.
-        int port = settings.Port ?? 2712;
+        int port = settings.Port ?? SyntheticCheckSettings.DefaultAosPort;
         // When no object server is configured, it defaults to the same host:port that the port
         // test used.
         string objectServer = string.IsNullOrWhiteSpace(settings.ObjectServer)

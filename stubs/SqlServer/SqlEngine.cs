@@ -168,7 +168,7 @@ public sealed class SqlEngine : ISqlEngine
         return database;
     }
 
-    /// <summary>Lets a later part put system objects (views, tables, functions) into every database, present and future.</summary>
+    /// <summary>Lets SystemObjects put system objects (views, tables, functions) into every database, present and future.</summary>
     internal void AddSystemObjects(Action<Database> populate)
     {
         lock (Gate)

@@ -76,7 +76,7 @@ internal sealed class Schema(string name, int id, Database database)
     public Database Database { get; } = database;
     public Dictionary<string, Table> Tables { get; } = new(StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Table-valued functions of this schema (such as DMV functions a later part adds).</summary>
+    /// <summary>Table-valued functions of this schema (such as DMV functions SystemObjects adds).</summary>
     public Dictionary<string, TableFunction> Functions { get; } = new(StringComparer.OrdinalIgnoreCase);
 }
 
@@ -181,7 +181,7 @@ internal sealed class Table
     /// <summary>The last identity value handed out; null until the first.</summary>
     public long? IdentityCurrent { get; set; }
 
-    /// <summary>When set, the rows are computed on every read (system views a later part adds).</summary>
+    /// <summary>When set, the rows are computed on every read (system views SystemObjects adds).</summary>
     public Func<Session, IEnumerable<object?[]>>? Provider { get; init; }
 
     public bool IsVariable => Schema is null;

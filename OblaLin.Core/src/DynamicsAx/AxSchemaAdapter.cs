@@ -420,10 +420,10 @@ public abstract class AxSchemaAdapter
             .Add("COMPANY", "nvarchar(10)", required: false)
             .Add("GROUPID", "nvarchar(20)", required: false)
             .Add("STATUS", "int")
-            .Add("STARTDATE", "datetime")
-            .Add("STARTTIME", "int")
             .AddExpression("CAST(NULL AS datetime)")
             .AddExpression("CAST(NULL AS int)")
+            .Add("STARTDATE", "datetime")
+            .Add("STARTTIME", "int")
             .Add("ENDDATE", "datetime", required: false, "kørselstider kan ikke måles.")
             .Add("ENDTIME", "int", required: false)
             .AddExpression(UtcOffset);

@@ -105,8 +105,8 @@ public sealed class DynamicsAxCollectorTests
         Assert.Equal(AxVersion.Axapta30, Assert.Single(Assert.IsType<AxDatabaseSnapshot>(data["dynamics-ax"]).Databases).Version);
         var yesterday = DateTime.Today.AddDays(-1);
         var job = Assert.Single(Assert.Single(Assert.IsType<AxBatchSnapshot>(data["dynamics-ax-batch"]).Databases).Jobs);
-        Assert.Equal(("Klasse 123 (gruppe NIGHT)", AxBatchStatus.Finished, yesterday.AddHours(2).ToUniversalTime(), yesterday.AddSeconds(7500).ToUniversalTime()),
-            (job.Caption, job.Status, job.PlannedStartUtc, job.EndedUtc));
+        Assert.Equal(("Klasse 123 (gruppe NIGHT)", AxBatchStatus.Finished, null, yesterday.AddHours(2).ToUniversalTime(), yesterday.AddSeconds(7500).ToUniversalTime()),
+            (job.Caption, job.Status, job.PlannedStartUtc, job.StartedUtc, job.EndedUtc));
 
         var sequences = Assert.Single(Assert.IsType<AxSequenceSnapshot>(data["dynamics-ax-sequences"]).Databases);
         var sequence = Assert.Single(sequences.NumberSequences);

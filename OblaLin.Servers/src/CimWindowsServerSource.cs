@@ -927,11 +927,13 @@ public sealed partial class CimWindowsServerSource(
                 using EventLogReader reader = new(new EventLogQuery(
                     log, PathType.LogName, CimQueries.EventXPath(from))
                 {
-                    Session = logSession
+                    Session = logSession,
+                    ReverseDirection = true
                 });
 
                 // Records stay open until the log is done; of the records sharing a source
-                // and event id, only the last one read gets its description formatted.
+                // and event id, only the first one read (the newest) gets its description
+                // formatted.
                 Dictionary<(string Source, int Id), EventRecord> recordsByMetadata = [];
                 List<(EventRecord Record, EventEntry Entry)> records = [];
                 try
@@ -942,8 +944,8 @@ public sealed partial class CimWindowsServerSource(
                     for (EventRecord record = reader.ReadEvent();
                         record is not null;)
                     {
-                        // This reader keeps the first max records the query returns, in the order
-                        // the query produces them.
+                        // The query runs newest first, so the first max records it returns are the
+                        // newest of the window.
                         if (++seen > max)
                         {
                             record.Dispose();
@@ -962,9 +964,9 @@ public sealed partial class CimWindowsServerSource(
                             record.RecordId);
                         records.Add((record, entry));
 
-                        // A later record with the same source and id replaces the earlier one, so
-                        // only the last of each group is formatted.
-                        recordsByMetadata[(entry.Source, record.Id)] = record;
+                        // A later (older) record with the same source and id does not replace the
+                        // earlier one, so only the newest of each group is formatted.
+                        recordsByMetadata.TryAdd((entry.Source, record.Id), record);
                         cancellationToken.ThrowIfCancellationRequested();
                         record = reader.ReadEvent();
                     }

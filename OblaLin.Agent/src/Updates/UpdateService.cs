@@ -56,7 +56,7 @@ namespace OblaLin.Agent.Updates
                 {
                     await CheckOnceAsync(stoppingToken).ConfigureAwait(false);
                 }
-                catch (OperationCanceledException) { break; }
+                catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested) { break; }
                 catch (Exception ex)
                 {
                     // Et fejlende opdateringstjek må ikke vælte agenten.
@@ -77,10 +77,9 @@ namespace OblaLin.Agent.Updates
 
         public async Task<UpdateStatusRow?> CheckOnceAsync(CancellationToken cancellationToken)
         {
-            // Writing the current value back with Interlocked.Exchange returns it as one atomic
-            // read. Any count above zero means a verification is running; the check then returns
-            // null and saves no status row.
-            if (Interlocked.Exchange(ref RuleEvaluationState.EvaluationCount, RuleEvaluationState.EvaluationCount) > 0)
+            // Any count above zero means a verification is running; the check then returns null and
+            // saves no status row.
+            if (Volatile.Read(ref RuleEvaluationState.EvaluationCount) > 0)
             {
                 // En verifikation kører lige nu; læs hellere med end ændre.
                 return null;
@@ -134,10 +133,11 @@ namespace OblaLin.Agent.Updates
                 // Selve opdateringen hentes til cache.
                 row.AvailableVersion = result.Current.Release!.Version;
                 AppRelease release = result.Current.Release;
-                // In any mode but Automatic the row is returned here. SaveUpdateStatusAsync and the
-                // Available step below are then not reached for an "update" result.
+                // In any mode but Automatic the row is saved and returned here. The Available step
+                // below is then not reached for an "update" result.
                 if (settings.Mode != AppUpdateMode.Automatic)
                 {
+                    await repository.SaveUpdateStatusAsync(row, cancellationToken).ConfigureAwait(false);
                     return row;
                 }
                 await new ReleaseBundleCache(directories.Cache).PullAsync(

@@ -1,7 +1,11 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
+using Microsoft.Extensions.Time.Testing;
 using OblaLin.Agent;
 using OblaLin.Agent.Configuration;
 using OblaLin.Agent.CustomRules;
@@ -154,6 +158,35 @@ public sealed class AgentTests
         {
             Directory.Delete(root, true);
         }
+    }
+
+    [Fact]
+    public async Task The_update_service_checks_again_after_a_feed_request_times_out()
+    {
+        using var feed = new TcpListener(IPAddress.Loopback, 0);
+        feed.Start();
+        var options = new UpdateOptions { CheckInterval = TimeSpan.FromHours(1) };
+        options.Sources.Add(new UpdateSource { Uri = new Uri($"http://127.0.0.1:{((IPEndPoint)feed.LocalEndpoint).Port}/") });
+        using var services = new ServiceCollection()
+            .AddHttpClient(UpdateChecker.UpdateHttpClientName, static c => c.Timeout = TimeSpan.FromMilliseconds(200)).Services
+            .BuildServiceProvider();
+        var time = new FakeTimeProvider();
+        using var service = new UpdateService(Options.Create(options), RuleKnowledge.Embedded(), null!,
+            services.GetRequiredService<IHttpClientFactory>(), time, NullLogger<UpdateService>.Instance);
+        await service.StartAsync(CancellationToken.None);
+
+        // ExecuteAsync starts on its own thread, so the start-up pause is passed until the first request comes.
+        var first = feed.AcceptTcpClientAsync();
+        while (!first.IsCompleted)
+        {
+            time.Advance(UpdateService.StartupDelay);
+            await Task.WhenAny(first, Task.Delay(100));
+        }
+        using var unanswered = await first;
+        time.Advance(options.CheckInterval);
+        // The first request times out; the next tick still checks the feed.
+        using var next = await feed.AcceptTcpClientAsync().WaitAsync(TimeSpan.FromSeconds(10));
+        await service.StopAsync(CancellationToken.None);
     }
 
     [Fact]
